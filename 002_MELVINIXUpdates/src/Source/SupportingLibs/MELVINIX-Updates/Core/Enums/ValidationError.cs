@@ -1,0 +1,5 @@
+namespace MELVINIX.Updates.Enums;
+
+public enum ValidationError {
+    UnsupportedOperatingSystem
+}

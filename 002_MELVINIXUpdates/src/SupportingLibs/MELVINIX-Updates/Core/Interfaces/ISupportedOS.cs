@@ -1,0 +1,6 @@
+namespace MELVINIX.Updates.Interfaces;
+
+public interface ISupportedOS {
+    bool AlwaysShowUpdate { get; }
+    List<IOSVersion> Versions { get; }
+}

@@ -1,0 +1,7 @@
+using Prism.Events;
+
+namespace CyviNor.Events;
+
+public class AntivirusCheckBusyEvent : PubSubEvent<bool>
+{
+}

@@ -1,0 +1,11 @@
+namespace CyviNor.Enums;
+
+public enum ThreatFilter
+{
+    None,
+    AdsAndTrackers,
+    MaliciousDownloads,
+    MaliciousLinks,
+    NetworkAttacks,
+    Processes,
+}

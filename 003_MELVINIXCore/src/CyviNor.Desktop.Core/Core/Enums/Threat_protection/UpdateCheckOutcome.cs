@@ -1,0 +1,10 @@
+namespace CyviNor.Enums;
+
+public enum UpdateCheckOutcome
+{
+    NoUpdate,
+    UserDismissed,
+    UserAccepted,
+    CheckFailed,
+    Timeout
+}

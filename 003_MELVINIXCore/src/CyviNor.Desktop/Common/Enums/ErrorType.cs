@@ -1,0 +1,7 @@
+namespace CyviNor.Enums;
+
+public enum ErrorType
+{
+    Undefined,
+    WebView2InitializationFailed
+}

@@ -1,0 +1,8 @@
+namespace CyviNor.Enums;
+
+public enum GridExpanderDirection
+{
+    None,
+    Right,
+    Left
+}

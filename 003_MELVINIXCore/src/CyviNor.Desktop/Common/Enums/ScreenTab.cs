@@ -1,0 +1,12 @@
+namespace CyviNor.Enums
+{
+    public enum ScreenTab
+    {
+        ThreatProtectionActivities,
+        ThreatProtectionDeviceProtection,
+        ThreatProtectionWebProtection,
+        ThreatProtectionAllowedItems,
+        ThreatProtectionQuarantine,
+        ThreatProtectionSettings
+    }
+}

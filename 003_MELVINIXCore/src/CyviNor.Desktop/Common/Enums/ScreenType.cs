@@ -1,0 +1,16 @@
+namespace CyviNor.Enums;
+
+public enum ScreenType
+{
+    Account,
+    Information,
+    Login,
+    Main,
+    Servers,
+    SecurityTools,
+    Settings,
+    Tutorial,
+    Home,
+    SecureBrowser,
+    ThreatProtectionPro
+}

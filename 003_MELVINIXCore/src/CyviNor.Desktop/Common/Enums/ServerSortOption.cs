@@ -1,0 +1,12 @@
+namespace CyviNor.Enums;
+
+public enum ServerSortOption
+{
+    CountryAscending,
+    CountryDecending,
+    CityAscending,
+    CityDecending,
+    Ping,
+    Load,
+    Favorited
+}

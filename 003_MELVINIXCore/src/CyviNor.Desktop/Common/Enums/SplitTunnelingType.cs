@@ -1,0 +1,8 @@
+namespace CyviNor.Enums;
+
+public enum SplitTunnelingType
+{
+    None = -1,
+    Application,
+    Domain
+}

@@ -1,0 +1,8 @@
+namespace CyviNor.Enums;
+
+public enum TutorialSlides
+{
+    Home,
+    IpAddress,
+    Location
+}

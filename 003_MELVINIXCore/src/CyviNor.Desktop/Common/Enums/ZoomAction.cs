@@ -1,0 +1,7 @@
+namespace CyviNor.Enums;
+
+public enum ZoomAction
+{
+    In,
+    Out
+}

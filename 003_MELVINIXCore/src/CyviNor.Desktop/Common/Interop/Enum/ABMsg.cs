@@ -1,0 +1,16 @@
+namespace UILib.Utils.Interop.Enums;
+
+public enum ABMsg
+{
+    ABMNEW = 0,
+    ABMREMOVE = 1,
+    ABMQUERYPOS = 2,
+    ABMSETPOS = 3,
+    ABMGETSTATE = 4,
+    ABMGETTASKBARPOS = 5,
+    ABMACTIVATE = 6,
+    ABMGETAUTOHIDEBAR = 7,
+    ABMSETAUTOHIDEBAR = 8,
+    ABMWINDOWPOSCHANGED = 9,
+    ABMSETSTATE = 10
+}

@@ -1,0 +1,10 @@
+namespace CyviNor.Enums
+{
+    public enum StatusType
+    {
+        None,
+        Success,
+        Fail,
+        Warning
+    }
+}

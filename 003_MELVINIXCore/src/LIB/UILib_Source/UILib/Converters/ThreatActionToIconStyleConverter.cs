@@ -1,0 +1,34 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+using MELVINIX.ThreatProtection.Enums;
+
+namespace UILib.Converters
+{
+    public class ThreatActionToIconStyleConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            string iconStyleKey = "BlockedIcon";
+
+            if (value is ThreatAction action)
+            {
+                iconStyleKey = action switch
+                {
+                    ThreatAction.TRAFFIC_BLOCKED => "BlockedLinkIcon",
+                    ThreatAction.FILE_QUARANTINED => "WarningFolderIcon",
+                    ThreatAction.FILE_BLOCKED => "BlockedIcon",
+                    ThreatAction.FILE_ALLOWED => "ShieldCheckedIcon",
+                    ThreatAction.FILE_DETECTED => "ShieldWarningIcon",
+                    ThreatAction.FILE_DELETED => "BlockedIcon",
+                    _ => iconStyleKey,
+                };
+            }
+
+            return Application.Current.TryFindResource(iconStyleKey);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotImplementedException();
+    }
+}

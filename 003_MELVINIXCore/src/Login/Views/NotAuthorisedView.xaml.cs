@@ -1,0 +1,44 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using CyviNor.Extensions;
+using CyviNor.Modules.Login.ViewModels;
+
+namespace CyviNor.Modules.Login.Views
+{
+	public partial class NotAuthorisedView : UserControl
+	{
+		public NotAuthorisedView()
+		{
+			Loaded += this.OnLoaded;
+			InitializeComponent();
+		}
+
+
+		private void OnLoaded(object sender, RoutedEventArgs e)
+		{
+			this.SetFocusProperly();
+		}
+
+		private void SetFocusProperly()
+		{
+			this.UserName.Focusable = true;
+			this.UserName.Focus();
+			Keyboard.Focus(this.UserName);
+		}
+
+		private void ShowPassword_GotFocus(object sender, RoutedEventArgs e)
+		{
+			LoginViewModel loginViewModel = base.DataContext as LoginViewModel;
+			if (loginViewModel != null)
+			{
+				if (loginViewModel.IsShowPassword)
+				{
+					this.Password.SetCaretPosition(this.PasswordClear.CaretIndex);
+					return;
+				}
+				this.PasswordClear.CaretIndex = this.Password.GetCaretPosition();
+			}
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace CyviNor.Converters;
+
+internal enum LocationToStringType
+{
+    Country,
+    City,
+    Server
+}

@@ -1,0 +1,7 @@
+namespace MELVINIX.Core.Modules.ThreatProtection.Models;
+
+public enum AddScheduledScanDialogMode
+{
+    ScheduleScan,
+    StartScan
+}

@@ -1,0 +1,9 @@
+namespace MELVINIX.Core.Modules.ThreatProtection.Models;
+
+public enum ManualScanAction
+{
+    IntentMarked,
+    IntentWithdrawn,
+    Started,
+    Stopped
+}

@@ -1,0 +1,8 @@
+namespace MELVINIX.Core.Enums
+{
+    public enum ServiceStopResult
+    {
+        AlreadyStopped,
+        Stopped
+    }
+}

@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using CyviNor.Kernel;
+using CyviNor.Models;
+using CyviNor.Services.Dialogs;
+using CyviNor.ViewModels;
+
+namespace CyviNor.Modules.Settings.Views
+{
+    /// <summary>
+    /// Interaction logic for AddWebApplicationView.xaml
+    /// </summary>
+    public partial class AddWebApplicationView : DialogControl
+    {
+        #region Construction
+
+        public AddWebApplicationView() => InitializeComponent();
+
+        #endregion
+    }
+
+}

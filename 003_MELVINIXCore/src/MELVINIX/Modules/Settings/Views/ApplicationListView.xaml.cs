@@ -1,0 +1,22 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using CyviNor.Kernel;
+using CyviNor.Models;
+using CyviNor.ViewModels;
+using Microsoft.WindowsAPICodePack.Dialogs;
+namespace CyviNor.Modules.Settings.Views
+{
+    /// <summary>
+    /// Interaction logic for ApplicationListView.xaml
+    /// </summary>
+    public partial class ApplicationListView : UserControl
+    {
+        #region Construction
+
+        public ApplicationListView() => InitializeComponent();
+
+        #endregion
+    }
+
+}

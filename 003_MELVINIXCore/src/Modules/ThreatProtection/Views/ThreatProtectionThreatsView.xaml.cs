@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+using MELVINIX.ThreatProtection.Serialization;
+
+namespace MELVINIX.Core.Modules.ThreatProtection.Views
+{
+    /// <summary>
+    /// Interaction logic for ThreatProtectionThreatsView.xaml
+    /// </summary>
+    public partial class ThreatProtectionThreatsView : UserControl
+    {
+        public ThreatProtectionThreatsView()
+        {
+            InitializeComponent();
+        }
+        
+    }
+}

@@ -1,0 +1,14 @@
+using CyviNor.Properties;
+using CyviNor.Services.Dialogs;
+using System.Windows.Controls;
+
+namespace MELVINIX.Core.Modules.Updates.Views
+{
+    public partial class CheckingForUpdatesView : DialogControl
+    {
+        public CheckingForUpdatesView()
+        {
+            InitializeComponent();
+        }
+    }
+}

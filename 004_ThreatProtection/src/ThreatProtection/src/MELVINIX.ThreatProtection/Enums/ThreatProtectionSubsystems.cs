@@ -1,0 +1,9 @@
+namespace MELVINIX.ThreatProtection.Enums
+{
+    public enum ThreatProtectionSubsystems
+    {
+        Unspecified = 0,
+        Service,
+        Agent
+    }
+}

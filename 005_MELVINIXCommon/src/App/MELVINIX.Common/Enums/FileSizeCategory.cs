@@ -1,0 +1,8 @@
+namespace MELVINIX.Common.Enums;
+
+public enum FileSizeCategory
+{
+    Small,
+    Medium,
+    Large
+}

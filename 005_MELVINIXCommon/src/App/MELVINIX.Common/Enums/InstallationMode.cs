@@ -1,0 +1,7 @@
+namespace MELVINIX.Common.Enums;
+
+public enum InstallationMode
+{
+    Silent,
+    Normal
+}

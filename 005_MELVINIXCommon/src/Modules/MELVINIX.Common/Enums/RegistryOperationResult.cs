@@ -1,0 +1,9 @@
+namespace MELVINIX.Common.Enums;
+
+public enum RegistryOperationResult
+{
+    Deleted,
+    KeyNotFound,
+    InvalidPath,
+    Failed
+}

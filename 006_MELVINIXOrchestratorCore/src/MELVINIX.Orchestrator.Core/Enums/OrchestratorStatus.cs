@@ -1,0 +1,17 @@
+namespace MELVINIX.Orchestrator.Core.Enums
+{
+    /// <summary>
+    /// Represents the current status of the orchestrator process.
+    /// </summary>
+    public enum OrchestratorStatus
+    {
+        NotRunning,
+        Running,
+        Unresponsive,
+        Unknown,
+        MutexAlreadyAcquired,
+        BlockedByAntivirus,
+        AccessDenied,
+        FileQuarantined
+    }
+}

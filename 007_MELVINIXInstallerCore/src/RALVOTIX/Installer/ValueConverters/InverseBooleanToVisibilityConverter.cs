@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Bootstrapper.ValueConverters
+{
+  internal class InverseBooleanToVisibilityConverter :
+    BooleanToTypeConverter<Visibility>
+  {
+    public InverseBooleanToVisibilityConverter()
+    {
+    }
+  }
+}
