@@ -38,7 +38,7 @@ public static class EnumExtensions
         return defaultValue;
     }
     
-    public static TEnum ParseOrDefault<TEnum>(string value) where TEnum: struct, Enum
+    public static TEnum ParseOrDefault<TEnum>(this string value) where TEnum: struct, Enum
     {
         if (!string.IsNullOrEmpty(value) && Enum.TryParse<TEnum>(value, true, out var result))
         {

@@ -4,7 +4,7 @@ namespace MELVINIX.Common.Helpers
 {
     public static class AttributeHelper
     {
-        public static int GetAttributeIntValue<TAttribute>(Delegate handler, string propertyName, int defaultValue = 0) 
+        public static int GetAttributeIntValue<TAttribute>(this Delegate handler, string propertyName, int defaultValue = 0) 
             where TAttribute : Attribute
         {
             ArgumentNullException.ThrowIfNull(handler, nameof(handler));

@@ -88,7 +88,8 @@ public class StateMachineAsync<T> : BindableProperty
 
     public async Task ResetAsync(object args = null)
     {
-        Current = Previous = _initialState;
+        Previous = Current;
+        Current = _initialState;
         await (_initialStateCallback?.Invoke(args) ?? Task.CompletedTask);
     }
 

@@ -18,7 +18,7 @@ public class NamedPipeClient: IDisposable
     private readonly int _retryDelayMs;
     private readonly int _bufferSize;
     private readonly string _messageDelimiter;
-    private readonly CancellationTokenSource _cancellationTokenSource;
+    private CancellationTokenSource _cancellationTokenSource;
     private readonly SemaphoreSlim _connectionSemaphore;
     private readonly Dictionary<string, TaskCompletionSource<PipeMessage>> _pendingResponses;
     private NamedPipeClientStream _pipeClient;
@@ -138,7 +138,13 @@ public class NamedPipeClient: IDisposable
                         : "Successfully connected to Named Pipe Server";
                     _logger.LogInformation(successMessage);
 
-                    // Start background message reader
+                    // Start background message reader (a Disconnect() cancelled the previous one)
+                    if (_cancellationTokenSource.IsCancellationRequested)
+                    {
+                        _cancellationTokenSource.Dispose();
+                        _cancellationTokenSource = new CancellationTokenSource();
+                    }
+
                     _readerTask = Task.Run(async () => await this.ReadMessagesAsync(_cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false), _cancellationTokenSource.Token);
 
                     Connected?.Invoke(this, EventArgs.Empty);

@@ -1,0 +1,22 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace MELVINIX.Common.Helpers;
+
+public static class PathHelper
+{
+  /// <summary>
+  /// Directory of the running application (safe for single-file publishing).
+  /// </summary>
+  public static string GetApplicationDirectory() => AppContext.BaseDirectory;
+
+  public static string GetExecutingAssemblyDirectorySingleFileSafe() =>
+    Path.GetDirectoryName(GetApplicationFilePath()) ?? AppContext.BaseDirectory;
+
+  /// <summary>
+  /// Full path of the running executable.
+  /// </summary>
+  public static string GetApplicationFilePath() =>
+    Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
+}
