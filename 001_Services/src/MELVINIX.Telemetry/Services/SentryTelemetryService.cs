@@ -1,3 +1,4 @@
+using DeviceId;
 using MELVINIX.Telemetry.Common.HttpHandler;
 using MELVINIX.Telemetry.Enums;
 using MELVINIX.Telemetry.Helper;
@@ -275,7 +276,7 @@ namespace MELVINIX.Telemetry.Services
 
                 // Ensure telemetry is initialized before proceeding
                 EnsureInitialized();
-                SentrySdk.Metrics.Increment(name, value, tags: tagProperties);
+                SentrySdk.Metrics.EmitCounter(name, value, tagProperties?.Select(t => new KeyValuePair<string, object>(t.Key, t.Value)), null);
             }
             catch (Exception ex)
             {
@@ -600,10 +601,11 @@ namespace MELVINIX.Telemetry.Services
         private string CreateDeviceIdUsingLegacy()
         {
             var builder = new DeviceId.DeviceIdBuilder()
-                .AddMachineName()
+                .AddMachineName();
+            new DeviceId.WindowsDeviceIdBuilder(builder)
                 .AddMotherboardSerialNumber()
                 .AddSystemDriveSerialNumber()
-                .AddSystemUUID();
+                .AddSystemUuid();
 
             // Hash the components with SHA256 and encode them as hex.
             var defaultFormatter =

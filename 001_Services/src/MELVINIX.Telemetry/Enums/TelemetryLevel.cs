@@ -1,0 +1,14 @@
+namespace MELVINIX.Telemetry.Enums
+{
+    public enum TelemetryLevel
+    {
+        Debug,
+        Info,
+        Basic,
+        Events,
+        Metadata,
+        Product,
+        Warning,
+        Error
+    }
+}

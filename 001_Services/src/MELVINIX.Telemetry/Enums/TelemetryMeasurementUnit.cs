@@ -1,0 +1,9 @@
+namespace MELVINIX.Telemetry.Enums
+{
+    public enum TelemetryMeasurementUnit
+    {
+        None,
+        Count,
+        Duration
+    }
+}

@@ -1,0 +1,7 @@
+namespace MELVINIX.Telemetry.Enums
+{
+    public enum TelemetryServiceType
+    {
+        Sentry
+    }
+}
