@@ -33,14 +33,14 @@ public class DownloadProgressEventArgs : OperationProgressEventArgs<IUpdateInfo>
     public static DownloadProgressEventArgs Started(IUpdateInfo update)
         => new()
         {
-            Status = OperationPhase.DownloadStarted,
+            Status = OperationPhase.Starting,
             ProgressInfo = update
         };
 
     public static DownloadProgressEventArgs Progress(long bytesReceived, long totalBytesToReceive, int percentage, IUpdateInfo update)
         => new()
         {
-            Status = OperationPhase.Downloaded,
+            Status = OperationPhase.InProgress,
             BytesReceived = bytesReceived,
             TotalBytesToReceive = totalBytesToReceive,
             ProgressPercentage = percentage,
@@ -50,7 +50,7 @@ public class DownloadProgressEventArgs : OperationProgressEventArgs<IUpdateInfo>
     public static DownloadProgressEventArgs Completed(IUpdateInfo update, DownloadResult result)
         => new()
         {
-            Status = OperationPhase.DownloadCompleted,
+            Status = OperationPhase.Completed,
             ProgressPercentage = 100,
             ProgressInfo = update,
             Result = result,
@@ -59,7 +59,7 @@ public class DownloadProgressEventArgs : OperationProgressEventArgs<IUpdateInfo>
     public static DownloadProgressEventArgs Failed(Exception exception, IUpdateInfo update)
         => new()
         {
-            Status = OperationPhase.DownloadFailed,
+            Status = OperationPhase.Failed,
             Error = exception,
             ProgressInfo = update
         };
@@ -67,7 +67,7 @@ public class DownloadProgressEventArgs : OperationProgressEventArgs<IUpdateInfo>
     public static DownloadProgressEventArgs Cancelled(IUpdateInfo update)
         => new()
         {
-            Status = OperationPhase.DownloadCancelled,
+            Status = OperationPhase.Cancelled,
             ProgressInfo = update,
         };
 }

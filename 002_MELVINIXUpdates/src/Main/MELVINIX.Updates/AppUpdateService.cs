@@ -344,6 +344,13 @@ public class AppUpdateService : StateOrchestrator, IDisposable
         var validUpdates = updates?.Where(update => update.HasUpdate)
                                   .ToArray(); // Collect updates
 
+        // A failed check ends the cycle: go back so that a later check can start
+        if (_stateMachine.Current == AppUpdateState.CheckError)
+        {
+            await _stateMachine.MoveAsync(AppUpdateState.NotStarted);
+            return;
+        }
+
         // Move to check finished state for pupolate available update info
         await _stateMachine.MoveAsync(AppUpdateState.CheckFinished, validUpdates);
     }
@@ -361,7 +368,7 @@ public class AppUpdateService : StateOrchestrator, IDisposable
     {
         if (appUpdateInfo is null || !_monitoredApps.TryGetValue(appUpdateInfo.AppName, out var monitor))
         {
-            return DownloadResult.Failed(appUpdateInfo);
+            return DownloadResult.Failed(appUpdateInfo, new ArgumentException("The update is not for a monitored app.", nameof(appUpdateInfo)));
         }
 
         await _downloadSemaphore.WaitAsync(progressReporter.CancellationToken);
@@ -784,11 +791,11 @@ public class AppUpdateService : StateOrchestrator, IDisposable
         {
             switch (progress.Status)
             {
-                case OperationPhase.Start:
+                case OperationPhase.Starting:
                     await _stateMachine!.MoveAsync(AppUpdateState.DownloadStarted, new object[] { sender, progress.ProgressInfo });
                     break;
 
-                case OperationPhase.Complete:
+                case OperationPhase.Completed:
                     await _stateMachine!.MoveAsync(AppUpdateState.DownloadProgress);
                     break;
 
@@ -857,6 +864,7 @@ public class AppUpdateService : StateOrchestrator, IDisposable
 
                 .Add(AppUpdateState.CheckStarted, AppUpdateState.CheckFinished, HandleStateTransition)
                 .Add(AppUpdateState.CheckStarted, AppUpdateState.CheckError, HandleStateTransition)
+                .Add(AppUpdateState.CheckError, AppUpdateState.NotStarted, HandleStateTransition)
 
                 .Add(AppUpdateState.CheckFinished, AppUpdateState.NoUpdateAvailable, HandleStateTransition)
                 .Add(AppUpdateState.NoUpdateAvailable, AppUpdateState.NotStarted, HandleStateTransition)

@@ -49,8 +49,8 @@ public class Product : IProduct
 			return InstalledVersion?.CompareTo(Version) switch {
 				null => default,
 				< 0 => VersionCheckStatus.Outdated,
-				0 => VersionCheckStatus.UpToDating,
-				_ => VersionCheckStatus.VersionNewer,
+				0 => VersionCheckStatus.AlreadyUpToDate,
+				_ => VersionCheckStatus.NewerVersionInstalled,
 			};
 		}
 	}
