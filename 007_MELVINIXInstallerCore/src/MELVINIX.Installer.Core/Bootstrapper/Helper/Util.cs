@@ -23,6 +23,7 @@ namespace Bootstrapper.Helper
         private static readonly Dictionary<string, string> ArchitectureAlias = new Dictionary<string, string>
         {
             { "arm64", "arm64" },
+            { "arm", "arm64" },
             { "x64", "amd64" },
             { "x86", "i386" }
         };
