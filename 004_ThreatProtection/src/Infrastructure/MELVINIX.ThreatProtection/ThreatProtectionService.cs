@@ -1088,7 +1088,7 @@ namespace MELVINIX.ThreatProtection
             if (!response.IsSuccess)
                 return Validate(response);
 
-            if (response.Data?.Response_ != ResponseType.Success)
+            if (response.Data?.Response_ != ResponseCodes.Success)
             {
                 var reason = string.IsNullOrEmpty(response.Data?.Error) ? "Unexpected error" : response.Data.Error;
                 _logger.LogWarning("RansomProtect restore for group {GroupId} failed - {Reason}", groupId, reason);
@@ -2199,7 +2199,7 @@ namespace MELVINIX.ThreatProtection
                 return response;
             }
 
-            if (response?.Data == null || response.Data.Response_ != ResponseType.Success)
+            if (response?.Data == null || response.Data.Response_ != ResponseCodes.Success)
             {
                 return ActionResult.Failure("Unexpected error", new Exception());
             }

@@ -7,7 +7,6 @@ using Google.Protobuf.Collections;
 using Grpc.Core;
 using MELVINIX.Assets;
 using MELVINIX.ThreatProtection.Helpers;
-using MELVINIX.Telemetry.Logging;
 using Tpservices;
 using LogLevel = Serilog.Events.LogEventLevel;
 

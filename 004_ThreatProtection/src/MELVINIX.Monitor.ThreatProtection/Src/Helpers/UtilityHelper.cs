@@ -3,9 +3,9 @@ using Tpservices;
 
 namespace MELVINIX.ThreatProtection.Helpers;
 
-internal class UtilityHelper
+internal static class UtilityHelper
 {
-    public static LogConfiguration.Types.LogLevel Convert(LogEventLevel logLevel)
+    public static LogConfiguration.Types.LogLevel Convert(this LogEventLevel logLevel)
     {
         return logLevel switch
         {
