@@ -67,7 +67,7 @@ namespace MELVINIX.Orchestrator.Core.Models
         /// <summary>
         /// Whether the last operation failed permanently (non-retryable)
         /// </summary>
-        public bool IsPermanentFailure => Status is InstallationStatusType.InstallationFailed or InstallationStatusType.UninstallationFailed && !IsRetryable;
+        public bool IsPermanentFailure => Status is InstallationStatusType.Failed && !IsRetryable;
 
         /// <summary>
         /// Gets the last requested action (Install/Update/Uninstall) from the managed registry marker.

@@ -27,7 +27,7 @@ namespace MELVINIX.Orchestrator.Core.Models
         /// <summary>
         /// Current phase of the operation
         /// </summary>
-        public OperationPhase CurrentPhase { get; set; } = OperationPhase.Initializing;
+        public OperationPhase CurrentPhase { get; set; } = OperationPhase.Starting;
 
         /// <summary>
         /// Context information about the current phase

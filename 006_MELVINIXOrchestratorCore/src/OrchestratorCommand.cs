@@ -22,7 +22,7 @@ namespace MELVINIX.Orchestrator.Core.Models
         /// <summary>
         /// Install or uninstall mode (MSI vs EXE)
         /// </summary>
-        public InstallationMode Mode { get; set; } = InstallationMode.None;
+        public InstallationMode Mode { get; set; } = InstallationMode.Silent;
 
         /// <summary>
         /// File name for the installer/uninstaller

@@ -48,5 +48,10 @@ namespace MELVINIX.Orchestrator.Core.Models
         /// Time interval between health check runs
         /// </summary>
         public TimeSpan HealthCheckInterval { get; set; } = TimeSpan.FromMilliseconds(20000);
+
+        /// <summary>
+        /// Additional wait in milliseconds after a newly started orchestrator answered, before commands are sent (0 for none)
+        /// </summary>
+        public int StartupHealthCheckDelay { get; set; } = 1000;
     }
 }

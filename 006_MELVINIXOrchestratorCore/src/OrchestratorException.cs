@@ -45,5 +45,16 @@ namespace MELVINIX.Orchestrator.Core.Exceptions
             Status = status;
             ExitCode = exitCode;
         }
+
+        /// <summary>
+        /// Creates a new OrchestratorException with inner exception when the orchestrator status is not known
+        /// </summary>
+        /// <param name="message">Exception message</param>
+        /// <param name="innerException">Inner exception</param>
+        /// <param name="exitCode">Installer exit code</param>
+        public OrchestratorException(string message, Exception innerException, InstallerExitCode? exitCode = null)
+            : this(message, OrchestratorStatus.Unknown, innerException, exitCode)
+        {
+        }
     }
 }

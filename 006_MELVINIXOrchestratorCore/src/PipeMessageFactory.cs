@@ -15,24 +15,24 @@ namespace MELVINIX.Orchestrator.Core.Helpers
         public static PipeMessage CreateProgress(string operationId, ProgressPayload payload)
         {
             var correlationId = Guid.NewGuid().ToString();
-            return Create(payload, MessageType.EngineProgress, operationId, correlationId);
+            return Create(payload, MessageType.Progress, operationId, correlationId);
         }
 
         public static PipeMessage CreateCommand(string operationId, OrchestratorCommand command)
         {
             var correlationId = Guid.NewGuid().ToString();
-            return Create(command, MessageType.Command, operationId, correlationId);
+            return Create(command, MessageType.Request, operationId, correlationId);
         }
 
         public static PipeMessage CreateResult(string operationId, OrchestratorResult result)
         {
             var correlationId = Guid.NewGuid().ToString();
-            return Create(result, MessageType.CommandResult, operationId, correlationId);
+            return Create(result, MessageType.Response, operationId, correlationId);
         }
 
         public static PipeMessage CreateResult(string operationId, string correlationId, OrchestratorResult result)
         {
-            return Create(result, MessageType.CommandResult, operationId, correlationId);
+            return Create(result, MessageType.Response, operationId, correlationId);
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace MELVINIX.Orchestrator.Core.Models
         public int ProgressPercentage { get; set; }
         public InstallerExitCode? ExitCode { get; set; }
         public bool IsError => ExitCode.HasValue 
-            ? ExitCode.Value != InstallerExitCode.Success && ExitCode.Value != InstallerExitCode.SuccessRebootRequired 
+            ? ExitCode.Value != InstallerExitCode.Success && ExitCode.Value != InstallerExitCode.RebootRequired 
             : false;
         public bool IsRetryable { get; set; }
         public bool RequiresReboot { get; set; }

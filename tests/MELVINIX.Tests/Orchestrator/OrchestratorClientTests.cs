@@ -25,6 +25,7 @@ public sealed class OrchestratorClientTests : IDisposable
 {
     private const string RegistryPath = @"Computer\HKEY_CURRENT_USER\Software\MELVINIX\Tests\ManagedProducts\webprotection";
     private static readonly ILoggerProvider Logs = NullLoggerProvider.Instance;
+    private const string StandInFolder = "Orchestrator";
     private static readonly Lazy<string> StandInName = new(PrepareStandIn);
 
     private readonly string _logDirectory = Directory.CreateTempSubdirectory("orchestrator-tests-").FullName;
@@ -207,13 +208,13 @@ public sealed class OrchestratorClientTests : IDisposable
             }
         }
 
-        //Directory.Delete(_logDirectory, true);
+        Directory.Delete(_logDirectory, true);
     }
 
     private OrchestratorConfiguration CreateConfiguration(bool autoShutdown) => new()
     {
         LogDirectory = _logDirectory,
-        AppfolderName = AppContext.BaseDirectory,
+        AppfolderName = StandInFolder,
         ExecutableName = StandInName.Value + (OperatingSystem.IsWindows() ? ".exe" : string.Empty),
         AutoShutdownAfterOperations = autoShutdown,
         DefaultTimeout = TimeSpan.FromSeconds(30),
@@ -275,7 +276,7 @@ public sealed class OrchestratorClientTests : IDisposable
     }
 
     /// <summary>
-    /// The stand-in's apphost lands beside the tests. Outside Windows the process manager names the process
+    /// The stand-in is copied into the Orchestrator folder beside the tests. Outside Windows the process manager names the process
     /// after the executable without its extension, so a copy without a dot in its name is started there.
     /// </summary>
     private static string PrepareStandIn()
@@ -286,7 +287,8 @@ public sealed class OrchestratorClientTests : IDisposable
         }
 
         const string name = "CyviNorOrch";
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "CyviNor.Orchestrator"), Path.Combine(AppContext.BaseDirectory, name), true);
+        var folder = Path.Combine(AppContext.BaseDirectory, StandInFolder);
+        File.Copy(Path.Combine(folder, "CyviNor.Orchestrator"), Path.Combine(folder, name), true);
         return name;
     }
 

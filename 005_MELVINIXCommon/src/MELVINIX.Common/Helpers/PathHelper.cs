@@ -11,8 +11,10 @@ public static class PathHelper
   /// </summary>
   public static string GetApplicationDirectory() => AppContext.BaseDirectory;
 
-  public static string GetExecutingAssemblyDirectorySingleFileSafe() =>
-    Path.GetDirectoryName(GetApplicationFilePath()) ?? AppContext.BaseDirectory;
+  /// <summary>
+  /// Directory of the application's assemblies (Assembly.Location is empty in a single-file app).
+  /// </summary>
+  public static string GetExecutingAssemblyDirectorySingleFileSafe() => AppContext.BaseDirectory;
 
   /// <summary>
   /// Full path of the running executable.

@@ -91,6 +91,31 @@ public class OrchestratorHealthMonitor : IDisposable
     }
 
     /// <summary>
+    /// Prepares health monitoring for an orchestrator (re)start: when no monitoring is active, the last
+    /// health status is reset so the started orchestrator's first check is reported as a change.
+    /// </summary>
+    public Task PrepareForStartupAsync()
+    {
+        if (_disposed)
+            throw new ObjectDisposedException(nameof(OrchestratorHealthMonitor));
+
+        lock (_lockObject)
+        {
+            if (_monitoringTask != null)
+            {
+                _logger.LogDebug("Health monitoring active, nothing to prepare for startup");
+                return Task.CompletedTask;
+            }
+
+            _lastHealthStatus = false;
+            _lastHealthCheck = DateTime.UtcNow;
+        }
+
+        _logger.LogDebug("Health monitoring prepared for orchestrator startup");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
     /// Stops monitoring the health of the orchestrator.
     /// </summary>
     public async Task StopMonitoringAsync(bool isGracefulShutdown = false)

@@ -193,7 +193,7 @@ public class OrchestratorPipeCommunicator : IDisposable
         {
             var cancellationRequest = new OrchestratorCommand
             {
-                Action = RequestAction.Cancel,
+                Action = RequestAction.CancelOperation,
                 Parameters = new Dictionary<string, string>
                 {
                     ["operationId"] = operationId
@@ -327,7 +327,7 @@ public class OrchestratorPipeCommunicator : IDisposable
             var failureResult = new OrchestratorResult
             {
                 IsSuccess = false,
-                ResultCode = InstallerExitCode.ProcessCrashed,
+                ResultCode = InstallerExitCode.OrchestratorCrash,
                 ErrorMessage = $"Orchestrator process crashed (Exit Code: {exitCode}). {crashDetails}",
                 ExecutionTime = TimeSpan.Zero
             };
@@ -361,7 +361,8 @@ public class OrchestratorPipeCommunicator : IDisposable
 
             var request = new OrchestratorCommand
             {
-                Action = RequestAction.Installed
+                Action = RequestAction.GetStatus,
+                Parameters = new Dictionary<string, string> { { "Entitlement", entitlement } }
             };
 
             var result = await SendSimpleRequestAsync(request, cancellationToken).ConfigureAwait(false);
@@ -394,7 +395,7 @@ public class OrchestratorPipeCommunicator : IDisposable
 
             var request = new OrchestratorCommand
             {
-                Action = RequestAction.Installed,
+                Action = RequestAction.GetStatus,
                 Parameters = new Dictionary<string, string> { { "TargetOperationId", operationId } }
             };
 
@@ -428,7 +429,7 @@ public class OrchestratorPipeCommunicator : IDisposable
 
             var request = new OrchestratorCommand
             {
-                Action = RequestAction.List
+                Action = RequestAction.ListOperations
             };
 
             var result = await SendSimpleRequestAsync(request, cancellationToken).ConfigureAwait(false);

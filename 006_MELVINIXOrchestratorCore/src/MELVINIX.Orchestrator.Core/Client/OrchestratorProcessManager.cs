@@ -100,19 +100,19 @@ namespace MELVINIX.Orchestrator.Core.Client
                     4096,
                     "\n");
 
-                await pipeClient.ConnectAsync(5000, token: cancellationToken).ConfigureAwait(false);
+                await pipeClient.ConnectAsync(5000, cancellationToken: cancellationToken).ConfigureAwait(false);
                 _logger.LogInformation("VPN app connected to orchestrator pipe - sending shutdown command");
 
                 // Send shutdown command
                 var shutdownPayload = new OrchestratorCommand
                 {
-                    Action = RequestAction.ShutdownOrchestrator
+                    Action = RequestAction.Shutdown
                 };
 
                 var shutdownMessage = PipeMessageFactory.CreateCommand(Guid.NewGuid().ToString(), shutdownPayload);
-                var response = await pipeClient.SendMessageAndWaitForResponseAsync(shutdownMessage, token: cancellationToken).ConfigureAwait(false);
+                var response = await pipeClient.SendMessageAndWaitForResponseAsync(shutdownMessage, cancellationToken: cancellationToken).ConfigureAwait(false);
 
-                if (response.MessageType == MessageType.Response || response.MessageType == MessageType.Error)
+                if (response.MessageType == MessageType.Response)
                 {
                     _logger.LogInformation("Orchestrator acknowledged shutdown request");
 
@@ -321,7 +321,7 @@ namespace MELVINIX.Orchestrator.Core.Client
                     var crashDetails = GetProcessCrashDetails();
 
                     // Check if this is mutex error exit code
-                    if (exitCode == InstallerExitCode.OrchestratorAlreadyRunning)
+                    if (exitCode == InstallerExitCode.MutexAlreadyAcquired)
                     {
                         throw new OrchestratorException(
                             "Orchestrator mutex already acquired. Another instance is already running.",
@@ -344,7 +344,7 @@ namespace MELVINIX.Orchestrator.Core.Client
                     "Failed to start orchestrator: Access denied. The orchestrator executable may be blocked by antivirus software.",
                     OrchestratorStatus.AccessDenied,
                     ex,
-                    InstallerExitCode.OrchestratorAccessDenied);
+                    InstallerExitCode.AccessDenied);
             }
             catch (System.ComponentModel.Win32Exception win32Ex) when (win32Ex.NativeErrorCode == 5) // ERROR_ACCESS_DENIED
             {
@@ -354,7 +354,7 @@ namespace MELVINIX.Orchestrator.Core.Client
                     "Failed to start orchestrator: Access denied (Win32). The orchestrator executable is likely blocked by security software.",
                     OrchestratorStatus.BlockedByAntivirus,
                     win32Ex,
-                    InstallerExitCode.OrchestratorBlockedByAntivirus);
+                    InstallerExitCode.BlockedByAntivirus);
             }
             catch (FileNotFoundException fnfEx)
             {
@@ -367,7 +367,7 @@ namespace MELVINIX.Orchestrator.Core.Client
                         "Failed to start orchestrator: The executable file was not found. It may have been quarantined by antivirus software.",
                         OrchestratorStatus.FileQuarantined,
                         fnfEx,
-                        InstallerExitCode.OrchestratorFileQuarantined);
+                        InstallerExitCode.FileQuarantined);
                 }
                 else
                 {
@@ -428,7 +428,7 @@ namespace MELVINIX.Orchestrator.Core.Client
                     // Send a simple ping to verify orchestrator is ready
                     var heartbeatCommand = new OrchestratorCommand { Action = RequestAction.Heartbeat };
                     var heartbeatMessage = PipeMessageFactory.CreateCommand(Guid.NewGuid().ToString(), heartbeatCommand);
-                    var response = await pipeClient.SendMessageAndWaitForResponseAsync(heartbeatMessage, token: cancellationToken).ConfigureAwait(false);
+                    var response = await pipeClient.SendMessageAndWaitForResponseAsync(heartbeatMessage, cancellationToken: cancellationToken).ConfigureAwait(false);
 
                     if (response.MessageType == MessageType.Response)
                     {
@@ -645,7 +645,10 @@ namespace MELVINIX.Orchestrator.Core.Client
             details.AppendLine($"Process ID: {_orchestratorProcess.Id}");
             details.AppendLine($"Exit Code: {_orchestratorProcess.ExitCode}");
             details.AppendLine($"Exit Time: {_orchestratorProcess.ExitTime:yyyy-MM-dd HH:mm:ss}");
-            details.AppendLine($"Total Runtime: {_orchestratorProcess.ExitTime - _orchestratorProcess.StartTime}");
+            if (OperatingSystem.IsWindows()) // an exited process's start time is only readable on Windows
+            {
+                details.AppendLine($"Total Runtime: {_orchestratorProcess.ExitTime - _orchestratorProcess.StartTime}");
+            }
             details.AppendLine("Note: Output redirection disabled - check orchestrator log file for detailed crash information");
 
             return details.ToString();

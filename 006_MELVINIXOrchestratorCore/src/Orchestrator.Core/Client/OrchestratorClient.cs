@@ -91,25 +91,25 @@ public class OrchestratorClient : IDisposable
 
             return result;
         }
-        catch (OrchestratorException ex) when (ex.Message.Contains("another operation is in progress", StringComparison.OrdinalIgnoreCase))
+        catch (OrchestratorException ex) when (ex.Message.Contains("Orchestrator mutex already acquired", StringComparison.OrdinalIgnoreCase))
         {
             return CreateMutexAlreadyAcquiredResult(startTime, command);
         }
         catch (OrchestratorException ex)
         {
-            return await CreateErrorResultAsync(ex, "Orchestrator operation failed", ex.ExitCode, ex.Message, startTime, command).ConfigureAwait(false);
+            return await CreateErrorResultAsync(ex, "Orchestrator operation failed", ex.ExitCode ?? InstallerExitCode.OperationError, ex.Message, startTime, command).ConfigureAwait(false);
         }
         catch (InvalidOperationException ex)
         {
-            return await CreateErrorResultAsync(ex, "Invalid operation", InstallerExitCode.InternalError, $"Invalid operation: {ex.Message}", startTime, command).ConfigureAwait(false);
+            return await CreateErrorResultAsync(ex, "Invalid operation", InstallerExitCode.OperationError, $"Invalid operation: {ex.Message}", startTime, command).ConfigureAwait(false);
         }
         catch (TimeoutException ex)
         {
-            return await CreateErrorResultAsync(ex, "Orchestrator operation timed out", InstallerExitCode.InternalError, $"Operation timed out: {ex.Message}", startTime, command).ConfigureAwait(false);
+            return await CreateErrorResultAsync(ex, "Orchestrator operation timed out", InstallerExitCode.OperationError, $"Operation timed out: {ex.Message}", startTime, command).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
-            return await CreateErrorResultAsync(ex, "Unexpected error during orchestrator operation", InstallerExitCode.InternalError, $"Unexpected error: {ex.Message}", startTime, command).ConfigureAwait(false);
+            return await CreateErrorResultAsync(ex, "Unexpected error during orchestrator operation", InstallerExitCode.OperationError, $"Unexpected error: {ex.Message}", startTime, command).ConfigureAwait(false);
         }
     }
 
@@ -352,7 +352,7 @@ public class OrchestratorClient : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Unexpected error starting orchestrator");
-            throw new OrchestratorException("Failed to start orchestrator", ex, InstallerExitCode.InternalError);
+            throw new OrchestratorException("Failed to start orchestrator", ex, InstallerExitCode.OperationError);
         }
     }
 
@@ -383,7 +383,7 @@ public class OrchestratorClient : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Unexpected error connecting to orchestrator");
-            throw new OrchestratorException("Failed to connect to orchestrator", ex, InstallerExitCode.InternalError);
+            throw new OrchestratorException("Failed to connect to orchestrator", ex, InstallerExitCode.OperationError);
         }
     }
 
@@ -494,7 +494,7 @@ public class OrchestratorClient : IDisposable
 
         // Handle "product already installed" as success for UI when install command is executed
         if (result.ResultCode == (InstallerExitCode)1638 &&
-            (command.Action == RequestAction.Install || command.Action == RequestAction.Reinstall))
+            (command.Action == RequestAction.Install || command.Action == RequestAction.Update))
         {
             _logger.LogWarning("[{OperationId}] Product already installed (ExitCode: 0x{ExitCode:X}) - overriding IsSuccess from {OldValue} to true for UI (Action: {Action})",
                 operationId, (int)result.ResultCode, result.IsSuccess, command.Action);

@@ -9,12 +9,10 @@ using MELVINIX.Common.Enums;
 using MELVINIX.Common.Helpers;
 using MELVINIX.Common.Installation;
 using MELVINIX.Common.Models;
-using MELVINIX.Common.Models.Messaging;
 using MELVINIX.Orchestrator.Core.Client;
 using MELVINIX.Orchestrator.Core.Factories;
 using MELVINIX.Orchestrator.Core.Models;
 using MELVINIX.Orchestrator.Core.Product;
-using MELVINIX.Orchestrator.Core.Orchestration;
 using MELVINIX.Orchestrator.Core.Installation;
 using MELVINIX.Telemetry.Interfaces;
 
@@ -97,11 +95,11 @@ public class ProductStatusHandler
             else
             {
                 _logger.LogInformation($"NotInstalled status: {installCheck?.Status}");
-                if (installCheck?.Status == InstallationStatusType.Success)
+                if (installCheck?.Status == InstallationStatusType.Installed)
                 {
                     _logger.LogInformation("Service is uninstalled and registry is installed.");
 
-                    string serviceDisplayName = _productConfigurationProvider.GetServiceDisplayName(ProductAccess.ThreatProtectionService);
+                    string serviceDisplayName = _productConfigurationProvider.GetServiceDisplayName(ProductAccess.WebProtection);
 
                     var (serviceName, isMarkedForDeletion) = TryGetServiceDeletionState(serviceDisplayName);
 
@@ -112,7 +110,7 @@ public class ProductStatusHandler
                     }
                     else
                     {
-                        var locationPath   = $"{ApplicationHelper.CompleteManagedProductsRegistryPath}\\{ProductAccess.ThreatProtectionService}";
+                        var locationPath   = $"{ApplicationHelper.CompleteManagedProductsRegistryPath}\\{ProductAccess.WebProtection}";
                         var opResult       = RegistryHelper.DeleteServiceRegistryFolder(locationPath, serviceName!);
                         _logger.LogInformation($"Delete service registy on load with result: {opResult}.");
                         installCheck.Status = InstallationStatusType.NotInstalled;
@@ -129,7 +127,7 @@ public class ProductStatusHandler
             _logger.LogError(ex, "Error checking installation status for {Entitlement}", entitlementName);
             _telemetryService.RecordException(ex);
 
-            NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.StatusCheckError,
+            NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.OperationError,
                 $"Failed to check installation status: {ex.Message}");
 
             return false;
@@ -224,7 +222,7 @@ public class ProductStatusHandler
 
                 _telemetryService.AddBreadcrumbs($"{entitlementName} has pending update but no download URL");
 
-                NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.GeneralErrorCode,
+                NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.MissingParameters,
                     "Update URL is required for updating the product");
 
                 return false;
@@ -267,14 +265,14 @@ public class ProductStatusHandler
 
         switch (status.Status)
         {
-            case InstallationStatusType.Success:
+            case InstallationStatusType.Installed:
                 return HandleSuccessStatus(entitlementName);
 
             case InstallationStatusType.Failed:
             case InstallationStatusType.Cancelled:
                 return await HandleFailedOrCancelledStatusAsync(entitlementName, productAccess, status, cancellationToken).ConfigureAwait(false);
 
-            case InstallationStatusType.InProgress:
+            case InstallationStatusType.Installing:
                 return await HandleInProgressStatusAsync(entitlementName, productAccess, status, registryPath, cancellationToken).ConfigureAwait(false);
 
             case InstallationStatusType.PendingReboot:
@@ -357,13 +355,13 @@ public class ProductStatusHandler
             var timedOutStatus = new InstallationStatus
             {
                 Status = InstallationStatusType.Failed,
-                ExitCode = InstallerExitCode.GeneralMsiTimeoutError,
+                ExitCode = InstallerExitCode.InstallationTimeout,
                 ErrorDetails = $"Installation timed out after {timeSinceUpdate.TotalMinutes:F1} minutes from a previous session.",
                 StatusTimestamp = DateTime.UtcNow
             };
             await _managedProductRegistry.SaveInstallationStatusAsync(registryPath, timedOutStatus).ConfigureAwait(false);
             
-            NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.GeneralMsiTimeoutError, timedOutStatus.ErrorDetails);
+            NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.InstallationTimeout, timedOutStatus.ErrorDetails);
             return false;
         }
 
@@ -386,13 +384,13 @@ public class ProductStatusHandler
         var crashedStatus = new InstallationStatus
         {
             Status = InstallationStatusType.Failed,
-            ExitCode = InstallerExitCode.GeneralUnhandledCrash,
+            ExitCode = InstallerExitCode.OrchestratorCrash,
             ErrorDetails = "Orchestrator process appears to have crashed during a previous session.",
             StatusTimestamp = DateTime.UtcNow
         };
         await _managedProductRegistry.SaveInstallationStatusAsync(registryPath, crashedStatus).ConfigureAwait(false);
         
-        NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.GeneralUnhandledCrash, crashedStatus.ErrorDetails);
+        NotifyStatusChange(productAccess, entitlementName, false, InstallerExitCode.OrchestratorCrash, crashedStatus.ErrorDetails);
         return false;
     }
 
@@ -429,7 +427,7 @@ public class ProductStatusHandler
     private void NotifyStatusChange(ProductAccess productAccess, string entitlementName, bool success, 
         InstallerExitCode exitCode, string? errorMessage = null, RequestAction? action = null, string? version = null)
     {
-        var status = success ? InstallationStatusType.Success : InstallationStatusType.Failed;
+        var status = success ? InstallationStatusType.Installed : InstallationStatusType.Failed;
         if (success && exitCode == InstallerExitCode.RebootRequired)
         {
             status = InstallationStatusType.PendingReboot;

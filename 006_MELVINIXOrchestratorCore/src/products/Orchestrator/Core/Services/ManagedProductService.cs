@@ -1,6 +1,5 @@
 using MELVINIX.Common.Enums;
 using MELVINIX.Orchestrator.Core.Client;
-using MELVINIX.Orchestrator.Core.Interfaces;
 using MELVINIX.Telemetry.Interfaces;
 using Microsoft.Extensions.Logging;
 
@@ -54,7 +53,7 @@ public class ManagedProductService : IManagedProductService, IDisposable
         // Create tasks for each product that needs management
         var productManagementTasks = new List<Task<bool>>();
         productManagementTasks.Add(
-            _statusHandler.ProcessProductEntitlementAsync(ProductAccess.IM, productContexts, _cancellationTokenSource.Token)
+            _statusHandler.ProcessProductEntitlementAsync(ProductAccess.WebProtection, productContexts, _cancellationTokenSource.Token)
         );
 
         _logger.LogInformation(

@@ -1,6 +1,5 @@
 using MELVINIX.Common.Enums;
 using MELVINIX.Orchestrator.Core.Models;
-using MELVINIX.Orchestrator.Core.Interfaces;
 using MELVINIX.Orchestrator.Core.Client;
 using MELVINIX.Orchestrator.Core.Events;
 using MELVINIX.Orchestrator.Core.Factories;
@@ -133,7 +132,7 @@ public class ManagedProductStatusService : IManagedProductStatusService, IDispos
             {
                 statusInfo.CurrentPhase = OperationPhase.Failed;
             }
-            else if (status == InstallationStatusType.RequiresReboot)
+            else if (status == InstallationStatusType.PendingReboot)
             {
                 statusInfo.CurrentPhase = OperationPhase.Completed;
             }
@@ -189,16 +188,16 @@ public class ManagedProductStatusService : IManagedProductStatusService, IDispos
             var status = GetOrCreateStatus(e.ProductAccess);
 
             // Update status based on progress event
-            status.Status = InstallationStatusType.InProgress;
+            status.Status = InstallationStatusType.Installing;
             status.ProgressPercentage = e?.ProgressPercentage ?? 0;
             status.CurrentAction = e.Action;
             status.CurrentPhase = e.Phase;
             status.LastUpdated = DateTime.UtcNow;
 
             // Reset exit code and retry flags when the operation is queued
-            if (e.Phase == OperationPhase.Queued)
+            if (e.Phase == OperationPhase.Starting)
             {
-                status.Status = InstallationStatusType.Queued;
+                status.Status = InstallationStatusType.Preparing;
                 status.ExitCode = null;
                 status.IsRetryable = false;
                 status.RequiresReboot = false;
@@ -250,7 +249,7 @@ public class ManagedProductStatusService : IManagedProductStatusService, IDispos
             // Special handling for reboot-required scenarios
             if (status.RequiresReboot && e.Success)
             {
-                status.Status = InstallationStatusType.RequiresReboot;
+                status.Status = InstallationStatusType.PendingReboot;
             }
 
             // Raise event
