@@ -15,31 +15,13 @@ namespace Bootstrapper.Helper
         [Flags]
         internal enum ScmAccessRights : uint
         {
-            Connect = 0x0001,
-            CreateService = 0x0002,
-            EnumerateService = 0x0004,
-            Lock = 0x0008,
-            QueryLockStatus = 0x0010,
-            ModifyBootConfig = 0x0020,
-            StandardRightsRequired = 0xF0000,
-            AllAccess = StandardRightsRequired | Connect | CreateService | EnumerateService | Lock | QueryLockStatus | ModifyBootConfig
+            AllAccess = 0xF003F
         }
 
         [Flags]
         internal enum ServiceAccessRights : uint
         {
-            QueryConfig = 0x0001,
-            ChangeConfig = 0x0002,
-            QueryStatus = 0x0004,
-            EnumerateDependents = 0x0008,
-            Start = 0x0010,
-            Stop = 0x0020,
-            PauseContinue = 0x0040,
-            Interrogate = 0x0080,
-            UserDefinedControl = 0x0100,
-            Delete = 0x10000,
-            StandardRightsRequired = 0xF0000,
-            AllAccess = StandardRightsRequired | QueryConfig | ChangeConfig | QueryStatus | EnumerateDependents | Start | Stop | PauseContinue | Interrogate | UserDefinedControl
+            AllAccess = 0xF01FF
         }
 
         internal enum ServiceType : uint
@@ -50,17 +32,12 @@ namespace Bootstrapper.Helper
 
         internal enum ServiceStartType : uint
         {
-            Boot = 0x00000000,
             System = 0x00000001,
-            Automatic = 0x00000002,
-            Demand = 0x00000003,
-            Disabled = 0x00000004,
             NoChange = 0xFFFFFFFF
         }
 
         internal enum ServiceError : uint
         {
-            Ignore = 0x00000000,
             Normal = 0x00000001,
             NoChange = 0xFFFFFFFF
         }
@@ -72,14 +49,8 @@ namespace Bootstrapper.Helper
 
         internal enum ServiceState : uint
         {
-            Unknown = 0,
             Stopped = 0x00000001,
-            StartPending = 0x00000002,
-            StopPending = 0x00000003,
-            Running = 0x00000004,
-            ContinuePending = 0x00000005,
-            PausePending = 0x00000006,
-            Paused = 0x00000007
+            Running = 0x00000004
         }
 
         [StructLayout(LayoutKind.Sequential)]
