@@ -237,10 +237,16 @@ namespace WixSharp.Bootstrapper
         }
 
         /// <summary>
-        /// Writes the bundle description to outputPath + ".txt" and returns its path.
+        /// Writes the bundle description to outputPath + ".txt" and returns its path; stops on a payload or source file
+        /// (icon, BA assembly and payloads, MSI) that does not exist.
         /// </summary>
         public string Build(string outputPath)
         {
+            new[] { IconFile, Application?.AppAssembly }
+                .Concat(Application?.Payloads?.Select(p => p.SourceFile) ?? new string[0])
+                .Concat(Chain.OfType<MsiPackage>().Select(m => m.SourceFile))
+                .Where(f => f != null)
+                .ForEach(f => f.RequireFile());
             var path = Path.GetFullPath(outputPath.ToHostPath() + ".txt");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
 

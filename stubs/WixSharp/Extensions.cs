@@ -37,6 +37,17 @@ namespace WixSharp
         }
 
         /// <summary>
+        /// The WiX toolset stops on a source or payload file that does not exist, naming it.
+        /// </summary>
+        internal static void RequireFile(this string path)
+        {
+            if (!System.IO.File.Exists(path.ToHostPath()))
+            {
+                throw new FileNotFoundException($"The system cannot find the file '{path}'.", path);
+            }
+        }
+
+        /// <summary>
         /// The builder writes Windows paths; on another build host the separators are turned into the host's.
         /// </summary>
         internal static string ToHostPath(this string path)

@@ -288,10 +288,12 @@ namespace WixSharp
         }
 
         /// <summary>
-        /// Writes the package description (files, shortcuts, registry values, custom actions) to OutDir\OutFileName.msi.txt and returns its path.
+        /// Writes the package description (files, shortcuts, registry values, custom actions) to OutDir\OutFileName.msi.txt and returns its path;
+        /// stops on a source file (file, icon) that does not exist.
         /// </summary>
         public string BuildMsi()
         {
+            AllFiles.Select(f => f.SourcePath).Append(ControlPanelInfo.ProductIcon).Where(f => f != null).ForEach(f => f.RequireFile());
             var outDir = OutDir.ToHostPath();
             Directory.CreateDirectory(Path.GetFullPath(outDir));
             var path = Path.GetFullPath(Path.Combine(outDir, (OutFileName ?? Name) + ".msi.txt"));

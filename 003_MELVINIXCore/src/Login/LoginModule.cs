@@ -1,4 +1,3 @@
-using DryIoc;
 using CyviNor.Controls;
 using Prism.DryIoc;
 using Prism.Events;
@@ -15,13 +14,13 @@ namespace CyviNor.Modules.Login
         }
 
         // Container for later references
-        private IContainer Container { get; set; }
+        private IContainerProvider Container { get; set; }
 
         private IEventAggregator Aggregator { get; set; }
 
         public void OnInitialized(IContainerProvider containerProvider)
         {
-            Container = containerProvider.GetContainer();
+            Container = containerProvider;
         }
 
         public void RegisterTypes(IContainerRegistry containerRegistry)

@@ -400,6 +400,7 @@ namespace MELVINIX.Core
         {
             SentryTelemetryConfiguration configuration = new SentryTelemetryConfiguration(AppSettingsManager.GetInstance(null), GetTelemetryDsn());
             _telemetryConfiguration = configuration;
+            ApplyRemoteTelemetryConfiguration(configuration);
             return TelemetryServiceFactory.Instance.Create(TelemetryServiceType.Sentry, configuration, LoggerProvider);
         }
 

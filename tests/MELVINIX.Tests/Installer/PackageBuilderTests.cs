@@ -15,24 +15,38 @@ public class ProcessStateCollection
 public class PackageBuilderTests
 {
     [Fact]
-    public void Build_DescribesFilesActionsRegistryValuesAndChain()
+    public void Build_FromReadmeLayout_DescribesFilesActionsRegistryValuesAndChain()
     {
+        // README's layout: the builder's output folder is the current directory, the other inputs lie relative to it.
         var root = Directory.CreateTempSubdirectory("melvinix-builder-").FullName;
         var workDir = Directory.CreateDirectory(Path.Combine(root, "src", "Installer", "bin", "Release")).FullName;
+        var publish = Path.Combine(root, "src", "Installer", "Bin", "Publish");
         var originalDir = Environment.CurrentDirectory;
         var originalPath = Environment.GetEnvironmentVariable("PATH");
         try
         {
+            // The builder's build output (copied beside the tests), the brand's icon and satellite assembly.
+            var builderOutput = Path.Combine(AppContext.BaseDirectory, "InstallerBuilder");
+            foreach (var file in Directory.GetFiles(builderOutput, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(workDir, Path.GetRelativePath(builderOutput, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            File.WriteAllText(Path.Combine(workDir, "CyviNor.ico"), "icon");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(workDir, "de")).FullName, "MELVINIX.Assets.resources.dll"), "satellite");
+
             // Published application (one platform) and orchestrator, the build configuration and the brand's settings.
-            Directory.CreateDirectory(Path.Combine(root, "win-x64", "lib"));
-            Directory.CreateDirectory(Path.Combine(root, "win-x64-Orchestrator"));
-            File.Copy(typeof(PackageBuilder).Assembly.Location, Path.Combine(root, "win-x64", "MELVINIX.exe"));
-            File.WriteAllText(Path.Combine(root, "win-x64", "readme.txt"), "readme");
-            File.WriteAllText(Path.Combine(root, "win-x64", "docs.xml"), "<docs />");
-            File.WriteAllText(Path.Combine(root, "win-x64", "lib", "helper.dll"), "helper");
-            File.WriteAllText(Path.Combine(root, "win-x64-Orchestrator", "Orchestrator.exe"), "orchestrator");
+            Directory.CreateDirectory(Path.Combine(publish, "win-x64", "lib"));
+            Directory.CreateDirectory(Path.Combine(publish, "win-x64-Orchestrator"));
+            File.Copy(typeof(PackageBuilder).Assembly.Location, Path.Combine(publish, "win-x64", "MELVINIX.exe"));
+            File.WriteAllText(Path.Combine(publish, "win-x64", "readme.txt"), "readme");
+            File.WriteAllText(Path.Combine(publish, "win-x64", "docs.xml"), "<docs />");
+            File.WriteAllText(Path.Combine(publish, "win-x64", "lib", "helper.dll"), "helper");
+            File.WriteAllText(Path.Combine(publish, "win-x64-Orchestrator", "Orchestrator.exe"), "orchestrator");
             Directory.CreateDirectory(Path.Combine(root, "Build"));
-            File.WriteAllText(Path.Combine(root, "Build", "cake.config"), "[SupportedOS]\nMinVersion = 10.0.17763\nName = Windows 10 1809\n");
+            File.WriteAllText(Path.Combine(root, "Build", "cake.config"),
+                "[SupportedOS]\nMinVersion = 10.0.17763\nName = Windows 10 1809\n[Installer]\nUpgradeCode = 6f1f3a52-1d0e-4a51-9d7e-0a8c3f5b2e11\nMsiUpgradeCode = 2c4b9e7d-8a3f-4b61-a5d2-7e9f0c1b3d44\n");
 
             Environment.CurrentDirectory = workDir;
             var brandProps = @"..\..\..\Brands\MELVINIX\Directory.Build.props";
@@ -53,27 +67,27 @@ public class PackageBuilderTests
             }
             Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + originalPath);
 
+            // As the builder's Main, with the entry assembly's folder that running the builder exe gives.
             var builder = new PackageBuilder
             {
                 AppName = "MELVINIX",
                 BrandName = "MELVINIX",
                 ExeName = "MELVINIX.exe",
-                BuildBasePath = root + Path.DirectorySeparatorChar,
-                INSTALLER_BUILD_PATH = AppContext.BaseDirectory,
-                MsiOutputDir = Path.Combine(root, "out", "msi"),
-                OutputPath = Path.Combine(root, "out", "MELVINIX.exe"),
-                UpgradeCode = "6f1f3a52-1d0e-4a51-9d7e-0a8c3f5b2e11",
-                MsiUpgradeCode = "2c4b9e7d-8a3f-4b61-a5d2-7e9f0c1b3d44"
+                INSTALLER_BUILD_PATH = workDir,
+                UpgradeCode = Bootstrapper.Helper.Util.GetCakeConfigValue("Installer", "UpgradeCode"),
+                MsiUpgradeCode = Bootstrapper.Helper.Util.GetCakeConfigValue("Installer", "MsiUpgradeCode")
             };
 
             builder.Build();
 
-            var bundle = File.ReadAllText(Path.Combine(root, "out", "MELVINIX.exe.txt"));
+            var bundle = File.ReadAllText(Path.Combine(workDir, "CyviNor.exe.txt"));
             var version = typeof(PackageBuilder).Assembly.GetName().Version;
             Assert.Contains($"Bundle: MELVINIX {version}", bundle);
             Assert.Contains("Variable: MIN_OS_VERSION=10.0.17763", bundle);
             Assert.Contains("Variable: IsDotNetRuntimeInstalled_x64=", bundle);
             Assert.Contains("<host assemblyName=\"MELVINIX.Installer.Core\">", bundle);
+            Assert.Contains("Application: " + Path.Combine(workDir, "MELVINIX.Installer.CyviNor.exe"), bundle);
+            Assert.Contains("Payload: MELVINIX.Installer.Core.dll", bundle);
             Assert.Matches(@"Payload: de[\\/]MELVINIX\.Assets\.resources\.dll", bundle);
 
             // Chain: .NET Framework 4.8, the desktop runtime, then the platform's MSI with its files, registry values and actions.
@@ -99,7 +113,7 @@ public class PackageBuilderTests
             Assert.Contains("Action: Bootstrapper.CustomActions.Actions.RemoveParentFolder (immediate, impersonated, Return=check) After InstallFinalize Condition: REMOVE=\"ALL\"", bundle);
 
             // The MSI was signed before it went into the chain.
-            Assert.Contains(Path.Combine(root, "out", "msi", "cyvinor-main-x64.msi.txt"), File.ReadAllText(signLog));
+            Assert.Contains(Path.Combine(root, "Artifacts", "MSI", "CyviNor", "cyvinor-main-x64.msi.txt"), File.ReadAllText(signLog));
         }
         finally
         {

@@ -1,4 +1,3 @@
-using Ioc = DryIoc;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

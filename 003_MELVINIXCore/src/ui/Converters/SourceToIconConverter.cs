@@ -19,7 +19,7 @@ namespace CyviNor.Converters
             try
             {
                 var model = value as ApplicationDetails;
-                image = model?.Type == AppType.Win32 ? GetIcon(model.Location) : model?.Source?.Thumbnail?.ExtraLargeBitmapSource;
+                image = model?.Type == AppType.Win32 ? GetIcon(model.Location) : null;
             }
             catch
             {

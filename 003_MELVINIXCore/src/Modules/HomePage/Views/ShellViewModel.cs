@@ -1,5 +1,3 @@
-using DryIoc;
-using GeoCoordinate.NetStandard1;
 using MELVINIX.Assets;
 using MELVINIX.Common.Enums;
 using MELVINIX.Common.Extensions;

@@ -1,4 +1,3 @@
-using Ioc = DryIoc;
 using System;
 using System.Linq;
 using System.Timers;

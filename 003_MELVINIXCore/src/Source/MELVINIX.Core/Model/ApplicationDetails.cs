@@ -88,7 +88,6 @@ namespace CyviNor.Model
             if (shellObject == null)
                 return new();
 
-            shellObject.Thumbnail.CurrentSize = _logoSize;
             var packagePath = shellObject.Properties.GetProperty<string>("System.AppUserModel.PackageInstallPath")?.Value;
             var appType = packagePath == null ? AppType.Win32 : AppType.StoreApp;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using DryIoc.ImTools;
 using MELVINIX.Assets;
 using MELVINIX.Common.Extensions;
 using MELVINIX.Common.Helpers;

@@ -63,9 +63,10 @@ namespace Bootstrapper.Installer
             List<string> resourceFiles = new List<string>();
             var windowResources = window.Resources.MergedDictionaries;
 
-            // find the UI assembly
+            // find the UI assembly (a payload beside the BA, loaded from there if the BA has not loaded it)
             var assembly = AppDomain.CurrentDomain.GetAssemblies()
-                .FirstOrDefault(loadedAssembly => loadedAssembly.GetName().Name.Equals(uiAssemblyName, StringComparison.InvariantCultureIgnoreCase));
+                .FirstOrDefault(loadedAssembly => loadedAssembly.GetName().Name.Equals(uiAssemblyName, StringComparison.InvariantCultureIgnoreCase))
+                ?? System.Reflection.Assembly.Load(uiAssemblyName);
 
             // load the resources
             var resourceEntry = assembly.GetName().Name + ".g.resources";

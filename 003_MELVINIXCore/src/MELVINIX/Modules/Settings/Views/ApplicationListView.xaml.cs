@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using CyviNor.Kernel;
 using CyviNor.Models;
 using CyviNor.ViewModels;
-using Microsoft.WindowsAPICodePack.Dialogs;
 namespace CyviNor.Modules.Settings.Views
 {
     /// <summary>

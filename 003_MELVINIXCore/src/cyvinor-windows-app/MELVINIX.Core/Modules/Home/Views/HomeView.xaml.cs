@@ -13,7 +13,7 @@ namespace CyviNor.Modules.Home.Views
     {
         public HomeView()
         {
-            MapboxTileImageLoader.Cache = null;
+            MapControl.TileImageLoader.Cache = null;
 
             InitializeComponent();
         } 

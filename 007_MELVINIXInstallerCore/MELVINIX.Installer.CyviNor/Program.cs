@@ -1,9 +1,8 @@
-using System.IO;
-
 namespace Bootstrapper
 {
     /// <summary>
-    /// The package builder's program: builds the MSI of each platform and the bundle with this assembly as its BA.
+    /// The package builder's program: builds the MSI of each platform and the bundle, whose BA payloads (this exe, the
+    /// MELVINIX.Installer.Core library and their dependencies) come from this exe's folder.
     /// It reads the upgrade codes from the [Installer] section of Build/cake.config, next to [SupportedOS].
     /// </summary>
     public static class Program
@@ -13,8 +12,7 @@ namespace Bootstrapper
             var builder = new PackageBuilder
             {
                 UpgradeCode = Helper.Util.GetCakeConfigValue("Installer", "UpgradeCode"),
-                MsiUpgradeCode = Helper.Util.GetCakeConfigValue("Installer", "MsiUpgradeCode"),
-                UiAssembly = Path.GetFileName(typeof(Program).Assembly.Location)
+                MsiUpgradeCode = Helper.Util.GetCakeConfigValue("Installer", "MsiUpgradeCode")
             };
 
             builder.Build();
