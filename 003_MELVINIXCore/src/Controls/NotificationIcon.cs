@@ -433,7 +433,7 @@ namespace CyviNor.Controls
         {
             var iconSource = (ImageSource)e.NewValue;
 
-            if (!this.IsInDesignMode())
+            if (!UIHelper.IsInDesignMode(this))
             {
                 Icon = iconSource.ToIcon();
             }

@@ -1,5 +1,4 @@
 using MELVINIX.Assets;
-using MELVINIX.Common.Services;
 using MELVINIX.Services.Dialogs;
 using MELVINIX.Services.Dialogs.Dtos;
 using MELVINIX.ThreatProtection;
@@ -10,7 +9,7 @@ using Microsoft.Extensions.Logging;
 using Prism.Services.Dialogs;
 using System.Collections.Generic;
 using UILib.Utils;
-using UILib.Utils.Guard;
+using static UILib.Utils.Guard;
 using VpnSDK.Enums;
 using VpnSDK.Interfaces;
 using Strings = MELVINIX.Assets.Strings;
@@ -74,10 +73,10 @@ namespace CyviNor.Services
                     Strings.Cancel,
                     ButtonResult.Cancel,
                     ResourceHelper.CancelButton,
-                    visible: null,
-                    horizontalAlignment: null,
-                    isCancelButton: true,
-                    isDefaultButton: true),
+                    visibility: null,
+                    alignment: null,
+                    isCancel: true,
+                    isDefault: true),
 
                 // Secondary button (right): proceed with quit.
                 DialogActionHelper.CreateButton(
@@ -89,7 +88,7 @@ namespace CyviNor.Services
             _dialogService.ShowDialog(
                 Strings.QuitConfirmationTitle,
                 message,
-                alwaysOnTop: false,
+                canBeIgnored: false,
                 buttons: buttons,
                 callback: dialogResult => userConfirmedQuit = dialogResult?.Result == ButtonResult.OK);
 

@@ -10,7 +10,7 @@ using MELVINIX.Common.Helpers;
 using CyviNor.Common.Utils;
 using MELVINIX.Assets;
 using Microsoft.Extensions.Logging;
-using UILib.Utils.Guard;
+using UILib.Utils;
 
 #nullable enable
 
@@ -105,7 +105,7 @@ namespace CyviNor.Services
             try
             {
                 _logger = loggerProvider.CreateLogger(nameof(FlagsManager));
-                var flagCacheDirectory = ApplicationHelper.GetFolderPath(AppFolder.Cache);
+                var flagCacheDirectory = ApplicationHelper.GetFolderPath(AppFolder.Flags);
 
                 if (string.IsNullOrEmpty(flagCacheDirectory))
                 {

@@ -3,7 +3,6 @@ using MELVINIX.Services.Dialogs.Dtos;
 using Prism.Services.Dialogs;
 using UILib.Utils;
 using MELVINIX.Assets;
-using VpnSDK.Extentions;
 
 namespace CyviNor.Utils
 {

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using System.Net;
-using VpnSDK.Extentions;
 using System.Linq;
 using System.Windows;
 using System.IO;

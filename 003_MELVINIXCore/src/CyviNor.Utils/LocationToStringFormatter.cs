@@ -16,7 +16,7 @@ namespace CyviNor.Utils
             // If it implements ILocationComponent, use its properties
             if (value is ILocationComponent item)
             {
-                if (item is ViewModels.IBestAvailableLocationComponent)
+                if (item is IBestAvailableLocationComponent)
                 {
                     // Fastest location
                     return Strings.FastestAvailable;

@@ -6,8 +6,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Prism.Ioc;
 using MELVINIX.Assets;
+using MELVINIX.Common.Infrastructure;
 using MELVINIX.Core.Common.Interface;
 using MELVINIX.Core.Model;
+using MELVINIX.Core.Modules;
+using MELVINIX.Core.Modules.ThreatProtection;
+using MELVINIX.Core.Modules.ThreatProtection.Service;
 using MELVINIX.Core.Modules.ThreatProtection.Services;
 using MELVINIX.Core.Services;
 using MELVINIX.Core.Services.Telemetry;
@@ -20,9 +24,9 @@ using CyviNor.Common.Interface;
 using CyviNor.Helpers;
 using CyviNor.Modules.Home.ViewModels;
 using CyviNor.Modules.Main;
-using CyviNor.Modules.Settings.Views;
 using CyviNor.Services;
-using CyviNor.Services.Dialogs;
+using CyviNor.Services.Dialogs.ViewModels;
+using CyviNor.Services.Dialogs.Views;
 using CyviNor.ViewModels;
 using CyviNor.ViewModels.Services;
 using MapControl;
@@ -91,15 +95,15 @@ namespace MELVINIX.Core
             containerRegistry.RegisterSingleton<WebMessageHandler>();
 
             RegisterOrchestratorTypes(containerRegistry);
+            ThreatProtectionModule.RegisterServiceTypes(containerRegistry);
+            containerRegistry.RegisterSingleton<ProcessMonitorService>();
+            containerRegistry.RegisterSingleton<ThreatProtectionNotificationService>();
+            containerRegistry.RegisterSingleton<ThreatNotificationManager>();
 
             containerRegistry.RegisterDialog<DialogView>();
             containerRegistry.RegisterDialog<ExtendedDialogView>();
-            containerRegistry.RegisterDialog<LearnMoreConfirmation>();
+            containerRegistry.RegisterDialog<LearnMoreConfirmation, LearnMoreConfirmationViewModel>();
             containerRegistry.RegisterDialog<RestartConfirmation>();
-            containerRegistry.RegisterDialog<AddDomainView>();
-            containerRegistry.RegisterDialog<AddApplicationView>();
-            containerRegistry.RegisterDialog<AddWebApplicationView>();
-            containerRegistry.RegisterDialog<RemoveWebApplicationView>();
         }
 
         /// <summary>

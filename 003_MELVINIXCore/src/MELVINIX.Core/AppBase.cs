@@ -85,7 +85,7 @@ namespace MELVINIX.Core
             EnforceSingleInstance();
 
             Config = new ConfigurationBuilder()
-                .SetBasePath(ApplicationHelper.GetFolderPath(AppFolder.Application))
+                .SetBasePath(ApplicationHelper.GetFolderPath(AppFolder.ProductRoot))
                 .AddJsonFile("appsettings.json", true, true)
                 .Build();
 
@@ -132,9 +132,9 @@ namespace MELVINIX.Core
 
         public static string AssemblyName => Assembly.GetEntryAssembly().GetName().Name;
 
-        public static string AppFilesFolder => ApplicationHelper.GetFolderPath(AppFolder.AppFiles);
+        public static string AppFilesFolder => ApplicationHelper.GetFolderPath(AppFolder.ProductCacheRoot);
 
-        public static string LogFilesFolder => ApplicationHelper.GetFolderPath(AppFolder.Logs);
+        public static string LogFilesFolder => ApplicationHelper.GetFolderPath(AppFolder.Diagnostics);
 
         public static string LogFileName => _logFileName;
 
@@ -189,7 +189,7 @@ namespace MELVINIX.Core
             { "mute-replay-warnings", null },
             { "persist-remote-ip", null },
             { "remote-cert-tls", new[] { "server" } },
-            { "ca", new[] { "\"" + Path.Combine(ApplicationHelper.GetFolderPath(AppFolder.Application), "OpenVPN", Strings.OpenVPNCertificatePath).Replace("\\", "\\\\") + "\"" } },
+            { "ca", new[] { "\"" + Path.Combine(ApplicationHelper.GetFolderPath(AppFolder.ProductRoot), "OpenVPN", Strings.OpenVPNCertificatePath).Replace("\\", "\\\\") + "\"" } },
             { "compress", null },
             { "verb", new[] { "3" } },
             { "auth", new[] { "SHA256" } },
@@ -264,13 +264,13 @@ namespace MELVINIX.Core
                 })
                 .SetWireguardConfiguration(ApplyPqcTestHooks(new WireguardConfiguration
                 {
-                    ConfigDirectory = ApplicationHelper.GetFolderPath(AppFolder.WireguardConfig),
+                    ConfigDirectory = ApplicationHelper.GetFolderPath(AppFolder.WireGuard),
                     ConnectionName = ApplicationName,
                     PeerApiUrl = Strings.WireguardPeerApiUrl,
                     DisconnectOnPqcFailure = true
                 }))
                 .SetServerListCache(ServerlistCacheExpiration)
-                .SetServerListCacheDirectory(ApplicationHelper.GetFolderPath(AppFolder.ServerListCache))
+                .SetServerListCacheDirectory(ApplicationHelper.GetFolderPath(AppFolder.ProductCacheRoot))
                 .Create();
         }
 
@@ -415,7 +415,7 @@ namespace MELVINIX.Core
 
             OrchestratorConfiguration configuration = new OrchestratorConfiguration
             {
-                LogDirectory = ApplicationHelper.GetFolderPath(AppFolder.Logs),
+                LogDirectory = ApplicationHelper.GetFolderPath(AppFolder.Diagnostics),
                 ExecutableName = Strings.OrchestratorExeName,
                 DefaultTimeout = TimeSpan.FromMilliseconds(3000000),
                 AutoShutdownAfterOperations = true,

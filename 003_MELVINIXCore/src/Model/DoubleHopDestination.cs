@@ -1,7 +1,6 @@
 using MELVINIX.Assets;
 using MELVINIX.Common.Bindings;
 using MELVINIX.Common.Helpers;
-using CyviNor.Common.Extensions;
 using CyviNor.Services;
 using CyviNor.Utils;
 using Prism.Commands;

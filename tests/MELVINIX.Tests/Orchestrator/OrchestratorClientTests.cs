@@ -21,6 +21,7 @@ namespace MELVINIX.Tests.Orchestrator;
 /// own OrchestratorProcessManager starts from beside the tests. All tests share one pipe name, so they run
 /// in this one class, one after another.
 /// </summary>
+[Collection(nameof(MELVINIX.Tests.AppUpdates.OrchestratorPipeCollection))]
 public sealed class OrchestratorClientTests : IDisposable
 {
     private const string RegistryPath = @"Computer\HKEY_CURRENT_USER\Software\MELVINIX\Tests\ManagedProducts\webprotection";

@@ -18,15 +18,15 @@ public static class DeviceScanItemExtensions
 {
     public static ScanHistoryStatus ToHistoryStatus(this ScanStatus status) => status switch
     {
-        ScanStatus.Aborted => ScanHistoryStatus.Aborted,
+        ScanStatus.Stopped => ScanHistoryStatus.Stopped,
         ScanStatus.Completed => ScanHistoryStatus.Completed,
         ScanStatus.Failed => ScanHistoryStatus.Failed,
-        ScanStatus.NotFound => ScanHistoryStatus.Unavailable,
-        _ => ScanHistoryStatus.InProgress
+        ScanStatus.Skipped => ScanHistoryStatus.Skipped,
+        _ => ScanHistoryStatus.Running
     };
 
     public static bool SupportsReport(this ScanHistoryStatus status)
-        => status != ScanHistoryStatus.InProgress && status != ScanHistoryStatus.Unavailable;
+        => status != ScanHistoryStatus.Running && status != ScanHistoryStatus.Skipped;
 
     public static DeviceScanItem ToDeviceScanItem(this ScanHistoryRecord record)
     {
@@ -37,7 +37,7 @@ public static class DeviceScanItemExtensions
         DeviceScanTag[] scopeTags = record.Kind switch
         {
             ScanKind.Full => [new DeviceScanTag(ScanType.Full, null)],
-            ScanKind.Folder => record.ScanScope?.Paths is { Length: > 0 } paths
+            ScanKind.Custom => record.ScanScope?.Paths is { Length: > 0 } paths
                 ? paths.Select(p => new DeviceScanTag(ScanType.Folder, Path.GetFileName(p))).ToArray()
                 : [new DeviceScanTag(ScanType.Folder, null)],
             _ => [new DeviceScanTag(ScanType.Quick, null)]
@@ -144,7 +144,7 @@ public static class DeviceScanItemExtensions
             TitleKey = "AdvancedActiveProtection",
             Timestamp = detection.Timestamp,
             ScanType = DeviceScanType.AdvancedActiveProtection,
-            Action = ThreatAction.Block,
+            Action = ThreatAction.BlockFile,
             Tags = [new DeviceScanTag(ScanType.File, fileName)],
             BlockedCount = 1,
             ScannedCount = 1,
@@ -168,7 +168,7 @@ public static class DeviceScanItemExtensions
             TitleKey = "AntiExploit",
             Timestamp = detection.Timestamp,
             ScanType = DeviceScanType.AntiExploit,
-            Action = ThreatAction.Block,
+            Action = ThreatAction.BlockFile,
             Tags = [new DeviceScanTag(ScanType.File, fileName)],
             BlockedCount = 1,
             ScannedCount = 1,
@@ -215,7 +215,7 @@ public static class DeviceScanItemExtensions
             TitleKey = "AntiRansomware",
             Timestamp = detection.Timestamp,
             ScanType = DeviceScanType.AntiRansomware,
-            Action = ThreatAction.Block,
+            Action = ThreatAction.BlockFile,
             Tags = [new DeviceScanTag(ScanType.File, fileName)],
             BlockedCount = 1,
             ScannedCount = 1,

@@ -4,14 +4,14 @@ using ServerFeature = VpnSDK.Common.Enums.ServerFeature;
 
 namespace MELVINIX.Core.Extensions;
 
-internal class ServerFeatureExtension
+internal static class ServerFeatureExtension
 {
     private static readonly Dictionary<ServerFeature, ResourceMetadata> FeatureMetadata = new()
     {
         { ServerFeature.Ram, new ResourceMetadata("RAMIcon", "RamOnlyServer") },
     };
 
-    internal static Dictionary<ServerFeature, ResourceMetadata> GetFeatureResources(ServerFeature features)
+    internal static Dictionary<ServerFeature, ResourceMetadata> GetFeatureResources(this ServerFeature features)
     {
         if (FeatureMetadata == null)
             throw new InvalidOperationException($"{nameof(FeatureMetadata)} has not been initialised.");

@@ -13,7 +13,6 @@ using CyviNor.Model;
 using UILib.Utils;
 using WPFLocalizeExtension.Engine;
 using static MELVINIX.Core.Helpers.AppsKnownFolderHelper;
-using CyviNorCTX.Service;
 using MELVINIX.Telemetry.Interfaces;
 using MELVINIX.Assets;
 
@@ -301,7 +300,7 @@ public class AppCacheManager : BindableProperty
     private void SaveCache()
     {
         _appSettingsManager.Settings.SplitTunneling.ApplicationCache = _internalCache.ToArray();
-        _appSettingsManager.Save(forceSave: false);
+        _appSettingsManager.Save(saveNow: false);
     }
 
     private async void OnLocalizationChanges(object? sender, PropertyChangedEventArgs e)

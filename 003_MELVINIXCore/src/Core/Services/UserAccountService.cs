@@ -20,7 +20,6 @@ using Microsoft.Extensions.Logging;
 using Prism.Events;
 using Prism.Services.Dialogs;
 using UILib.Utils;
-using UILib.Utils.Converters;
 using VpnSDK;
 using VpnSDK.DTO;
 using VpnSDK.Enums;
@@ -42,7 +41,7 @@ namespace CyviNor.Services
 		[DoNotLog]
 		public ProductAccess UserProducts
 		{
-			get => Get(ProductAccess.None);
+			get => Get(defaultValue: ProductAccess.None);
 			private set
 			{
 				var access = _settingsManager.Settings.Entitlement.GetValueOrDefault(value);
@@ -118,7 +117,7 @@ namespace CyviNor.Services
 							await StartCheckingEntitlementsPeriodicallyAsync().ConfigureAwait(false);
 							break;
 
-						case AuthenticationStatus.LoggedOut:
+						case AuthenticationStatus.NotAuthenticated:
 							await StopCheckingEntitlementAsync().ConfigureAwait(false);
 							UserProducts = ProductAccess.None;
 							break;
@@ -155,7 +154,7 @@ namespace CyviNor.Services
 
 			if (_sdk.IsElevated)
 			{
-				_sdk.KillSwitch = KillSwitchType.None;
+				_sdk.KillSwitch = KillSwitchType.Off;
 			}
 
 			_logger.LogInformation("Logged out successfully");
@@ -277,7 +276,7 @@ namespace CyviNor.Services
 
 		private async Task StartCheckingEntitlementsPeriodicallyAsync()
 		{
-			if (!HasAccess(ProductAccess.ThreatProtection) && !HasAccess(ProductAccess.STP))
+			if (!HasAccess(ProductAccess.WebProtection))
 			{
 				_logger.LogInformation($"Insufficient user entitlement. Skipping periodic check.");
 				return;

@@ -57,7 +57,7 @@ namespace CyviNor.Modules.Settings.ViewModels
 
         public string FilterText
         {
-            get => Get<string>(null);
+            get => Get<string>(defaultValue: null);
             set
             {
                 Set(value);

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Media;
 using VpnSDK.Common.Utilities;
 using VpnSDK.Interfaces;
-using VpnSDK.Private.API;
 using DomainUtility = CyviNor.Utils.DomainUtility;
 
 namespace CyviNor.Modules.Settings.ViewModels
@@ -51,13 +50,13 @@ namespace CyviNor.Modules.Settings.ViewModels
 
         public CyviNor.Model.DomainDetails Domain
         {
-            get => Get<CyviNor.Model.DomainDetails>(null);
+            get => Get<CyviNor.Model.DomainDetails>(defaultValue: null);
             set => Set(value);
         }
 
         public string Url
         {
-            get => Get<string>(null);
+            get => Get<string>(defaultValue: null);
             set
             {
                 Set(value);
@@ -67,7 +66,7 @@ namespace CyviNor.Modules.Settings.ViewModels
 
         public string ValidationError
         {
-            get => Get<string>(null);
+            get => Get<string>(defaultValue: null);
             set
             {
                 IsValidationError = !string.IsNullOrEmpty(value);
@@ -77,7 +76,7 @@ namespace CyviNor.Modules.Settings.ViewModels
 
         public string WarningMessage
         {
-            get => Get<string>(null);
+            get => Get<string>(defaultValue: null);
             set => Set(value);
         }
 

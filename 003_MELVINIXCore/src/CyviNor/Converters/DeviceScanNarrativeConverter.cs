@@ -111,7 +111,7 @@ public class DeviceScanNarrativeConverter : IMultiValueConverter
         {
             ScanHistoryStatus.Running => nameof(ScanHistoryStatus.Running),
             ScanHistoryStatus.Completed => nameof(ScanHistoryStatus.Completed),
-            ScanHistoryStatus.Cancelled => nameof(ScanHistoryStatus.Cancelled),
+            ScanHistoryStatus.Stopped => "Cancelled",
             ScanHistoryStatus.Failed => nameof(ScanHistoryStatus.Failed),
             ScanHistoryStatus.Skipped => nameof(ScanHistoryStatus.Skipped),
             _ => "Unknown",

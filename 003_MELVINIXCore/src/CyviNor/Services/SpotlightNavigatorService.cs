@@ -46,13 +46,13 @@ namespace CyviNor.Services
 
         public bool ShowSpotLightPopup
         {
-            get => Get(false);
+            get => Get(defaultValue: false);
             set => Set(value);
         }
 
         public bool IsSpotlightVisible
         {
-            get => Get(false);
+            get => Get(defaultValue: false);
             set
             {
                 bool isVisible = Set(value);

@@ -1,5 +1,8 @@
 using System;
 using System.Windows;
+using System.Windows.Interop;
+using CyviNor.ViewModels;
+using UILib.Utils.Interop;
 using MELVINIX.Core.Common.Interface;
 using CyviNor.Common.Helpers;
 using UILib.Utils;
@@ -20,6 +23,11 @@ public partial class ShellView : Window, IWindowSizeConstraints
     double IWindowSizeConstraints.MinHeight { get; set; }
 
     #endregion
+
+    public ShellView()
+    {
+        InitializeComponent();
+    }
 
     #region Event Handler
 
@@ -74,6 +82,8 @@ public partial class ShellView : Window, IWindowSizeConstraints
     {
         WindowHelper.AdjustSizeOnMaximizedWindowState(Application.Current.MainWindow);
 
+        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(ShowMeHook);
+
         if (SnapLayoutHelper.IsSupported)
         {
             SnapLayoutHelper snapLayoutHelper = new();
@@ -82,4 +92,16 @@ public partial class ShellView : Window, IWindowSizeConstraints
     }
 
     #endregion
+
+    // A second start of the program posts WMSHOWME before it exits: show this window.
+    private IntPtr ShowMeHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if (msg == NativeMethods.WMSHOWME && DataContext is ShellViewModel shellViewModel)
+        {
+            shellViewModel.ShowWindowCommand.Execute();
+            handled = true;
+        }
+
+        return IntPtr.Zero;
+    }
 }

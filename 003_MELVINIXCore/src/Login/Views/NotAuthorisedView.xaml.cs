@@ -27,6 +27,14 @@ namespace CyviNor.Modules.Login.Views
 			Keyboard.Focus(this.UserName);
 		}
 
+		private void Password_PasswordChanged(object sender, RoutedEventArgs e)
+		{
+			if (base.DataContext is LoginViewModel loginViewModel)
+			{
+				loginViewModel.Password = this.Password.Password;
+			}
+		}
+
 		private void ShowPassword_GotFocus(object sender, RoutedEventArgs e)
 		{
 			LoginViewModel loginViewModel = base.DataContext as LoginViewModel;

@@ -14,10 +14,10 @@ namespace CyviNor.Settings
         private string _lastConnectedCountry = string.Empty;
         private string _lastConnectedCity = string.Empty;
         private string _lastConnectedServer = string.Empty;
-        private NetworkConnectionType _connectionProtocol = NetworkConnectionType.Wireguard;
+        private NetworkConnectionType _connectionProtocol = NetworkConnectionType.WireGuard;
         private bool _scramble;
         private bool _dco = true;
-        private NetworkProtocolType _openVpnProtocol = NetworkProtocolType.Udp;
+        private NetworkProtocolType _openVpnProtocol = NetworkProtocolType.UDP;
         private ushort _port = 443;
 
         public bool IsOptimalLocation { get => _isOptimalLocation; set => SetProperty(ref _isOptimalLocation, value); }

@@ -63,7 +63,7 @@ namespace CyviNor.Model
         /// </value>
         public ProductAccess Entitlement
         {
-            get => Get<ProductAccess>(nameof(Entitlement), ProductAccess.Anonymous);
+            get => Get<ProductAccess>(nameof(Entitlement), ProductAccess.None);
             set => Set(value);
         }
 

@@ -47,7 +47,7 @@ namespace CyviNor.Model
         /// <inheritdoc />
         public bool IsOptimalLocation 
         { 
-            get => Get<bool>(false); 
+            get => Get<bool>(defaultValue: false); 
             set 
             { 
                 Set(value);
@@ -113,7 +113,7 @@ namespace CyviNor.Model
         public override string ToString() => Location == null ? string.Empty : Location.CityName + ", " + Location.CountryName;
 
         /// <inheritdoc/>
-        public override bool IsValid() => string.IsNullOrEmpty(Location?.CityCode);
+        public override bool IsValid() => !string.IsNullOrEmpty(Location?.CityCode);
 
         /// <inheritdoc/>
         public override void InvalidateProperties()

@@ -45,7 +45,7 @@ namespace CyviNor.Model
         internal static string WindowsWebAppExePath => 
             Path.Combine(Environment.SystemDirectory, Strings.WWAHost);
 
-        internal static (string, string)[] SupportedExtensions =>
+        internal static (string Extension, string Description)[] SupportedExtensions =>
             new (string, string)[]
             {
                 (".exe", "Executable")

@@ -46,7 +46,7 @@ namespace CyviNor.Model
         /// </value>
         public double MaxWidth
         {
-            get => Get(double.PositiveInfinity);
+            get => Get(defaultValue: double.PositiveInfinity);
             set => Set(value);
         }
         private double? _initialTailOffset;
@@ -100,7 +100,7 @@ namespace CyviNor.Model
         /// </value>
         public double? CalloutMargin
         {
-            get => Get<double?>(init: 8);
+            get => Get<double?>(defaultValue: 8);
             set => Set(value);
         }
 
@@ -120,7 +120,7 @@ namespace CyviNor.Model
         /// </value>
         public Point Position 
         {
-            get => Get(new Point());
+            get => Get(defaultValue: new Point());
             set => Set(value);
         }
         /// <summary>
@@ -131,7 +131,7 @@ namespace CyviNor.Model
         /// </value>
         public Rect TargetControlRect
         {
-            get => Get(new Rect());
+            get => Get(defaultValue: new Rect());
             set => Set(value);
         }
         private const int CalloutPadding = 10;

@@ -18,7 +18,7 @@ namespace CyviNor.Model
         /// </value>
         public ThreatProtectionSettingsType Type
         {
-            get => Get(ThreatProtectionSettingsType.None);
+            get => Get(defaultValue: ThreatProtectionSettingsType.None);
             private set => Set(value);
         }
         /// <summary>

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using VpnSDK.Common.Enums;
-using VpnSDK.Common.Extensions;
 using VpnSDK.Enums;
 using VpnSDK.Interfaces;
 using VpnSDK.Internal.Dtos;

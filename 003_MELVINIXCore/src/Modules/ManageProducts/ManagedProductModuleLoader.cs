@@ -64,7 +64,7 @@ namespace MELVINIX.Core.Modules
         private static readonly Dictionary<ProductAccess, List<ModuleInfo>> ModuleConfigurations = new Dictionary<ProductAccess, List<ModuleInfo>>
         {
             {
-                ProductAccess.ThreatProtection,
+                ProductAccess.WebProtection,
                 new List<ModuleInfo>
                 {
                     new ModuleInfo
@@ -217,7 +217,7 @@ namespace MELVINIX.Core.Modules
 
                         if (tpUpdateInfo.UpdateAvailable)
                         {
-                            productContexts[ProductAccess.ThreatProtection] = tpUpdateInfo;
+                            productContexts[ProductAccess.WebProtection] = tpUpdateInfo;
                             _logger.LogInformation("Added WebProtection context to product contexts dictionary");
                         }
 

@@ -8,6 +8,7 @@ namespace CyviNor.Modules.Settings
     using Prism.Events;
     using Prism.Ioc;
     using Prism.Modularity;
+    using Prism.Regions;
 
     /// <summary>
     /// Represents a module during initialization of the settings tab.
@@ -22,6 +23,15 @@ namespace CyviNor.Modules.Settings
         {
             this.Aggregator = agg;
         }
+
+        /// <summary>
+        /// The regions of the settings tabs (SettingsView).
+        /// </summary>
+        public const string ApplicationSettingsRegion = "ApplicationSettingsRegion";
+        public const string ConnectionSettingsRegion = "ConnectionSettingsRegion";
+        public const string ProtocolSettingsRegion = "ProtocolSettingsRegion";
+        public const string NetworkSecurityRegion = "NetworkSecurityRegion";
+        public const string SplitTunnelingRegion = "SplitTunnelingRegion";
 
         private IEventAggregator Aggregator { get; set; }
 
@@ -41,6 +51,33 @@ namespace CyviNor.Modules.Settings
                 IconStyle = iconStyle,
             };
             this.Aggregator.GetEvent<ModuleRegistrationEvent>().Publish(moduleRegistration);
+
+            // Each settings tab holds a region: open its page there by navigation.
+            IRegionManager regionManager = containerProvider.Resolve<IRegionManager>();
+            RegionManager.SetRegionManager(settingsView, regionManager);
+            regionManager.RequestNavigate(ApplicationSettingsRegion, nameof(ApplicationSettingsView), null);
+            regionManager.RequestNavigate(ConnectionSettingsRegion, nameof(ConnectionSettingsView), null);
+            regionManager.RequestNavigate(ProtocolSettingsRegion, nameof(ProtocolSettingsView), null);
+            regionManager.RequestNavigate(NetworkSecurityRegion, nameof(NetworkSecurityView), null);
+            regionManager.RequestNavigate(SplitTunnelingRegion, nameof(SplitTunnelingView), null);
+        }
+
+        /// <summary>
+        /// Registers the settings screen, its pages for navigation and the split tunnelling dialogs.
+        /// </summary>
+        /// <param name="containerRegistry">The container registry.</param>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.Register<SettingsView>();
+            containerRegistry.RegisterForNavigation<ApplicationSettingsView>();
+            containerRegistry.RegisterForNavigation<ConnectionSettingsView>();
+            containerRegistry.RegisterForNavigation<ProtocolSettingsView>();
+            containerRegistry.RegisterForNavigation<NetworkSecurityView>();
+            containerRegistry.RegisterForNavigation<SplitTunnelingView>();
+            containerRegistry.RegisterDialog<AddDomainView>();
+            containerRegistry.RegisterDialog<AddApplicationView>();
+            containerRegistry.RegisterDialog<AddWebApplicationView>();
+            containerRegistry.RegisterDialog<RemoveWebApplicationView>();
         }
     }
 }

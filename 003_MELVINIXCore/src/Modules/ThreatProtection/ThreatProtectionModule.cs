@@ -1,5 +1,8 @@
 using MELVINIX.Core.Common;
+using MELVINIX.Common.Infrastructure;
+using MELVINIX.Core.Modules.ThreatProtection.ErrorProvider;
 using MELVINIX.Core.Modules.ThreatProtection.Service;
+using MELVINIX.Core.Modules.ThreatProtection.ViewModels;
 using MELVINIX.Core.Modules.ThreatProtection.Views;
 using MELVINIX.Core.Services.Telemetry;
 using MELVINIX.Assets;
@@ -58,6 +61,37 @@ namespace MELVINIX.Core.Modules.ThreatProtection
             containerRegistry.RegisterSingleton<ThreatProtectionDailyTelemetryService>();
             containerRegistry.RegisterSingleton<ThreatProtectionCompatibilityService>();
             containerRegistry.RegisterSingleton<AntiVirusConflictChecker>();
+        }
+
+        /// <summary>
+        /// Registers the module's services, the view models its views share, and its dialogs.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // the services (RegisterServiceTypes) are registered at start by AppBase: the update handler and the exit
+            // confirmation use them before this on-demand module loads
+            containerRegistry.RegisterSingleton<ScanOnBatteryInterruptionService>();
+            containerRegistry.RegisterSingleton<ThreatProtectionNavigator>();
+            containerRegistry.RegisterSingleton<ErrorActionHandler>();
+            containerRegistry.RegisterSingleton<ErrorProvider.ErrorProvider, AgentErrorProvider>();
+            containerRegistry.RegisterSingleton<ErrorProvider.ErrorProvider, ManagedProductErrorProvider>();
+            containerRegistry.RegisterSingleton<ThreatProtectionErrorFactory>();
+
+            // one instance per view model: resolved at start (to subscribe early), by the navigator and by the views
+            containerRegistry.RegisterSingleton<ThreatProtectionViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionTabViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionErrorViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionActivityViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionDeviceProtectionViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionThreatsViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionAllowedListViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionQuarantineViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionSettingsViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionDefinitionStatusViewModel>();
+            containerRegistry.RegisterSingleton<ThreatProtectionAgentUpdateErrorViewModel>();
+
+            containerRegistry.RegisterDialog<AddScheduledScanDialogView>();
+            containerRegistry.RegisterDialog<DeviceScanReportView>();
         }
 
         /// <summary>

@@ -5,12 +5,18 @@ namespace CyviNor.Modules.Updates
     using MELVINIX.Assets;
     using MELVINIX.Common.Enums;
     using MELVINIX.Core;
+    using MELVINIX.Core.Modules.Updates.Handlers;
     using MELVINIX.Core.Modules.Updates.Services;
+    using MELVINIX.Core.Modules.Updates.ViewModels;
+    using MELVINIX.Core.Modules.Updates.Views;
+    using MELVINIX.Core.Services;
+    using MELVINIX.Core.Settings;
     using MELVINIX.Updates;
     using MELVINIX.Updates.Models;
     using CyviNor.Services;
     using CyviNor.Utils;
     using CyviNor.ViewModels;
+    using MELVINIX.Services.Dialogs.Dtos;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.Logging;
     using Prism.Ioc;
@@ -27,6 +33,22 @@ namespace CyviNor.Modules.Updates
     public class AppUpdateModule : IModule
     {
         private TimeSpan _updateCheckInterval = TimeSpan.FromHours(2);
+
+        /// <inheritdoc/>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterSingleton<AppUpdateService>();
+            containerRegistry.RegisterSingleton<UpdateCheckNotificationService>();
+            containerRegistry.RegisterSingleton<VpnAppUpdateHandler>();
+            containerRegistry.RegisterSingleton<ThreatProtectionAppUpdateHandler>();
+            containerRegistry.RegisterSingleton<AppUpdateUIHandler>();
+            containerRegistry.RegisterSingleton<UrlSettings>(container => container.Resolve<IAppSettingsManager>().Settings.Urls);
+            containerRegistry.RegisterSingleton<AppUpdateConfigurationProvider>();
+
+            containerRegistry.RegisterDialog<CheckingForUpdatesView, CheckingForUpdatesViewModel>();
+            containerRegistry.RegisterDialog<UpdatesAvailableView, UpdatesAvailableViewModel>();
+            containerRegistry.RegisterDialog<DownloadProgressView, DownloadProgressViewModel>();
+        }
 
         /// <inheritdoc/>
         public void OnInitialized(IContainerProvider containerProvider)
@@ -55,23 +77,26 @@ namespace CyviNor.Modules.Updates
                     }
                 }
 
+                // the dialogs of every monitored app, after the apps' own handlers
+                appMonitor.RegisterStateHandler(containerProvider.Resolve<AppUpdateUIHandler>(), HandlerPriority.VeryLow);
+
                 if (AppBase.IsInternalBeta())
                 {
                     // internal beta build
                     logger.LogInformation("Internal Beta build - checking internal beta option {internalBetaOpt}", settingsManager.Settings.InternalBetaOptIn);
-                    appMonitor.UpdateChannel = settingsManager.Settings.InternalBetaOptIn ? UpdateChannel.InternalBeta : UpdateChannel.Production;
+                    appMonitor.UpdateChannel = settingsManager.Settings.InternalBetaOptIn ? UpdateChannel.InternalBeta : UpdateChannel.Stable;
                 }
                 else if (AppBase.IsAlphaChannel())
                 {
                     // alpha or beta build
                     logger.LogInformation("Alpha channel build - checking alpha/beta options");
-                    appMonitor.UpdateChannel = settingsManager.Settings.AlphaOptIn ? UpdateChannel.Alpha : settingsManager.Settings.BetaOptIn ? UpdateChannel.Beta : UpdateChannel.Production;
+                    appMonitor.UpdateChannel = settingsManager.Settings.AlphaOptIn ? UpdateChannel.Alpha : settingsManager.Settings.BetaOptIn ? UpdateChannel.Beta : UpdateChannel.Stable;
                 }
                 else
                 {
                     // main or develop build
                     logger.LogInformation("Production build - checking beta option {betaOpt}", settingsManager.Settings.BetaOptIn);
-                    appMonitor.UpdateChannel = settingsManager.Settings.BetaOptIn ? UpdateChannel.Beta : UpdateChannel.Production;
+                    appMonitor.UpdateChannel = settingsManager.Settings.BetaOptIn ? UpdateChannel.Beta : UpdateChannel.Stable;
                 }
 
                 var sdk = containerProvider.Resolve<ISDKInternal>();
@@ -82,8 +107,8 @@ namespace CyviNor.Modules.Updates
 
                     if (secondsCount > 1)
                     {
-                        _updateCheckInterval = TimeSpan.FromMinutes(secondsCount);
-                        logger.LogWarning("[TEST MODE] Periodic update check interval overridden to {Minutes} minutes.", secondsCount);
+                        _updateCheckInterval = TimeSpan.FromSeconds(secondsCount);
+                        logger.LogWarning("[TEST MODE] Periodic update check interval overridden to {Seconds} seconds.", secondsCount);
                     }
                 }
 
@@ -129,16 +154,16 @@ namespace CyviNor.Modules.Updates
         /// </summary>
         private void ShowAppMonitorConfigErrorMessage(IContainerProvider containerProvider)
         {
-            var dialogService = containerProvider.Resolve<DialogService>();
+            var dialogService = containerProvider.Resolve<IDialogService>();
             var shellViewModel = containerProvider.Resolve<IShellViewModel>();
 
             dialogService.ShowDialog(
                 Strings.RestartRequired,
                 Strings.UpdateServiceFailed,
                 false,
-                new()
+                new List<DialogAction>
                 {
-                    DialogActionHelper.CreateButton(caption: Strings.RestartNow, value: Prism.Services.Dialogs.ButtonResult.OK, style: ResourceHelper.SecondaryButton),
+                    DialogActionHelper.CreateButton(buttonText: Strings.RestartNow, value: Prism.Services.Dialogs.ButtonResult.OK, style: ResourceHelper.SecondaryButton),
                 },
                 (IDialogResult args) =>
                 {

@@ -70,18 +70,18 @@ namespace CyviNor.Converters
             switch (threat.ObjectKind)
             {
                 case ObjectKind.File:
-                case ObjectKind.Filename:
+                case ObjectKind.FileSha256:
                     resultText = FormatFileNarration(threat, date, time, categoryString, categoriesString, hasCategory, viewName);
                     break;
-                case ObjectKind.AdsAndTracking:
+                case ObjectKind.Adware:
                     resultText = string.Format(Strings.AdsTrackersNarration, DomainUtility.ExtractDomain(threat?.Source), date, time, categoryString);
                     break;
-                case ObjectKind.WebAddress:
-                case ObjectKind.WebIP:
-                case ObjectKind.HyperlinkObject:
+                case ObjectKind.Url:
+                case ObjectKind.Web:
+                case ObjectKind.WebContent:
                     resultText = string.Format(Strings.WebLinkNarration, DomainUtility.ExtractDomain(threat?.Source), date, time, categoryString);
                     break;
-                case ObjectKind.Dns:
+                case ObjectKind.Network:
                     resultText = string.Format(Strings.NetworkAttackNarration, threat?.Source, date, time, categoryString, categoriesString);
                     break;
                 default:
@@ -114,7 +114,7 @@ namespace CyviNor.Converters
 
             var label = GetNarrationLabel(item.Type);
 
-            bool isTempFile = item.Type is ObjectKind.File or ObjectKind.Filename
+            bool isTempFile = item.Type is ObjectKind.File or ObjectKind.FileSha256
                               && string.Equals(Path.GetExtension(source), TemproaryFileExtention, StringComparison.OrdinalIgnoreCase);
 
             if (isTempFile) return string.Format(Strings.AllowListTempFileNarration, label);
@@ -150,9 +150,9 @@ namespace CyviNor.Converters
         {
             return type switch
             {
-                ObjectKind.File or ObjectKind.Filename => Strings.FileDownload,
-                ObjectKind.AdsAndTracking => Strings.AdsAndTracker,
-                ObjectKind.HyperlinkObject or ObjectKind.WebAddress or ObjectKind.WebIP => Strings.WebLink,
+                ObjectKind.File or ObjectKind.FileSha256 => Strings.FileDownload,
+                ObjectKind.Adware => Strings.AdsAndTracker,
+                ObjectKind.WebContent or ObjectKind.Url or ObjectKind.Web => Strings.WebLink,
                 _ => Strings.WebLink
             };
         }
@@ -160,7 +160,7 @@ namespace CyviNor.Converters
         private string GetThreatDetail(ObjectKind type, string source)
         {
             // For URLs/IPs, use the domain. For files, use the filename.
-            if (type is ObjectKind.File or ObjectKind.Filename)
+            if (type is ObjectKind.File or ObjectKind.FileSha256)
             {
                 return Path.GetFileName(source);
             }

@@ -13,7 +13,8 @@ namespace CyviNor.Converters
             try
             {
                 var time = (TimeSpan)value;
-                if (time == TimeSpan.MinValue || time.TotalMilliseconds < 0)
+                var display = TimeSpanDisplay.ToDisplay(time);
+                if (display == null)
                 {
                     if (!string.IsNullOrEmpty(InvalidTimeValue))
                     {
@@ -23,7 +24,7 @@ namespace CyviNor.Converters
                     return DependencyProperty.UnsetValue;
                 }
 
-                return $"{(int)time.TotalHours:00}:{time:mm\\:ss}";
+                return display;
             }
             catch
             {
@@ -34,6 +35,25 @@ namespace CyviNor.Converters
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             return DependencyProperty.UnsetValue;
+        }
+    }
+
+    /// <summary>
+    /// The rule of <see cref="TimeSpanToDisplayConverter"/> (no WPF type): a duration as hours:minutes:seconds, hours past 24 included.
+    /// </summary>
+    public static class TimeSpanDisplay
+    {
+        /// <summary>
+        /// The duration as "hh:mm:ss"; null when it is no valid duration (negative or <see cref="TimeSpan.MinValue"/>).
+        /// </summary>
+        public static string ToDisplay(TimeSpan time)
+        {
+            if (time == TimeSpan.MinValue || time.TotalMilliseconds < 0)
+            {
+                return null;
+            }
+
+            return $"{(int)time.TotalHours:00}:{time:mm\\:ss}";
         }
     }
 }

@@ -10,17 +10,17 @@ public static class ThreatFilterHelper
 {
     private static readonly Dictionary<ThreatFilter, ObjectKind[]> WebProtectionKinds = new Dictionary<ThreatFilter, ObjectKind[]>
     {
-        [ThreatFilter.Ads] = new[] { ObjectKind.Ads },
-        [ThreatFilter.Porn] = new[] { ObjectKind.Porn },
-        [ThreatFilter.Violence] = new[] { ObjectKind.Violence },
-        [ThreatFilter.MalwareDistribution] = new[] { ObjectKind.Malware },
-        [ThreatFilter.Malware] = new[]
+        [ThreatFilter.AdsAndTrackers] = new[] { ObjectKind.Adware },
+        [ThreatFilter.MaliciousDownloads] = new[] { ObjectKind.File, ObjectKind.FileSha256 },
+        [ThreatFilter.NetworkAttacks] = new[] { ObjectKind.Network, ObjectKind.IpAddress },
+        [ThreatFilter.Processes] = new[] { ObjectKind.Process },
+        [ThreatFilter.MaliciousLinks] = new[]
         {
-            ObjectKind.Malware, ObjectKind.CustomerIdTheft, ObjectKind.Phishing, ObjectKind.Scam, ObjectKind.Trackers
+            ObjectKind.Url, ObjectKind.Web, ObjectKind.WebContent, ObjectKind.Http, ObjectKind.Https
         }
     };
 
-    public static ObjectKind[] ConvertToObjectKind(ThreatFilter input)
+    public static ObjectKind[] ConvertToObjectKind(this ThreatFilter input)
     {
         // Special case: None represents all web protection filters combined
         if (input == ThreatFilter.None)

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows;
 
 using Serilog.Events;
@@ -8,13 +9,11 @@ using MELVINIX.Common;
 using MELVINIX.Common.Enums;
 using MELVINIX.Common.Extensions;
 using MELVINIX.Common.Helpers;
-using MELVINIX.Core.Constants;
 using MELVINIX.Core.Enums;
 using MELVINIX.Core.Extensions;
 using MELVINIX.Core.Model;
 using MELVINIX.Core.Modules.ThreatProtection.Models;
 using MELVINIX.Core.Modules.ThreatProtection.Service;
-using MELVINIX.Orchestrator.Core.Logging;
 using MELVINIX.Services.Dialogs.Dtos;
 using MELVINIX.Telemetry.Constants;
 using MELVINIX.ThreatProtection;
@@ -31,6 +30,7 @@ using CyviNor.Services;
 using CyviNor.Settings;
 
 using Microsoft.Extensions.Logging;
+using ScanType = MELVINIX.Core.Modules.ThreatProtection.Models.ScanType;
 
 using Prism.Events;
 
@@ -41,9 +41,7 @@ using VpnSDK;
 using VpnSDK.DTO;
 using VpnSDK.Enums;
 using VpnSDK.Interfaces;
-using VpnSDK.Logging;
 
-using Tpservices = MELVINIX.ThreatProtection.Services;
 
 namespace CyviNor.Services
 {
@@ -139,8 +137,8 @@ namespace CyviNor.Services
         internal Tpservices.ScanSummary ScanReport { get; set; }
         internal Tpservices.ScheduledScanInfo ScheduledScanInfo { get; private set; }
         internal Tpservices.ScheduledScanList ScheduledScanInfoList { get; private set; }
-        internal ScanResult DeviceProtectionSummary { get;} = new ScanResult { Kind = Tpservices.ObjectKind.Device };
-        internal ScanResult ActiveProtectionSummary { get;} = new ScanResult { Kind = Tpservices.ObjectKind.Device };
+        internal ScanResult DeviceProtectionSummary { get;} = new ScanResult { Kind = Tpservices.ObjectKind.System };
+        internal ScanResult ActiveProtectionSummary { get;} = new ScanResult { Kind = Tpservices.ObjectKind.System };
         internal AgentServiceStatus AgentStatus { get; set; }
         internal bool IsSystemScanFeatureActive => _threatProtectionService.IsSystemScanFeatureActive;
         #endregion
@@ -195,10 +193,10 @@ namespace CyviNor.Services
 
             ScanSummary = new Dictionary<Tpservices.ObjectKind, ScanResult>()
             {
-                { Tpservices.ObjectKind.Script, new ScanResult{ Kind = Tpservices.ObjectKind.Script } },
+                { Tpservices.ObjectKind.Adware, new ScanResult{ Kind = Tpservices.ObjectKind.Adware } },
                 { Tpservices.ObjectKind.File, new ScanResult{ Kind =  Tpservices.ObjectKind.File} },
-                { Tpservices.ObjectKind.Folder, new ScanResult{ Kind = Tpservices.ObjectKind.Folder} },
-                { Tpservices.ObjectKind.IPAddress, new ScanResult{ Kind = Tpservices.ObjectKind.IPAddress} },
+                { Tpservices.ObjectKind.Url, new ScanResult{ Kind = Tpservices.ObjectKind.Url} },
+                { Tpservices.ObjectKind.Network, new ScanResult{ Kind = Tpservices.ObjectKind.Network} },
             };
 
             var webSettings = new Dictionary<ThreatProtectionSettingsType, ThreatProtectionSetting>
@@ -478,8 +476,8 @@ namespace CyviNor.Services
                             file.Id,
                             overwriteIfExists,
                             deleteAfterRestore,
-                            expirationParam: "",
-                            stopScanOriginal: true);
+                            restorePath: "",
+                            exclude: true);
 
                         if (restoreResult.IsSuccess)
                         {
@@ -503,7 +501,7 @@ namespace CyviNor.Services
                 var hashSource = hasShaInfo ? ExclusionHelper.ToHashExclusionFormat(quarantineFile) : null;
 
                 var hashExclusionResult = hasShaInfo
-                    ? await this._threatProtectionService.ExcludeAsync(Tpservices.ObjectKind.HashSha256, hashSource)
+                    ? await this._threatProtectionService.ExcludeAsync(Tpservices.ObjectKind.FileSha256, hashSource)
                     : null;
 
                 var hashSucceeded = hashExclusionResult?.IsSuccess ?? false;
@@ -543,7 +541,7 @@ namespace CyviNor.Services
 
                     if (hashSucceeded)
                     {
-                        AddExclusionIfMissing(Tpservices.ObjectKind.HashSha256, ExclusionHelper.ToHashExclusionFormat(quarantineFile), pendingAdds);
+                        AddExclusionIfMissing(Tpservices.ObjectKind.FileSha256, ExclusionHelper.ToHashExclusionFormat(quarantineFile), pendingAdds);
                     }
                     else
                     {
@@ -562,7 +560,7 @@ namespace CyviNor.Services
                     }
                 });
 
-                return hashSucceeded ? Tpservices.ObjectKind.HashSha256 : Tpservices.ObjectKind.File;
+                return hashSucceeded ? Tpservices.ObjectKind.FileSha256 : Tpservices.ObjectKind.File;
             }
             catch (Exception ex)
             {
@@ -837,9 +835,9 @@ namespace CyviNor.Services
 
         public void StartThreatProtectionService()
         {
-            var dbFolder = ApplicationHelper.GetFolderPath(AppFolder.ThreatProtectionData);
+            var dbFolder = ApplicationHelper.GetFolderPath(AppFolder.ProductCacheRoot);
 
-            var logFolder = ApplicationHelper.GetFolderPath(AppFolder.Logs);
+            var logFolder = ApplicationHelper.GetFolderPath(AppFolder.Diagnostics);
 
             try
             {
@@ -882,7 +880,7 @@ namespace CyviNor.Services
         internal static Tpservices.ScannerConfig CreateDefaultScanOptions()
         {
             var scanOptions = new Tpservices.ScannerConfig();
-            scanOptions.ActionsForInfected.Add(Tpservices.ScanFileAction.Remove); //By default enable the auto removal of threats
+            scanOptions.ActionsForInfected.Add(Tpservices.ScanFileAction.ScanDelete); //By default enable the auto removal of threats
             return scanOptions;
         }
 
@@ -929,13 +927,13 @@ namespace CyviNor.Services
         {
             return day switch
             {
-                Tpservices.ScheduleDay.Sunday => DayOfWeek.Sunday,
-                Tpservices.ScheduleDay.Monday => DayOfWeek.Monday,
-                Tpservices.ScheduleDay.Tuesday => DayOfWeek.Tuesday,
-                Tpservices.ScheduleDay.Wednesday => DayOfWeek.Wednesday,
-                Tpservices.ScheduleDay.Thursday => DayOfWeek.Thursday,
-                Tpservices.ScheduleDay.Friday => DayOfWeek.Friday,
-                Tpservices.ScheduleDay.Saturday => DayOfWeek.Saturday,
+                Tpservices.ScheduleDay.ScheduleSunday => DayOfWeek.Sunday,
+                Tpservices.ScheduleDay.ScheduleMonday => DayOfWeek.Monday,
+                Tpservices.ScheduleDay.ScheduleTuesday => DayOfWeek.Tuesday,
+                Tpservices.ScheduleDay.ScheduleWednesday => DayOfWeek.Wednesday,
+                Tpservices.ScheduleDay.ScheduleThursday => DayOfWeek.Thursday,
+                Tpservices.ScheduleDay.ScheduleFriday => DayOfWeek.Friday,
+                Tpservices.ScheduleDay.ScheduleSaturday => DayOfWeek.Saturday,
                 _ => DayOfWeek.Sunday
             };
         }
@@ -944,14 +942,14 @@ namespace CyviNor.Services
         {
             return day switch
             {
-                DayOfWeek.Sunday => Tpservices.ScheduleDay.Sunday,
-                DayOfWeek.Monday => Tpservices.ScheduleDay.Monday,
-                DayOfWeek.Tuesday => Tpservices.ScheduleDay.Tuesday,
-                DayOfWeek.Wednesday => Tpservices.ScheduleDay.Wednesday,
-                DayOfWeek.Thursday => Tpservices.ScheduleDay.Thursday,
-                DayOfWeek.Friday => Tpservices.ScheduleDay.Friday,
-                DayOfWeek.Saturday => Tpservices.ScheduleDay.Saturday,
-                _ => Tpservices.ScheduleDay.Sunday
+                DayOfWeek.Sunday => Tpservices.ScheduleDay.ScheduleSunday,
+                DayOfWeek.Monday => Tpservices.ScheduleDay.ScheduleMonday,
+                DayOfWeek.Tuesday => Tpservices.ScheduleDay.ScheduleTuesday,
+                DayOfWeek.Wednesday => Tpservices.ScheduleDay.ScheduleWednesday,
+                DayOfWeek.Thursday => Tpservices.ScheduleDay.ScheduleThursday,
+                DayOfWeek.Friday => Tpservices.ScheduleDay.ScheduleFriday,
+                DayOfWeek.Saturday => Tpservices.ScheduleDay.ScheduleSaturday,
+                _ => Tpservices.ScheduleDay.ScheduleSunday
             };
         }
         #endregion
@@ -1135,7 +1133,7 @@ namespace CyviNor.Services
                 {
                     _telemetryService.RecordEvent(
                         TelemetryConstants.Events.InvalidJWT,
-                        level: MELVINIX.Telemetry.Enums.TelemetryLevel.Warning);
+                        telemetryLevel: MELVINIX.Telemetry.Enums.TelemetryLevel.Warning);
                 }
 
                 var refreshedJwt = _userAccountService.User?.WebProtectionJwt;
@@ -1217,7 +1215,7 @@ namespace CyviNor.Services
                 UIHelper.RunOnDisplayThread(() => SetWasAllRealTimeProtectionOff(false));
             }
 
-            if (status.Current == AgentServiceStatus.Running || status.Current == AgentServiceStatus.Unresponsive)
+            if (status.Current == AgentServiceStatus.Running || status.Current == AgentServiceStatus.NoFeaturesEnabled)
             {
                 TimeSpan timeout = TimeSpan.FromSeconds(30);
                 _ = Task.Run(async () =>
@@ -1272,13 +1270,13 @@ namespace CyviNor.Services
                 });
             }
 
-            if (status.Current == AgentServiceStatus.LicenseExpired)
+            if (status.Current == AgentServiceStatus.LicenseInvalid)
             {
-                bool hasAccess = _userAccountService.HasAccess(ProductAccess.ThreatProtection);
+                bool hasAccess = _userAccountService.HasAccess(ProductAccess.WebProtection);
                 RenewLicense(hasAccess);
             }
 
-            if (status.Current == AgentServiceStatus.Stopped)
+            if (status.Current == AgentServiceStatus.NotRunning)
             {
                 RecordAgentDiagnosticsInfo();
             }
@@ -1335,7 +1333,7 @@ namespace CyviNor.Services
             {
                 token.ThrowIfCancellationRequested();
 
-                var htmlFolderPath = Path.Combine(ApplicationHelper.GetFolderPath(AppFolder.Assets), "WebPages", _settingsManager.Settings.Culture);
+                var htmlFolderPath = Path.Combine(ApplicationHelper.GetFolderPath(AppFolder.ProductResource), "WebPages", _settingsManager.Settings.Culture);
 
                 if (Directory.Exists(htmlFolderPath))
                 {
@@ -1462,7 +1460,7 @@ namespace CyviNor.Services
 
         private void OnProductAccessChanged(object? sender, ProductAccess e)
         {
-            var isWebSecurityEnabled = e.HasFlag(ProductAccess.ThreatProtection);
+            var isWebSecurityEnabled = e.HasFlag(ProductAccess.WebProtection);
             if (isWebSecurityEnabled)
             {
                 //The service was cleanly stopped whn the user had toggle it off, now we
@@ -1478,13 +1476,13 @@ namespace CyviNor.Services
 
         private void OnAuthenticationStatusChanged(object? sender, AuthenticationStatus status)
         {
-            if (status == AuthenticationStatus.LoggedOut)
+            if (status == AuthenticationStatus.NotAuthenticated)
             {
                 //Stop the service when the user logs out
                 StopThreatProtectionService();
             }
 
-            if (status == AuthenticationStatus.LoggedIn)
+            if (status == AuthenticationStatus.Authenticated)
             {
                 // Clean up once per session
                 Interlocked.Exchange(ref _isInvalidJWTReported, 0);
@@ -1641,7 +1639,7 @@ namespace CyviNor.Services
                     // Adding history threats
                     Threats.Clear();
                     // We don't add the base threat type to the list
-                    Threats.AddRange(threatsResult.Data.Where(t => t.GetType() != typeof(Threat)));
+                    Threats.AddRange(threatsResult.Data.Where(t => t.GetType() != typeof(ThreatActivity)));
                 });
                 return threatsResult.IsSuccess;
             }
@@ -1863,7 +1861,7 @@ namespace CyviNor.Services
 
             measurements.Add("threat_protection.catch_up_scheduled_scans", scans.Count(scan => scan.CatchUpEnabled));
 
-            _telemetryService.RecordMultipleMeasurements(TelemetryConstants.Events.ScheduledScansConfigured, measurements, feature: "performance");
+            _telemetryService.RecordMultipleMeasurements(TelemetryConstants.Events.ScheduledScansConfigured, measurements, MELVINIX.Telemetry.Enums.TelemetryMeasurementUnit.Count, operation: "performance");
         }
 
         private ScheduledScanItem? MapToScheduledScanItem(Tpservices.ScheduledScan scan)
@@ -2002,7 +2000,7 @@ namespace CyviNor.Services
                 return;
             }
 
-            if (subsystem != ThreatProtectionSubsystems.Agent && subsystem != ThreatProtectionSubsystems.None)
+            if (subsystem != ThreatProtectionSubsystems.Agent && subsystem != ThreatProtectionSubsystems.Unspecified)
             {
                 RecordDiagnosticsInfo(Strings.ThreatProtectionServiceProcessName, diagnosticsData.ServiceStatusCode, diagnosticsData.ServiceEventData);
             }

@@ -9,7 +9,7 @@ using CyviNor.Services;
 using CyviNor.Utils;
 using Microsoft.Extensions.Logging;
 using UILib.Utils;
-using UILib.Utils.Guard;
+using static UILib.Utils.Guard;
 using VpnSDK.DTO;
 using MELVINIX.Core.Common.Utils;
 

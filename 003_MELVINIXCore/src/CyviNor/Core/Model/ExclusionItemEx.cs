@@ -30,25 +30,25 @@ public class ExclusionItemEx : BindableProperty
 
     public string Source
     {
-        get => Get(@default: (string)null);
+        get => Get(defaultValue: (string)null);
         set => Set(value);
     }
 
     public ObjectKind Type
     {
-        get => Get(@default: (ObjectKind)0);
+        get => Get(defaultValue: (ObjectKind)0);
         set => Set(value);
     }
 
     public ImageSource Logo
     {
-        get => Get(@default: (ImageSource)null);
+        get => Get(defaultValue: (ImageSource)null);
         set => Set(value);
     }
 
     public bool IsWebsiteRoot
     {
-        get => Get(@default: false);
+        get => Get(defaultValue: false);
         set => Set(value);
     }
 
@@ -61,7 +61,7 @@ public class ExclusionItemEx : BindableProperty
         var parts = source.Split('|');
         Source = parts[SourceIndex];
 
-        if (Type is ObjectKind.FileHash && parts is { Length: 3 })
+        if (Type is ObjectKind.FileSha256 && parts is { Length: 3 })
         {
             var filePath = parts[0];
             var fileSize = parts[1];
@@ -84,7 +84,7 @@ public class ExclusionItemEx : BindableProperty
         Logo = await Task.Run(async () =>
             Type switch
             {
-                ObjectKind.Path or ObjectKind.File or ObjectKind.Folder or ObjectKind.Website =>
+                ObjectKind.Url or ObjectKind.File or ObjectKind.Folder or ObjectKind.Web =>
                     await DomainCacheManager.GetCachedOrDownloadDomainIconAsync(domain),
 
                 _ => null,

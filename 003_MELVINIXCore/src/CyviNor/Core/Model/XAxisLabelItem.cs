@@ -8,31 +8,31 @@ internal class XAxisLabelItem : BindableProperty
 {
     public object Label
     {
-        get => Get(@default: (object) null);
+        get => Get(defaultValue: (object) null);
         set => Set(value);
     }
 
     public Visibility Visibility
     {
-        get => Get(@default: Visibility.Visible);
+        get => Get(defaultValue: Visibility.Visible);
         set => Set(value);
     }
 
     public double CanvasLeft
     {
-        get => Get(@default: 0.0);
+        get => Get(defaultValue: 0.0);
         set => Set(value);
     }
 
     public double ZeroLineY
     {
-        get => Get(@default: 0.0);
+        get => Get(defaultValue: 0.0);
         set => Set(value);
     }
 
     public double CanvasBottomY
     {
-        get => Get(@default: 0.0);
+        get => Get(defaultValue: 0.0);
         set => Set(value);
     }
 }

@@ -6,19 +6,19 @@ internal class YAxisData : BindableProperty
 {
     public string MaxLabel
     {
-        get => Get(@default: (string) null);
+        get => Get(defaultValue: (string) null);
         set => Set(value);
     }
 
     public string MidLabel
     {
-        get => Get(@default: (string) null);
+        get => Get(defaultValue: (string) null);
         set => Set(value);
     }
 
     public string MinLabel
     {
-        get => Get(@default: (string) null);
+        get => Get(defaultValue: (string) null);
         set => Set(value);
     }
 }

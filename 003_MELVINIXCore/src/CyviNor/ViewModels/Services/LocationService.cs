@@ -26,18 +26,14 @@ using CyviNor.Model;
 using CyviNor.Services;
 using CyviNor.Settings;
 using CyviNor.Utilities;
-using VpnSDK.Internal.Configuration;
 using CyviNor.Extensions;
 using Microsoft.Extensions.Logging;
 using MELVINIX.Telemetry.Enums;
 using System.Security.Principal;
 using Microsoft.Extensions.Logging.Abstractions;
-using CyviNor.PlatformServices;
-using CyviNor.Services.IKev2;
 using System.Windows.Threading;
 using Timer = System.Timers.Timer;
 using VpnSDK.Private.API;
-using VpnSDK.Private.API.Entities.Input;
 using System.Windows;
 
 namespace CyviNor.ViewModels.Services
@@ -169,7 +165,7 @@ namespace CyviNor.ViewModels.Services
             get => _currentNetworkDestination;
             set
             {
-                if (CurrentNetworkDestination is not null && CurrentNetworkDestination.Id != value.Id)
+                if (CurrentNetworkDestination is not null && value is not null && CurrentNetworkDestination.Id != value.Id)
                     AddNewSuggestedConnection(CurrentNetworkDestination, value);
                 SetProperty(ref _currentNetworkDestination, value);
                 RaisePropertyChanged(nameof(IsCurrentNetworkDestinationCountryOrCity));
@@ -433,7 +429,7 @@ namespace CyviNor.ViewModels.Services
                     {
                         new KeyValuePair<string, string>("error_type", errorType)
                     },
-                    level: TelemetryLevel.Error);
+                    telemetryLevel: TelemetryLevel.Error);
                 throw;
             }
         }
@@ -825,7 +821,7 @@ namespace CyviNor.ViewModels.Services
                             _bandwidthMonitorDisposable = networkInterface.ObserveDataUsageFromStart(TimeSpan.FromSeconds(1), Scheduler.Default)
                                 .Where(x => x is not null)
                                 .Buffer(2, 1)
-                                .SubscribeOn(Application.Current.Dispatcher)
+                                .SubscribeOn(new DispatcherSynchronizationContext(Application.Current.Dispatcher))
                                 .Subscribe(x =>
                                 {
                                     UIHelper.RunOnDisplayThread(() =>
@@ -933,7 +929,7 @@ namespace CyviNor.ViewModels.Services
                 case OperationStatus.Failed:
                     CurrentLocation = null;
                     break;
-                case OperationStatus.Completed:
+                case OperationStatus.Success:
                     CurrentLocation = args;
                     if (SDK.IsConnected)
                     {

@@ -162,7 +162,7 @@ public class BetaFeedbackService : IDisposable
         // Only track installs and uninstalls for feedback state management.
         // Other operations (ToggleEnable, ToggleDisable) are not feedback-relevant.
         var statusInfo = e?.StatusInfo;
-        if (statusInfo == null || statusInfo.ProductAccess != ProductAccess.WebProtection || statusInfo.CurrentPhase != OperationPhase.Complete || statusInfo.IsError)
+        if (statusInfo == null || statusInfo.ProductAccess != ProductAccess.WebProtection || statusInfo.CurrentPhase != OperationPhase.Completed || statusInfo.IsError)
             return;
 
         try
@@ -375,12 +375,12 @@ public class BetaFeedbackService : IDisposable
     private void ShowFeedbackUI()
     {
         NotificationIcon.ShowInfo(
-            caption: Strings.AppNameAlias,
+            title: Strings.AppNameAlias,
             message: Strings.ThreatProtectionFeedbackRequest,
-            onCompleted: () =>
+            action: () =>
             {
                 UpdateState(FeedbackState.Clicked);
-                _ = ProcessUtils.LaunchUrl(Strings.ThreatProtectionFeedbackUrl);
+                ProcessUtils.LaunchUrl(Strings.ThreatProtectionFeedbackUrl);
                 Stop();
             });
     }

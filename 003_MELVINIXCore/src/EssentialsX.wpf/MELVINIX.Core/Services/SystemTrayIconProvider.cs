@@ -58,7 +58,7 @@ public class SystemTrayIconProvider : BindableProperty
         eventAggregator.GetEvent<PubSubEvent<(ThreatProtectionSettingsType threatProtectionStatus, OperationPhase currentPhase)>>()
             .Subscribe(eventData =>
             {
-                if (eventData.currentPhase == OperationPhase.Complete)
+                if (eventData.currentPhase == OperationPhase.Completed)
                 {
                     CheckThreatProtectionOn(eventData.threatProtectionStatus);
                 }
@@ -88,7 +88,7 @@ public class SystemTrayIconProvider : BindableProperty
 
     private bool IsInternetKilled()
     {
-        var hasKillSwitch = !_sdk.KillSwitch.Equals(KillSwitchType.None);
+        var hasKillSwitch = !_sdk.KillSwitch.Equals(KillSwitchType.Off);
         return hasKillSwitch && !_sdk.IsConnected;
     }
 
@@ -98,7 +98,7 @@ public class SystemTrayIconProvider : BindableProperty
         {
             updateContext?.Invoke();
 
-            _trayIconContext.Update(isKillSwitchOn: IsInternetKilled(), isWebProtectionEnabled: _userAccountService.UserProducts.HasFlag(ProductAccess.WebProtection));
+            _trayIconContext.Update(internetKilled: IsInternetKilled(), threatProtectionAccess: _userAccountService.UserProducts.HasFlag(ProductAccess.WebProtection));
 
             _debounceIconUpdate.Debounce(_updateIconDelay, _ =>
             {
@@ -125,12 +125,12 @@ public class SystemTrayIconProvider : BindableProperty
     {
         if (_trayIconContext?.CurrentConnectionStatus == current) return;
 
-        UpdateIcon(() => _trayIconContext.Update(connectionStatus: current));
+        UpdateIcon(() => _trayIconContext.Update(currentConnectionStatus: current));
     }
 
     private void OnProductAccessChanged(object? sender, ProductAccess e)
     {
-        UpdateIcon(() => _trayIconContext.Update(isWebProtectionEnabled: e.HasFlag(ProductAccess.WebProtection)));
+        UpdateIcon(() => _trayIconContext.Update(threatProtectionAccess: e.HasFlag(ProductAccess.WebProtection)));
     }
 
     private void HandleAccountStatusEvents(AccountStatus? accountStatus)
@@ -142,7 +142,7 @@ public class SystemTrayIconProvider : BindableProperty
     {
         UpdateIcon(() =>
         {
-            _trayIconContext.Update(threatProtectionSettingsType: currentThreatProtectionSetting);
+            _trayIconContext.Update(currentProtection: currentThreatProtectionSetting);
         });
     }
 

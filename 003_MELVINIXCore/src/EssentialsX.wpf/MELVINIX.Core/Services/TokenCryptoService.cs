@@ -21,6 +21,12 @@ public class TokenCryptoService : ICryptoService
         _logger = loggerProvider.CreateLogger(nameof(TokenCryptoService));
     }
 
+    public async Task<string> EncryptAsync(string data, CancellationToken token = default)
+    {
+        var userToken = await _userAccountService.GetUserToken(token).ConfigureAwait(false);
+        return ProtectData.EncryptString(data, userToken?.AccessToken!, DataProtectionScope.LocalMachine);
+    }
+
     public async Task<string> DecryptAsync(string encryptedData, CancellationToken token = default)
     {
         if (string.IsNullOrWhiteSpace(encryptedData))

@@ -49,6 +49,7 @@ namespace CyviNor.Modules.Locations
             containerRegistry.Register<LocationsTabView>();
             containerRegistry.RegisterSingleton<LocationsTabViewModel>();
             containerRegistry.RegisterSingleton<DedicatedIpViewModel>();
+            containerRegistry.RegisterSingleton<DoubleHopViewModel>();
         }
 
         #endregion

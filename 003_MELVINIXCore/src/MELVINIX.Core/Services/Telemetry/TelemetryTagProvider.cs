@@ -20,7 +20,7 @@ public class TelemetryTagProvider
     private readonly AppSettingsManager _settingsManager;
     private readonly LocationService _locationService;
     private readonly ILogger _logger;
-    private const NetworkConnectionType DefaultAutomaticProtocol = NetworkConnectionType.WireGuardUDP;
+    private const NetworkConnectionType DefaultAutomaticProtocol = NetworkConnectionType.WireGuard;
     private readonly object _protocolLock = new();
     private readonly ISDKInternal _sdk;
     private NetworkConnectionType? _lastConnectedProtocol;
@@ -230,7 +230,7 @@ public class TelemetryTagProvider
             var splitTunnelingSettings = _settingsManager.Settings.SplitTunneling;
             var protocol = vpnSettings.ConnectionProtocol;
 
-            var isAutomaticProtocolSelected = protocol == NetworkConnectionType.WireGuardAuto;
+            var isAutomaticProtocolSelected = protocol == NetworkConnectionType.Auto;
 
             if (isAutomaticProtocolSelected)
             {
@@ -247,7 +247,7 @@ public class TelemetryTagProvider
 
                     protocol = _lastConnectedProtocol ?? DefaultAutomaticProtocol;
 
-                    if (status is ConnectionStatus.Connected or ConnectionStatus.Failure)
+                    if (status is ConnectionStatus.Connected or ConnectionStatus.Disconnected)
                         _lastConnectedProtocol = null;
                 }
             }
@@ -322,7 +322,7 @@ public class TelemetryTagProvider
                 }
             }
 
-            if (vpnSettings?.ConnectionProtocol == NetworkConnectionType.OpenVPNUDP)
+            if (vpnSettings?.ConnectionProtocol == NetworkConnectionType.OpenVpn)
             {
                 details.Add(new KeyValuePair<string, string>("openvpn_port",
                     vpnSettings.DCO || vpnSettings.Scramble ? "Automatic" : $"{vpnSettings.Port}"));
@@ -356,7 +356,7 @@ public class TelemetryTagProvider
             {
                 IServer server => server.Features,
                 ICity city => city.Features,
-                _ => ServerFeature.Standard
+                _ => ServerFeature.None
             };
 
             var features = serverFeature.GetFeatureResources();

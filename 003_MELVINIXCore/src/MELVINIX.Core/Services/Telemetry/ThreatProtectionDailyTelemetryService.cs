@@ -204,62 +204,62 @@ namespace MELVINIX.Core.Services.Telemetry
 		{
 			switch ((observer, kind))
 			{
-				case (ObserverKind.WEB, ObjectKind.KIND_URI):
+				case (ObserverKind.WebOp, ObjectKind.Url):
 					stats.WebLinksBlocked = blockedCount;
 					stats.WebLinksScanned = scannedCount;
 					break;
-				case (ObserverKind.WEB, ObjectKind.KIND_DNS):
+				case (ObserverKind.WebOp, ObjectKind.Adware):
 					stats.AdsTrackersBlocked = blockedCount;
 					stats.AdsTrackersScanned = scannedCount;
 					break;
-				case (ObserverKind.WEB, ObjectKind.KIND_CONN):
+				case (ObserverKind.WebOp, ObjectKind.Network):
 					stats.NetworkActivityBlocked = blockedCount;
 					break;
-				case (ObserverKind.WEB, ObjectKind.KIND_HTTP):
+				case (ObserverKind.WebOp, ObjectKind.Http):
 					stats.HttpBlocked = blockedCount;
 					stats.HttpScanned = scannedCount;
 					break;
-				case (ObserverKind.WEB, ObjectKind.KIND_HTTPS):
+				case (ObserverKind.WebOp, ObjectKind.Https):
 					stats.HttpsBlocked = blockedCount;
 					stats.HttpsScanned = scannedCount;
 					break;
-				case (ObserverKind.MALWARE, ObjectKind.KIND_FILE):
+				case (ObserverKind.Ap, ObjectKind.File):
 					stats.FilesBlockedByActiveProtection = blockedCount;
 					stats.FilesScannedByActiveProtection = scannedCount;
 					break;
-				case (ObserverKind.ATC, ObjectKind.KIND_PROC):
+				case (ObserverKind.AtcOp, ObjectKind.Process):
 					stats.ProcessesBlockedByAdvanceThreatControl = blockedCount;
 					stats.ProcessesScannedByAdvanceThreatControl = scannedCount;
 					break;
-				case (ObserverKind.ANTIEXP, ObjectKind.KIND_PROC):
+				case (ObserverKind.ExploitOp, ObjectKind.Process):
 					stats.ProcessesBlockedByAntiExploit = blockedCount;
 					stats.ProcessesScannedByAntiExploit = scannedCount;
 					break;
-				case (ObserverKind.ANTIRNS, ObjectKind.KIND_PROC):
+				case (ObserverKind.RansomProtectOp, ObjectKind.Process):
 					stats.ProcessesBlockedByAntiRansom = blockedCount;
 					stats.ProcessesScannedByAntiRansom = scannedCount;
 					break;
-				case (ObserverKind.MANUAL, ObjectKind.KIND_PROC):
+				case (ObserverKind.ScanOp, ObjectKind.Process):
 					stats.ProcessesBlockedByManualScan = blockedCount;
 					stats.ProcessesScannedByManualScan = scannedCount;
 					break;
-				case (ObserverKind.MANUAL, ObjectKind.KIND_FILE):
+				case (ObserverKind.ScanOp, ObjectKind.File):
 					stats.FilesBlockedByManualScan = blockedCount;
 					stats.FilesScannedByManualScan = scannedCount;
 					break;
-				case (ObserverKind.MANUAL, ObjectKind.KIND_REG):
+				case (ObserverKind.ScanOp, ObjectKind.RegistryKey):
 					stats.RegistryBlockedByManualScan = blockedCount;
 					stats.RegistryScannedByManualScan = scannedCount;
 					break;
-				case (ObserverKind.SCHEDULE, ObjectKind.KIND_PROC):
+				case (ObserverKind.SchScanOp, ObjectKind.Process):
 					stats.ProcessesBlockedByScheduledScan = blockedCount;
 					stats.ProcessesScannedByScheduledScan = scannedCount;
 					break;
-				case (ObserverKind.SCHEDULE, ObjectKind.KIND_FILE):
+				case (ObserverKind.SchScanOp, ObjectKind.File):
 					stats.FilesBlockedByScheduledScan = blockedCount;
 					stats.FilesScannedByScheduledScan = scannedCount;
 					break;
-				case (ObserverKind.SCHEDULE, ObjectKind.KIND_REG):
+				case (ObserverKind.SchScanOp, ObjectKind.RegistryKey):
 					stats.RegistryBlockedByScheduledScan = blockedCount;
 					stats.RegistryScannedByScheduledScan = scannedCount;
 					break;
@@ -421,28 +421,28 @@ namespace MELVINIX.Core.Services.Telemetry
 				webProtectionMeasurements,
 				TelemetryMeasurementUnit.Count,
 				tags,
-				tableName: "metrics");
+				operation: "metrics");
 
 			_telemetryService.RecordMultipleMeasurements(
 				"threat_protection.anti_virus.realtime_protection.daily_statistics",
 				realtimeProtectionMeasurements,
 				TelemetryMeasurementUnit.Count,
 				tags,
-				tableName: "metrics");
+				operation: "metrics");
 
 			_telemetryService.RecordMultipleMeasurements(
 				"threat_protection.anti_virus.manual_scan.daily_statistics",
 				deviceProtectionManualScanMeasurements,
 				TelemetryMeasurementUnit.Count,
 				tags,
-				tableName: "metrics");
+				operation: "metrics");
 
 			_telemetryService.RecordMultipleMeasurements(
 				"threat_protection.anti_virus.schedule_scan.daily_statistics",
 				deviceProtectionScheduleScanMeasurements,
 				TelemetryMeasurementUnit.Count,
 				tags,
-				tableName: "metrics");
+				operation: "metrics");
 
 			_logger.LogInformation("Sent daily measurements to telemetry for {Date}. AdsBlocked: {AdsBlocked}, DownloadsBlocked: {DownloadsBlocked}, WebLinksBlocked: {WebLinksBlocked}, NetworkBlocked: {NetworkBlocked}, HttpBlocked={HttpBlocked}, HttpsBlocked={HttpsBlocked}",
 				date, stats.AdsTrackersBlocked, stats.FilesBlockedByActiveProtection, stats.WebLinksBlocked, stats.NetworkActivityBlocked,

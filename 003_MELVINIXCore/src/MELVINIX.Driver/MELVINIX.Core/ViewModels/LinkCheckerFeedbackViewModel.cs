@@ -20,7 +20,6 @@ using VpnSDK.Common.Enums;
 using VpnSDK.Enums;
 using VpnSDK.Interfaces;
 using Strings = MELVINIX.Assets.Strings;
-using UILib.Services;
 
 namespace CyviNor.Modules.SecurityTools.ViewModels
 {
@@ -56,7 +55,7 @@ namespace CyviNor.Modules.SecurityTools.ViewModels
         /// </summary>
         public string InputMessage
         {
-            get => Get((string)null);
+            get => Get(defaultValue: (string)null);
             set
             {
                 ErrorMessage = string.Empty;
@@ -71,7 +70,7 @@ namespace CyviNor.Modules.SecurityTools.ViewModels
         /// </summary>
         public string AnalysisId
         {
-            get => Get((string)null);
+            get => Get(defaultValue: (string)null);
             private set => Set(value);
         }
 
@@ -80,7 +79,7 @@ namespace CyviNor.Modules.SecurityTools.ViewModels
         /// </summary>
         public bool IsPositiveSelected
         {
-            get => Get(false);
+            get => Get(defaultValue: false);
             set => Set(value);
         }
 
@@ -89,7 +88,7 @@ namespace CyviNor.Modules.SecurityTools.ViewModels
         /// </summary>
         public bool IsNegativeSelected
         {
-            get => Get(false);
+            get => Get(defaultValue: false);
             set => Set(value);
         }
 
@@ -103,7 +102,7 @@ namespace CyviNor.Modules.SecurityTools.ViewModels
         /// </summary>
         public string ErrorMessage
         {
-            get => Get((string)null);
+            get => Get(defaultValue: (string)null);
             set => Set(value);
         }
 

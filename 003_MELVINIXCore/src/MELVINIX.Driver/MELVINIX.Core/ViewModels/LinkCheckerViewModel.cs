@@ -3,9 +3,7 @@ using System.Windows;
 using MELVINIX.Common.Bindings;
 using MELVINIX.Common.Enums;
 using MELVINIX.Common.Extensions;
-using MELVINIX.Core.Events;
 using MELVINIX.Core.Helpers;
-using MELVINIX.Core.Identifiers;
 using CyviNor.Controls;
 using CyviNor.Enums;
 using CyviNor.Events;
@@ -51,7 +49,7 @@ namespace CyviNor.Modules.SecurityTools.ViewModels
                     { "ResultData", result }
                 };
 
-                LinkCheckerService.Navigate(nameof(MELVINIX.Core.Views.LinkCheckerResultView), parameters);
+                LinkCheckerService.Navigate(nameof(MELVINIX.Core.Modules.SecurityTools.Views.LinkCheckerResultView), parameters);
                 
                 if (ApplicationUIHelper.IsApplicationMinimized())
                 {

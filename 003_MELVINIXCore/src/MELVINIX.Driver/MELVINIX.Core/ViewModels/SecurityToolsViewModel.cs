@@ -1,5 +1,4 @@
 using MELVINIX.Core.Common.Extensions;
-using MELVINIX.Core.Identifiers;
 using MELVINIX.Core.Views;
 using CyviNor.Enums;
 using CyviNor.ViewModels.Services;
@@ -43,9 +42,9 @@ namespace CyviNor.Modules.SecurityTools.ViewModels
 			{
 				if (screenType == ScreenType.SecurityTools)
 				{
-					if (!_regionManager.HasActiveView(RegionNames.LinkCheckerNavigationRegion))
+					if (!_regionManager.HasActiveView(LinkCheckerService.LinkCheckerNavigationRegion))
 					{
-						_linkCheckerService.Navigate(nameof(MELVINIX.Core.Views.LinkCheckerView));
+						_linkCheckerService.Navigate(nameof(CyviNor.Modules.SecurityTools.Views.LinkCheckerView));
 					}
 				}
 			}, ThreadOption.UIThread);

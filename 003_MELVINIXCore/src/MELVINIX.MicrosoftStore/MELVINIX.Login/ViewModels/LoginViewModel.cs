@@ -48,7 +48,7 @@ namespace CyviNor.Modules.Login.ViewModels
         private bool _isPasswordVisibleFocused;
         private DelegateCommand _showHidePasswordCommand;
         private DelegateCommand<string> _launchCommand;
-        private AuthenticationStatus _state = AuthenticationStatus.NotAuthorized;
+        private AuthenticationStatus _state = AuthenticationStatus.NotAuthenticated;
         private string _loginError;
         private string _progressText;
         private bool _isLoginError;
@@ -122,7 +122,7 @@ namespace CyviNor.Modules.Login.ViewModels
             else
             {
                 // wait for the user to log in
-                State = AuthenticationStatus.NotAuthorized;
+                State = AuthenticationStatus.NotAuthenticated;
             }
         }
 
@@ -177,11 +177,11 @@ namespace CyviNor.Modules.Login.ViewModels
                 SetProperty(ref _state, value);
                 LoginCommand.RaiseCanExecuteChanged();
 
-                if (value == AuthenticationStatus.NotAuthorized)
+                if (value == AuthenticationStatus.NotAuthenticated)
                 {
                     MainContent = NotAuthorisedView;
                 }
-                else if (oldState == AuthenticationStatus.Authorized && value == AuthenticationStatus.Authorizing)
+                else if (oldState == AuthenticationStatus.Authenticated && value == AuthenticationStatus.InProgress)
                 {
                     ProgressText = MELVINIX.Assets.Strings.LoggingOut;
                     MainContent = InProgressView;
@@ -232,7 +232,7 @@ namespace CyviNor.Modules.Login.ViewModels
                             IsLoggingIn = true;
                         }); // end of run on display thread
 
-                        if (State == AuthenticationStatus.Authorized || State == AuthenticationStatus.Authorizing)
+                        if (State == AuthenticationStatus.Authenticated || State == AuthenticationStatus.InProgress)
                         {
                             return;
                         }
@@ -241,7 +241,7 @@ namespace CyviNor.Modules.Login.ViewModels
                         {
                             _telemetryService.AddBreadcrumbs("User login initiated", TelemetryLevel.Info);
 
-                            State = AuthenticationStatus.Authorizing;
+                            State = AuthenticationStatus.InProgress;
 
                             var trimmedUsername = Username?.Trim();
                             await SDK.Login(Username?.Trim(), Password).ConfigureAwait(true);
@@ -296,7 +296,7 @@ namespace CyviNor.Modules.Login.ViewModels
                         }
                         catch (Exception e)
                         {
-                            State = AuthenticationStatus.NotAuthorized;
+                            State = AuthenticationStatus.NotAuthenticated;
                             LoginError = MELVINIX.Assets.Strings.GeneralError;
                             _logger.LogInformation(e, $"{e.Message}");
                             RecordLoginException(e, "general_exception");
@@ -389,7 +389,7 @@ namespace CyviNor.Modules.Login.ViewModels
             return
                 !string.IsNullOrEmpty(Username)
                 && !string.IsNullOrEmpty(Password)
-                && State == AuthenticationStatus.NotAuthorized;
+                && State == AuthenticationStatus.NotAuthenticated;
         }
 
         private void RecordLoginException(Exception exception, string exceptionType)

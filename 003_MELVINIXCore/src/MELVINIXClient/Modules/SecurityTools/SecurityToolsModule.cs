@@ -1,7 +1,10 @@
 using CyviNor.Dtos;
 using CyviNor.Enums;
 using CyviNor.Events;
+using CyviNor.Modules.SecurityTools.ViewModels;
 using CyviNor.Modules.SecurityTools.Views;
+using CyviNor.ViewModels.Services;
+using MELVINIX.Core.Modules.SecurityTools.Views;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
@@ -33,5 +36,15 @@ public class SecurityToolsModule : IModule
         };
 
         Aggregator.GetEvent<ModuleRegistrationEvent>().Publish(args);
+    }
+
+    public void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.RegisterSingleton<LinkCheckerService>();
+        containerRegistry.RegisterSingleton<LinkCheckerFeedbackViewModel>();
+        containerRegistry.RegisterForNavigation<LinkCheckerView>();
+        containerRegistry.RegisterForNavigation<LinkCheckerResultView>();
+        containerRegistry.RegisterDialog<LinkCheckerPositiveFeedbackView, LinkCheckerFeedbackViewModel>();
+        containerRegistry.RegisterDialog<LinkCheckerNegativeFeedbackView, LinkCheckerFeedbackViewModel>();
     }
 }

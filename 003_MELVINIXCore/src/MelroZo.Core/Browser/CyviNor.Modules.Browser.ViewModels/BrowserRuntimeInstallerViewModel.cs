@@ -9,7 +9,6 @@ using CyviNor.Utils;
 using MELVINIX.Common.Bindings;
 using MELVINIX.Common.Helpers;
 using MELVINIX.Services.Dialogs.Dtos;
-using MELVINIX.Services.Dialogs.Enums;
 using MELVINIX.Telemetry.Interfaces;
 using Microsoft.Extensions.Logging;
 using Prism.Commands;

@@ -4,16 +4,12 @@ using MELVINIX.Common.Extensions;
 using MELVINIX.Common.Helpers;
 using MELVINIX.Core.Extensions;
 using MELVINIX.Core.Services;
-using MELVINIX.Notifications.Enums;
-using MELVINIX.Notifications.Events;
 using MELVINIX.Orchestrator.Core.Services;
 using MELVINIX.Services.Dialogs.Dtos;
-using MELVINIX.Services.Interfaces;
 using MELVINIX.Telemetry.Enums;
 using MELVINIX.Telemetry.Interfaces;
 using MELVINIX.Telemetry.Services;
 using CyviNor.Common.Enums;
-using CyviNor.Common.Helper;
 using CyviNor.Common.Interface;
 using CyviNor.Controls;
 using CyviNor.Enums;
@@ -42,10 +38,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Interop;
-using UILib.Helpers;
 using UILib.Utils;
 using VpnSDK;
-using VpnSDK.Common.Events;
 using VpnSDK.Enums;
 using VpnSDK.Interfaces;
 using Resources = MELVINIX.Assets.Strings;
@@ -254,7 +248,7 @@ namespace CyviNor.ViewModels
     {
       if (SettingsManager.Settings.CloseStyle == ApplicationCloseType.ShowDialogAndAsk)
       {
-        var buttons = new List<DialogAction> { DialogActionHelper.CreateButton(Resources.ChooseCloseActionQuit, ButtonResult.OK, ResourceHelper.CancelButton), DialogActionHelper.CreateButton(Resources.ChooseCloseActionHide, ButtonResult.Cancel, ResourceHelper.SecondaryButton, isDefaultButton: true) };
+        var buttons = new List<DialogAction> { DialogActionHelper.CreateButton(Resources.ChooseCloseActionQuit, ButtonResult.OK, ResourceHelper.CancelButton), DialogActionHelper.CreateButton(Resources.ChooseCloseActionHide, ButtonResult.Cancel, ResourceHelper.SecondaryButton, isDefault: true) };
         _dialogs.ShowDialog(Resources.ChooseCloseAction, Resources.ChooseCloseActionMessage, callback: async result =>
         {
           if (result.Result == ButtonResult.Cancel)
@@ -591,7 +585,7 @@ namespace CyviNor.ViewModels
       }
       else
       {
-        IsAuthenticated = authStatus == VpnSDK.Enums.AuthenticationStatus.Succeeded;
+        IsAuthenticated = authStatus == VpnSDK.Enums.AuthenticationStatus.Authenticated;
         if (IsAuthenticated)
         {
           // Default navigation to home on successful login. This ensures the login screen doesn't persist in view in certain
@@ -603,7 +597,7 @@ namespace CyviNor.ViewModels
 
         if(IsAuthenticated)
         {
-          ConnectionService.UserAccountStatus = AccountStatus.Configured;
+          ConnectionService.UserAccountStatus = AccountStatus.Active;
         }
 
         ShowErrorMessageOnAuthenticationFailure(authStatus);
@@ -632,7 +626,7 @@ namespace CyviNor.ViewModels
         case VpnSDK.Enums.ConnectionStatus.Connecting:
           ConnectionStatus = Resources.Connecting;
           break;
-        case VpnSDK.Enums.ConnectionStatus.NotConnected:
+        case VpnSDK.Enums.ConnectionStatus.Disconnected:
           ConnectionStatus = Resources.Disconnected;
           DisplayNotification(previous, current);
           break;
@@ -667,7 +661,7 @@ namespace CyviNor.ViewModels
            SettingsManager.Settings.OnUnexpectedDisconnectionNotification))
         return;
 
-      ILocationComponent? balloonLocation = _connectionInfo.RoutingMode == VpnRoutingMode.DoubleHopEnforced ? DoubleHopDestination.Create(_connectionInfo.DoubleHop?.EntryLocation, _connectionInfo.DoubleHop?.ExitLocation)
+      ILocationComponent? balloonLocation = _connectionInfo.RoutingMode == VpnRoutingMode.DoubleHop ? DoubleHopDestination.Create(_connectionInfo.DoubleHop?.EntryLocation, _connectionInfo.DoubleHop?.ExitLocation)
                                                                                                             : SingleHopDestination.Create(_connectionInfo.LocationComponent);
       if (balloonLocation is null)
       {
@@ -677,7 +671,7 @@ namespace CyviNor.ViewModels
       var balloonMessage = currentStatus switch
       {
         VpnSDK.Enums.ConnectionStatus.Connected => SettingsManager.Settings?.OnConnectedNotification == true ? string.Format(Resources.ConnectedBalloon, $"{balloonLocation}") : string.Empty,
-        VpnSDK.Enums.ConnectionStatus.NotConnected => previousStatus switch
+        VpnSDK.Enums.ConnectionStatus.Disconnected => previousStatus switch
         {
           VpnSDK.Enums.ConnectionStatus.Disconnecting => SettingsManager.Settings?.OnTerminatedNotification == true ? string.Format(Resources.DisconnectedBalloon, $"{balloonLocation}") : string.Empty,
           VpnSDK.Enums.ConnectionStatus.Connected => SettingsManager.Settings?.OnUnexpectedDisconnectionNotification == true ? Resources.DisconnectedUnexpectedlyBalloon : string.Empty,

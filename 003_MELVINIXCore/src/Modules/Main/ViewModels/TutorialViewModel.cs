@@ -54,7 +54,7 @@ namespace CyviNor.Modules.Main.ViewModels
                 {
                     _aggregator.GetEvent<ShowTutorialEvent>().Publish(false);
                     _appSettings.Settings.User.ShowStartupTutorial = false;
-                    _appSettings.Save(showExceptionDialog: false);
+                    _appSettings.Save(saveNow: false);
                     IsVisibleBeginTutorial = false;
                     IsVisibleSlides = true;
                 });
@@ -85,7 +85,7 @@ namespace CyviNor.Modules.Main.ViewModels
                 {
                     _aggregator.GetEvent<ShowTutorialEvent>().Publish(false);
                     _appSettings.Settings.User.ShowStartupTutorial = false;
-                    _appSettings.Save(showExceptionDialog: false);
+                    _appSettings.Save(saveNow: false);
                     _logger.LogInformation("Hiding Tutorial.");
 
                     if (_isBeginTutorialPressed)

@@ -6,7 +6,7 @@ using CyviNor.Dtos;
 using CyviNor.Enums;
 using CyviNor.Events;
 using Prism.Events;
-using UILib.Utils.Guard;
+using static UILib.Utils.Guard;
 
 namespace MELVINIX.Core.Modules
 {

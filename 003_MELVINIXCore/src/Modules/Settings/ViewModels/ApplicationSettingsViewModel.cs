@@ -2,7 +2,6 @@ using MELVINIX.Assets;
 using MELVINIX.Common.Enums;
 using MELVINIX.Core.Common.Extensions;
 using MELVINIX.Telemetry.Interfaces;
-using MELVINIX.UIModules.Common.Interfaces;
 using CyviNor.Common.Extensions;
 using CyviNor.Enums;
 using CyviNor.Services;
@@ -132,7 +131,7 @@ public class ApplicationSettingsViewModel : BindableBase
 
     public bool ShowAppLanguageWarning => ShowLanguageWarning();
 
-    public bool HasSecureBrowserAccess => _userAccountService.HasAccess(ProductAccess.EncryptedBrowsing);
+    public bool HasSecureBrowserAccess => _userAccountService.HasAccess(ProductAccess.SecureBrowser);
 
     public string SelectedCulture
     {
@@ -526,7 +525,7 @@ public class ApplicationSettingsViewModel : BindableBase
                                                            !SettingsManager.Settings.SecureBrowserCulture.Equals(
                                                                _selectedCulture,
                                                                StringComparison.OrdinalIgnoreCase)
-                                                           && _userAccountService.HasAccess(ProductAccess.EncryptedBrowsing));
+                                                           && _userAccountService.HasAccess(ProductAccess.SecureBrowser));
     }
 
     private void RepopulateLanguages()

@@ -6,7 +6,6 @@ using MELVINIX.Telemetry.Enums;
 using MELVINIX.Telemetry.Interfaces;
 using CyviNor.Events;
 using CyviNor.Extensions;
-using CyviNor.Modules.Common.Common;
 using CyviNor.Services;
 using CyviNor.Services.Dialogs;
 using UILib.Utils;

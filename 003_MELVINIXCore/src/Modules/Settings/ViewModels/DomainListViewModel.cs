@@ -68,13 +68,13 @@ internal class DomainListViewModel : BindableProperty
                         bool isIgnored = result.Parameters.GetValue<bool>(IsIgnoredOutParameter);
                         _settingsManager.Settings.SplitTunneling.AlwaysAskBeforeRemoveFilter = !isIgnored;
                         _settingsManager.Save(false);
-                        await _domainCacheManager.RemoveAsync(domain);
+                        await _domainCacheManager.RemoveAsync([domain]);
                     }
                 });
                 return;
             }
 
-            await _domainCacheManager.RemoveAsync(domain);
+            await _domainCacheManager.RemoveAsync([domain]);
         }
         catch (Exception e)
         {

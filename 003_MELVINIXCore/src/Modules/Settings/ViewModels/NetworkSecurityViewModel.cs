@@ -9,6 +9,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows.Data;
 using UILib.Utils;
 using VpnSDK.DTO;

@@ -37,7 +37,7 @@ namespace CyviNor.Modules.Settings.ViewModels
 
         public List<VpnSDK.Enums.NetworkProtocolType> OpenVpnProtocols { get; } = new List<NetworkProtocolType> { NetworkProtocolType.TCP, NetworkProtocolType.UDP };
 
-        private NetworkConnectionType _connectionProtocol = NetworkConnectionType.Automatic;
+        private NetworkConnectionType _connectionProtocol = NetworkConnectionType.Auto;
         private NetworkProtocolType _openVpnProtocol = NetworkProtocolType.TCP;
         private ushort _port = 443;
         private bool _scramble = false;
@@ -73,7 +73,7 @@ namespace CyviNor.Modules.Settings.ViewModels
             
             if (!sdk.IsElevated) 
             {
-                ConnectionProtocol = NetworkConnectionType.OpenVPN;
+                ConnectionProtocol = NetworkConnectionType.OpenVpn;
             }
             else 
             {
@@ -100,7 +100,7 @@ namespace CyviNor.Modules.Settings.ViewModels
 
             if (!sdk.IsElevated)
             {
-                _connectionProtocol = NetworkConnectionType.OpenVPN;
+                _connectionProtocol = NetworkConnectionType.OpenVpn;
             }
 
             // Wire Up Port Events

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using MELVINIX.Core.Model;
 using MELVINIX.ThreatProtection.Enums;
-using MELVINIX.ThreatProtection.Models;
+using MELVINIX.ThreatProtection.Model;
 using CyviNor.Helpers;
 using CyviNor.Controls;
 using Microsoft.Extensions.Logging;
@@ -100,8 +100,8 @@ public class ThreatNotificationManager {
          this._logger.LogInformation("Group notification - {group}={count}", threatGroup.Key, totalCount);
 
          string? notificationTitleFormatString = (threatGroup.Key) switch {
-            ThreatAction.AccessQuarantined => Strings.MultipleMovedMaliciousFileToQuarantine,
-            ThreatAction.AccessBlocked => Strings.MultipleBlockedMaliciousFileDownload,
+            ThreatAction.Quarantine => Strings.MultipleMovedMaliciousFileToQuarantine,
+            ThreatAction.BlockDownload => Strings.MultipleBlockedMaliciousFileDownload,
             _ => Strings.MultipleBlockedMaliciousFile
          };
 

@@ -22,6 +22,7 @@ using Prism.Commands;
 using Prism.Services.Dialogs;
 using Tpservices;
 using UILib.Utils;
+using ScanType = MELVINIX.Core.Modules.ThreatProtection.Models.ScanType;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels;
 
@@ -409,7 +410,7 @@ public class AddScheduledScanDialogViewModel : BindableProperty, IDialogAware
                     linkedCancellation.Token);
 
                 if (!result.IsSuccess
-                    || result.Data?.Status?.Response_ != ResponseCodes.NoError)
+                    || result.Data?.Status?.Response_ != ResponseCodes.Success)
                 {
                     var reason = result.ErrorMessage ?? result.Data?.Status?.Error;
                     _logger.LogWarning(

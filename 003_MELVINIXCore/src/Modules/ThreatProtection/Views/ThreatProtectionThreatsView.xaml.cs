@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using MELVINIX.ThreatProtection.Serialization;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.Views
 {

@@ -33,8 +33,16 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
         #region Fields
 
         private const string BatchFileExtension = ".cmd";
+
+        // The installer's UPDATEDRIVER flags (OpenVPNTap = 1, OpenVPNDco = 2, Callout = 4) under the names the feed gives them
+        private static readonly Dictionary<Driver, string> FeedDriverNames = new Dictionary<Driver, string>
+        {
+            { Driver.OpenVpn, "OpenVPNTap" },
+            { Driver.OpenDCO, "OpenVPNDco" },
+            { Driver.Callout, "Callout" },
+        };
         private readonly IDialogService _dialogService;
-        private readonly CyviNor.Settings.AppSettings _settings;
+        private readonly CyviNor.Services.IAppSettingsManager _settingsManager;
         private readonly ISDK _sdk;
         private readonly UpdateCheckNotificationService _updateCheckNotificationService;
         private Version _productVersion;
@@ -43,10 +51,10 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
 
         #region Constructor
 
-        public VpnAppUpdateHandler(IDialogService dialogService, ILoggerProvider loggerProvider, CyviNor.Services.AppSettingsManager settingsManager, ISDKInternal sdk, UpdateCheckNotificationService updateCheckNotificationService) : base(loggerProvider)
+        public VpnAppUpdateHandler(IDialogService dialogService, ILoggerProvider loggerProvider, CyviNor.Services.IAppSettingsManager settingsManager, ISDKInternal sdk, UpdateCheckNotificationService updateCheckNotificationService) : base(loggerProvider)
         {
             _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
-            _settings = settingsManager?.Settings ?? throw new ArgumentNullException(nameof(settingsManager));
+            _settingsManager = settingsManager ?? throw new ArgumentNullException(nameof(settingsManager));
             _sdk = sdk ?? throw new ArgumentNullException(nameof(sdk));
             _updateCheckNotificationService = updateCheckNotificationService ?? throw new ArgumentNullException(nameof(updateCheckNotificationService));
         }
@@ -54,6 +62,9 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
         #endregion
 
         #region Properties
+
+        // the settings in force when they are read
+        private CyviNor.Settings.AppSettings _settings => _settingsManager.Settings;
 
         public override string AppName => MELVINIX.Assets.Strings.ApplicationName;
 
@@ -75,11 +86,11 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
 
                 return (previousState, currentState) switch
                 {
-                    (AppUpdateState.CheckFinished, AppUpdateState.ReadyToDownload) => await HandleCheckFinishedState(args),
-                    (AppUpdateState.DownloadFinished, AppUpdateState.VerificationFinished) => await HandleValidateUpdateState(args),
-                    (AppUpdateState.VerificationFinished, AppUpdateState.ReadyToInstall) => await HandleReadyToInstallState(args),
-                    (AppUpdateState.UserConfirmation, AppUpdateState.InstallerRunConfirmation) => await HandleInstallerRunConfirmedState(args),
-                    _ => new StateActionResult(false, AppUpdateState.Unknown, null),
+                    (AppUpdateState.CheckFinished, AppUpdateState.UpdateAvailable) => await HandleCheckFinishedState(args),
+                    (AppUpdateState.UpdateConfirmed, AppUpdateState.ValidateUpdate) => await HandleValidateUpdateState(args),
+                    (AppUpdateState.ValidationSucceeded, AppUpdateState.ReadyToInstall) => await HandleReadyToInstallState(args),
+                    (AppUpdateState.DownloadFinished, AppUpdateState.InstallerRunConfirmed) => await HandleInstallerRunConfirmedState(args),
+                    _ => new StateActionResult(false, AppUpdateState.NotStarted, null),
                 };
             }
             catch (Exception e)
@@ -99,7 +110,7 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
             AppUpdateContext info;
             if (args is not AppUpdateContext[] context || (info = context.FirstOrDefault(item => item.Source.Name.Equals(AppName, StringComparison.OrdinalIgnoreCase))) is null)
             {
-                return new StateActionResult(false, AppUpdateState.Unknown, null);
+                return new StateActionResult(false, AppUpdateState.NotStarted, null);
             }
             var DialogBackgroundColorLightmode = ResourceHelper.GetColor("GrayColorDefault").ToString();
             var DialogBackgroundColorDarkmode = ResourceHelper.GetColor("MELVINIXGray600Color").ToString();
@@ -112,12 +123,12 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
                 MELVINIX.Assets.Strings.FontName,
                 MELVINIX.Assets.Strings.ReleaseNotesFailed);
             info.LatestUpdate.DisplayName = MELVINIX.Assets.Strings.AppNameAlias;
-            return await Task.FromResult(new StateActionResult(false, AppUpdateState.Unknown, null));
+            return await Task.FromResult(new StateActionResult(false, AppUpdateState.NotStarted, null));
         }
 
         private async Task<StateActionResult> HandleValidateUpdateState(object args)
         {
-            var result = new StateActionResult(false, AppUpdateState.Unknown, null);
+            var result = new StateActionResult(false, AppUpdateState.NotStarted, null);
 
             if (args is not IUpdateInfo[] updates)
             {
@@ -134,14 +145,14 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
             var isSupported = updateInfo.SupportedOS?.Versions?.Any(a => System.Environment.OSVersion.Version >= a.Min && System.Environment.OSVersion.Version <= a.Max);
             if (!isSupported ?? true)
             {
-                return new StateActionResult(true, AppUpdateState.Error, new object[] { args, ValidationError.UnsupportedOS });
+                return new StateActionResult(true, AppUpdateState.ValidationFailed, new object[] { args, ValidationError.UnsupportedOperatingSystem });
             }
             return await Task.FromResult(result);
         }
 
         private async Task<StateActionResult> HandleReadyToInstallState(object args)
         {
-            var result = new StateActionResult(false, AppUpdateState.Unknown, null);
+            var result = new StateActionResult(false, AppUpdateState.NotStarted, null);
 
             if (args is not IUpdateInfo[] updates)
             {
@@ -150,7 +161,7 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
             }
             var updateInfo = updates?.FirstOrDefault(item => item.AppName.Equals(AppName, StringComparison.OrdinalIgnoreCase));
 
-            if (updateInfo is not null && updateInfo.ProductSuitInfo?.GetProduct(AppName) is IProduct vpnProduct && vpnProduct.Status == VersionCheckStatus.Updated)
+            if (updateInfo is not null && updateInfo.ProductSuitInfo?.GetProduct(AppName) is IProduct vpnProduct && vpnProduct.Status == VersionCheckStatus.Outdated)
             {
                 _productVersion = updateInfo.ProductSuitInfo.Version;
                 _logger.LogInformation("User accepted MELVINIX update - initiating download for app {App} version {Version}. Orchestrator will wait for app restart.", AppName, updateInfo.Version);
@@ -158,7 +169,7 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
                 // Notify that user accepted update to download
                 _updateCheckNotificationService.NotifyUpdateCheckCompleted(UpdateCheckOutcome.UserAccepted);
 
-                return new StateActionResult(true, AppUpdateState.InstallerRunConfirmation, updateInfo);
+                return new StateActionResult(true, AppUpdateState.DownloadInitiated, updateInfo);
             }
             return await Task.FromResult(result);
         }
@@ -241,7 +252,6 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
 
         private string GetInstallerArguments(IUpdateInfo update)
         {
-            var builder = new StringBuilder();
             string appPosition = "0,0";
             //Using UI thread to get the main window position
             Application.Current.Dispatcher.Invoke(() =>
@@ -249,9 +259,19 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
                 //resizing to the installer size.
                 appPosition = ResizeToInstallerSize();
             });
+            return GetInstallerArguments(update, appPosition);
+        }
+
+        /// <summary>
+        /// The installer's switches for the update, with the window position the installer opens at.
+        /// </summary>
+        internal string GetInstallerArguments(IUpdateInfo update, string appPosition)
+        {
+            var builder = new StringBuilder();
             string driversToBeUpdated = GetDriversToBeUpdated(update);
             builder.Append(" /FromSparkleUpdater");
-            builder.Append($" /INSTALLDIR=\"{ApplicationHelper.GetFolderPath(AppFolder.RoamingApp)}\\\"");
+            // the folder ends in "\\" before its closing quote: under Windows' argument rules "\"" is an escaped quote
+            builder.Append($" /INSTALLDIR=\"{ApplicationHelper.GetFolderPath(AppFolder.ProductRoot).TrimEnd('\\')}\\\\\"");
             builder.Append($" /POSITION={appPosition}");
             builder.Append($" /UPDATEID={update.Id}");
             builder.Append($" /UPDATEDRIVER={driversToBeUpdated}");
@@ -272,13 +292,13 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
         {
             Driver updatesOverlay = Driver.None;
 
-            Driver[] driversOverlay = new[] { Driver.User, Driver.ProtectionUtility, Driver.Nc };
+            Driver[] driversOverlay = new[] { Driver.OpenVpn, Driver.OpenDCO, Driver.Callout };
             try
             {
                 foreach (var driverEnum in driversOverlay)
                 {
                     var registryVersion = _sdk.GetDriverVersion(driverEnum);
-                    if (updateInfo is not null && updateInfo.DriverInfo?.Versions?.TryGetValue($"{driverEnum}", out Version versionString) == true && versionString > registryVersion)
+                    if (updateInfo is not null && updateInfo.DriverInfo?.Versions?.TryGetValue(FeedDriverNames[driverEnum], out Version versionString) == true && versionString > registryVersion)
                     {
                         updatesOverlay |= driverEnum;
                     }

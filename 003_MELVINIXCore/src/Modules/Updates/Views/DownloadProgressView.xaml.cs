@@ -1,4 +1,3 @@
-using CyviNor.Properties;
 using CyviNor.Services.Dialogs;
 using System.Windows.Controls;
 

@@ -72,15 +72,15 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
         if (!_userAccountService.HasAccess(ProductAccess.WebProtection))
         {
             _logger.LogWarning("User doesn't have the web protection entitlement assigned.");
-            return new StateActionResult(false, AppUpdateState.Idle);
+            return new StateActionResult(false, AppUpdateState.NotStarted);
         }
 
         try
         {
             return (previousState, currentState) switch
             {
-                (AppUpdateState.UpdateConfirmed, AppUpdateState.ReadyToInstall) => await HandleReadyToInstallState(args),
-                _ => new StateActionResult(false, AppUpdateState.Idle)
+                (AppUpdateState.ValidationSucceeded, AppUpdateState.ReadyToInstall) => await HandleReadyToInstallState(args),
+                _ => new StateActionResult(false, AppUpdateState.NotStarted)
             };
         }
         catch (Exception ex)
@@ -93,7 +93,7 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
     private async Task<StateActionResult> HandleReadyToInstallState(object? args)
     {
         IProductSuit? productSuit = null;
-        var result = new StateActionResult(false, AppUpdateState.Idle);
+        var result = new StateActionResult(false, AppUpdateState.NotStarted);
 
         if (args is not IUpdateInfo[] updates)
         {
@@ -112,17 +112,17 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
         if (tpUpdate?.IsValid() != true)
         {
             _logger.LogError("Invalid Threat Protection update parameters.");
-            return new StateActionResult(true, AppUpdateState.Idle);
+            return new StateActionResult(true, AppUpdateState.NotStarted);
         }
 
         _productVersion = productSuit.Version;
 
         var hasDependencyAppUpdate = productSuit.Products.Where(app => DependsOnAppList.Contains(app.Name, StringComparer.OrdinalIgnoreCase))
-                                                      .Any(product => product.Status == VersionCheckStatus.UpdateAvailable);
+                                                      .Any(product => product.Status == VersionCheckStatus.Outdated);
 
         _logger.LogInformation("Threat protection update handler - HasDependencyAppUpdate = {hasDependencyUpdate}", hasDependencyAppUpdate);
 
-        if (hasDependencyAppUpdate && tpUpdate.Status == VersionCheckStatus.UpdateAvailable)
+        if (hasDependencyAppUpdate && tpUpdate.Status == VersionCheckStatus.Outdated)
         {
             var isSuccess = await SaveThreatProtectionUpdateInfo(tpUpdate);
             if (!isSuccess)
@@ -133,7 +133,7 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
 
         if (!hasDependencyAppUpdate)
         {
-            if (tpUpdate.Status == VersionCheckStatus.UpToDate)
+            if (tpUpdate.Status == VersionCheckStatus.AlreadyUpToDate)
             {
                 _logger.LogInformation("Already up-to-date. Skipping update and setting product version to {productVersion}", _productVersion);
                 SetCurrentInstalledVersion();
@@ -146,7 +146,7 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
                 CurrentAction = RequestAction.Update,
                 ProductAccess = ProductAccess.WebProtection,
             };
-            result = new StateActionResult(true, AppUpdateState.DependencyUpdateSentForInstall, statusInfo);
+            result = new StateActionResult(true, AppUpdateState.Installing, statusInfo);
         }
 
         return result;
@@ -172,24 +172,24 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
         {
             switch (statusInfo.Status)
             {
-                case InstallationStatusType.Started:
+                case InstallationStatusType.Preparing:
                     _logger.LogInformation("Threat protection update started. {Version}", statusInfo.Version);
-                    _appUpdateService.SetAppStatus(Strings.ApplicationName, Strings.ThreatProtectionPro, wasInstalled: false, isInstalling: true, hasInstalled: false);
-                    await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.Idle));
-                    var result = new StateActionResult(true, AppUpdateState.DependencyUpdateSentForInstall, statusInfo.Clone());
+                    _appUpdateService.SetAppStatus(Strings.ApplicationName, Strings.ThreatProtectionPro, hasError: false, inProgress: true, updateAvailable: false);
+                    await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.NotStarted));
+                    var result = new StateActionResult(true, AppUpdateState.Installing, statusInfo.Clone());
                     await _appUpdateService.HandleLazyStateActionAsync(result);
                     break;
 
-                case InstallationStatusType.Completed:
-                    var isNoOpInstall = statusInfo.ExitCode == (int)InstallerExitCode.AlreadyInstalled;
+                case InstallationStatusType.Installed:
+                    var isNoOpInstall = statusInfo.ExitCode == InstallerExitCode.AlreadyInstalled;
                     _logger.LogInformation(
                         "Threat protection update completed. {Version}; ExitCode={ExitCode}; NothingInstalled={NothingInstalled}",
                         statusInfo.Version,
                         statusInfo.ExitCode,
                         isNoOpInstall);
 
-                    _appUpdateService.SetAppStatus(Strings.ApplicationName, isInstalling: false, wasInstalled: false, hasInstalled: false);
-                    await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.DependencyUpdateInstalled, AppName));
+                    _appUpdateService.SetAppStatus(Strings.ApplicationName, inProgress: false, hasError: false, updateAvailable: false);
+                    await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.Installed, AppName));
 
                     // Prefer the version reported by the orchestrator, but fall back to the
                     // installation checker when the reported version is missing/zero.
@@ -209,13 +209,13 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
                 case InstallationStatusType.Failed:
                 case InstallationStatusType.Cancelled:
                     _logger.LogInformation("Threat protection update {Status}. {Version};{ExitCode}", statusInfo.Status, statusInfo.Version, statusInfo.Status == InstallationStatusType.Failed ? $"; {statusInfo.ExitCode}" : string.Empty);
-                    _appUpdateService.SetAppStatus(Strings.ApplicationName, wasInstalled: statusInfo.Status == InstallationStatusType.Failed, isInstalling: false);
-                    await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.Idle));
+                    _appUpdateService.SetAppStatus(Strings.ApplicationName, hasError: statusInfo.Status == InstallationStatusType.Failed, inProgress: false);
+                    await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.NotStarted));
                     break;
 
-                case InstallationStatusType.InProgress:
+                case InstallationStatusType.Installing:
                     _logger.LogInformation("Threat protection update InProgress. {Version}", statusInfo.Version);
-                    _appUpdateService.SetAppStatus(Strings.ApplicationName, Strings.ThreatProtectionPro, wasInstalled: false, isInstalling: true);
+                    _appUpdateService.SetAppStatus(Strings.ApplicationName, Strings.ThreatProtectionPro, hasError: false, inProgress: true);
                     break;
 
                 default:
@@ -226,8 +226,8 @@ public class ThreatProtectionAppUpdateHandler : DefaultAppUpdateHandler, IStateH
         catch(Exception ex)
         {
             _logger.LogError(ex, "Error handling installation status change for {Product}", statusInfo?.ProductAccess);
-            _appUpdateService.SetAppStatus(Strings.ApplicationName, wasInstalled: true, isInstalling: false);
-            await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.Idle));
+            _appUpdateService.SetAppStatus(Strings.ApplicationName, hasError: true, inProgress: false);
+            await _appUpdateService.HandleLazyStateActionAsync(new StateActionResult(true, AppUpdateState.NotStarted));
         }
     }
 

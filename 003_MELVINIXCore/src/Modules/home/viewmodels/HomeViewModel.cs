@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Collections.Generic;
 using System.Windows;
 using System.ComponentModel;
@@ -18,6 +19,7 @@ using MapControl;
 using MapControl.Caching;
 using Microsoft.Extensions.Logging;
 using CyviNor.Services;
+using CyviNor.Settings;
 using CyviNor.Controls;
 using CyviNor.Dtos;
 using CyviNor.Events;
@@ -126,6 +128,19 @@ namespace CyviNor.Modules.Home.ViewModels
 
             ZoomLevel = MinAnnotationsZoomLevel;
 
+            _hideMapLoading.Elapsed += (s, e) =>
+            {
+                if (IsLoading)
+                {
+                    UIHelper.RunOnDisplayThread(() =>
+                    {
+                        IsLoading = false;
+                        _canShowLoadingMapScreen = false;
+                    });
+                }
+                _hideMapLoading.Stop();
+            };
+
             _eventAggregator.GetEvent<ShowLoadingMapScreen>().Subscribe(showLoadingMapScreen =>
             {
                 try
@@ -135,18 +150,6 @@ namespace CyviNor.Modules.Home.ViewModels
                     {
                         UIHelper.RunOnDisplayThread(() => { IsLoading = true; });
 
-                        _hideMapLoading.Elapsed += (s, e) =>
-                        {
-                            if (IsLoading)
-                            {
-                                UIHelper.RunOnDisplayThread(() =>
-                                {
-                                    IsLoading = false;
-                                    _canShowLoadingMapScreen = false;
-                                });
-                            }
-                            _hideMapLoading.Stop();
-                        };
                         _hideMapLoading.Start();
                     }
                     else
@@ -372,13 +375,13 @@ namespace CyviNor.Modules.Home.ViewModels
             IConnectionInfo info = SDK.ActiveConnectionInformation;
             switch (current)
             {
-                case VpnSDK.Enums.ConnectionStatus.Preparing:
+                case VpnSDK.Enums.ConnectionStatus.Connecting:
 
                     // Set current country/city to connecting
                     if (LocationService.CurrentNetworkDestination != null)
                     {
-                        CountryPushPins.FirstOrDefault(x => x.LocationComponent.Id == LocationService.CurrentNetworkDestination.CountryCode)?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Preparing);
-                        CityPushPins.FirstOrDefault(x => x.LocationComponent.Id == LocationService.CurrentNetworkDestination.CityCode)?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Preparing);
+                        CountryPushPins.FirstOrDefault(x => x.LocationComponent.Id == LocationService.CurrentNetworkDestination.CountryCode)?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Connecting);
+                        CityPushPins.FirstOrDefault(x => x.LocationComponent.Id == LocationService.CurrentNetworkDestination.CityCode)?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Connecting);
                     }
 
                     // Set network status
@@ -403,11 +406,11 @@ namespace CyviNor.Modules.Home.ViewModels
                     CurrentConnectionStatus = Strings.Disconnecting;
                     break;
 
-                case VpnSDK.Enums.ConnectionStatus.Stopped:
+                case VpnSDK.Enums.ConnectionStatus.Disconnected:
                     // Set current country/city to disconnected
-                    var countryPushpin = CountryPushPins.FirstOrDefault(x => x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Stopped);
-                    countryPushpin?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Stopped);
-                    CityPushPins.FirstOrDefault(x => x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Stopped)?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Stopped);
+                    var countryPushpin = CountryPushPins.FirstOrDefault(x => x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Disconnected);
+                    countryPushpin?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Disconnected);
+                    CityPushPins.FirstOrDefault(x => x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Disconnected)?.SetConnectionStatus(VpnSDK.Enums.ConnectionStatus.Disconnected);
 
                     // Set network status
                     CurrentConnectionStatus = Strings.Disconnected;
@@ -446,10 +449,10 @@ namespace CyviNor.Modules.Home.ViewModels
 
         private void SDK_LocationsRefreshStatusChanged(object sender, RefreshLocationListStatus args)
         {
-            if (args == RefreshLocationListStatus.Completed)
+            if (args == RefreshLocationListStatus.RefreshCompleted)
             {
-                var activeCityPushpin = CityPushPins.FirstOrDefault(x=>x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Stopped);
-                var activeCountryPushpin = CountryPushPins.FirstOrDefault(x => x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Stopped);
+                var activeCityPushpin = CityPushPins.FirstOrDefault(x=>x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Disconnected);
+                var activeCountryPushpin = CountryPushPins.FirstOrDefault(x => x.ConnectionStatus != VpnSDK.Enums.ConnectionStatus.Disconnected);
 
                 this.CountryPushPins = SDK.VpnNetworks[0]
                                              .FindAllItemsByType<ICountry>()

@@ -165,7 +165,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 				location.IsEntrySelected = location.IsExitSelected = false;
 			}
 
-			if (!string.IsNullOrWhiteSpace(AppSettings.Vpn.DoubleHop.Entry) && !string.IsNullOrWhiteSpace(AppSettings.Vpn.DoubleHop.Entry))
+			if (!string.IsNullOrWhiteSpace(AppSettings.Vpn.DoubleHop.Entry) && !string.IsNullOrWhiteSpace(AppSettings.Vpn.DoubleHop.Exit))
 			{
 				entryLocation = Locations.FirstOrDefault(loc => loc.Location?.Id == AppSettings.Vpn.DoubleHop.Entry) ?? DoubleHopLocation.Unset;
 				exitLocation = Locations.FirstOrDefault(loc => loc.Location?.Id == AppSettings.Vpn.DoubleHop.Exit) ?? DoubleHopLocation.Unset;

@@ -63,7 +63,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 			AppSettings.LocationsOrderBy = columnName;
 			AppSettings.LocationsOrderDirection = direction;
 
-			_appSettingsManager.Save(flushImmediate: false);
+			_appSettingsManager.Save(saveNow: false);
 		}
 
 		// Speak out the expanded/collapsed status with server count(if available)

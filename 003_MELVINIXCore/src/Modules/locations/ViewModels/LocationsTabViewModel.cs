@@ -34,7 +34,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 
 		public int SelectedTabIndex
 		{
-			get => Get(0);
+			get => Get(defaultValue: 0);
 			set => Set(value);
 		}
 

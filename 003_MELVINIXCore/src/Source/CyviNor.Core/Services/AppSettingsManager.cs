@@ -1,6 +1,5 @@
 using MELVINIX.Common.Enums;
 using MELVINIX.Common.Helpers;
-using MELVINIX.Orchestrator.Helpers;
 using CyviNor.Extensions;
 using CyviNor.Helpers;
 using CyviNor.Settings;
@@ -166,7 +165,7 @@ public class AppSettingsManager : IAppSettingsManager
         if (Settings.Vpn.ConnectionProtocol.IsObsolete())
         {
             needToBeSaved = true;
-            Settings.Vpn.ConnectionProtocol = NetworkConnectionType.StealthIke;
+            Settings.Vpn.ConnectionProtocol = NetworkConnectionType.Standard;
         }
 
         if (needToBeSaved)
@@ -200,7 +199,7 @@ public class AppSettingsManager : IAppSettingsManager
 
     private static Version CurrentAssemblyVersion => Assembly.GetEntryAssembly().GetName().Version;
 
-    private string SettingsDirectory => ApplicationHelper.GetFolderPath(AppFolder.GeneralAppSettings);
+    private string SettingsDirectory => ApplicationHelper.GetFolderPath(AppFolder.Settings);
 
     public static AppSettingsManager GetInstance(Microsoft.Extensions.Logging.ILogger logger = null)
     {

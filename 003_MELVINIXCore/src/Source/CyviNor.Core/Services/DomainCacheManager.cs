@@ -27,7 +27,7 @@ public class DomainCacheManager : BindableProperty
     private const int PreferredIconSize = 32;
 
     private static readonly SHA256 _shaHash = SHA256.Create();
-    private static readonly string _domainImagesCacheDirectory = ApplicationHelper.GetFolderPath(AppFolder.DomainImagesCache);
+    private static readonly string _domainImagesCacheDirectory = ApplicationHelper.GetFolderPath(AppFolder.DomainIcons);
     private static readonly ConcurrentDictionary<string, Task<ImageSource>> _faviconTaskCache = new();
 
     private readonly ConcurrentSmartCollection<DomainDetails> _domainCache = new();

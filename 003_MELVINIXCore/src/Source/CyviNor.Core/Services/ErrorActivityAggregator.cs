@@ -166,8 +166,9 @@ public sealed class ErrorActivityAggregator : IDisposable
                 _telemetryService.RecordMultipleMeasurements(
                     "threat_protection.agent_error",
                     metric,
-                    attrs: attrs,
-                    securityTag: "performance"
+                    TelemetryMeasurementUnit.Count,
+                    tagProperties: attrs,
+                    operation: "performance"
                 );
             }
             catch (Exception exp)

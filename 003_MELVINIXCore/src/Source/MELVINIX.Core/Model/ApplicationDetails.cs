@@ -208,7 +208,7 @@ namespace CyviNor.Model
             if (string.IsNullOrWhiteSpace(executablePath))
             {
                 var isWebApp = applicationNode.Attributes().Any(attribute => attribute.Name.LocalName.Equals(AttributeHostId, StringComparison.InvariantCultureIgnoreCase) && attribute.Value.Equals(AttributePWA, StringComparison.InvariantCultureIgnoreCase));
-                Type = (isWebApp ? AppType.WindowsWebApp : AppType.UnsupportedWebApp);
+                Type = (isWebApp ? AppType.WindowsWebApp : AppType.WindowsProgressiveWebApp);
                 if (Type == AppType.WindowsWebApp)
                     Location = SplitTunnelingApplication.WindowsWebAppExePath;
             }

@@ -22,9 +22,6 @@ using CyviNor.Model;
 using CyviNor.Services;
 using CyviNor.Settings;
 using CyviNor.Utils;
-using CyviNor.ViewModels.Dialog;
-using CyviNor.ViewModels.Screens.Locations;
-using CyviNor.ViewModels.Screens.Settings;
 using Microsoft.Extensions.Logging;
 using Prism.Commands;
 using Prism.Events;
@@ -63,7 +60,7 @@ public class ConnectionService : BindableBase
 
     private AuthenticationStatus _authenticationState = AuthenticationStatus.NotAuthenticated;
     private AccountStatus? _userAccountStatus = null;
-    private ConnectionStatus _currentConnectionStatus = ConnectionStatus.NotConnected;
+    private ConnectionStatus _currentConnectionStatus = ConnectionStatus.Disconnected;
     private bool _connecting = false;
 
     private DelegateCommand<object>? _disconnectCommand;
@@ -127,11 +124,11 @@ public class ConnectionService : BindableBase
         try
         {
             _authenticationState = authStatus;
-            if (authStatus == AuthenticationStatus.Success)
+            if (authStatus == AuthenticationStatus.Authenticated)
             {
                 if (SDK.IsElevated)
                 {
-                    SDK.KillSwitch = _settingsManager.Settings.SplitTunneling.IsEnabled && _settingsManager.Settings.Network.KillSwitch != KillSwitchType.Disabled ? KillSwitchType.AllowProcesses : _settingsManager.Settings.Network.KillSwitch;
+                    SDK.KillSwitch = _settingsManager.Settings.SplitTunneling.IsEnabled && _settingsManager.Settings.Network.KillSwitch != KillSwitchType.Off ? KillSwitchType.AllowProcesses : _settingsManager.Settings.Network.KillSwitch;
                     SDK.IsSplitTunnelEnabled = _settingsManager.Settings.SplitTunneling.IsEnabled;
                     SDK.SplitTunnelAllowedApps = _settingsManager.Settings.SplitTunneling
                         .ApplicationCache?.Where(app => app.IsExists).Select(app => new SplitTunnelApp(app.DisplayName, app.Path)).ToList();
@@ -312,7 +309,7 @@ public class ConnectionService : BindableBase
 
     private void SDK_VpnConnectionStatusChanged(object sender, ConnectionStatus previous, ConnectionStatus current)
     {
-        if (current.Equals(ConnectionStatus.NotConnected) && SDK.User == null)
+        if (current.Equals(ConnectionStatus.Disconnected) && SDK.User == null)
         {
             return;
         }
@@ -325,7 +322,7 @@ public class ConnectionService : BindableBase
             case ConnectionStatus.Connected:
                 _allowReconnectOnConnectionStatusChanged = true;
                 return;
-            case ConnectionStatus.NotConnected:
+            case ConnectionStatus.Disconnected:
                 break;
             default:
                 return;
@@ -363,7 +360,7 @@ public class ConnectionService : BindableBase
             new("connecting_state", "unexpected_disconnect"),
         };
 
-        var tagProperties = _telemetryTagProvider.GetVpnConnectionTagProperties(ConnectionStatus.NotConnected);
+        var tagProperties = _telemetryTagProvider.GetVpnConnectionTagProperties(ConnectionStatus.Disconnected);
         if (tagProperties?.Any() == true)
         {
             propertyValues.AddRange(tagProperties);
@@ -412,7 +409,7 @@ public class ConnectionService : BindableBase
         {
             if (CurrentConnectionStatus == ConnectionStatus.Connected && !ConfirmConnectionRequest(location))
                 return;
-            await Connect(ConnectActionType.ServerListTrigger, location is SingleHopDestination ? location : new SingleHopDestination(location));
+            await Connect(ConnectActionType.ServerList, location is SingleHopDestination ? location : new SingleHopDestination(location));
         }, location => CanConnect(true));
 
     public DelegateCommand<ILocationComponent> DedicatedIpConnectCommand =>
@@ -420,7 +417,7 @@ public class ConnectionService : BindableBase
         {
             if (CurrentConnectionStatus == ConnectionStatus.Connected && !ConfirmConnectionRequest(location))
                 return;
-            await Connect(ConnectActionType.DedicatedIpPage, location is SingleHopDestination ? location : new SingleHopDestination(location));
+            await Connect(ConnectActionType.DedicatedIp, location is SingleHopDestination ? location : new SingleHopDestination(location));
         }, location => CanConnect(true));
 
     public DelegateCommand<MapAnnotationPushPin> MapConnectCommand =>
@@ -492,7 +489,7 @@ public class ConnectionService : BindableBase
 
     public ISDKInternal SDK { get; set; }
 
-    public bool IsInternetKilled => !SDK.KillSwitch.Equals(KillSwitchType.Disabled) && !SDK.IsConnected;
+    public bool IsInternetKilled => !SDK.KillSwitch.Equals(KillSwitchType.Off) && !SDK.IsConnected;
 
     public bool CanConnect(bool allowConnectWhenConnected)
     {
@@ -805,20 +802,20 @@ public class ConnectionService : BindableBase
             }
 
             openVpnConnectionBuilder
-                .SetDoubleHopSettings(doubleHopLocations != null, doubleHopLocations?.EntryLocation, doubleHopLocations?.ExitLocation)
+                .SetDoubleHopSettings(doubleHopLocations is not null, doubleHopLocations?.EntryLocation, doubleHopLocations?.ExitLocation)
                 .SetNetworkProtocol(_settingsManager.Settings.Vpn.OpenVpnProtocol);
 
             var connectionSettings = new List<IConnectionConfiguration>
             {
                 new WireGuardConnectionConfigurationBuilder()
                     .SetBlockUntunneledTraffic(!_settingsManager.Settings.SplitTunneling.IsEnabled && _settingsManager.Settings.Network.BlockNetworkInterfaces)
-                    .SetDoubleHopSettings(doubleHopLocations != null, doubleHopLocations?.EntryLocation, doubleHopLocations?.ExitLocation)
+                    .SetDoubleHopSettings(doubleHopLocations is not null, doubleHopLocations?.EntryLocation, doubleHopLocations?.ExitLocation)
                     .EnablePqc(UsePQC)
                     .Build(),
                 openVpnConnectionBuilder.Build(),
             };
 
-            if (doubleHopLocations == null)
+            if (doubleHopLocations is null)
                 connectionSettings.Add(new RasConnectionConfigurationBuilder().SetConnectionType(NetworkConnectionType.Standard).Build());
 
             Action<KeyValuePair<string, string>[]>? trackConnect = null;
@@ -930,7 +927,7 @@ public class ConnectionService : BindableBase
             {
                 UIHelper.RunOnDisplayThread(() => FlushConnectTelemetry(trackConnect, connectedState), System.Windows.Threading.DispatcherPriority.Normal);
 
-                if (!SDK.IsConnected && _authenticationState == AuthenticationStatus.Success)
+                if (!SDK.IsConnected && _authenticationState == AuthenticationStatus.Authenticated)
                 {
                     DoReconnectAttempt(ConnectionStatus.Connecting, connectFrom);
                 }
@@ -1082,7 +1079,7 @@ public class ConnectionService : BindableBase
 
         var showInstallButton = new List<DialogAction>
         {
-            DialogActionHelper.CreateButton(Strings.InstallNow, ButtonResult.OK, ResourceHelper.SecondaryButton, default, default, isOpenerOfDialog: true),
+            DialogActionHelper.CreateButton(Strings.InstallNow, ButtonResult.OK, ResourceHelper.SecondaryButton, default, default),
             DialogActionHelper.CreateButton(Strings.TapDriverInstallLater, ButtonResult.Cancel, ResourceHelper.SecondaryButton),
         };
         _dialogService.ShowDialog(Strings.TapInstaller, Strings.TapNotInstalledText, false, showInstallButton, async result =>
@@ -1396,7 +1393,7 @@ public class ConnectionService : BindableBase
             new("exception_message", exception?.Message),
         };
 
-        var tagProperties = _telemetryTagProvider.GetVpnConnectionTagProperties(ConnectionStatus.NotConnected);
+        var tagProperties = _telemetryTagProvider.GetVpnConnectionTagProperties(ConnectionStatus.Disconnected);
         if (tagProperties?.Any() == true)
         {
             propertyValues.AddRange(tagProperties);
@@ -1512,7 +1509,7 @@ public class ConnectionService : BindableBase
         try
         {
             // Progress event fired when Connect() starts; discard.
-            if (status == OperationStatus.Requested)
+            if (status == OperationStatus.Running)
             {
                 return;
             }
@@ -1642,7 +1639,7 @@ public class ConnectionService : BindableBase
             if (SDK.Networking.TrustLevel == TrustLevel.Untrusted &&
                 _settingsManager.Settings.Network.AutoConnectOnUntrusted &&
                 CanConnect(false) &&
-                _authenticationState == AuthenticationStatus.Success)
+                _authenticationState == AuthenticationStatus.Authenticated)
             {
                 if (_settingsManager.Settings.Vpn.IsDedicatedIp)
                 {

@@ -70,76 +70,76 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ErrorProvider
 
         private Dictionary<(InstallerExitCode Code, RequestAction? Request), (string TitleKey, string DescriptionKey)> BuildMessageMap() {
             return new() {
-                { (InstallerExitCode.E_THREAT_PROTECTION_SERVICE_STOPPED, null), ("ServiceStoppedError", "ServiceStoppedErrorAction") },
+                { (InstallerExitCode.ServiceStopped, null), ("ServiceStoppedError", "ServiceStoppedErrorAction") },
 
                 // Uninstall Failures (Action = UNINSTALL)
-                { (InstallerExitCode.E_THREAT_PROTECTION_UNINSTALL_FAILED, RequestAction.UNINSTALL), ("FailedUninstallError", "FailedErrorAction") },
+                { (InstallerExitCode.Failed, RequestAction.Uninstall), ("FailedUninstallError", "FailedErrorAction") },
 
                 // Install Failures (Action = INSTALL)
-                { (InstallerExitCode.E_THREAT_PROTECTION_UNINSTALL_FAILED, RequestAction.INSTALL),      ("FailedInstallError", "FailedErrorAction") },
+                { (InstallerExitCode.Failed, RequestAction.Install),      ("FailedInstallError", "FailedErrorAction") },
 
-                { (InstallerExitCode.ERROR_APPLICATION_ALREADY_INSTALLED, RequestAction.INSTALL),       ("FailedInstallError", "FailedErrorAction") },
+                { (InstallerExitCode.AlreadyInstalled, RequestAction.Install),       ("FailedInstallError", "FailedErrorAction") },
 
-                { (InstallerExitCode.ERROR_OFFLINE_INSTALLER_ONLY, RequestAction.INSTALL),              ("FailedInstallError", "FailedErrorAction") },
+                { (InstallerExitCode.OSNotSupported, RequestAction.Install),              ("FailedInstallError", "FailedErrorAction") },
 
-                { (InstallerExitCode.ERROR_INVALID_PARAMETER, RequestAction.INSTALL),                   ("ErrorInstallingThreatProtection", "PleaseContactSupport") },
+                { (InstallerExitCode.InvalidArguments, RequestAction.Install),                   ("ErrorInstallingThreatProtection", "PleaseContactSupport") },
 
-                { (InstallerExitCode.ERROR_SERVICE_ALREADY_RUNNING, RequestAction.INSTALL), ("ErrorInstallingThreatProtection", "PleaseContactSupport") },
+                { (InstallerExitCode.MutexAlreadyAcquired, RequestAction.Install), ("ErrorInstallingThreatProtection", "PleaseContactSupport") },
 
-                { (InstallerExitCode.ERROR_INTERNET_CONNECTION_ABORTED, RequestAction.INSTALL),         ("ErrorInstallingThreatProtection", "InstallingConnectionAbortedErrorAction") },
+                { (InstallerExitCode.ConnectionAborted, RequestAction.Install),         ("ErrorInstallingThreatProtection", "InstallingConnectionAbortedErrorAction") },
 
                 // Install Download/Init Failures (Action = INSTALL)
-                { (InstallerExitCode.ERROR_INSTALL_PACKAGE_REJECTED, RequestAction.INSTALL),            ("ErrorInstallingThreatProtection", "InstallingPackageRejectedErrorAction") },
+                { (InstallerExitCode.PackageRejected, RequestAction.Install),            ("ErrorInstallingThreatProtection", "InstallingPackageRejectedErrorAction") },
 
-                { (InstallerExitCode.ERROR_ACCESS_DISABLED_BY_POLICY, RequestAction.INSTALL),           ("ErrorInstallingThreatProtection", "InstallingPackageBlockedErrorAction") },
+                { (InstallerExitCode.PackageBlocked, RequestAction.Install),           ("ErrorInstallingThreatProtection", "InstallingPackageBlockedErrorAction") },
 
-                { (InstallerExitCode.ERROR_ACCESS_DENIED, RequestAction.INSTALL),                       ("ErrorInstallingThreatProtection", "InstallingPackageBlockedErrorAction") },
+                { (InstallerExitCode.WindowsAccessDenied, RequestAction.Install),                       ("ErrorInstallingThreatProtection", "InstallingPackageBlockedErrorAction") },
 
-                { (InstallerExitCode.ERROR_INSTALLATION_ALREADY_RUNNING, RequestAction.INSTALL), ("InstallationAlreadyRunningError", "InstallationAlreadyRunningErrorAction") },
+                { (InstallerExitCode.InstallationAlreadyRunning, RequestAction.Install), ("InstallationAlreadyRunningError", "InstallationAlreadyRunningErrorAction") },
 
                 // Other/Generic Failures (Action = INSTALL)
-                { (InstallerExitCode.ERROR_INSTALL_USEREXIT, RequestAction.INSTALL), ("UserCancelledInstallation", string.Empty) },
+                { (InstallerExitCode.UserCanceled, RequestAction.Install), ("UserCancelledInstallation", string.Empty) },
 
-                { (InstallerExitCode.ERROR_DISK_FULL, RequestAction.INSTALL),           ("NotEnoughSpaceError", "NotEnoughSpaceErrorAction") },
+                { (InstallerExitCode.DiskFull, RequestAction.Install),           ("NotEnoughSpaceError", "NotEnoughSpaceErrorAction") },
 
-                { (InstallerExitCode.ERROR_USER_MANAGED_DISK_FULL, RequestAction.INSTALL),          ("NotEnoughSpaceError", "NotEnoughSpaceErrorAction") },   
+                { (InstallerExitCode.NotEnoughSpace, RequestAction.Install),          ("NotEnoughSpaceError", "NotEnoughSpaceErrorAction") },   
 
-                { (InstallerExitCode.E_DISK_FULL, RequestAction.INSTALL),          ("NotEnoughSpaceError", "NotEnoughSpaceErrorAction") },
+                { (InstallerExitCode.OutOfSpace, RequestAction.Install),          ("NotEnoughSpaceError", "NotEnoughSpaceErrorAction") },
 
                 // Download
-                { (InstallerExitCode.ERROR_NETWORK_CONNECTION_FAILED, RequestAction.INSTALL),           ("ErrorDownloadingThreatProtection", "ErrorDownloadingThreatProtectionAction") },      
+                { (InstallerExitCode.NetworkDisconnected, RequestAction.Install),           ("ErrorDownloadingThreatProtection", "ErrorDownloadingThreatProtectionAction") },      
 
-                { (InstallerExitCode.ERROR_NETWORK_HOST_NOT_FOUND, RequestAction.INSTALL),              ("ErrorDownloadingThreatProtection", "ErrorDownloadingThreatProtectionAction") },
+                { (InstallerExitCode.ServerNotResolved, RequestAction.Install),              ("ErrorDownloadingThreatProtection", "ErrorDownloadingThreatProtectionAction") },
 
-                { (InstallerExitCode.ERROR_NETWORK_UNREACHABLE, RequestAction.INSTALL),                 ("ErrorDownloadingThreatProtection", "ErrorDownloadingThreatProtectionAction") },
+                { (InstallerExitCode.ServerUnreachable, RequestAction.Install),                 ("ErrorDownloadingThreatProtection", "ErrorDownloadingThreatProtectionAction") },
 
-                { (InstallerExitCode.ERROR_DOWNLOAD_NOT_FOUND, RequestAction.INSTALL),                  ("ErrorDownloadingThreatProtection", "DownloadBlockedByAntivirusErrorAction") },
+                { (InstallerExitCode.FileQuarantined, RequestAction.Install),                  ("ErrorDownloadingThreatProtection", "DownloadBlockedByAntivirusErrorAction") },
 
                 // User Interaction/Cancellation
-                { (InstallerExitCode.ERROR_DOWNLOAD_CANCELLED, RequestAction.INSTALL), ("UserCancelledInstallation", string.Empty) },
+                { (InstallerExitCode.OperationCancelled, RequestAction.Install), ("UserCancelledInstallation", string.Empty) },
 
-                { (InstallerExitCode.E_INSTALL_USEREXIT, RequestAction.INSTALL),            ("UserCancelledInstallation", string.Empty) },
+                { (InstallerExitCode.UserExited, RequestAction.Install),            ("UserCancelledInstallation", string.Empty) },
                 // Reboot Required
-                { (InstallerExitCode.SUCCESS_REBOOT_INITIATED, RequestAction.INSTALL),                   ("RebootRequiredThreatProtection", string.Empty) },
+                { (InstallerExitCode.RebootInitialized, RequestAction.Install),                   ("RebootRequiredThreatProtection", string.Empty) },
 
-                { (InstallerExitCode.SUCCESS_REBOOT_REQUIRED, RequestAction.INSTALL),                   ("RebootRequiredThreatProtection", string.Empty) },
+                { (InstallerExitCode.RebootRequired, RequestAction.Install),                   ("RebootRequiredThreatProtection", string.Empty) },
 
-                { (InstallerExitCode.SUCCESS_REBOOT_INITIATED, RequestAction.UPDATE),                   ("RebootRequiredThreatProtection", string.Empty) },
+                { (InstallerExitCode.RebootInitialized, RequestAction.Update),                   ("RebootRequiredThreatProtection", string.Empty) },
 
-                { (InstallerExitCode.SUCCESS_REBOOT_REQUIRED, RequestAction.UPDATE),                   ("RebootRequiredThreatProtection", string.Empty) },
+                { (InstallerExitCode.RebootRequired, RequestAction.Update),                   ("RebootRequiredThreatProtection", string.Empty) },
 
                 // Conflict Errors
-                { (InstallerExitCode.ERROR_CONFLICTING_DRIVERS, RequestAction.INSTALL),                 ("ConflictingDriversError", "ConflictingDriversErrorAction") },
+                { (InstallerExitCode.ConflictingDrivers, RequestAction.Install),                 ("ConflictingDriversError", "ConflictingDriversErrorAction") },
 
                 // Installation Internal Errors
-                { (InstallerExitCode.ERROR_INSTALL_FAILURE, RequestAction.INSTALL),              ("InstallationThreatProtectionInternalError", "PleaseContactSupport") },
+                { (InstallerExitCode.ErrorInstallFailure, RequestAction.Install),              ("InstallationThreatProtectionInternalError", "PleaseContactSupport") },
 
                 // Uninstall/Download/General Errors
-                { (InstallerExitCode.ERROR_OPTION_NOT_AVAILABLE, null),                 ("AgentStartError", "ContactSupportForHelpAction") },
+                { (InstallerExitCode.InitializationError, null),                 ("AgentStartError", "ContactSupportForHelpAction") },
 
-                { (InstallerExitCode.ERROR_UNKNOWN_ERROR, RequestAction.INSTALL),              ("ErrorInstallingThreatProtection", "FailedErrorAction") },
+                { (InstallerExitCode.Unknown, RequestAction.Install),              ("ErrorInstallingThreatProtection", "FailedErrorAction") },
 
-                { (InstallerExitCode.ERROR_SERVICE_MARKED_FOR_DELETE, null),      ("RestartForThreatProtectionPro", string.Empty) }
+                { (InstallerExitCode.RebootRequiredServiceMarkedForDeletion, null),      ("RestartForThreatProtectionPro", string.Empty) }
             };
         }
 
@@ -159,25 +159,25 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ErrorProvider
 
         private IEnumerable<ErrorAction> GetErrorActions(InstallerExitCode code, RequestAction? requestAction, bool hasMappedMessage) {
             return code switch {
-                InstallerExitCode.E_THREAT_PROTECTION_UNINSTALL_FAILED or InstallerExitCode.ERROR_APPLICATION_ALREADY_INSTALLED => 
-                    requestAction == RequestAction.INSTALL ? [CreateAsyncAction("Install", BusyPrimaryCenterButtonKey, (t) => _managedProductService.InstallProductAsync(cancellationToken: t))]
-                        : [CreateAsyncAction("Uninstall", BusyPrimaryCenterButtonKey, (t) => _managedProductService.UninstallProductAsync(cancellationToken: t))]
+                InstallerExitCode.Failed or InstallerExitCode.AlreadyInstalled => 
+                    requestAction == RequestAction.Install ? [CreateAsyncAction("Install", BusyPrimaryCenterButtonKey, (t) => _managedProductService.InstallProductAsync(ProductAccess.WebProtection, cancellationToken: t))]
+                        : [CreateAsyncAction("Uninstall", BusyPrimaryCenterButtonKey, (t) => _managedProductService.UninstallProductAsync(ProductAccess.WebProtection, cancellationToken: t))]
 
-                , InstallerExitCode.E_THREAT_PROTECTION_SERVICE_STOPPED =>
+                , InstallerExitCode.ServiceStopped =>
                     [CreateAsyncAction("RestartThreatProtectionPro", BusyPrimaryCenterButtonKey, (_) => _errorActionHandler.StartServiceAsync(true))]
 
-                , InstallerExitCode.ERROR_SERVICE_NOT_ACTIVE =>
+                , InstallerExitCode.ServiceNotActive =>
                     [CreateAsyncAction("RestartThreatProtectionPro", BusyPrimaryCenterButtonKey, (_) => _errorActionHandler.StartServiceAsync(true))]
 
-                , InstallerExitCode.ERROR_ACCESS_DENIED or InstallerExitCode.E_DISK_FULL or InstallerExitCode.ERROR_ACCESS_DISABLED_BY_POLICY
-                  or InstallerExitCode.ERROR_INSTALLATION_ALREADY_RUNNING or InstallerExitCode.ERROR_NETWORK_CONNECTION_FAILED or InstallerExitCode.ERROR_NETWORK_UNREACHABLE
-                  or InstallerExitCode.ERROR_INTERNET_CONNECTION_ABORTED or InstallerExitCode.ERROR_NETWORK_HOST_NOT_FOUND or InstallerExitCode.ERROR_UNKNOWN_ERROR
-                  or InstallerExitCode.ERROR_DISK_FULL or InstallerExitCode.ERROR_USER_MANAGED_DISK_FULL or InstallerExitCode.ERROR_INSTALL_PACKAGE_REJECTED
-                  or InstallerExitCode.ERROR_CONFLICTING_DRIVERS or InstallerExitCode.ERROR_DOWNLOAD_NOT_FOUND =>
-                    [CreateAsyncAction("Install", BusyPrimaryCenterButtonKey, (t) => _managedProductService.InstallProductAsync(cancellationToken: t))]
+                , InstallerExitCode.WindowsAccessDenied or InstallerExitCode.OutOfSpace or InstallerExitCode.PackageBlocked
+                  or InstallerExitCode.InstallationAlreadyRunning or InstallerExitCode.NetworkDisconnected or InstallerExitCode.ServerUnreachable
+                  or InstallerExitCode.ConnectionAborted or InstallerExitCode.ServerNotResolved or InstallerExitCode.Unknown
+                  or InstallerExitCode.DiskFull or InstallerExitCode.NotEnoughSpace or InstallerExitCode.PackageRejected
+                  or InstallerExitCode.ConflictingDrivers or InstallerExitCode.FileQuarantined =>
+                    [CreateAsyncAction("Install", BusyPrimaryCenterButtonKey, (t) => _managedProductService.InstallProductAsync(ProductAccess.WebProtection, cancellationToken: t))]
                 
-                , InstallerExitCode.ERROR_SERVICE_ALREADY_RUNNING or InstallerExitCode.ERROR_OPTION_NOT_AVAILABLE or InstallerExitCode.ERROR_INVALID_PARAMETER
-                  or InstallerExitCode.ERROR_INSTALL_FAILURE or InstallerExitCode.ERROR_OFFLINE_INSTALLER_ONLY =>
+                , InstallerExitCode.MutexAlreadyAcquired or InstallerExitCode.InitializationError or InstallerExitCode.InvalidArguments
+                  or InstallerExitCode.ErrorInstallFailure or InstallerExitCode.OSNotSupported =>
                     [CreateAction("ContactSupport", DefaultButtonStyleKey, _errorActionHandler.ContactSupport)]
 
                 , _ => hasMappedMessage ? [] : [CreateAction("ContactSupport", DefaultButtonStyleKey, _errorActionHandler.ContactSupport)]

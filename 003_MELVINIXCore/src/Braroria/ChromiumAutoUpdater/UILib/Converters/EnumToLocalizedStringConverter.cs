@@ -8,6 +8,23 @@ namespace UILib.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            return EnumLocalizedText.ForValue(value);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value;
+        }
+    }
+
+    /// <summary>
+    /// The rule of <see cref="EnumToLocalizedStringConverter"/> (no WPF type): an enum value as the localized string named after it
+    /// (its name when there is none), a pair as its value, anything else as its text.
+    /// </summary>
+    public static class EnumLocalizedText
+    {
+        public static string ForValue(object value)
+        {
             if (value is Enum)
             {
                 return ResourceHelper.GetLocalizedResource<string>(value.ToString()) ?? value.ToString();
@@ -19,11 +36,6 @@ namespace UILib.Converters
             }
 
             return value?.ToString();
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return value;
         }
     }
 }

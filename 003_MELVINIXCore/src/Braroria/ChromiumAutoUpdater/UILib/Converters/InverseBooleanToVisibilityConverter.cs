@@ -4,6 +4,6 @@ namespace UILib.Converters
 {
     public class InverseBooleanToVisibilityConverter : BooleanToTypeConverter<Visibility>
     {
-        public InverseBooleanToVisibilityConverter() { }
+        public InverseBooleanToVisibilityConverter() : base(Visibility.Collapsed, Visibility.Visible) { }
     }
 }

@@ -7,16 +7,32 @@ namespace UILib.Converters
     [ValueConversion(typeof(object), typeof(string))]
     public class NumberAbbreviationConverter : IValueConverter
     {
-        private static readonly string[] Suffixes = { "", "K", "M", "B", "T" };
-
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var localCulture = CultureInfo.CurrentCulture;
-
             if (value == null || value == DependencyProperty.UnsetValue)
             {
                 return string.Empty;
             }
+
+            return NumberAbbreviation.Abbreviate(value);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException("Cannot convert back from an abbreviated string to a number.");
+        }
+    }
+
+    /// <summary>
+    /// The number abbreviation rule of <see cref="NumberAbbreviationConverter"/> (no WPF type): 1500 to "1.5K", 2500000 to "2.5M".
+    /// </summary>
+    public static class NumberAbbreviation
+    {
+        private static readonly string[] Suffixes = { "", "K", "M", "B", "T" };
+
+        public static object Abbreviate(object value)
+        {
+            var localCulture = CultureInfo.CurrentCulture;
 
             double number;
 
@@ -51,11 +67,6 @@ namespace UILib.Converters
             string result = scaledNumber.ToString(format, localCulture) + Suffixes[suffixIndex];
 
             return isNegative ? "-" + result : result;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException("Cannot convert back from an abbreviated string to a number.");
         }
     }
 }

@@ -19,7 +19,7 @@ namespace CyviNor.Modules.Main.ViewModels
         }
         internal void SetSpotlightPositionOnScreenResizing()
         {
-            Task.Run(async () => await SpotlightNavigatorService.SetSpotlightPosition(force:true));
+            Task.Run(async () => await SpotlightNavigatorService.SetSpotlightPosition(isWindowResize:true));
         }
     }
 }

@@ -284,7 +284,7 @@ namespace CyviNor.Services.Dialogs.ViewModels
         // ReSharper disable once FunctionComplexityOverflow
         public virtual void OnDialogOpened(IDialogParameters parameters)
         {
-            ShellViewModel.SetShellBusyState(busyState: true, ignoreUserInput: true);
+            ShellViewModel.SetShellBusyState(busyState: true, blurBackground: true);
 
             this.Title = parameters?.GetValue<string>(nameof(this.Title));
             this.Message = parameters?.GetValue<string>(nameof(this.Message));
@@ -386,7 +386,7 @@ namespace CyviNor.Services.Dialogs.ViewModels
                 dialogParameters.Add(nameof(this.IsIgnored), this.IsIgnored);
             }
 
-            ShellViewModel.SetShellBusyState(busyState: false, ignoreUserInput: true);
+            ShellViewModel.SetShellBusyState(busyState: false, blurBackground: true);
             this.RaiseRequestClose(new DialogResult(result, dialogParameters));
         }
 

@@ -129,7 +129,7 @@ namespace CyviNor.Services.Dialogs.ViewModels
         /// <param name="parameters">The parameters.</param>
         void IDialogAware.OnDialogOpened(IDialogParameters parameters)
         {
-            ShellViewModel.SetShellBusyState(busyState: true, ignoreUserInput: true);
+            ShellViewModel.SetShellBusyState(busyState: true, blurBackground: true);
 
             this._closeRequested = false;
             this.Title = parameters?.GetValue<string>(nameof(this.Title));
@@ -227,7 +227,7 @@ namespace CyviNor.Services.Dialogs.ViewModels
 
             this._closeRequested = true;
 
-            ShellViewModel.SetShellBusyState(busyState: false, ignoreUserInput: true);
+            ShellViewModel.SetShellBusyState(busyState: false, blurBackground: true);
             this.RaiseRequestClose(result);
         }
     }

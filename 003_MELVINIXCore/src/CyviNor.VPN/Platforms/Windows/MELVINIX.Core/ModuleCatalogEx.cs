@@ -48,7 +48,7 @@ namespace MELVINIX.Core
             this.AddModule<BrowserModule>();
 
             // init this module so that it activates and opens its connection to the tp windows service
-            this.AddModule<ThreatProtectionModule>(InitializationMode.WhenAvailable);
+            this.AddModule<ThreatProtectionModule>(InitializationMode.OnDemand);
 
             this.AddModule<SecurityToolsModule>();
             this.AddModule<SettingsModule>();
@@ -56,7 +56,7 @@ namespace MELVINIX.Core
             this.AddModule<AccountModule>();
 
             // init this module so that it activates and opens its connection to the orchestrator service
-            this.AddModule<OrchestratorModule>(InitializationMode.WhenAvailable);
+            this.AddModule<OrchestratorModule>(InitializationMode.OnDemand);
         }
     }
 }

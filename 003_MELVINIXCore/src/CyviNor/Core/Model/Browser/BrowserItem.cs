@@ -8,43 +8,43 @@ public class BrowserItem : BindableProperty
 {
     public int Id
     {
-        get => Get(@default: 0);
+        get => Get(defaultValue: 0);
         set => Set(value);
     }
 
     public string Url
     {
-        get => Get(@default: (string)null!);
+        get => Get(defaultValue: (string)null!);
         set => Set(value);
     }
 
     public string Title
     {
-        get => Get(@default: (string)null!);
+        get => Get(defaultValue: (string)null!);
         set => Set(value);
     }
 
     public CoreWebView2Environment Environment
     {
-        get => Get(@default: (CoreWebView2Environment)null!);
+        get => Get(defaultValue: (CoreWebView2Environment)null!);
         set => Set(value);
     }
 
     public string Profile
     {
-        get => Get(@default: (string)null!);
+        get => Get(defaultValue: (string)null!);
         set => Set(value);
     }
 
     public bool IsSelected
     {
-        get => Get(@default: false);
+        get => Get(defaultValue: false);
         set => Set(value);
     }
 
     public bool IsNavigating
     {
-        get => Get(@default: false);
+        get => Get(defaultValue: false);
         set => Set(value);
     }
 
@@ -52,7 +52,7 @@ public class BrowserItem : BindableProperty
 
     public bool HasActiveSession
     {
-        get => Get(@default: false);
+        get => Get(defaultValue: false);
         set => Set(value);
     }
 

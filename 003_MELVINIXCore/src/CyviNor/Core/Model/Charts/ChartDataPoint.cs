@@ -6,13 +6,13 @@ public class ChartDataPoint : BindableProperty
 {
     public object Label
     {
-        get => Get(@default: (object)null!);
+        get => Get(defaultValue: (object)null!);
         set => Set(value);
     }
 
     public long Value
     {
-        get => Get(@default: (long)0);
+        get => Get(defaultValue: (long)0);
         set => Set(value);
     }
 }

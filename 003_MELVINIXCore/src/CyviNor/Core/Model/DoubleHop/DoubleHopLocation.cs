@@ -14,13 +14,13 @@ internal class DoubleHopLocation : BindableProperty
 
     public ILocationComponent Location
     {
-        get => Get(@default: (ILocationComponent) null);
+        get => Get(defaultValue: (ILocationComponent) null);
         set => Set(value);
     }
 
     public bool IsEntrySelected
     {
-        get => Get(@default: false);
+        get => Get(defaultValue: false);
         set
         {
             if (IsFilterable)
@@ -32,7 +32,7 @@ internal class DoubleHopLocation : BindableProperty
 
     public bool IsExitSelected
     {
-        get => Get(@default: false);
+        get => Get(defaultValue: false);
         set
         {
             if (IsFilterable)
@@ -50,7 +50,7 @@ internal class DoubleHopLocation : BindableProperty
 
     public bool IsFilterable
     {
-        get => Get(@default: false);
+        get => Get(defaultValue: false);
         set => Set(value);
     }
 

@@ -16,12 +16,12 @@ namespace UILib.Converters
             {
                 iconStyleKey = action switch
                 {
-                    ThreatAction.TRAFFIC_BLOCKED => "BlockedLinkIcon",
-                    ThreatAction.FILE_QUARANTINED => "WarningFolderIcon",
-                    ThreatAction.FILE_BLOCKED => "BlockedIcon",
-                    ThreatAction.FILE_ALLOWED => "ShieldCheckedIcon",
-                    ThreatAction.FILE_DETECTED => "ShieldWarningIcon",
-                    ThreatAction.FILE_DELETED => "BlockedIcon",
+                    ThreatAction.BlockDownload => "BlockedLinkIcon",
+                    ThreatAction.Quarantine => "WarningFolderIcon",
+                    ThreatAction.BlockFile => "BlockedIcon",
+                    ThreatAction.Allow => "ShieldCheckedIcon",
+                    ThreatAction.Detect => "ShieldWarningIcon",
+                    ThreatAction.Deleted => "BlockedIcon",
                     _ => iconStyleKey,
                 };
             }

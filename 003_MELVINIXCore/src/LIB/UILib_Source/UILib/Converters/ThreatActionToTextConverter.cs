@@ -15,12 +15,12 @@ namespace UILib.Converters
 
             return action switch
             {
-                ThreatAction.TRAFFIC_BLOCKED => Strings.BlockedDownload,
-                ThreatAction.FILE_QUARANTINED => Strings.QuarantinedFile,
-                ThreatAction.FILE_BLOCKED => Strings.BlockedFile,
-                ThreatAction.FILE_ALLOWED => Strings.Allowed,
-                ThreatAction.FILE_DETECTED => Strings.Detected,
-                ThreatAction.FILE_DELETED => Strings.DeletedFile,
+                ThreatAction.BlockDownload => Strings.BlockedDownload,
+                ThreatAction.Quarantine => Strings.QuarantinedFile,
+                ThreatAction.BlockFile => Strings.BlockedFile,
+                ThreatAction.Allow => Strings.Allowed,
+                ThreatAction.Detect => Strings.Detected,
+                ThreatAction.Deleted => Strings.DeletedFile,
                 _ => string.Empty
             };
         }

@@ -16,15 +16,13 @@ namespace UILib.Converters
             {
                 iconStyleKey = category switch
                 {
-                    ThreatCategory.ADWARE => "BugIcon",
-                    ThreatCategory.SPYWARE => "SpyIcon",
-                    ThreatCategory.ROOTKIT => "CloseHexagonOutLineIcon",
-                    ThreatCategory.THREAT => "WarningHexOutlineIcon",
-                    ThreatCategory.TROJAN => "GhostIcon",
-                    ThreatCategory.VIRUS => "CallWarningIcon",
-                    ThreatCategory.PUP => "AppIcon",
-                    ThreatCategory.PAYLOAD => "BombIcon",
-                    ThreatCategory.MALWARE_BEHAVIOR => "NetworkIcon",
+                    ThreatCategory.Adware => "BugIcon",
+                    ThreatCategory.Spyware => "SpyIcon",
+                    ThreatCategory.Rootkit => "CloseHexagonOutLineIcon",
+                    ThreatCategory.Virus => "CallWarningIcon",
+                    ThreatCategory.App => "AppIcon",
+                    ThreatCategory.ArchBomb => "BombIcon",
+                    ThreatCategory.NetworkAttack => "NetworkIcon",
                     _ => iconStyleKey
                 };
             }

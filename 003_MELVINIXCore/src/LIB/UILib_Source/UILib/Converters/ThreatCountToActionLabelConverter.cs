@@ -17,6 +17,27 @@ public class ThreatCountToActionLabelConverter : IValueConverter
             return Strings.Detected;
         }
 
+        return ThreatCountLabel.ForCount(value);
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        throw new NotSupportedException("Cannot convert back from an action label to a threat count.");
+    }
+}
+
+/// <summary>
+/// The rule of <see cref="ThreatCountToActionLabelConverter"/> (no WPF type): "Blocked" once a threat was counted, else "Detected".
+/// </summary>
+public static class ThreatCountLabel
+{
+    public static string ForCount(object value)
+    {
+        if (value == null)
+        {
+            return Strings.Detected;
+        }
+
         long count;
         try
         {
@@ -29,10 +50,5 @@ public class ThreatCountToActionLabelConverter : IValueConverter
         }
 
         return count >= 1 ? Strings.Blocked : Strings.Detected;
-    }
-
-    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-    {
-        throw new NotSupportedException("Cannot convert back from an action label to a threat count.");
     }
 }

@@ -7,8 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using UILib.Utils;
-using Windows.System;
-using MapControl;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
@@ -17,23 +15,14 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using VpnSDK.Interfaces;
 using VpnSDK;
-using VpnSDK.Common.Interfaces;
 using VpnSDK.DTO;
-using VpnSDK.Request;
-using VpnSDK.Response;
-using VpnSDK.Services;
 using System.Windows.Threading;
 using MELVINIX.Common.Bindings;
-using CyviNor.Models;
-using CyviNor.Core.Services.Interfaces;
 using CyviNor.Events;
-using CyviNor.Modules.Secure.EventHandler;
 using CyviNor.Utils;
 using CyviNor.ViewModels;
 using System.Runtime.CompilerServices;
 using CyviNor.Services;
-using CyviNor.Services.Interfaces;
-using MELVINIX.Commands.Delegates;
 using MELVINIX.Core.Modules;
 using MELVINIX.Core.Settings;
 using Guard = UILib.Utils.Guard;
@@ -48,21 +37,11 @@ using MELVINIX.Core.Model;
 using MELVINIX.Telemetry.Enums;
 using MELVINIX.Telemetry.Interfaces;
 using CyviNor.Common.Interface;
-using CyviNor.Constants;
-using CyviNor.Enums.Events;
-using CyviNor.Interfaces;
-using CyviNor.Telemetry.Interfaces;
-using CyviNor.ThreatProtection;
-using CyviNor.Utilities;
 using VpnSDK.Common.Utilities;
 using VpnSDK.Enums;
-using VpnSDK.CyviNorAPI;
-using VpnSDK.Logger;
-using VpnSDK.Models;
 using ProcessUtils = MELVINIX.Common.Helpers.ProcessUtils;
 using System.Windows.Controls;
 using MELVINIX.Services.Dialogs.Dtos;
-using UILib.Resources.Dialogs.Login;
 
 namespace CyviNor.Modules.Browser.ViewModels
 {
@@ -127,9 +106,9 @@ namespace CyviNor.Modules.Browser.ViewModels
                     var authorized = _userAccountService.HasAccess(ProductAccess.SecureBrowser);
                     CurrentScreen = authorized
                         ? NavigationScreen.BrowserTabView
-                        : NavigationScreen.BrowserAboutView;
+                        : NavigationScreen.BrowserNoAccessView;
                     moduleManager.SetModuleMenuItemState(ScreenType.SecureBrowser,
-                        enabled: authorized, visible: authorized);
+                        isEnabled: authorized, isVisible: authorized);
                 }
             };
 
@@ -151,7 +130,7 @@ namespace CyviNor.Modules.Browser.ViewModels
 
             _sdk.AuthenticationStatusChanged += (a, state) =>
             {
-                if (state == AuthenticationStatus.LoggedOut)
+                if (state == AuthenticationStatus.NotAuthenticated)
                 {
                     Clear();
                     _aggregator.GetEvent<PubSubEvent<(ScreenType, NavigationItemNotificationState)>>()
@@ -196,7 +175,7 @@ namespace CyviNor.Modules.Browser.ViewModels
                 return _upgradeCommand ??= new DelegateCommand(async () =>
                 {
                     CurrentScreen = NavigationScreen.BrowserUpgradeRefreshView;
-                    await Launcher.LaunchUriAsync(new Uri(Strings.SecureBrowserUpgradeUrl));
+                    ProcessUtils.LaunchUrl(Strings.SecureBrowserUpgradeUrl);
                     _telemetryService.RecordEvent("Secure Browser upgrade");
                 });
             }
@@ -241,7 +220,7 @@ namespace CyviNor.Modules.Browser.ViewModels
         private void UpdateDotNotificationState()
         {
             var notificationState = HasActiveSession()
-                ? NavigationItemNotificationState.Bullet
+                ? NavigationItemNotificationState.ShowAlways
                 : NavigationItemNotificationState.Hide;
             _aggregator.GetEvent<PubSubEvent<(ScreenType, NavigationItemNotificationState)>>()
                 .Publish((ScreenType.SecureBrowser, notificationState));
@@ -277,7 +256,7 @@ namespace CyviNor.Modules.Browser.ViewModels
 
             NotificationIcon.ShowImmediate(Strings.BalloonNotificationTitle,
                 Strings.MinimizeActiveSecureBrowserNotification,
-                System.Windows.Forms.ToolTipIcon.Info, clickAction: () =>
+                System.Windows.Forms.ToolTipIcon.Info, action: () =>
                 {
                     UIHelper.RunOnDisplayThread(() =>
                     {
@@ -512,13 +491,13 @@ namespace CyviNor.Modules.Browser.ViewModels
                     try
                     {
                         _dialogService.ShowMessageBox(Strings.SecureBrowserClosedUnexpectedly,
-                            Strings.SecureBrowserClosedUnexpectedlyMsg, showNoButton: false,
-                            dialogResultCallbackAction: _ =>
+                            Strings.SecureBrowserClosedUnexpectedlyMsg,
+                            callback: _ =>
                             {
                                 Clear();
                                 CurrentScreen = NavigationScreen.AddBrowserTabView;
                                 _isAnyMessageDisplayed = false;
-                            }, showCloseButton: false);
+                            });
                     }
                     catch (Exception ey)
                     {
@@ -532,7 +511,7 @@ namespace CyviNor.Modules.Browser.ViewModels
             }
 
             _telemetryService.RecordException(new Exception("Webview2 process failed"),
-                customData: new Dictionary<string, object>
+                extraProperties: new Dictionary<string, object>
                 {
                     { "Exit Code", $"{e.ExitCode}" },
                     { "Reason", $"{e.Reason}" },
@@ -606,9 +585,8 @@ namespace CyviNor.Modules.Browser.ViewModels
             };
 
             _dialogService.ShowDialog(Strings.SessionExpired, Strings.SessionExpiredMessage,
-                showCloseButton: false,
-                dialogActions: dialogActions,
-                dialogResultCallbackAction: async dialogResult =>
+                buttons: dialogActions,
+                callback: async dialogResult =>
                 {
                     if (dialogResult.Result == ButtonResult.OK)
                     {
@@ -709,7 +687,7 @@ namespace CyviNor.Modules.Browser.ViewModels
 
         private string GetAppDataDirectory()
         {
-            var userDataDirectory = ApplicationHelper.GetFolderPath();
+            var userDataDirectory = ApplicationHelper.GetFolderPath(AppFolder.BrowserUserData);
             Directory.CreateDirectory(userDataDirectory);
             return userDataDirectory;
         }
@@ -822,8 +800,7 @@ namespace CyviNor.Modules.Browser.ViewModels
             _settingsManager.Settings.HasAckedBrowserNewTabTip = true;
             _settingsManager.Save(false);
             _dialogService.ShowMessageBox(Strings.NewTabTipTitle, Strings.NewTabInfo,
-                showNoButton: false,
-                dialogResultCallbackAction: null);
+                callback: null);
         }
 
         private int GetAvailableId()
@@ -846,8 +823,7 @@ namespace CyviNor.Modules.Browser.ViewModels
             if (Items.Count >= 3)
             {
                 _dialogService.ShowMessageBox(Strings.TooManySecureBrowserSessions, Strings.TooManySecureBrowserSessionsMsg,
-                    showNoButton: false,
-                    dialogResultCallbackAction: null);
+                    callback: null);
 
                 _aggregator.GetEvent<SelectedModuleEvent>().Publish(ScreenType.SecureBrowser);
                 CurrentScreen = NavigationScreen.BrowserTabView;

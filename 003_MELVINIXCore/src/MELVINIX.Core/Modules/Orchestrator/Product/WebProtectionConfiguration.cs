@@ -80,7 +80,7 @@ namespace MELVINIX.Core.Modules.Orchestrator
         /// </summary>
         public string GetSourceApplicationCachePath(ProductAccess product)
         {
-            return ApplicationHelper.GetFolderPath(AppFolder.Update);
+            return ApplicationHelper.GetFolderPath(AppFolder.ProductCacheRoot);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace MELVINIX.Core.Modules.Orchestrator
         /// <returns>The installation mode for this product</returns>
         public InstallationMode GetInstallationMode(ProductAccess product)
         {
-            return InstallationMode.Full; // Matches WiX MajorUpgrade configuration, and uses setupjob for configuration. Change this only after testing custom action execution for non-windows user and lower version OS
+            return InstallationMode.Normal; // Matches WiX MajorUpgrade configuration, and uses setupjob for configuration. Change this only after testing custom action execution for non-windows user and lower version OS
         }
 
         /// <summary>
@@ -103,8 +103,8 @@ namespace MELVINIX.Core.Modules.Orchestrator
             try
             {
                 // Get the actual folder paths from ApplicationHelper
-                var applicationInstallFolderPath = ApplicationHelper.GetFolderPath(AppFolder.ApplicationInstall);
-                var applicationCachePath = ApplicationHelper.GetFolderPath(AppFolder.Update);
+                var applicationInstallFolderPath = ApplicationHelper.GetFolderPath(AppFolder.ProductRoot);
+                var applicationCachePath = ApplicationHelper.GetFolderPath(AppFolder.ProductCacheRoot);
 
                 // Remove the subfolder name to get base paths
                 var baseInstallDir = Path.GetDirectoryName(applicationInstallFolderPath.TrimEnd('\\', '/'));
@@ -199,14 +199,14 @@ namespace MELVINIX.Core.Modules.Orchestrator
                 // 2. WebProtection status is "WebProtectionVersionUpgrade" to get the new available version
 
                 // In the case where its status is "WebProtectionVersionRollback", no handling for now.
-                if (product.Status == VersionCheckStatus.Rollback)
+                if (product.Status == VersionCheckStatus.NewerVersionInstalled)
                 {
                     _logger.LogInformation("TP installed version {InstalledVersion} is newer than available version {AvailableVersion} - skipping update", 
                         product.InstalledVersion, product.Version);
                     return ThreatProtectionUpdateInfo.NoUpdate();
                 }
 
-                if (product.Status == VersionCheckStatus.Upgrade)
+                if (product.Status == VersionCheckStatus.Outdated)
                 {
                     _logger.LogInformation("TP update available for MELVINIX v{MelvinixVersion}; InstalledVersion={version}; AvailableVersion={availableVersion}", melvinixVersion, product.InstalledVersion, product.Version);
 
@@ -277,12 +277,12 @@ namespace MELVINIX.Core.Modules.Orchestrator
                 var displayString = $"Installed version: MELVINIX={melvinixItem?.InstalledVersion}; TP={tpItem?.InstalledVersion}; Available Version: ";
                 var traceList = new List<string>();
 
-                if (melvinixItem?.Status == VersionCheckStatus.Upgrade)
+                if (melvinixItem?.Status == VersionCheckStatus.Outdated)
                 {
                     traceList.Add($"MELVINIX={melvinixItem.Version}");
                 }
 
-                if (tpItem?.Status == VersionCheckStatus.Upgrade)
+                if (tpItem?.Status == VersionCheckStatus.Outdated)
                 {
                     traceList.Add($"TP={tpItem.Version}");
                 }

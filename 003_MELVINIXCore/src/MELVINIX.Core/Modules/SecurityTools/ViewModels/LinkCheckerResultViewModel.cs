@@ -1,7 +1,6 @@
 using MELVINIX.Assets;
 using MELVINIX.Common.Bindings;
 using MELVINIX.Common.Enums;
-using MELVINIX.Common.Utils;
 using CyviNor.Common.Utils;
 using CyviNor.Enums;
 using CyviNor.Services;
@@ -74,10 +73,10 @@ namespace MELVINIX.Core.Modules.SecurityTools.ViewModels
 
         public Severity StatusType => Result?.Verdict switch
         {
-            LinkRiskLevel.Safe => Severity.Success,
-            LinkRiskLevel.RiskyToOpen => Severity.Warning,
-            LinkRiskLevel.SecurityRisk => Severity.Critical,
-            _ => Severity.Info,
+            LinkRiskLevel.Safe => Severity.Good,
+            LinkRiskLevel.Suspected => Severity.Warning,
+            LinkRiskLevel.Harmful => Severity.Critical,
+            _ => Severity.None,
         };
 
         public string LinkClassification
@@ -87,13 +86,13 @@ namespace MELVINIX.Core.Modules.SecurityTools.ViewModels
 
         public bool ShowBlurImage
         {
-            get => Get(false);
+            get => Get(defaultValue: false);
             set => Set(value);
         }
 
         public bool Loaded
         {
-            get => Get(false);
+            get => Get(defaultValue: false);
             set => Set(value);
         }
 
@@ -106,7 +105,7 @@ namespace MELVINIX.Core.Modules.SecurityTools.ViewModels
         public DelegateCommand CheckAnotherLinkCommand => _checkAnotherLinkCommand
             ?? (_checkAnotherLinkCommand = new DelegateCommand(() =>
             {
-                _linkCheckerService.Navigate(ScreenType.LinkCheckerView.ToString());
+                _linkCheckerService.Navigate(LinkCheckerService.LinkCheckerView);
             }));
 
         public DelegateCommand SafePreviewCommand => _safePreviewCommand

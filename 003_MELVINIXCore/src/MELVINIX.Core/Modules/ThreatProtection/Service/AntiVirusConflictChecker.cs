@@ -3,7 +3,6 @@ using MELVINIX.Common.Helpers;
 using CyviNor.Dtos;
 using CyviNor.Events;
 using CyviNor.Services;
-using CyviNor.SettingsOptions;
 using Microsoft.Extensions.Logging;
 using Prism.Events;
 using Prism.Services.Dialogs;

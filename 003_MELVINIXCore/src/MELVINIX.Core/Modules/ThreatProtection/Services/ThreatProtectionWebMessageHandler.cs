@@ -9,7 +9,6 @@ using CyviNor.Dtos;
 using CyviNor.Enums;
 using CyviNor.Events;
 using CyviNor.Services;
-using CyviNor.SettingsOptions;
 using CyviNor.Utils;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -77,7 +76,7 @@ public class ThreatProtectionWebMessageHandler : WebMessageHandlerBase
 
     #endregion
 
-    public override ProductAccess ProductAccess => ProductAccess.ThreatProtection;
+    public override ProductAccess ProductAccess => ProductAccess.WebProtection;
 
     #region Private Methods
 

@@ -1,7 +1,6 @@
 using System;
 using MELVINIX.Common.Bindings;
 using MELVINIX.Core.Modules.ThreatProtection.Service;
-using MELVINIX.Core.Modules.ThreatProtection.Utilities;
 using CyviNor.Enums;
 using CyviNor.Events;
 using Microsoft.Extensions.Logging;
@@ -62,7 +61,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         public int SelectedIndex
         {
-            get => Get(0);
+            get => Get(defaultValue: 0);
             set
             {
                 if (Set(value))
@@ -70,9 +69,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             }
         }
 
-        public bool IsDeviceProtectionTabEnabled { get => Get(false); private set => Set(value); }
-        public bool IsQuarantineTabEnabled { get => Get(false); private set => Set(value); }
-        public bool IsAntivirusCheckInProgress { get => Get(false); private set => Set(value); }
+        public bool IsDeviceProtectionTabEnabled { get => Get(defaultValue: false); private set => Set(value); }
+        public bool IsQuarantineTabEnabled { get => Get(defaultValue: false); private set => Set(value); }
+        public bool IsAntivirusCheckInProgress { get => Get(defaultValue: false); private set => Set(value); }
         #endregion
 
         private bool IsTabEnabled(ScreenTab tab)

@@ -1,4 +1,3 @@
-using MELVINIX.Core.Identifiers;
 using CyviNor.Modules.Main.Views;
 using Prism.Ioc;
 using Prism.Modularity;

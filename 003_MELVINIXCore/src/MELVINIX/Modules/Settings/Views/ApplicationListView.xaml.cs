@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using CyviNor.Kernel;
-using CyviNor.Models;
 using CyviNor.ViewModels;
 namespace CyviNor.Modules.Settings.Views
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using CyviNor.Input;
-using CyviNor.Models.MELVINIXResources.Base;
 using CyviNor.ViewModels;
 
 using Serilog;

@@ -19,7 +19,7 @@ using MELVINIX.Telemetry.Interfaces;
 using MELVINIX.ThreatProtection;
 using MELVINIX.ThreatProtection.Activities;
 using MELVINIX.ThreatProtection.Enums;
-using MELVINIX.UILib.Utils;
+using UILib.Utils;
 using CyviNor.Services;
 using Microsoft.Extensions.Logging;
 using Prism.Commands;
@@ -198,7 +198,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 				// Terminal: a trailing running tick must not resurrect the row. No telemetry.
 				RememberTerminatedScan(progress.ScanId);
 
-				var kind = progress.Kind.HasValue ? MapAgentScanKind(progress.Kind.Value) : (ScanType?)null;
+				var kind = (ScanType?)MapAgentScanKind(progress.Kind);
 				var folderPath = kind == ScanType.Folder
 					? _webProtectionService.ResolveScheduledFolderPath(progress.ScanId)
 					: null;
@@ -206,7 +206,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 				return;
 			}
 
-			if (progress.Status == ActivityStatus.Created)
+			if (progress.Status == ActivityStatus.InProgress)
 			{
 				var startedAlready = !string.IsNullOrEmpty(progress.ScanId)
 					&& string.Equals(_startedTelemetryScanId, progress.ScanId, StringComparison.OrdinalIgnoreCase);
@@ -223,7 +223,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 					_startedTelemetryScanId = progress.ScanId;
 				}
 			}
-			var completionPulseOverValidRow = progress.Status == ActivityStatus.Finished
+			var completionPulseOverValidRow = progress.Status == ActivityStatus.Completed
 				&& progress.ScanPercent == 0
 				&& progress.ScannedCount == 0
 				&& _inProgressItem is not null;
@@ -232,7 +232,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 				return; // empty Finished pulse; let the next real event terminate the row
 			}
 
-			if (progress.Status == ActivityStatus.Finished || progress.Status == ActivityStatus.Failed || progress.Status == ActivityStatus.Aborted)
+			if (progress.Status == ActivityStatus.Completed || progress.Status == ActivityStatus.Failed || progress.Status == ActivityStatus.Stopped)
 			{
 				RememberTerminatedScan(progress.ScanId);
 				var completed = TryCompleteInProgressItem(progress, out var completedItem);
@@ -263,9 +263,9 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 					uiKind = pending.Kind;
 					folderPath = pending.FolderPath;
 				}
-				else if (progress.Kind.HasValue)
+				else
 				{
-					uiKind = MapAgentScanKind(progress.Kind.Value);
+					uiKind = MapAgentScanKind(progress.Kind);
 					if (uiKind == ScanType.Folder && progress.Type == ScanTypeEnum.Scheduled)
 					{
 						folderPath = _webProtectionService.ResolveScheduledFolderPath(progress.ScanId);
@@ -319,14 +319,14 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 		if (string.IsNullOrEmpty(scanId)) { return; }
 
 		RememberTerminatedScan(scanId);
-		if (!FinalizeInProgressItem(scanId, 0, 0, ScanHistoryStatus.Aborted, out var completedItem))
+		if (!FinalizeInProgressItem(scanId, 0, 0, ScanHistoryStatus.Stopped, out var completedItem))
 		{
 			return; // no row for this scan, nothing more to do
 		}
 		_activeScanLastScannedCount = 0;
 		_activeScanLastDetectedCount = 0;
 		if (!string.IsNullOrEmpty(scanId)) { _pendingScanKinds.Remove(scanId); }
-		RecordScanCompletedTelemetry(completedItem.InProgressType, agentKind: null, status: ActivityStatus.Aborted,
+		RecordScanCompletedTelemetry(completedItem.InProgressType, agentKind: null, status: ActivityStatus.Stopped,
 			uiKindFallback: completedItem.Kind, scannedCount: completedItem.ScannedCount, blockedCount: completedItem.BlockedCount);
 	}
 
@@ -410,7 +410,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 	private ScanType MapAgentScanKind(ScanKind kind) => kind switch
 	{
 		ScanKind.Full => ScanType.Full,
-		ScanKind.Directory => ScanType.Folder,
+		ScanKind.Custom => ScanType.Folder,
 		_ => ScanType.Quick
 	};
 
@@ -455,8 +455,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 			Strings.Yes,
 			ButtonResult.Yes,
 			ResourceHelper.GetStyle("BusySecondaryButton"),
-			closeOnClick: true,
-			executeFunc: async () =>
+			action: async () =>
 			{
 				var cancelled = await _webProtectionService.StopScanAsync(scanId);
 				if (cancelled)
@@ -543,7 +542,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 		_inProgressItem.EndTimestamp = DateTime.Now;
 		_inProgressItem.Status = terminalStatus;
 		_inProgressItem.HasReport = true;
-		_inProgressItem.IsAgentUnavailableFailure = terminalStatus == ScanHistoryStatus.Failure;
+		_inProgressItem.IsAgentUnavailableFailure = terminalStatus == ScanHistoryStatus.Failed;
 		var finalId = string.IsNullOrEmpty(scanId) ? null : scanId;
 		_inProgressItem.UniqueId = finalId ?? _inProgressItem.UniqueId;
 		_inProgressItem.AgentScanId = finalId ?? _inProgressItem.AgentScanId;
@@ -591,7 +590,7 @@ public class ThreatProtectionDeviceProtectionViewModel : BindableProperty
 			AgentScanId = progress.ScanId,
 			TitleKey = "DeviceScan",
 			Timestamp = progress.Timestamp,
-			EndTimestamp = status == ScanHistoryStatus.InProgress ? null : progress.Timestamp,
+			EndTimestamp = status == ScanHistoryStatus.Running ? null : progress.Timestamp,
 			Status = status,
 			ScanType = DeviceScanType.DeviceScan,
 			Kind = kind.GetValueOrDefault(),

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MELVINIX.Common.Bindings;
-using CyviNor.AppContent.Views;
 using CyviNor.Enums;
 using CyviNor.Events;
 using CyviNor.Services;
@@ -13,7 +12,6 @@ using Prism.Events;
 using Prism.Services.Dialogs;
 using VpnSDK.Enums;
 using VpnSDK.Interfaces;
-using VpnSDK.Utilities;
 using AppResources = MELVINIX.Assets.Strings;
 
 namespace CyviNor.Modules.Settings.ViewModels;
@@ -91,7 +89,7 @@ internal class SplitTunnelingViewModel : BindableProperty
             {
                 // restore BlockLan Settings
                 BlockLANWhenConnected = SettingsManager.Settings.Network.BlockNetworkInterfaces;
-                BlockLANWhenDisconnected = SettingsManager.Settings.Network.KillSwitch == KillSwitchType.BlockLan;
+                BlockLANWhenDisconnected = SettingsManager.Settings.Network.KillSwitch == KillSwitchType.BlockNetworkInterfaces;
             }
 
             Set(value, nameof(IsSplitTunnelingOn));
@@ -103,7 +101,7 @@ internal class SplitTunnelingViewModel : BindableProperty
 
     internal bool BlockLANWhenDisconnected
     {
-        get => SDK.IsElevated & SDK.KillSwitch == KillSwitchType.BlockLan;
+        get => SDK.IsElevated & SDK.KillSwitch == KillSwitchType.BlockNetworkInterfaces;
         set
         {
             if (!SDK.IsElevated)
@@ -112,11 +110,11 @@ internal class SplitTunnelingViewModel : BindableProperty
             }
             if (value)
             {
-                SDK.KillSwitch = KillSwitchType.BlockLan;
+                SDK.KillSwitch = KillSwitchType.BlockNetworkInterfaces;
             }
             else
             {
-                SDK.KillSwitch = SDK.KillSwitch != KillSwitchType.Disabled ? KillSwitchType.Enabled : KillSwitchType.Disabled;
+                SDK.KillSwitch = SDK.KillSwitch != KillSwitchType.Off ? KillSwitchType.Strict : KillSwitchType.Off;
             }
         }
     }

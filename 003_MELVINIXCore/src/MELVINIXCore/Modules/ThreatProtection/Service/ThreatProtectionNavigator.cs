@@ -2,7 +2,7 @@ using MELVINIX.Common.Bindings;
 using MELVINIX.Common.Enums;
 using MELVINIX.Core.Modules.ThreatProtection.ViewModels;
 using MELVINIX.ThreatProtection.Enums;
-using UILib.Utils.Guard;
+using static UILib.Utils.Guard;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.Service
 {

@@ -3,13 +3,8 @@ using System.Windows.Controls;
 
 using Serilog;
 
-using MELVINIX.Common.Windows;
 
-using MELVINIX.Core.Views.Extensions;
 
-using CyviNor.External;
-using CyviNor.Internal.Extensions;
-using CyviNor.Kernel;
 using CyviNor.ViewModels;
 
 using VpnSDK;

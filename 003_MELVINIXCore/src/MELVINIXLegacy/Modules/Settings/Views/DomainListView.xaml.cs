@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using MELVINIX.Core.Views.Extensions;
 
 namespace CyviNor.Modules.Settings.Views
 {

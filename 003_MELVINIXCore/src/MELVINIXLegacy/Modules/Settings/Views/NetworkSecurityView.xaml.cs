@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using CyviNor.External;
-using CyviNor.Models.MELVINIXResources.Other;
 
 namespace CyviNor.Modules.Settings.Views
 {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using CyviNor.External;
 using CyviNor.ViewModels;
 
 using VpnSDK;

@@ -94,14 +94,14 @@ namespace CyviNor.Modules.Info.ViewModels
 
             _appUpdateService.StateChanged += (prevState, currentState) =>
             {
-                CanCheckUpdate = currentState == AppUpdateState.Idle;
+                CanCheckUpdate = currentState == AppUpdateState.NotStarted;
 
                 if (currentState == AppUpdateState.UpdateAvailable)
                 {
                     ShowUpdateInfo = true;
                 }
 
-                if (currentState == AppUpdateState.UpdateNotAvailable)
+                if (currentState == AppUpdateState.NoUpdateAvailable)
                 {
                     ShowUpdateInfo = false;
                 }
@@ -141,7 +141,7 @@ namespace CyviNor.Modules.Info.ViewModels
                     AlphaOptIn = false;
                 if (_onBetaOptIn != value)
                 {
-                    _appUpdateService.UpdateChannel = value ? UpdateChannel.Prerelease : UpdateChannel.Release;
+                    _appUpdateService.UpdateChannel = value ? UpdateChannel.Beta : UpdateChannel.Stable;
                     SetProperty(ref _onBetaOptIn, value);
                     SettingsManager.Settings.BetaOptIn = value;
                     SettingsManager.Save();
@@ -189,7 +189,7 @@ namespace CyviNor.Modules.Info.ViewModels
                     BetaOptIn = false;
                 if (_onAlphaOptIn != value)
                 {
-                    _appUpdateService.UpdateChannel = value ? UpdateChannel.Alpha : UpdateChannel.Release;
+                    _appUpdateService.UpdateChannel = value ? UpdateChannel.Alpha : UpdateChannel.Stable;
                     SetProperty(ref _onAlphaOptIn, value);
                     SettingsManager.Settings.AlphaOptIn = value;
                     SettingsManager.Save();
@@ -207,7 +207,7 @@ namespace CyviNor.Modules.Info.ViewModels
 
                 if (_internalBetaOptIn != value)
                 {
-                    _appUpdateService.UpdateChannel = value ? UpdateChannel.InternalBeta : UpdateChannel.Release;
+                    _appUpdateService.UpdateChannel = value ? UpdateChannel.InternalBeta : UpdateChannel.Stable;
                     SetProperty(ref _internalBetaOptIn, value);
                     SettingsManager.Settings.InternalBetaOptIn = value;
                     SettingsManager.Save();

@@ -13,6 +13,14 @@ namespace MELVINIX.ThreatProtection.Activities
         public ActivityEvent ActivityEvent { get; protected set; }
         public DateTime Timestamp { get; set; }
 
+        /// <summary>
+        /// The local time of an agent timestamp (Unix seconds).
+        /// </summary>
+        public static DateTime ToLocalDateTime(long unixSeconds)
+        {
+            return ActivityData.FromUnixSeconds(unixSeconds);
+        }
+
         public abstract bool CanHandle(ActivityEvent activity);
 
         public void Handle(IEventNotifier eventNotifier, ActivityEvent activity)

@@ -17,5 +17,7 @@ namespace MELVINIX.ThreatProtection.Enums
         AgentUnknownFailure = (int)AgentErrorCodes.AgentUnknownFailure,
         AgentMaxRestartsReached = (int)AgentErrorCodes.AgentMaxRestartsReached,
         AgentNoFeaturesEnabled = (int)AgentErrorCodes.AgentNoFeaturesEnabled,
+        LicenseValidationFailed = 101,
+        AgentServiceNotRunning = 102,
     }
 }

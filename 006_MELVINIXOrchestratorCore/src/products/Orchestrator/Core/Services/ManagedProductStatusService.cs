@@ -229,7 +229,10 @@ public class ManagedProductStatusService : IManagedProductStatusService, IDispos
             // Update status based on completion event
             if (e.Success)
             {
-                status.Status = InstallationStatusType.Installed;
+                // the action comes from the operation's progress events: a finished uninstall leaves the product not installed
+                status.Status = status.CurrentAction == RequestAction.Uninstall
+                    ? InstallationStatusType.NotInstalled
+                    : InstallationStatusType.Installed;
                 status.ProgressPercentage = 100;
                 status.CurrentPhase = OperationPhase.Completed;
             }

@@ -1,5 +1,7 @@
 using System.Windows.Controls;
 using CyviNor.Services.Dialogs;
+using MELVINIX.Assets;
+using MELVINIX.Core.ViewModels;
 
 namespace MELVINIX.Core.Views
 {
@@ -11,6 +13,13 @@ namespace MELVINIX.Core.Views
         public RestartConfirmation()
         {
             InitializeComponent();
+
+            CancelButton.Content = Strings.Cancel;
+            CancelButton.IsCancel = true;
+            CancelButton.SetBinding(Button.CommandProperty, nameof(RestartConfirmationViewModel.CancelCommand));
+            RestartButton.Content = Strings.RestartNow;
+            RestartButton.IsDefault = true;
+            RestartButton.SetBinding(Button.CommandProperty, nameof(RestartConfirmationViewModel.RestartCommand));
         }
     }
 }

@@ -1,17 +1,14 @@
 using System.Windows.Forms;
 using MELVINIX.Assets;
-using MELVINIX.Common.Contracts;
 using MELVINIX.Common.Enums;
 using MELVINIX.Common.Helpers;
 using MELVINIX.Core.Extensions;
 using MELVINIX.Core.Model;
 using MELVINIX.Core.Modules.ThreatProtection.Models;
-using MELVINIX.Logging.Extensions;
 using MELVINIX.ThreatProtection;
 using MELVINIX.ThreatProtection.Activities;
 using MELVINIX.ThreatProtection.Enums;
 using MELVINIX.ThreatProtection.Model;
-using MELVINIX.ThreatProtection.Update.Models;
 using CyviNor.Controls;
 using CyviNor.Enums;
 using CyviNor.Helpers;
@@ -28,6 +25,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Tpservices;
 using UILib.Utils;
+using ScanType = MELVINIX.ThreatProtection.Enums.ScanType;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.Service
 {
@@ -141,7 +139,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
             }
 
             // When real-time protection was entirely off, the agent service stopping is expected.
-            if (exitCode == InstallerExitCode.AgentServiceUnexpectedTerminationErrorCode
+            if (exitCode == InstallerExitCode.ServiceStopped
                 && _settingsManager.Settings.ThreatProtection.WasAllRealTimeProtectionOff)
             {
                 _logger?.LogInformation("Suppressing the service-stopped notification: all real-time protection was off.");
@@ -170,7 +168,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
 
         public void ShowNotificationForExitCode(AgentServiceErrorCodes agentCode)
         {
-            if (agentCode == AgentServiceErrorCodes.None)
+            if (agentCode == AgentServiceErrorCodes.AgentNone)
             {
                 _logger?.LogDebug("AgentErrorCodes is none, no error notification needed");
                 return;
@@ -201,7 +199,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
         // a dialog once when the failure lasts longer than the escalation threshold.
         private void OnDefinitionStatusReceived(DefinitionStatus definitionStatus)
         {
-            if (definitionStatus.Status == ThreatDefUpdateStatus.Idle || definitionStatus.Status == ThreatDefUpdateStatus.Started)
+            if (definitionStatus.Status == ThreatDefUpdateStatus.UpdateIdle || definitionStatus.Status == ThreatDefUpdateStatus.UpdateRunning)
                 return;
 
             if (!definitionStatus.IsDefUpdateFeatureActive)
@@ -239,9 +237,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
                     _dialogService.ShowDialog(
                         Strings.ThreatInformationLongOutOfSyncTitle,
                         Strings.ThreatInformationLongOutOfSyncMessage,
-                        showCloseButton: false,
-                        actions: dialogActions,
-                        onDialogClosed: (action) =>
+                        canBeIgnored: false,
+                        buttons: dialogActions,
+                        callback: (action) =>
                         {
                             if (action.Result == ButtonResult.OK)
                             {
@@ -307,7 +305,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
             _ = ShowDetectionNotificationAsync(
                 Strings.ActiveProtection,
                 Strings.CyviNorAntivirusBlockedAThreat,
-                ThreatAction.DetectionActive,
+                ThreatAction.BlockFile,
                 detection.ToDeviceScanItem());
         }
 
@@ -333,7 +331,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
             _ = ShowDetectionNotificationAsync(
                 Strings.AntiRansomware,
                 Strings.CyviNorAntivirusBlockedAThreat,
-                ThreatAction.RansomwareBlocked,
+                ThreatAction.BlockFile,
                 ransomware is not null ? ransomware.ToDeviceScanItem(_logger) : null);
         }
 
@@ -342,7 +340,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
             _ = ShowDetectionNotificationAsync(
                 Strings.AntiExploit,
                 Strings.CyviNorAntivirusBlockedAThreat,
-                ThreatAction.RansomwareBlocked,
+                ThreatAction.BlockFile,
                 exploit is not null ? exploit.ToDeviceScanItem() : null);
         }
 
@@ -351,7 +349,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
             _ = ShowDetectionNotificationAsync(
                 Strings.AdvancedActiveProtection,
                 Strings.CyviNorAntivirusBlockedAThreat,
-                ThreatAction.RansomwareBlocked,
+                ThreatAction.BlockFile,
                 atcDetection is not null ? atcDetection.ToDeviceScanItem() : null);
         }
 
@@ -362,17 +360,16 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
 
             switch (progress.Status)
             {
-                case ScanStatus.Started:
+                case ScanStatus.InProgress:
                     if (!string.IsNullOrEmpty(progress.ScanId))
-                        _scanStartTimes[progress.ScanId] = progress.Timestamp;
+                        _scanStartTimes.TryAdd(progress.ScanId, progress.Timestamp);
                     DiscardPendingFailedScanNotification("a new scan started");
                     return;
                 case ScanStatus.Stopped:
-                case ScanStatus.Paused:
-                case ScanStatus.AgentRestarted:
+                case ScanStatus.Skipped:
                     return;
                 case ScanStatus.Completed:
-                case ScanStatus.CompletedWithFailure:
+                case ScanStatus.Failed:
                     break;
                 default:
                     return;
@@ -381,7 +378,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
             // Device scan user-facing notifications: a completed scan is shown as
             // information, a scan that ended in error as a held failure notification.
             // Events without a prior Started are still rendered, without a start time.
-            var completedWithFailure = progress.Status == ScanStatus.CompletedWithFailure;
+            var completedWithFailure = progress.Status == ScanStatus.Failed;
 
             // Suppress the routine all-clear when the user opted out; failures and
             // scans that found detections are always surfaced regardless of the setting.
@@ -530,7 +527,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
 
             switch (agentStatus)
             {
-                case AgentServiceStatus.Unavailable:
+                case AgentServiceStatus.NotRunning:
                 case AgentServiceStatus.Running:
                     break;
                 default:
@@ -600,15 +597,15 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
         {
             return exitCode switch
             {
-                InstallerExitCode.AgentServiceUnexpectedTerminationErrorCode =>
+                InstallerExitCode.ServiceStopped =>
                     Strings.ServiceStoppedUnexpectedly,
-                InstallerExitCode.ThreatProtectionDownloadIsBlocked =>
+                InstallerExitCode.BlockedByDownloadPolicy =>
                     Strings.ThreatProtectionDownloadBlockedNotification,
-                InstallerExitCode.ActionRequired_ReinstallAgent =>
+                InstallerExitCode.InitializationError =>
                     Strings.ErrorInitializingThreatProtection,
-                InstallerExitCode.ActionRequired_RestartDevice =>
+                InstallerExitCode.RebootRequiredServiceMarkedForDeletion =>
                     Strings.RestartForThreatProtectionPro,
-                _ when action == RequestAction.Installation =>
+                _ when action == RequestAction.Install =>
                     Strings.ThreatProtectionNotInstalled,
                 _ => null
             };
@@ -679,14 +676,13 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
         {
             return exitCode switch
             {
-                AgentServiceErrorCodes.AgentProtectionServiceOutdated or
-                AgentServiceErrorCodes.AgentProtectionServiceUpdateFailedWithReinstall or
-                AgentServiceErrorCodes.AgentProtectionServiceUpdateFailed =>
+                AgentServiceErrorCodes.AgentUpdateFailure or
+                AgentServiceErrorCodes.AgentDefinitionFailure =>
                     Strings.ProblemUpdatingThreatInformation,
-                AgentServiceErrorCodes.GetProtectedAgentFailed or
-                AgentServiceErrorCodes.AbortProtectedUpdateFailed =>
+                AgentServiceErrorCodes.AgentSdkFailure or
+                AgentServiceErrorCodes.AgentUnknownFailure =>
                     Strings.ErrorWithThreatProtectionPro,
-                AgentServiceErrorCodes.PathNotTrusted =>
+                AgentServiceErrorCodes.AgentServiceNotRunning =>
                     Strings.ReinstallThreatProtectionNotification,
                 _ => Strings.ProblemUpdatingThreatInformation
             };

@@ -118,8 +118,8 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
     {
         UpdateCheckOutcome? outcome = currentState switch
         {
-            AppUpdateState.UpVersionStillCurrent => UpdateCheckOutcome.NoUpdate,
-            AppUpdateState.UpdateSnoozed => UpdateCheckOutcome.UserDismissed,
+            AppUpdateState.NoUpdateAvailable => UpdateCheckOutcome.NoUpdate,
+            AppUpdateState.UpdatedSnoozed => UpdateCheckOutcome.UserDismissed,
             AppUpdateState.CheckError => UpdateCheckOutcome.CheckFailed,
             AppUpdateState.CheckCancelled => UpdateCheckOutcome.CheckFailed,
             _ => null
@@ -224,11 +224,11 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
 
     private async Task ShowValidationFailed(ValidationError error)
     {
-        if (error == ValidationError.OSVersionNotSupported)
+        if (error == ValidationError.UnsupportedOperatingSystem)
         {
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                _dialogService.ShowMessageBox(Strings.OSNotSupported, Strings.RequireNewWindowsVersion, onException: null);
+                _dialogService.ShowMessageBox(Strings.OSNotSupported, Strings.RequireNewWindowsVersion, callback: null);
             });
         }
     }
@@ -238,7 +238,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
         var tcs = new TaskCompletionSource<bool>();
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
-            _dialogService.ShowDialog("RestartConfirmation", (dr) =>
+            _dialogService.ShowDialog("RestartConfirmation", new DialogParameters(), (dr) =>
             {
                 tcs.SetResult(dr.Result == ButtonResult.OK);
             });
@@ -254,14 +254,14 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
             { AppUpdateState.CheckStarted, HandleCheckStartedState },
             { AppUpdateState.ReadyToInstall, HandleReadyToInstallState },
             { AppUpdateState.CheckError, HandleCheckErrorState },
-            { AppUpdateState.UpVersionAvailable, HandleUpdateAvailableState },
-            { AppUpdateState.UpVersionStillCurrent, HandleNoUpdateAvailableState },
+            { AppUpdateState.UpdateAvailable, HandleUpdateAvailableState },
+            { AppUpdateState.NoUpdateAvailable, HandleNoUpdateAvailableState },
             { AppUpdateState.DownloadFinished, HandleDownloadFinishedState },
             { AppUpdateState.DownloadStarted, HandleDownloadStartedState },
             { AppUpdateState.ValidationFailed, HandleValidationFailedState },
             { AppUpdateState.CheckCancelled, HandleCheckCancelledState },
             { AppUpdateState.CheckFinished, HandleCheckFinishedState },
-            { AppUpdateState.UpdateSnoozed, HandleUpdatedSnoozedState },
+            { AppUpdateState.UpdatedSnoozed, HandleUpdatedSnoozedState },
             { AppUpdateState.UpdateConfirmed, HandleUpdateConfirmedState },
             { AppUpdateState.ValidateUpdate, HandleValidateUpdateState },
             { AppUpdateState.ValidationSucceeded, HandleValidationSucceededState },
@@ -294,7 +294,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
         // Distinct names for product with update available show check
         var productNames = updates
             .SelectMany(u => u.LatestUpdate.ProductSuitInfo.Products)
-            .Where(product => product.Status == VersionCheckStatus.NotEqual)
+            .Where(product => product.Status == VersionCheckStatus.Outdated)
             .Select(p => p.Name)
             .Distinct()
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -310,7 +310,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
             // is not left wondering whether clicking Check for Updates did anything,
             // while still avoiding the actionable UpdaterWindow.
             await ShowVersionUptoDateMessage();
-            return new StateActionResult(true, AppUpdateState.None, null);
+            return new StateActionResult(true, AppUpdateState.NotStarted, null);
         }
 
         var filteredUpdates = updates.Select(item => item.LatestUpdate).ToArray();
@@ -318,10 +318,10 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
         foreach (var item in filteredUpdates)
         {
             // A product requires an update, so set the flag accordingly
-            _appUpdateService.SetAppStatus(item.AppName, isUpdateAvailable: true);
+            _appUpdateService.SetAppStatus(item.AppName, updateAvailable: true);
         }
 
-        AppUpdateState nextState = AppUpdateState.None;
+        AppUpdateState nextState = AppUpdateState.NotStarted;
 
         // handling when update available state is handled by ReadyToInstall state
         // so do not show available update in those cases
@@ -331,8 +331,8 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
             nextState = result.Result switch
             {
                 ButtonResult.OK => AppUpdateState.UpdateConfirmed,
-                ButtonResult.Ignore => AppUpdateState.UpdateSnoozed,
-                _ => AppUpdateState.None
+                ButtonResult.Ignore => AppUpdateState.UpdatedSnoozed,
+                _ => AppUpdateState.NotStarted
             };
         }
 
@@ -398,7 +398,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
 
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
-            _dialogService.ShowMessageBox(Strings.UpdaterWindowTitle, Strings.ShowCannotDownloadAppcastText, onException: null);
+            _dialogService.ShowMessageBox(Strings.UpdaterWindowTitle, Strings.ShowCannotDownloadAppcastText, callback: null);
         });
 
         return StateActionResult.Reset;
@@ -415,7 +415,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
             if (canRunDownloadedFile)
             {
                 _shellViewContext.ShowProgress(Strings.LaunchingInstaller);
-                return new StateActionResult(true, AppUpdateState.DownloadSucceeded, result);
+                return new StateActionResult(true, AppUpdateState.InstallerRunConfirmed, result);
             }
 
             return new StateActionResult(true, AppUpdateState.InstallerRunCancelled, result);
@@ -505,11 +505,11 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
 
     private Task<StateActionResult> HandleCheckFinishedState(object? args)
     {
-        AppUpdateState state = AppUpdateState.UpVersionStillCurrent;
+        AppUpdateState state = AppUpdateState.NoUpdateAvailable;
         if (args is AppUpdateContext[] updates && updates.Length > 0)
         {
             // There were updates
-            state = AppUpdateState.UpVersionAvailable;
+            state = AppUpdateState.UpdateAvailable;
         }
         var retVal = new StateActionResult(true, state, args);
         return Task.FromResult(retVal);
@@ -684,7 +684,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
     {
         try
         {
-            var registryKey = $@"{ApplicationHelper.CompleteManagedProductsRegistryPath}\{ProductAccess.TP}";
+            var registryKey = $@"{ApplicationHelper.CompleteManagedProductsRegistryPath}\{ProductAccess.WebProtection}";
             var status = await _managedProductRegistry.GetInstallationStatusAsync(registryKey);
             return status?.IsPendingUpdate ?? false;
         }
@@ -732,7 +732,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
         {
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                _dialogService.ShowMessageBox(Strings.UpdaterWindowTitle, Strings.ShowVersionIsUpToDateText, onException: null);
+                _dialogService.ShowMessageBox(Strings.UpdaterWindowTitle, Strings.ShowVersionIsUpToDateText, callback: null);
             });
         }
     }

@@ -22,10 +22,10 @@ public sealed class AgentErrorProvider : ErrorProvider
     private static readonly ImmutableDictionary<AgentServiceErrorCodes, (string title, string description)> _agentMessages =
         new Dictionary<AgentServiceErrorCodes, (string title, string description)>
         {
-            {AgentServiceErrorCodes.ServiceNotAvailable, (nameof(Strings.ThereWasAnError), nameof(Strings.PleaseCheckInternetConnection))},
-            {AgentServiceErrorCodes.NotEnoughSpace, (nameof(Strings.NotEnoughSpaceThreatInformation), nameof(Strings.NotEnoughSpaceErrorAction))},
-            {AgentServiceErrorCodes.ServiceFailed, (nameof(Strings.ErrorDownloadThreatInformation), nameof(Strings.ErrorDownloadingThreatProtectionAction))},
-            {AgentServiceErrorCodes.ServiceCorrupted, (nameof(Strings.ErrorDownloadThreatInformation), nameof(Strings.PleaseContactSupport))},
+            {AgentServiceErrorCodes.AgentConnectionFailure, (nameof(Strings.ThereWasAnError), nameof(Strings.PleaseCheckInternetConnection))},
+            {AgentServiceErrorCodes.AgentFileSystemFailure, (nameof(Strings.NotEnoughSpaceThreatInformation), nameof(Strings.NotEnoughSpaceErrorAction))},
+            {AgentServiceErrorCodes.AgentDefinitionFailure, (nameof(Strings.ErrorDownloadThreatInformation), nameof(Strings.ErrorDownloadingThreatProtectionAction))},
+            {AgentServiceErrorCodes.AgentSdkFailure, (nameof(Strings.ErrorDownloadThreatInformation), nameof(Strings.PleaseContactSupport))},
             {AgentServiceErrorCodes.LicenseValidationFailed, (nameof(Strings.ProblemStartingAntivirus), nameof(Strings.TryAgainOrContanctSupport))},
             {AgentServiceErrorCodes.AgentServiceNotRunning, (nameof(Strings.ThreatProtectionUninstalled), nameof(Strings.ReinstallThreatProtection))}
         }.ToImmutableDictionary();
@@ -109,15 +109,15 @@ public sealed class AgentErrorProvider : ErrorProvider
     {
         return code switch
         {
-            AgentServiceErrorCodes.ServiceNotAvailable or
-            AgentServiceErrorCodes.NotEnoughSpace or
-            AgentServiceErrorCodes.ServiceFailed => [CreateTryAgainAction()],
-            AgentServiceErrorCodes.ServiceCorrupted => [CreateAction(nameof(Strings.ContactSupport), DefaultButtonStyleKey, _errorActionHandler.ContactSupport)],
+            AgentServiceErrorCodes.AgentConnectionFailure or
+            AgentServiceErrorCodes.AgentFileSystemFailure or
+            AgentServiceErrorCodes.AgentDefinitionFailure => [CreateTryAgainAction()],
+            AgentServiceErrorCodes.AgentSdkFailure => [CreateAction(nameof(Strings.ContactSupport), DefaultButtonStyleKey, _errorActionHandler.ContactSupport)],
             AgentServiceErrorCodes.LicenseValidationFailed => [CreateRetryLicenseAction()],
             AgentServiceErrorCodes.AgentServiceNotRunning => [CreateAsyncAction(
                 nameof(Strings.InstallThreatProtection),
                 BusyPrimaryCenterButtonKey,
-                token => _managedProductService.InstallProductAsync(ProductAccess.AntiVirus, token))],
+                token => _managedProductService.InstallProductAsync(ProductAccess.WebProtection, token))],
             _ => [CreateTryAgainAction()]
         };
     }

@@ -56,7 +56,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ErrorProvider
 
                     _logger.LogInformation($"On service {Strings.ThreatProtectionServiceName} start we get result {serviceStartedResult}");
                     await Task.Delay(ServiceStartupWaitMs);
-                    return serviceStartedResult == ServiceStatus.Running || serviceStartedResult == ServiceStatus.StartedNow;
+                    return serviceStartedResult == ServiceStatus.AlreadyRunning || serviceStartedResult == ServiceStatus.Started;
                 });
 
                 if (!result)

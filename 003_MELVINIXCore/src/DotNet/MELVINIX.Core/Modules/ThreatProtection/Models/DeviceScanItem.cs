@@ -8,7 +8,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Models;
 
 public class DeviceScanItem : BindableProperty
 {
-    public ThreatAction Action { get; set; } = ThreatAction.Unknown;
+    public ThreatAction Action { get; set; } = ThreatAction.Detect;
     public IReadOnlyList<DeviceScanReportItem> BlockedItems { get; set; } = Array.Empty<DeviceScanReportItem>();
     public IReadOnlyList<string> FilesImpacted { get; set; } = Array.Empty<string>();
     public DeviceScanItem()
@@ -99,14 +99,11 @@ public class DeviceScanItem : BindableProperty
     public string? BackupGroupId { get; set; }
 
     /// <summary>Indicates the item represents a manual/scheduled full or quick scan.</summary>
-    public bool IsDetailReport => ScanType is DeviceScanType.Quick
-        or DeviceScanType.Full
-        or DeviceScanType.Manual
-        or DeviceScanType.Scheduled;
+    public bool IsDetailReport => ScanType is DeviceScanType.DeviceScan;
 
     public ScanHistoryStatus Status
     {
-        get => Get<ScanHistoryStatus>(nameof(Status), ScanHistoryStatus.InProgress);
+        get => Get<ScanHistoryStatus>(nameof(Status), ScanHistoryStatus.Running);
         set { if (Set(value)) RaisePropertyChanged(nameof(StatusTextKey)); }
     }
 
@@ -115,9 +112,9 @@ public class DeviceScanItem : BindableProperty
     /// <summary>Localization key for the status label rendered on the full-scan card.</summary>
     public string StatusTextKey => Status switch
     {
-        ScanHistoryStatus.InProgress => nameof(Strings.Running),
+        ScanHistoryStatus.Running => nameof(Strings.Running),
         ScanHistoryStatus.Completed => "Completed",
-        ScanHistoryStatus.Cancelled => "Cancelled",
+        ScanHistoryStatus.Stopped => "Cancelled",
         ScanHistoryStatus.Failed => "Failed",
         ScanHistoryStatus.Skipped => "Skipped",
         _ => "Unknown",

@@ -1,4 +1,5 @@
 using System;
+using MELVINIX.Assets;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.Models;
 

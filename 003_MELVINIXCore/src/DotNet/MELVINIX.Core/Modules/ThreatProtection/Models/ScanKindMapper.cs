@@ -13,10 +13,10 @@ public static class ScanKindMapper
     /// </summary>
     public static TpScanType MapClientScanTypeToAgentScanType(ScanType type) => type switch
     {
-        ScanType.Quick => TpScanType.ScanTypeQuick,
-        ScanType.Full => TpScanType.ScanTypeFull,
-        ScanType.Folder => TpScanType.ScanTypeCustomScan,
-        _ => TpScanType.ScanTypeQuick,
+        ScanType.Quick => TpScanType.Quick,
+        ScanType.Full => TpScanType.Full,
+        ScanType.Folder => TpScanType.Custom,
+        _ => TpScanType.Quick,
     };
 
     /// <summary>
@@ -26,7 +26,7 @@ public static class ScanKindMapper
     {
         ScanType.Quick => TpScanKind.Quick,
         ScanType.Full => TpScanKind.Full,
-        ScanType.Folder => TpScanKind.Folder,
+        ScanType.Folder => TpScanKind.Custom,
         _ => TpScanKind.Quick,
     };
 }

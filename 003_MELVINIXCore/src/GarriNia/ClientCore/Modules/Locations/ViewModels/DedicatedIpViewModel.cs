@@ -232,7 +232,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 
         private void OnDedicatedIpServerLocationsRefreshStatus(object sender, RefreshLocationListStatus status)
         {
-            if (status == RefreshLocationListStatus.Success)
+            if (status == RefreshLocationListStatus.RefreshCompleted)
             {
                 PopulateList();
             }
@@ -240,7 +240,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 
         private void OnAuthenticationStatusChanged(object sender, AuthenticationStatus status)
         {
-            if (status == AuthenticationStatus.Success)
+            if (status == AuthenticationStatus.Authenticated)
             {
                 EnsureInitialLoad();
             }

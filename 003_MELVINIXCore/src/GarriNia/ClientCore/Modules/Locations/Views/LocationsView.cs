@@ -77,7 +77,7 @@ namespace CyviNor.Modules.Locations.Views
 
         private void SortToDefaultDirection(DataGrid grid, ListSortDirection sortDirection)
         {
-            if (grid.Columns.Count <= 1) return;
+            if (grid.Columns.Count <= 2) return;
             var sortCol = grid.Columns[2];
             if (sortCol == null) return;
             sortCol.SortDirection = sortDirection;

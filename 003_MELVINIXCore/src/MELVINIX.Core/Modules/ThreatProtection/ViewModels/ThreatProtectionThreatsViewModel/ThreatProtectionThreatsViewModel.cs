@@ -19,13 +19,11 @@ using UILib.Utils;
 using CyviNor.Enums;
 using CyviNor.Services;
 using CyviNor.Utils;
-using Tpservices = CyviNor.Services;
 using MELVINIX.Services.Dialogs.Dtos;
-using MELVINIX.Core.Utils;
-using MELVINIX.Core.Modules.ThreatProtection.Views.ThreatProtectionListEntryView;
 using CyviNor.Helpers;
 using MELVINIX.Telemetry.Interfaces;
 using MELVINIX.Telemetry.Enums;
+using Tpservices;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 {
@@ -100,7 +98,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         public ThreatFilter CurrentFilter
         {
-            get => Get(ThreatFilter.None);
+            get => Get(defaultValue: ThreatFilter.None);
             set
             {
                 if (Set(value))
@@ -277,7 +275,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             _aggregator.GetEvent<PubSubEvent<(ThreatProtectionSettingsType currentProtections, OperationPhase phase)>>().
                         Subscribe((eventData) =>
                         {
-                            if (eventData.phase == OperationPhase.Post)
+                            if (eventData.phase == OperationPhase.Completed)
                             {
                                 OnSettingsUpdated(eventData.currentProtections);
                             }
@@ -356,7 +354,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     (
                         Strings.MarkAsSafeFileDescription,
                         Strings.MarkAsSafeFileNote,
-                        ObjectKind.Hash,
+                        ObjectKind.FileSha256,
                         ExclusionHelper.ToHashExclusionFormat(file),
                         file.Source
                     ),
@@ -364,7 +362,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     (
                         Strings.MarkAsSafeWebUrlDescription,
                         string.Empty,
-                        ObjectKind.FullUrl,
+                        ObjectKind.Url,
                         DomainUtility.TrimProtocolFromUrl(web.Source),
                         null
                     ),
@@ -372,7 +370,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     (
                         Strings.MarkAsSafeWebUrlDescription,
                         string.Empty,
-                        ObjectKind.FullUrl,
+                        ObjectKind.Url,
                         DomainUtility.TrimProtocolFromUrl(download.Source),
                         null
                     ),
@@ -380,7 +378,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     (
                         Strings.MarkAsSafeWebUrlDescription,
                         string.Empty,
-                        ObjectKind.Domain,
+                        ObjectKind.Web,
                         DomainUtility.TrimProtocolFromUrl(ad.Source),
                         null
                     ),
@@ -388,7 +386,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     (
                         Strings.MarkAsSafeFileDescription,
                         Strings.MarkAsSafeFileNote,
-                        ObjectKind.Hash,
+                        ObjectKind.FileSha256,
                         ExclusionHelper.ToHashExclusionFormat(file),
                         file.Source
                     ),
@@ -409,7 +407,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                         ButtonResult.OK,
                         ResourceHelper.GetStyle("BusySecondaryButton"),
                         isDefault: true,
-                        clickEvent: async () =>
+                        action: async () =>
                         {
                             var success = string.IsNullOrEmpty(threat.ReportId)
                                 ? await _webProtectionService.AddToAllowList(data.Item3, data.Item4)
@@ -430,8 +428,8 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
                 _dialogService.ShowExtendedDialog(
                     title: data.Item1,
-                    description: data.Item2,
-                    content: data.Item5 ?? data.Item4,
+                    message: data.Item2,
+                    description: data.Item5 ?? data.Item4,
                     actions: actions,
                     callback: async (action) =>
                     {
@@ -439,7 +437,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                         {
                             if (threat is FileQuarantine file)
                             {
-                                await _webProtectionService.RestoreQuarantineFile(file, markAsSafe: true, restoreToSource: true);
+                                await _webProtectionService.RestoreQuarantineFile(file, overwriteIfExists: true, deleteAfterRestore: true);
                             }
                         }
                     }
@@ -469,7 +467,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                         ButtonResult.OK,
                         ResourceHelper.GetStyle("BusySecondaryButton"),
                         isDefault: true,
-                        clickEvent: async () =>
+                        action: async () =>
                         {
                             var success = await _webProtectionService.ClearThreats(CurrentFilter.ConvertToObjectKind());
                             if (success)
@@ -489,8 +487,8 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
                 _dialogService.ShowExtendedDialog(
                     title: Strings.ConfirmClearThreatsTitle,
-                    description: Strings.ConfirmClearThreatsDescription,
-                    content: string.Empty,
+                    message: Strings.ConfirmClearThreatsDescription,
+                    description: string.Empty,
                     actions: actions
                 );
             }

@@ -17,16 +17,13 @@ using MELVINIX.Core.Modules.ThreatProtection.Models;
 using CyviNor.Helpers;
 using MELVINIX.Services.Dialogs;
 using MELVINIX.Services.Dialogs.Dtos;
-using MELVINIX.Settings;
 using System.Globalization;
 using MELVINIX.ThreatProtection;
 using MELVINIX.ThreatProtection.Enums;
 using MELVINIX.ThreatProtection.Interfaces;
 using MELVINIX.ThreatProtection.Model;
 using MELVINIX.ThreatProtection.Results;
-using MELVINIX.ThreatProtection.ViewModels;
 using System.Threading.Tasks;
-using Tpservices = MELVINIX.ThreatProtection.Services;
 using CyviNor.ViewModels;
 using UILib.Converters;
 using UILib.Utils;
@@ -35,8 +32,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Data;
-using UILib.Tools;
-using UILib.Utils.Extensions;
 using CyviNor.Services;
 using Guard = UILib.Utils.Guard;
 
@@ -117,73 +112,73 @@ public class DeviceScanReportViewModel : BindableProperty, IDialogAware
 
     public bool ReturnFocusToCloseButton
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool IsDetailReport
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool IsActiveProtectionReport
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool IsAntiRansomwareReport
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool CanRestoreFiles
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool IsLabeledDetailReport
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool HasNoBlockedItems
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool HasSearchResults
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool HasSearchQuery
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool IsLoading
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public bool HasLoadError
     {
-        get => Get(false);
+        get => Get(defaultValue: false);
         private set => Set(value);
     }
 
     public double EstimatedListHeight
     {
-        get => Get(0.0);
+        get => Get(defaultValue: 0.0);
         private set => Set(value);
     }
 
@@ -235,24 +230,23 @@ public class DeviceScanReportViewModel : BindableProperty, IDialogAware
             var actions = new List<DialogActionEx>
             {
                 DialogActionHelper.CreateActionButton(
-                    label: Strings.Cancel,
-                    result: ButtonResult.Cancel,
+                    buttonText: Strings.Cancel,
+                    value: ButtonResult.Cancel,
                     style: ResourceHelper.CancelButton,
                     isDefault: true),
 
                 DialogActionHelper.CreateActionButton(
-                    label: Strings.Add,
-                    result: ButtonResult.OK,
+                    buttonText: Strings.Add,
+                    value: ButtonResult.OK,
                     style: ResourceHelper.GetStyle("BusySecondaryButton"),
-                    isEnabled: true,
                     isDefault: null,
-                    async () =>
+                    action: async () =>
                     {
-                        var addedKind = item.Action == ThreatAction.Quarantined
+                        var addedKind = item.Action == ThreatAction.Quarantine
                             ? await _webProtectionService.RestoreQuarantineFile(
                                 item.SourceThreat as FileQuarantine ?? FindQuarantineBySource(item.Path),
-                                moveTempFile: true,
-                                showResults: true)
+                                overwriteIfExists: true,
+                                deleteAfterRestore: true)
                             : await AddDetectionToAllowListAsync(item);
 
                         if (addedKind.HasValue)
@@ -314,18 +308,17 @@ public class DeviceScanReportViewModel : BindableProperty, IDialogAware
                 new List<DialogActionEx>
                 {
                     DialogActionHelper.CreateActionButton(
-                        label: Strings.Cancel,
-                        result: ButtonResult.Cancel,
+                        buttonText: Strings.Cancel,
+                        value: ButtonResult.Cancel,
                         style: ResourceHelper.CancelButton,
                         isDefault: true),
 
                     DialogActionHelper.CreateActionButton(
-                        label: Strings.Restore,
-                        result: ButtonResult.OK,
+                        buttonText: Strings.Restore,
+                        value: ButtonResult.OK,
                         style: ResourceHelper.GetStyle("BusySecondaryButton"),
-                        isEnabled: true,
                         isDefault: null,
-                        async () =>
+                        action: async () =>
                         {
                             _logger.LogInformation("Restore confirmed for ransomware backup group {GroupId}.", groupId);
 
@@ -379,9 +372,9 @@ public class DeviceScanReportViewModel : BindableProperty, IDialogAware
         if (Scan.ScanType != DeviceScanType.AntiExploit && Scan.ScanType != DeviceScanType.AdvancedActiveProtection ||
             Scan.ScanType == DeviceScanType.AntiRansomware)
         {
-            if (await _webProtectionService.AddToAllowList(Tpservices.ObjectKind.Executable, item.Path))
+            if (await _webProtectionService.AddToAllowList(Tpservices.ObjectKind.Process, item.Path))
             {
-                return Tpservices.ObjectKind.Executable;
+                return Tpservices.ObjectKind.Process;
             }
         }
 
@@ -391,15 +384,15 @@ public class DeviceScanReportViewModel : BindableProperty, IDialogAware
                 ? malware.ToHashExclusionFormat()
                 : item.Path.ToHashExclusionFormat(0, item.FileHash);
 
-            if (await _webProtectionService.AddToAllowList(Tpservices.ObjectKind.Hash, hashSource))
+            if (await _webProtectionService.AddToAllowList(Tpservices.ObjectKind.FileSha256, hashSource))
             {
-                return Tpservices.ObjectKind.Hash;
+                return Tpservices.ObjectKind.FileSha256;
             }
         }
 
-        if (await _webProtectionService.AddToAllowList(Tpservices.ObjectKind.ExactPath, item.Path))
+        if (await _webProtectionService.AddToAllowList(Tpservices.ObjectKind.File, item.Path))
         {
-            return Tpservices.ObjectKind.ExactPath;
+            return Tpservices.ObjectKind.File;
         }
 
         return null;
@@ -614,16 +607,16 @@ public class DeviceScanReportViewModel : BindableProperty, IDialogAware
     {
         return threat switch
         {
-            FileQuarantine => ThreatAction.Quarantined,
-            FileBlockedDownload => ThreatAction.Blocked,
+            FileQuarantine => ThreatAction.Quarantine,
+            FileBlockedDownload => ThreatAction.BlockDownload,
             FileMalware malware => malware.Action switch
             {
-                ThreatAction.Unblocked => ThreatAction.Unblocked,
-                ThreatAction.Removed => ThreatAction.Removed,
-                ThreatAction.Detected => ThreatAction.Detected,
-                _ => ThreatAction.Unblocked
+                ThreatAction.Allow => ThreatAction.Allow,
+                ThreatAction.Deleted => ThreatAction.Deleted,
+                ThreatAction.Detect => ThreatAction.Detect,
+                _ => ThreatAction.Allow
             },
-            _ => ThreatAction.Detected
+            _ => ThreatAction.Detect
         };
     }
 

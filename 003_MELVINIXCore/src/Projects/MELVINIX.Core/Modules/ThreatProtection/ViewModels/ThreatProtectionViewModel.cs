@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Common.Extensions;
 using MELVINIX.Assets;
 using MELVINIX.Common.Bindings;
 using MELVINIX.Common.Enums;
@@ -48,9 +47,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         private const InstallerExitCode ServiceStoppedExitCode = (InstallerExitCode)1067;
         private const InstallerExitCode AgentNotReadyExitCode = unchecked((InstallerExitCode)0x8007045A);
         private const InstallerExitCode ServiceMarkedForDeletionExitCode = unchecked((InstallerExitCode)0x80070430);
-        private const AgentServiceErrorCodes LicenseInvalidErrorCode = (AgentServiceErrorCodes)101;
-        private const AgentServiceErrorCodes ServiceNotInstalledErrorCode = (AgentServiceErrorCodes)102;
-        private const ProductAccess ServiceProductAccess = (ProductAccess)16;
+        private const AgentServiceErrorCodes LicenseInvalidErrorCode = AgentServiceErrorCodes.LicenseValidationFailed;
+        private const AgentServiceErrorCodes ServiceNotInstalledErrorCode = AgentServiceErrorCodes.AgentServiceNotRunning;
+        private const ProductAccess ServiceProductAccess = ProductAccess.WebProtection;
 
         #region Fields
 
@@ -156,7 +155,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             _aggregator.GetEvent<PubSubEvent<(ThreatProtectionSettingsType, OperationPhase)>>()
                 .Subscribe(eventData =>
                 {
-                    if (eventData.Item2 == OperationPhase.Complete)
+                    if (eventData.Item2 == OperationPhase.Completed)
                     {
                         OnSettingsUpdated(eventData.Item1);
                     }
@@ -179,13 +178,13 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         public double PercentageValue
         {
-            get => Get(0.0);
+            get => Get(defaultValue: 0.0);
             set => Set(value);
         }
 
         public bool IsIndeterminate
         {
-            get => Get(false);
+            get => Get(defaultValue: false);
             private set => Set(value);
         }
         public string ProgressTextKey
@@ -196,7 +195,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         public ThreatProtectionUiState UiState
         {
-            get => Get(ThreatProtectionUiState.None);
+            get => Get(defaultValue: ThreatProtectionUiState.None);
             private set => Set(value);
         }
 
@@ -249,7 +248,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         {
             try
             {
-                _licenseSyncService.TriggerUpdate(userInitiated: true);
+                _licenseSyncService.TriggerUpdate(isActive: true);
             }
             catch (Exception ex)
             {
@@ -269,25 +268,25 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     status.Current);
 
                 if (_currentServiceStatus == AgentServiceStatus.Running &&
-                    _currentAgentStatus == AgentServiceStatus.Stopped)
+                    _currentAgentStatus == AgentServiceStatus.NotRunning)
                 {
                     StartMonitorAgent();
                 }
 
                 if (_currentAgentStatus != AgentServiceStatus.Unknown &&
-                    _currentAgentStatus != AgentServiceStatus.Stopped)
+                    _currentAgentStatus != AgentServiceStatus.NotRunning)
                 {
                     StopMonitorAgent();
                 }
 
-                if (_currentAgentStatus is AgentServiceStatus.Running or AgentServiceStatus.ProxyStarted)
+                if (_currentAgentStatus is AgentServiceStatus.Running or AgentServiceStatus.NoFeaturesEnabled)
                 {
                     _hasSeenHealthyAgentStatus = true;
                 }
 
                 if (!_hasSeenHealthyAgentStatus &&
                     status.Previous == AgentServiceStatus.Unknown &&
-                    status.Current == AgentServiceStatus.Stopped)
+                    status.Current == AgentServiceStatus.NotRunning)
                 {
                     _logger.LogInformation("Return as initial phase in Agent status");
                     return;
@@ -308,11 +307,11 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             bool scheduleOutageGrace = false;
             lock (_stateLock)
             {
-                _isAgentInitializing = statusInfo?.Current == AgentServiceStatus.Starting;
+                _isAgentInitializing = statusInfo?.Current == AgentServiceStatus.Initializing;
 
                 RaisePropertyChanged(nameof(IsInitializing));
 
-                if (statusInfo?.Current != AgentServiceStatus.Stopped)
+                if (statusInfo?.Current != AgentServiceStatus.NotRunning)
                 {
                     CancelPendingAgentStopped();
                 }
@@ -324,12 +323,12 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     _logger.LogInformation($"Setting UiState {UiState} when currentStatus is running in SetCurrentScreenOnStatusChange");
                 }
 
-                if (statusInfo?.Current is AgentServiceStatus.Stopped or AgentServiceStatus.ConnectError or AgentServiceStatus.LicenseError)
+                if (statusInfo?.Current is AgentServiceStatus.NotRunning or AgentServiceStatus.InitializationError or AgentServiceStatus.LicenseInvalid)
                 {
                     if (!IsInitializing)
                     {
                         _logger.LogWarning("Agent failure.");
-                        if (statusInfo.Current == AgentServiceStatus.Stopped)
+                        if (statusInfo.Current == AgentServiceStatus.NotRunning)
                         {
                             // The agent stopped: show the initializing overlay and give it a
                             // grace period before escalating to the stopped screen.
@@ -363,7 +362,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                         }
                     }
                 }
-                else if (statusInfo?.Current is not (AgentServiceStatus.Running or AgentServiceStatus.ProxyStarted))
+                else if (statusInfo?.Current is not (AgentServiceStatus.Running or AgentServiceStatus.NoFeaturesEnabled))
                 {
                     // Intermediate states: Unknown, Starting and all other values.
                     _logger.LogInformation(
@@ -383,7 +382,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
                     NavigateToTabsUnlessRebootPending($"agent status {statusInfo?.Current}");
                 }
-                else if (statusInfo.Current is AgentServiceStatus.Running or AgentServiceStatus.ProxyStarted)
+                else if (statusInfo.Current is AgentServiceStatus.Running or AgentServiceStatus.NoFeaturesEnabled)
                 {
                     _logger.LogDebug("Current status is {currentStatus}. Navigating to threat protection view.",
                         statusInfo.Current);
@@ -414,20 +413,20 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 _currentServiceStatus = currentStatus;
 
                 if (_currentServiceStatus != AgentServiceStatus.Unknown &&
-                    _currentServiceStatus != AgentServiceStatus.Stopped &&
+                    _currentServiceStatus != AgentServiceStatus.NotRunning &&
                     _currentServiceStatus != AgentServiceStatus.NotInstalled)
                 {
                     StartMonitorAgent();
                 }
 
                 if (previousStatus == AgentServiceStatus.NotInstalled &&
-                    currentStatus is AgentServiceStatus.Stopped)
+                    currentStatus is AgentServiceStatus.NotRunning)
                 {
                     _logger.LogInformation("Initial installation phase in service status");
                     return;
                 }
 
-                if (previousStatus == AgentServiceStatus.Stopped &&
+                if (previousStatus == AgentServiceStatus.NotRunning &&
                     currentStatus == AgentServiceStatus.Running)
                 {
                     CancelPendingServiceStopped();
@@ -435,7 +434,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     return;
                 }
 
-                if (currentStatus == AgentServiceStatus.Starting)
+                if (currentStatus == AgentServiceStatus.Initializing)
                 {
                     _isServiceInitializing = true;
                     isInstallationInProgress = true;
@@ -458,7 +457,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 }
                 _isServiceInitializing = false;
 
-                if (currentStatus == AgentServiceStatus.Stopped && !IsInitializing)
+                if (currentStatus == AgentServiceStatus.NotRunning && !IsInitializing)
                 {
                     scheduleServiceOutage = true;
                 }
@@ -471,13 +470,13 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     isServiceUninstalled = true;
                 }
                 if (currentStatus != AgentServiceStatus.Unknown &&
-                    currentStatus != AgentServiceStatus.Stopped &&
+                    currentStatus != AgentServiceStatus.NotRunning &&
                     currentStatus != AgentServiceStatus.NotInstalled &&
                     !scheduleServiceOutage &&
                     !isServiceUninstalled)
                 {
                     if (_currentAgentStatus == AgentServiceStatus.Unknown ||
-                        _currentAgentStatus == AgentServiceStatus.Stopped)
+                        _currentAgentStatus == AgentServiceStatus.NotRunning)
                     {
                         _isAgentInitializing = true;
                     }
@@ -761,22 +760,22 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
                 _logger.LogInformation($"ManagedProductStatus:-> installationStatus: {installationStatus} CurrentPhase {e.StatusInfo.CurrentPhase} CurrentAction {e.StatusInfo.CurrentAction}. IsInitializing {IsInitializing} \nAgent Status={_currentAgentStatus}");
 
-                _isManagedProductInitializing = installationStatus == InstallationStatusType.Pending ||
-                                                 e.StatusInfo.CurrentPhase.GetValueOrDefault() == OperationPhase.Download;
-                if (e.StatusInfo.Status == InstallationStatusType.Starting)
+                _isManagedProductInitializing = installationStatus == InstallationStatusType.Preparing ||
+                                                 e.StatusInfo.CurrentPhase.GetValueOrDefault() == OperationPhase.Downloading;
+                if (e.StatusInfo.Status == InstallationStatusType.Preparing)
                 {
                     _logger.LogInformation($"Cleared agent status cache. Agent status = {_currentAgentStatus}");
                     _currentAgentStatus = AgentServiceStatus.Unknown;
                     _hasSeenHealthyAgentStatus = false;
                     CancelPendingAgentStopped();
                 }
-                bool isNoOpInstallation = installationStatus == InstallationStatusType.Completed &&
-                    e.StatusInfo.ExitCode == InstallerExitCodes.ALREADY_INSTALLED;
+                bool isNoOpInstallation = installationStatus == InstallationStatusType.Installed &&
+                    e.StatusInfo.ExitCode == InstallerExitCode.AlreadyInstalled;
 
                 bool isAgentFailureUntilDefined =
-                   _currentAgentStatus is AgentServiceStatus.Unknown or AgentServiceStatus.Stopped;
+                   _currentAgentStatus is AgentServiceStatus.Unknown or AgentServiceStatus.NotRunning;
 
-                if (installationStatus == InstallationStatusType.Starting
+                if (installationStatus == InstallationStatusType.Preparing
                     && isAgentFailureUntilDefined
                     && !isNoOpInstallation)
                 {
@@ -794,7 +793,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 }
                 else if (e.StatusInfo.CurrentAction is RequestAction.Install or RequestAction.Update)
                 {
-                    if (installationStatus == InstallationStatusType.Completed &&
+                    if (installationStatus == InstallationStatusType.Installed &&
                         e.StatusInfo.CurrentAction == RequestAction.Update)
                     {
                         _logger.LogInformation(
@@ -864,11 +863,11 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                         _logger.LogWarning("Managed product {Action} failure ({ExitCode}). Navigating to the error screen.",
                             e.StatusInfo?.CurrentAction, e.StatusInfo?.ExitCode);
                         _isRebootRequiredScreenActive = isRebootPending;
-                        Navigator.NavigateToError(e.StatusInfo?.ExitCode ?? InstallerExitCode.ERROR_INSTALL_FAILURE, e.StatusInfo?.CurrentAction ?? RequestAction.Install);
+                        Navigator.NavigateToError(e.StatusInfo?.ExitCode ?? InstallerExitCode.ErrorInstallFailure, e.StatusInfo?.CurrentAction ?? RequestAction.Install);
                     }
                 }
 
-                if (installationStatus == InstallationStatusType.RequestRestart)
+                if (installationStatus == InstallationStatusType.PendingReboot)
                 {
                     if (Interlocked.CompareExchange(ref _navigationDecided, 1, 0) != 0)
                     {
@@ -899,7 +898,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
                 UIHelper.RunOnDisplayThread(() =>
                 {
-                    if (definitionStatus.Status == ThreatDefUpdateStatus.Downloading)
+                    if (definitionStatus.Status == ThreatDefUpdateStatus.UpdateRunning)
                     {
                         SetProgress(false, "DownloadingThreatInformation",
                             null, definitionStatus?.TotalProgress);
@@ -911,12 +910,12 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     }
                     bool isAgentInitialized =
                         currentAgentStatus == AgentServiceStatus.Running ||
-                        currentAgentStatus == AgentServiceStatus.ProxyStarted;
+                        currentAgentStatus == AgentServiceStatus.NoFeaturesEnabled;
                     bool isAgentNotStartable =
-                        currentAgentStatus == AgentServiceStatus.ConnectError ||
-                        currentAgentStatus == AgentServiceStatus.LicenseError;
+                        currentAgentStatus == AgentServiceStatus.InitializationError ||
+                        currentAgentStatus == AgentServiceStatus.LicenseInvalid;
 
-                    if ((definitionStatus.Status == ThreatDefUpdateStatus.Installing ||
+                    if ((definitionStatus.Status == ThreatDefUpdateStatus.UpdateSuccess ||
                          definitionStatus.IsOutdated == false) &&
                         (!isAgentInitialized && !isAgentNotStartable))
                     {
@@ -933,7 +932,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         {
             switch (statusInfo?.CurrentPhase)
             {
-                case OperationPhase.Download:
+                case OperationPhase.Downloading:
                     SetProgress(true,
                         nameof(MELVINIX.Assets.Strings.DownloadingThreatProtectionPro),
                         string.Empty);
@@ -950,16 +949,15 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     }
                     break;
 
-                case OperationPhase.Progress:
+                case OperationPhase.InProgress:
                     SetProgress(false,
                         nameof(MELVINIX.Assets.Strings.DownloadingThreatProtectionPro),
                         string.Empty,
                         statusInfo.ProgressPercentage);
                     break;
 
-                case OperationPhase.Install:
-                case OperationPhase.Extract:
-                case OperationPhase.Verify:
+                case OperationPhase.Installing:
+                case OperationPhase.Finalizing:
                     SetProgress(true,
                         nameof(MELVINIX.Assets.Strings.InstallingWithFewMins),
                         nameof(MELVINIX.Assets.Strings.Inprogress));
@@ -990,7 +988,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         {
             // Only act while the agent proxy is up; otherwise agent/service status
             // events decide where the user goes.
-            if (_currentAgentStatus != AgentServiceStatus.ProxyStarted)
+            if (_currentAgentStatus != AgentServiceStatus.NoFeaturesEnabled)
                 return;
 
             if ((currentProtections & ThreatProtectionSettingsType.WebProtection) != 0)

@@ -16,7 +16,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Views
         }
 
         public static readonly DependencyProperty ShowAlternateOutofSyncTemplateProperty =
-            DependencyProperty.Register("ShowAlternateOutofSyncTemplate", typeof(bool), typeof(ThreatProtectionDefinitionStatusView), new PropertyMetadata(null));
+            DependencyProperty.Register("ShowAlternateOutofSyncTemplate", typeof(bool), typeof(ThreatProtectionDefinitionStatusView), new PropertyMetadata(false));
 
         public static readonly DependencyProperty ShowOnlyWhenOutofSyncProperty =
             DependencyProperty.Register("ShowOnlyWhenOutofSync", typeof(bool), typeof(ThreatProtectionDefinitionStatusView), new PropertyMetadata(false));

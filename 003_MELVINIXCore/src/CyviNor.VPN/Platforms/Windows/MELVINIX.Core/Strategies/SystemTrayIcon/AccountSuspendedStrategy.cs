@@ -13,7 +13,7 @@ public sealed class AccountSuspendedStrategy : TrayIconStrategyBase
     public override bool CanResolve(TrayIconContext trayIconContext)
     {
         if (trayIconContext == null) throw new ArgumentNullException(nameof(trayIconContext));
-        return trayIconContext.CurrentAccountStatus is AccountStatus.Cancelled or AccountStatus.Disabled;
+        return trayIconContext.CurrentAccountStatus is AccountStatus.Suspended or AccountStatus.Closed;
     }
 
     protected override string GetIconKey(TrayIconContext trayIconContext)

@@ -6,7 +6,6 @@ using MELVINIX.Common.Bindings;
 using MELVINIX.Common.Enums;
 using MELVINIX.Core.Modules.ThreatProtection.Models;
 using MELVINIX.Core.Modules.ThreatProtection.Service;
-using MELVINIX.Extensions;
 using MELVINIX.Services.Dialogs.Dtos;
 using MELVINIX.Telemetry.Enums;
 using MELVINIX.Telemetry.Interfaces;
@@ -23,7 +22,6 @@ using Prism.Services.Dialogs;
 using UILib.Extensions;
 using UILib.Utils;
 using Tpresults = MELVINIX.ThreatProtection.Results;
-using Tpservices = MELVINIX.ThreatProtection.Services;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 {
@@ -104,11 +102,11 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         public System.Collections.Generic.IEnumerable<ThreatProtectionSetting> DeviceOnlySettings =>
             WebProtectionService.DeviceProtectionSettings.Values.Where(s => s.Type != ThreatProtectionSettingsType.ActiveProtection);
 
-        public bool AreAgentUpdateDependentSettingsEnabled { get => Get(false); private set => Set(value); }
+        public bool AreAgentUpdateDependentSettingsEnabled { get => Get(defaultValue: false); private set => Set(value); }
 
         // Refreshed whenever any device protection or process monitoring setting changes.
-        public bool IsRealTimeProtectionActive { get => Get(false); private set => Set(value); }
-        public bool IsRealTimeProtectionPartial { get => Get(false); private set => Set(value); }
+        public bool IsRealTimeProtectionActive { get => Get(defaultValue: false); private set => Set(value); }
+        public bool IsRealTimeProtectionPartial { get => Get(defaultValue: false); private set => Set(value); }
 
         public bool NotifyOnScanCompletedWithNoThreats
         {
@@ -122,19 +120,19 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             }
         }
 
-        public WebProtectionService WebProtectionService { get => Get<CyviNor.Services.WebProtectionService>(null); set => Set(value); }
+        public WebProtectionService WebProtectionService { get => Get<CyviNor.Services.WebProtectionService>(defaultValue: null); set => Set(value); }
 
         /// <summary>
         /// Set true while the antivirus conflict check runs (see <see cref="ConfirmAvConflictAsync"/>);
         /// the commands that depend on it stay disabled until the check resolves.
         /// </summary>
-        public bool IsAntivirusCheckInProgress { get => Get(false); private set => Set(value); }
+        public bool IsAntivirusCheckInProgress { get => Get(defaultValue: false); private set => Set(value); }
 
         /// <summary>
         /// Cleared before the add/edit scheduled scan dialog is shown and set
         /// again once the dialog returns.
         /// </summary>
-        public bool ReturnFocusToAddScheduledScan { get => Get(false); set => Set(value); }
+        public bool ReturnFocusToAddScheduledScan { get => Get(defaultValue: false); set => Set(value); }
 
         // Delegates to AntiVirusConflictChecker, flagging the check as in progress meanwhile.
         private async Task<bool> ConfirmAvConflictAsync()
@@ -173,14 +171,14 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
             var actions = new System.Collections.Generic.List<DialogActionEx>
             {
-                DialogActionHelper.CreateActionButton(Strings.No, ButtonResult.No, ResourceHelper.CancelButton, isVisible: true),
+                DialogActionHelper.CreateActionButton(Strings.No, ButtonResult.No, ResourceHelper.CancelButton),
 
                 DialogActionHelper.CreateActionButton(
                     Strings.Yes,
                     ButtonResult.Yes,
                     ResourceHelper.SecondaryButton,
                     true,
-                    onClosingAsync: async () =>
+                    action: async () =>
                     {
                         var removed = await WebProtectionService.RemoveScheduleScansAsync(item);
                         _aggregator.GetEvent<ScheduledScansChangedEvent>().Publish();
@@ -317,7 +315,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             var actions = new System.Collections.Generic.List<DialogActionEx>
             {
                 DialogActionHelper.CreateActionButton(Strings.Cancel, ButtonResult.Cancel,
-                    ResourceHelper.CancelButton, isVisible: true),
+                    ResourceHelper.CancelButton),
                 DialogActionHelper.CreateActionButton(Strings.Activate, ButtonResult.OK,
                     ResourceHelper.GetStyle("BusySecondaryButton"),
                     true)
@@ -325,7 +323,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
             var doApplyIncognito = false;
             _dialogService.ShowExtendedDialog(Strings.DoYouWantActivateIncognitoMode, Strings.TurnOffOptionFromSettings, Strings.IncognitoModeOnThreatsBlockedBackground, icon: System.Windows.Forms.ToolTipIcon.Info,
-                actions: actions, closingAction: action =>
+                actions: actions, callback: action =>
                 {
                     if (action.Result == ButtonResult.OK)
                     {
@@ -364,14 +362,14 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         // the UI just toggled. On failure the setting is reverted and the failure is broadcast.
         private async Task<bool> ApplyConfigurationAsync(ThreatProtectionSettingsType? threatProtectionSettingsType)
         {
-            BroadcastSettingsChangedStatus(OperationPhase.Saving);
+            BroadcastSettingsChangedStatus(OperationPhase.InProgress);
             var configResult = await SetInitialConfigurationAsync();
 
             if (threatProtectionSettingsType.HasValue && WebProtectionService.TryGetSetting(threatProtectionSettingsType.Value, out var setting))
             {
                 if (configResult.IsSuccess)
                 {
-                    BroadcastSettingsChangedStatus(OperationPhase.Success);
+                    BroadcastSettingsChangedStatus(OperationPhase.Completed);
                     WebProtectionService.NotifyUserProtectionToggleCompleted();
                 }
 
@@ -380,7 +378,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 {
                     setting.IsEnabled = !setting.IsEnabled;
                     _logger.LogWarning("Failed to enable setting {threatProtectionSettingsType}. Error - {configResult.ErrorMessage}", threatProtectionSettingsType, configResult?.ErrorMessage);
-                    BroadcastSettingsChangedStatus(OperationPhase.Failure);
+                    BroadcastSettingsChangedStatus(OperationPhase.Failed);
                 }
             }
 
@@ -422,7 +420,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 }
             }
 
-            _telemetryService.RecordEvent(eventName, properties, level: TelemetryLevel.Events);
+            _telemetryService.RecordEvent(eventName, properties, telemetryLevel: TelemetryLevel.Events);
         }
 
         private async Task<Tpresults.ActionResult> SetInitialConfigurationAsync()

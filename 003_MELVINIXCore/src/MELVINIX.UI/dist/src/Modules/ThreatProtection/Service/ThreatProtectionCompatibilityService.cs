@@ -1,6 +1,5 @@
 using MELVINIX.Common.Enums;
 using MELVINIX.Common.Helpers;
-using MELVINIX.Core.Modules.Base;
 using MELVINIX.Orchestrator.Core.Events;
 using MELVINIX.Orchestrator.Core.Models;
 using MELVINIX.Orchestrator.Core.Services;
@@ -189,7 +188,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
 
                 var persistedFailureFlag = _settingsManager.Settings?.ThreatProtection?.AgentUpdateFailed ?? false;
 
-                var hasFailedUpdate = installed?.Status == InstallationStatusType.FinishWithError &&
+                var hasFailedUpdate = installed?.Status == InstallationStatusType.Failed &&
                                       installed.LastRequestAction == RequestAction.Update;
 
                 var hasPendingUpdate = installed?.IsPendingUpdate ?? false;
@@ -318,7 +317,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
                 if (string.IsNullOrWhiteSpace(updateUrl))
                 {
                     _logger.LogError("Cannot retry the Threat Protection agent update: no download URL could be resolved.");
-                    RaiseRetryFailed(InstallerExitCode.UnknownError);
+                    RaiseRetryFailed(InstallerExitCode.Unknown);
                     return false;
                 }
 
@@ -442,7 +441,6 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
 
             switch (status.Status)
             {
-                case InstallationStatusType.FinishWithError:
                 case InstallationStatusType.Failed:
                     if (status.CurrentAction != RequestAction.Update)
                     {
@@ -462,7 +460,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
                     SetAgentUpdateFailed(true, null, status.Version);
                     break;
 
-                case InstallationStatusType.Finish:
+                case InstallationStatusType.Installed:
                     if (status.CurrentAction != RequestAction.Update &&
                         status.CurrentAction != RequestAction.Install)
                     {
@@ -804,7 +802,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
             }
         }
 
-        private void RaiseRetryFailed(InstallerExitCode fallbackExitCode = InstallerExitCode.UpdateFailed)
+        private void RaiseRetryFailed(InstallerExitCode fallbackExitCode = InstallerExitCode.Failed)
         {
             InstallerExitCode exitCode;
             lock (_stateLock)

@@ -28,12 +28,13 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
     using CyviNor.Helpers;
     using CyviNor.Model;
     using CyviNor.Services;
+    using CyviNor.Settings;
+    using MELVINIX.Core.Modules.ThreatProtection.Views;
     using CyviNor.Utils;
     using UILib.Extensions;
     using UILib.Utils;
     using ScanType = MELVINIX.Core.Modules.ThreatProtection.Models.ScanType;
-    using Tpservices = MELVINIX.ThreatProtection.Services;
-
+    
     internal class ThreatProtectionActivityViewModel : ThreatProtectionContentViewModelBase
     {
         // 30-Day window (includes today). AddOrUpdateScanHistory drops the oldest point once the
@@ -203,7 +204,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             _webProtectionService.ScheduledScans.CollectionChanged += OnScheduledScansCollectionChanged;
             settingsManager.Settings.PropertyChanged += (s, e) =>
             {
-                if (e.PropertyName == nameof(IAppSettings.Culture))
+                if (e.PropertyName == nameof(AppSettings.Culture))
                 {
                     UIHelper.RunOnDisplayThread(() =>
                     {
@@ -278,17 +279,17 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         public ScanResult MaliciousWebStatistics
         {
-            get => _webProtectionService.ScanSummary[Tpservices.ObjectKind.Malware];
+            get => _webProtectionService.ScanSummary[Tpservices.ObjectKind.Url];
         }
 
         public ScanResult MaliciousFilesStatistics
         {
-            get => _webProtectionService.ScanSummary[Tpservices.ObjectKind.Virus];
+            get => _webProtectionService.ScanSummary[Tpservices.ObjectKind.File];
         }
 
         public ScanResult NetworkAttackStatistics
         {
-            get => _webProtectionService.ScanSummary[Tpservices.ObjectKind.NetAttack];
+            get => _webProtectionService.ScanSummary[Tpservices.ObjectKind.Network];
         }
 
         public ScanResult DeviceProtectionStatistics
@@ -334,7 +335,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         public ScanTriggerType MostRecentScanTrigger
         {
-            get { return Get(ScanTriggerType.Manual); }
+            get { return Get(defaultValue: ScanTriggerType.Manual); }
             private set { Set(value); }
         }
 
@@ -431,7 +432,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         public DeviceProtectionStatus DeviceProtectionStatus
         {
-            get { return Get(DeviceProtectionStatus.NotEnabled); }
+            get { return Get(defaultValue: DeviceProtectionStatus.NotEnabled); }
             private set { Set(value); }
         }
 
@@ -555,7 +556,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 return _openDeviceProtectionCommand ??= new DelegateCommand(() =>
                 {
                     var targetTab = DeviceProtectionStatus == DeviceProtectionStatus.Full && HasEnabledScheduledScan
-                        ? ScreenTab.ThreatProtectionDashboard
+                        ? ScreenTab.ThreatProtectionDeviceProtection
                         : ScreenTab.ThreatProtectionActivities;
                     _aggregator
                         .GetEvent<PubSubEvent<(ScreenType source, ScreenTab tab, object parameters)>>()
@@ -571,7 +572,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 return _openRealTimeThreatsCommand ??= new DelegateCommand(() =>
                 {
                     var targetTab = IsRealTimeProtectionFull
-                        ? ScreenTab.ThreatProtectionDashboard
+                        ? ScreenTab.ThreatProtectionDeviceProtection
                         : ScreenTab.ThreatProtectionActivities;
                     _aggregator
                         .GetEvent<PubSubEvent<(ScreenType source, ScreenTab tab, object parameters)>>()
@@ -607,11 +608,11 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                             null,
                             true),
                         DialogActionHelper.CreateActionButton(
-                            stringKey: Strings.Yes,
-                            result: ButtonResult.Yes,
+                            buttonText: Strings.Yes,
+                            value: ButtonResult.Yes,
                             style: ResourceHelper.GetStyle("BusySecondaryButton"),
-                            isPrimary: true,
-                            preDismissTask: async () =>
+                            isDefault: true,
+                            action: async () =>
                             {
                                 var scanIdToStop = _activeScanId;
                                 _logger.LogInformation("[ScanRouting] Scan cancellation requested by user. ScanId={ScanId}.", scanIdToStop);
@@ -645,7 +646,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 return _viewThreatsCommand ??= new DelegateCommand<ThreatProtectionSetting>((webProtectionSettings) =>
                 {
                     var targetTab = webProtectionSettings.IsEnabled
-                        ? ScreenTab.ThreatProtectionDetections
+                        ? ScreenTab.ThreatProtectionWebProtection
                         : ScreenTab.ThreatProtectionActivities;
                     _aggregator
                         .GetEvent<PubSubEvent<(ScreenType source, ScreenTab tab, object parameters)>>()
@@ -949,7 +950,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
             // The product is present once a download/install completes — either a first-time install or
             // an update.
-            bool isInstallingOrUpdating = status.CurrentAction == RequestAction.Download || status.CurrentAction == RequestAction.Update;
+            bool isInstallingOrUpdating = status.CurrentAction == RequestAction.Install || status.CurrentAction == RequestAction.Update;
             bool isInstalledNow = status.Status == InstallationStatusType.Installed && isInstallingOrUpdating;
             if (!isInstalledNow || !_awaitingOnboardingTrigger)
                 return;
@@ -1006,7 +1007,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         {
             // Preconditions: not already up, the Activities tab visible, a pending onboarding handoff,
             // no detected third-party antivirus, an active agent and no failed agent update.
-            if (IsAntivirusOnboardingVisible || !_isActivityTabActive || !_settingsManager.Settings.PendingAntivirusOnboarding || _webProtectionService.AgentStatus != AgentServiceStatus.Active || _thirdPartyAntivirusPresent != false || _compatibilityService.IsAgentUpdateFailed)
+            if (IsAntivirusOnboardingVisible || !_isActivityTabActive || !_settingsManager.Settings.PendingAntivirusOnboarding || _webProtectionService.AgentStatus != AgentServiceStatus.Running || _thirdPartyAntivirusPresent != false || _compatibilityService.IsAgentUpdateFailed)
                 return;
 
             // When minimized, show the tray notification first; on window restore the
@@ -1098,7 +1099,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                         || (eventHasScanId && !string.Equals(_classifiedScanId, scanActivity.ScanId, StringComparison.OrdinalIgnoreCase));
                     if (needsClassification)
                     {
-                        bool eventTypeIsManual = scanActivity.Type != MELVINIX.ThreatProtection.Enums.ScanType.Schedule;
+                        bool eventTypeIsManual = scanActivity.Type != MELVINIX.ThreatProtection.Enums.ScanType.Scheduled;
                         bool noScheduledState = ScheduledScansCount == 0 && !NextScanTime.HasValue;
                         _classifiedScanIsManual = eventTypeIsManual && (_manualScanInProgress || noScheduledState);
                         if (eventHasScanId)
@@ -1133,8 +1134,8 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
                     bool isCompleted = scanActivity.Status == ScanStatus.Completed;
                     bool isProgressCompleted = isCompleted || scanActivity.ScanPercent >= 100;
-                    bool isCancelled = scanActivity.Status == ScanStatus.Cancelled;
-                    bool isError = scanActivity.Status == ScanStatus.Error;
+                    bool isCancelled = scanActivity.Status == ScanStatus.Stopped;
+                    bool isError = scanActivity.Status == ScanStatus.Failed;
 
                     if (isProgressCompleted || isCancelled || isError)
                     {
@@ -1221,9 +1222,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             MostRecentScannedCount = scanActivity.ScannedCount > 0 ? scanActivity.ScannedCount : _activeScanLastScannedCount;
             MostRecentScanDate = activity.Timestamp;
             _mostRecentScanStartDate = _activeScanStartTime;
-            _mostRecentScanStatus = (scanActivity.Status == ScanStatus.Cancelled)
+            _mostRecentScanStatus = (scanActivity.Status == ScanStatus.Stopped)
                 ? ScanHistoryStatus.Failed
-                : ScanHistoryStatus.Success;
+                : ScanHistoryStatus.Completed;
             _mostRecentScanFolderPath = isScheduled ? null : _activeScanFolderPath;
             HasMostRecentScan = true;
         }
@@ -1238,13 +1239,13 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
             if (HasMostRecentScan) return;
 
             var latest = _webProtectionService.ScanHistory
-                .Where(record => record.Status == ScanHistoryStatus.Success)
+                .Where(record => record.Status == ScanHistoryStatus.Completed)
                 .OrderByDescending(record => record.EndedAt ?? record.StartedAt)
                 .FirstOrDefault();
 
             if (latest is null) return;
 
-            MostRecentScanTrigger = latest.Origin == MELVINIX.ThreatProtection.Enums.ScanType.Schedule ? ScanTriggerType.Scheduled : ScanTriggerType.Manual;
+            MostRecentScanTrigger = latest.Origin == MELVINIX.ThreatProtection.Enums.ScanType.Scheduled ? ScanTriggerType.Scheduled : ScanTriggerType.Manual;
             _mostRecentScanType = MapScanKind(latest.Kind);
             MostRecentScanType = ScanTypeLabel(_mostRecentScanType) ?? MostRecentScanType;
             _mostRecentScanId = latest.ScanId;
@@ -1257,7 +1258,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
         ScanType MapScanKind(ScanKind kind) => kind switch
         {
             ScanKind.Full => ScanType.Full,
-            ScanKind.Folder => ScanType.Folder,
+            ScanKind.Custom => ScanType.Folder,
             _ => ScanType.Quick,
         };
 
@@ -1287,7 +1288,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         DeviceScanItem BuildMostRecentScanItemFromSnapshot()
         {
-            var baseTag = MostRecentScanTrigger == ScanTriggerType.Scheduled ? ScanType.Schedule : ScanType.Manual;
+            var baseTag = MostRecentScanTrigger == ScanTriggerType.Scheduled ? ScanType.Scheduled : ScanType.Manual;
             // The folder path comes from the captured snapshot.
             var folderPath = _mostRecentScanFolderPath;
             // For a scheduled folder scan, resolve the path from the schedule store instead.
@@ -1545,7 +1546,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                 return;
             }
 
-            IsScheduleScanReminderVisible = _webProtectionService.AgentStatus == AgentServiceStatus.Active;
+            IsScheduleScanReminderVisible = _webProtectionService.AgentStatus == AgentServiceStatus.Running;
         }
 
         // Maps the agent's scan-instance id back to its source schedule so we can render the

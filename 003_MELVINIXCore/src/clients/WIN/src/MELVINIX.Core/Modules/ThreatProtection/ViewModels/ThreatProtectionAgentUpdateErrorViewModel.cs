@@ -13,8 +13,8 @@ public class ThreatProtectionAgentUpdateErrorViewModel : BindableProperty
     private readonly ILogger _logger;
     private DelegateCommand _retryUpdateCommand;
 
-    public bool IsVisible { get => Get(false); private set => Set(value); }
-    public bool IsRetryInProgress { get => Get(false); private set { Set(value); RetryUpdateCommand.RaiseCanExecuteChanged(); } }
+    public bool IsVisible { get => Get(defaultValue: false); private set => Set(value); }
+    public bool IsRetryInProgress { get => Get(defaultValue: false); private set { Set(value); RetryUpdateCommand.RaiseCanExecuteChanged(); } }
     public DelegateCommand RetryUpdateCommand => _retryUpdateCommand ??= new(async () =>
     {
         try { await _compatibilityService.RetryAgentUpdateAsync().ConfigureAwait(false); }

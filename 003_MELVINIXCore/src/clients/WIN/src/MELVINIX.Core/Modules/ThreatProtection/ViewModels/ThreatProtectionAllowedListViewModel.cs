@@ -32,8 +32,8 @@ public class ThreatProtectionAllowedListViewModel : BindableProperty
     private readonly AppSettingsManager _settingsManager;
     private DelegateCommand<ExclusionItemEx> _removeFromExclusionCommand;
 
-    public CollectionViewSource AllowedListSource { get => Get<CollectionViewSource>(null); set => Set(value); }
-    public ThreatFilter CurrentFilter { get => Get(ThreatFilter.None); set { if (Set(value)) AllowedListSource.View.Refresh(); } }
+    public CollectionViewSource AllowedListSource { get => Get<CollectionViewSource>(defaultValue: null); set => Set(value); }
+    public ThreatFilter CurrentFilter { get => Get(defaultValue: ThreatFilter.None); set { if (Set(value)) AllowedListSource.View.Refresh(); } }
     public DelegateCommand<ExclusionItemEx> RemoveFromExclusionCommand => _removeFromExclusionCommand ??= new DelegateCommand<ExclusionItemEx>(exclusion =>
     {
         try
@@ -113,10 +113,10 @@ public class ThreatProtectionAllowedListViewModel : BindableProperty
 
         return CurrentFilter switch
         {
-            ThreatFilter.AdsAndTrackers => exclusion.Type == ObjectKind.tracking,
-            ThreatFilter.MaliciousDownloads => exclusion.Type == ObjectKind.file || exclusion.Type == ObjectKind.executable,
-            ThreatFilter.MaliciousLinks => exclusion.Type == ObjectKind.phishing || exclusion.Type == ObjectKind.website || exclusion.Type == ObjectKind.logs,
-            ThreatFilter.Processes => exclusion.Type == ObjectKind.process,
+            ThreatFilter.AdsAndTrackers => exclusion.Type == ObjectKind.Adware,
+            ThreatFilter.MaliciousDownloads => exclusion.Type == ObjectKind.File || exclusion.Type == ObjectKind.FileSha256,
+            ThreatFilter.MaliciousLinks => exclusion.Type == ObjectKind.Url || exclusion.Type == ObjectKind.Web || exclusion.Type == ObjectKind.WebContent,
+            ThreatFilter.Processes => exclusion.Type == ObjectKind.Process,
             _ => true
         };
     }

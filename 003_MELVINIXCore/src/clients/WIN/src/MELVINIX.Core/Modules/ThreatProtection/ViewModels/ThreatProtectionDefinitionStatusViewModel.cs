@@ -36,8 +36,8 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
     private readonly IReadOnlyList<ThreatProtectionSetting> _realTimeSettings;
     private bool _hasThirdPartyAntivirus;
 
-    public string AvConflictBannerMessageKey { get => Get<string>(null); private set => Set(value); }
-    public bool HasAntivirusConflict { get => Get(false); private set => Set(value); }
+    public string AvConflictBannerMessageKey { get => Get<string>(defaultValue: null); private set => Set(value); }
+    public bool HasAntivirusConflict { get => Get(defaultValue: false); private set => Set(value); }
     public DefinitionStatus DefinitionStatus { get => Get<DefinitionStatus>(); set => Set(value); }
     public DelegateCommand AvConflictLearnMoreCommand => _avConflictLearnMoreCommand ??= new DelegateCommand(() =>
         ProcessUtils.LaunchUrl(Strings.AvConflictLearnMoreUrl));
@@ -48,7 +48,7 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
     public DelegateCommand UpdateThreatDefinitionCommand => _updateThreatDefinitionCommand ??= new(async () =>
     {
         _isManualUpdateInProgress = true;
-        DefinitionStatus.Status = ThreatDefUpdateStatus.Busy;
+        DefinitionStatus.Status = ThreatDefUpdateStatus.UpdateRunning;
         try
         {
             var result = await _threatProtection.StartUpdateAsync();
@@ -63,7 +63,7 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
             _logger.LogWarning(ex, "Unable to update threat definition.");
         }
 
-        DefinitionStatus.Status = ThreatDefUpdateStatus.Error;
+        DefinitionStatus.Status = ThreatDefUpdateStatus.UpdateFailed;
         _isManualUpdateInProgress = false;
 
         var buttons = new List<DialogAction>
@@ -141,7 +141,7 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
     private void OnDefinitionUpdateStatusChanged(DefinitionStatus status)
     {
         // while we're downloading an update, the driver can still report the old status, so reporting it would make it flicker, so we should prevent this continuously reporting until ongoing update gets complete/failed.
-        if (DefinitionStatus != null && DefinitionStatus.Status == ThreatDefUpdateStatus.Busy && status.Status == ThreatDefUpdateStatus.None)
+        if (DefinitionStatus != null && DefinitionStatus.Status == ThreatDefUpdateStatus.UpdateRunning && status.Status == ThreatDefUpdateStatus.UpdateIdle)
             return;
 
         TrackDefinitionUpdateProgress(status);
@@ -154,14 +154,14 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
         var method = _isManualUpdateInProgress ? "Manual" : "Automatic";
 
         // Definition update started (Busy)
-        if (currentStatus == ThreatDefUpdateStatus.Busy && _previousStatus != ThreatDefUpdateStatus.Busy && _isManualUpdateInProgress)
+        if (currentStatus == ThreatDefUpdateStatus.UpdateRunning && _previousStatus != ThreatDefUpdateStatus.UpdateRunning && _isManualUpdateInProgress)
         {
             _telemetryService.RecordEvent($"Threat Protection Definition Update: {method} started",
                 new Dictionary<string, string> { { "module", "threat_protection" } }, telemetryLevel: TelemetryLevel.Info);
         }
 
         // Definition update succeeded (Successful)
-        if (currentStatus == ThreatDefUpdateStatus.Successful && _previousStatus == ThreatDefUpdateStatus.Busy && _isManualUpdateInProgress)
+        if (currentStatus == ThreatDefUpdateStatus.UpdateSuccess && _previousStatus == ThreatDefUpdateStatus.UpdateRunning && _isManualUpdateInProgress)
         {
             _telemetryService.RecordEvent($"Threat Protection Definition Update: {method} succeeded",
                 new Dictionary<string, string> { { "module", "threat_protection" } }, telemetryLevel: TelemetryLevel.Info);
@@ -169,7 +169,7 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
         }
 
         // Definition update failed (Error)
-        if (currentStatus == ThreatDefUpdateStatus.Error && _previousStatus != ThreatDefUpdateStatus.Error)
+        if (currentStatus == ThreatDefUpdateStatus.UpdateFailed && _previousStatus != ThreatDefUpdateStatus.UpdateFailed)
         {
             _telemetryService.RecordEvent($"Threat Protection Definition Update: {method} failed",
                 new Dictionary<string, string> { { "module", "threat_protection" } }, telemetryLevel: TelemetryLevel.Warning);

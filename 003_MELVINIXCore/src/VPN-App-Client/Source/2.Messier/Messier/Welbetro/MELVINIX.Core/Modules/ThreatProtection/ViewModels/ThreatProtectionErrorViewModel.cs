@@ -23,8 +23,8 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 		#region Constructor
 		public ThreatProtectionErrorViewModel(ILoggerProvider loggerProvider, ThreatProtectionErrorFactory threatProtectionErrorFactory)
 		{
-			loggerProvider.NotNull(nameof(loggerProvider));
-			threatProtectionErrorFactory.NotNull(nameof(threatProtectionErrorFactory));
+			Guard.Requires.NotNull(loggerProvider, nameof(loggerProvider));
+			Guard.Requires.NotNull(threatProtectionErrorFactory, nameof(threatProtectionErrorFactory));
 
 			_logger = loggerProvider.CreateLogger(nameof(ThreatProtectionErrorViewModel));
 			_threatProtectionErrorFactory = threatProtectionErrorFactory;
@@ -65,8 +65,8 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
 			_logger.LogWarning("Setting error screen: Code={ExitCode}, Action={Action}", code, requestAction);
 			
-			IsAntivirusConflict = code == InstallerExitCode.ErrorAntiVirusConflict && requestAction == RequestAction.Install;
-			Error = _threatProtectionErrorFactory.GetError(ErrorSource.Installer, code, requestAction);
+			IsAntivirusConflict = code == InstallerExitCode.BlockedByAntivirus && requestAction == RequestAction.Install;
+			Error = _threatProtectionErrorFactory.GetError(ErrorSource.ManagedProduct, code, requestAction);
 			Error.Reset();
 		}
 
@@ -82,7 +82,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 			_logger.LogWarning("Setting error screen: Agent error code={AgentErrorCode}", code);
 
 			IsAntivirusConflict = false;
-			Error = _threatProtectionErrorFactory.GetError(ErrorSource.Agent, code);
+			Error = _threatProtectionErrorFactory.GetError(ErrorSource.AgentService, code);
 			Error.Reset();
 		}
 		#endregion

@@ -23,7 +23,6 @@ using MELVINIX.ThreatProtection;
 using MELVINIX.ThreatProtection.Activities;
 using MELVINIX.ThreatProtection.Enums;
 using MELVINIX.ThreatProtection.Model;
-using MELVINIX.ThreatProtection.Recorder.Events;
 
 namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 	public class ThreatProtectionQuarantineViewModel : ThreatProtectionContentViewModelBase {
@@ -43,11 +42,11 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 
 		#region Constructors
 		public ThreatProtectionQuarantineViewModel(ThreatProtectionService threatProtectionService, WebProtectionService webProtectionService, IDialogService dialogService, ILoggerProvider loggerProvider, ITelemetryService telemetryService, IEventAggregator eventAggregator) : base(eventAggregator) {
-            webProtectionService.NotNull(nameof(webProtectionService));
-            dialogService.NotNull(nameof(dialogService));
-            loggerProvider.NotNull(nameof(loggerProvider));
-            threatProtectionService.NotNull(nameof(threatProtectionService));
-            telemetryService.NotNull(nameof(telemetryService));
+            Guard.Requires.NotNull(webProtectionService, nameof(webProtectionService));
+            Guard.Requires.NotNull(dialogService, nameof(dialogService));
+            Guard.Requires.NotNull(loggerProvider, nameof(loggerProvider));
+            Guard.Requires.NotNull(threatProtectionService, nameof(threatProtectionService));
+            Guard.Requires.NotNull(telemetryService, nameof(telemetryService));
 
             _webProtectionService = webProtectionService;
 			_dialogService = dialogService;
@@ -59,7 +58,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 			QuarantineSource = new CollectionViewSource { Source = webProtectionService.QuarantinedFiles };
 			QuarantineSource.View.Filter = ShouldShowQuarantine;
 			QuarantineSource.View.SortDescriptions.Add(new SortDescription(nameof(FileQuarantine.Timestamp), ListSortDirection.Descending));
-			IsAllProtectionOff = _webProtectionService.AgentStatus == AgentServiceStatus.AgentAllProtectionOff;
+			IsAllProtectionOff = _webProtectionService.AgentStatus == AgentServiceStatus.NoFeaturesEnabled;
 
 			SubscribeEvents();
 		}
@@ -80,7 +79,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 		/// True if TP Agent has turned off all protection;
 		/// </summary>
         public bool IsAllProtectionOff {
-            get => Get(false);
+            get => Get(defaultValue: false);
             set => Set(value);
 		}
 
@@ -98,9 +97,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 			try {
 				var confirmationActions = new List<DialogActionEx>();
 
-                confirmationActions.Add(DialogActionHelper.CreateActionButton(text: Strings.Cancel, buttonResult: ButtonResult.Cancel, style: ResourceHelper.CancelButton, isCancel: true));
+                confirmationActions.Add(DialogActionHelper.CreateActionButton(buttonText: Strings.Cancel, value: ButtonResult.Cancel, style: ResourceHelper.CancelButton, isCancel: true));
                 
-                confirmationActions.Add(DialogActionHelper.CreateActionButton(text: Strings.Delete, buttonResult: ButtonResult.OK, style: ResourceHelper.GetStyle("BusySecondaryButton"), isDefault: true, command: () => _webProtectionService.DeleteQuarantineFile(threat)));
+                confirmationActions.Add(DialogActionHelper.CreateActionButton(buttonText: Strings.Delete, value: ButtonResult.OK, style: ResourceHelper.GetStyle("BusySecondaryButton"), isDefault: true, action: () => _webProtectionService.DeleteQuarantineFile(threat)));
 
                 _dialogService.ShowExtendedDialog(title: Strings.ConfirmDeleteQuarantineTitle, message: string.Empty, description: threat.Source, actions: confirmationActions);
 			} catch (Exception e) {
@@ -112,11 +111,11 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 			try {
 				var confirmationActions = new List<DialogActionEx>();
 
-                confirmationActions.Add(DialogActionHelper.CreateActionButton(text: Strings.Cancel, buttonResult: ButtonResult.Cancel, style: ResourceHelper.CancelButton, isCancel: true));
+                confirmationActions.Add(DialogActionHelper.CreateActionButton(buttonText: Strings.Cancel, value: ButtonResult.Cancel, style: ResourceHelper.CancelButton, isCancel: true));
                 
-                confirmationActions.Add(DialogActionHelper.CreateActionButton(text: Strings.Add, buttonResult: ButtonResult.OK, style: ResourceHelper.GetStyle("BusySecondaryButton"), isDefault: true));
+                confirmationActions.Add(DialogActionHelper.CreateActionButton(buttonText: Strings.Add, value: ButtonResult.OK, style: ResourceHelper.GetStyle("BusySecondaryButton"), isDefault: true));
 
-                _dialogService.ShowExtendedDialog(title: Strings.MarkAsSafeFileDescription, message: Strings.MarkAsSafeFileNote, description: threat.Source, actions: confirmationActions, action: async action => {
+                _dialogService.ShowExtendedDialog(title: Strings.MarkAsSafeFileDescription, message: Strings.MarkAsSafeFileNote, description: threat.Source, actions: confirmationActions, callback: async action => {
 					if (action.Result == ButtonResult.OK) {
 						var addedKind = await _webProtectionService.RestoreQuarantineFile(threat, true, true);
 						if (addedKind.HasValue) { // only log telemetry if a FileExclusion was created
@@ -137,9 +136,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 			try {
 				var confirmationActions = new List<DialogActionEx>();
 
-                confirmationActions.Add(DialogActionHelper.CreateActionButton(text: Strings.Cancel, buttonResult: ButtonResult.Cancel, style: ResourceHelper.CancelButton, isCancel: true));
+                confirmationActions.Add(DialogActionHelper.CreateActionButton(buttonText: Strings.Cancel, value: ButtonResult.Cancel, style: ResourceHelper.CancelButton, isCancel: true));
                 
-                confirmationActions.Add(DialogActionHelper.CreateActionButton(text: Strings.Delete, buttonResult: ButtonResult.OK, style: ResourceHelper.GetStyle("BusySecondaryButton"), isDefault: true, command: () => _webProtectionService.ClearQuarantineAsync()));
+                confirmationActions.Add(DialogActionHelper.CreateActionButton(buttonText: Strings.Delete, value: ButtonResult.OK, style: ResourceHelper.GetStyle("BusySecondaryButton"), isDefault: true, action: () => _webProtectionService.ClearQuarantineAsync()));
 
                 _dialogService.ShowExtendedDialog(title: Strings.ConfirmClearQuarantineTitle, message: Strings.ConfirmClearQuarantineMessage, description: string.Empty, actions: confirmationActions);
             } catch (Exception e) {
@@ -163,7 +162,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 
 		private void SubscribeEvents() {
 			// update the notification icon (red dot) when vpn selects settings/any other tab
-			_aggregator.GetEvent<ScreenTabChangedEvent>()
+			_aggregator.GetEvent<PubSubEvent<(ScreenType screen, ScreenTab tab, object data)>>()
 				.Subscribe(eventData => {
 					if (eventData.screen == ScreenType.ThreatProtectionPro) {
 						_isQuarantineTabSelected = eventData.tab == ScreenTab.ThreatProtectionQuarantine;
@@ -172,15 +171,15 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 					HandleCurrentScreenUpdate();
 				}, ThreadOption.UIThread);
 
-			_aggregator.GetEvent<PageViewChanged>()
+			_aggregator.GetEvent<PubSubEvent<ScreenType>>()
 				.Subscribe(screen => {
 					_selectedModule = screen;
 					HandleCurrentScreenUpdate();
 				} , ThreadOption.UIThread);
 
 			// subscribe to tp agent settings list updates
-			_aggregator.GetEvent<ThreatProtectionSettingsListUpdatedEvent>().Subscribe(eventData => {
-				IsBusy = eventData.phase == OperationPhase.Saving; // disable UI elements when user is performing a request
+			_aggregator.GetEvent<PubSubEvent<(ThreatProtectionSettingsType toggleGroup, OperationPhase phase)>>().Subscribe(eventData => {
+				IsBusy = eventData.phase == OperationPhase.InProgress; // disable UI elements when user is performing a request
 			}, ThreadOption.UIThread);
 
 			_webProtectionService.QuarantinedFiles.CollectionChanged += QuarantinedFiles_CollectionChanged;
@@ -191,7 +190,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 			// if the quarantine tab is not in view and a new item is added, show the notification
 			if (!IsQuarantineTabInView && e.Action == NotifyCollectionChangedAction.Add) {
 				ShowNotification = true;
-				_aggregator.GetEvent<UpdateNavigationNotificationEvent>().Publish((ScreenType.ThreatProtectionPro, NavigationItemNotificationState.ShowAlways));
+				_aggregator.GetEvent<PubSubEvent<(ScreenType, NavigationItemNotificationState)>>().Publish((ScreenType.ThreatProtectionPro, NavigationItemNotificationState.ShowAlways));
 			}
 		}
 
@@ -199,13 +198,13 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
 			// user has clicked on threat protection tab, turn off the notification
 			if (IsQuarantineTabInView) {
 				ShowNotification = false;
-				_aggregator.GetEvent<UpdateNavigationNotificationEvent>().Publish((ScreenType.ThreatProtectionPro, NavigationItemNotificationState.Hide));
+				_aggregator.GetEvent<PubSubEvent<(ScreenType, NavigationItemNotificationState)>>().Publish((ScreenType.ThreatProtectionPro, NavigationItemNotificationState.Hide));
 			}
 		}
 
 		private void OnAgentStatusChanged(StatusInfo status)
 		{
-			IsAllProtectionOff = status.Current == AgentServiceStatus.AgentAllProtectionOff;
+			IsAllProtectionOff = status.Current == AgentServiceStatus.NoFeaturesEnabled;
 		}
 		#endregion
 	}

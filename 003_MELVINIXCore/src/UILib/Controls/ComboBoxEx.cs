@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CyviNor.Controls
+{
+    /// <summary>
+    /// The application's combo box.
+    /// </summary>
+    public class ComboBoxEx : ComboBox
+    {
+    }
+}
