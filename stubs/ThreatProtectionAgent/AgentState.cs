@@ -500,6 +500,7 @@ namespace ThreatProtectionAgent
             return list;
         }
 
+        // a hash exclusion is the bare hash or, as the program sends it, "path|size|sha256"
         private bool IsExcludedLocked(string file, string sha256 = null)
         {
             if (_exclusions.TryGetValue(ObjectKind.File, out var files) && files.Contains(file, PathComparer))
@@ -508,7 +509,7 @@ namespace ThreatProtectionAgent
             }
 
             if (sha256 != null && _exclusions.TryGetValue(ObjectKind.FileSha256, out var hashes) &&
-                hashes.Contains(sha256, StringComparer.OrdinalIgnoreCase))
+                hashes.Any(hash => string.Equals(hash.Split('|')[^1], sha256, StringComparison.OrdinalIgnoreCase)))
             {
                 return true;
             }

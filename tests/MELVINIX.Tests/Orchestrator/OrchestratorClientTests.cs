@@ -21,7 +21,6 @@ namespace MELVINIX.Tests.Orchestrator;
 /// own OrchestratorProcessManager starts from beside the tests. All tests share one pipe name, so they run
 /// in this one class, one after another.
 /// </summary>
-[Collection(nameof(MELVINIX.Tests.AppUpdates.OrchestratorPipeCollection))]
 public sealed class OrchestratorClientTests : IDisposable
 {
     private const string RegistryPath = @"Computer\HKEY_CURRENT_USER\Software\MELVINIX\Tests\ManagedProducts\webprotection";
@@ -179,6 +178,23 @@ public sealed class OrchestratorClientTests : IDisposable
         {
             Assert.StartsWith(expectedError, status.ErrorMessage);
         }
+    }
+
+    [Fact]
+    public async Task StatusService_AfterAnUninstall_ReadsNotInstalled()
+    {
+        using var client = CreateClient(autoShutdown: false);
+        using var statusService = new ManagedProductStatusService(client, CreateCheckerFactory(), Logs);
+
+        var installed = await client.ExecuteAsync(Command(RequestAction.Install, "WebProtection_2.4.1.exe"));
+        Assert.True(installed.IsSuccess, installed.ErrorMessage);
+        Assert.Equal(InstallationStatusType.Installed, statusService.GetCurrentStatus(ProductAccess.WebProtection).Status);
+
+        var uninstalled = await client.ExecuteAsync(Command(RequestAction.Uninstall));
+        Assert.True(uninstalled.IsSuccess, uninstalled.ErrorMessage);
+        ProductStatusInfo status = statusService.GetCurrentStatus(ProductAccess.WebProtection);
+        Assert.Equal(InstallationStatusType.NotInstalled, status.Status);
+        Assert.False(status.IsError);
     }
 
     [Fact]
