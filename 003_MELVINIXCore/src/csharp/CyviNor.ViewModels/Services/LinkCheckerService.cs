@@ -42,7 +42,7 @@ namespace CyviNor.ViewModels.Services
 		private readonly ITelemetryService _telemetryService;
 		private readonly IRegionManager _regionManager;
 		private DelegateCommand _checkLinkCommand;
-		private readonly System.Timers.Timer _progressTimer = new System.Timers.Timer() { Interval = ProgressMessageTimeout };
+		private readonly DispatcherTimer _progressTimer = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(ProgressMessageTimeout) };
 		private readonly UrlSettings _urlSettings = new UrlSettings();
 
 		private int _progressStatusCounter = 1;
@@ -68,7 +68,7 @@ namespace CyviNor.ViewModels.Services
 			_regionManager = regionManager;
 			_logger = loggerProvider.CreateLogger("LinkCheckerViewModel");
 
-			_progressTimer.Elapsed += UpdateProgressMessage_Elapsed;
+			_progressTimer.Tick += UpdateProgressMessage_Elapsed;
 
 			sdk.AuthenticationStatusChanged += (_, status) =>
 			{
