@@ -10,6 +10,7 @@ using VpnSDK.Enums;
 using VpnSDK.Interfaces;
 using Xunit;
 using static MELVINIX.Tests.LinkChecker.LinkCheckerTestKit;
+using static MELVINIX.Tests.Waiting;
 
 namespace MELVINIX.Tests.Account;
 

@@ -9,6 +9,7 @@ using VpnSDK.Enums;
 using VpnSDK.Interfaces;
 using Xunit;
 using static MELVINIX.Tests.Connect.ConnectTestKit;
+using static MELVINIX.Tests.Waiting;
 
 namespace MELVINIX.Tests.Connect;
 

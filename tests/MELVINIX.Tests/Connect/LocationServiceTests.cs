@@ -5,6 +5,7 @@ using VpnSDK.Common.Enums;
 using VpnSDK.Interfaces;
 using Xunit;
 using static MELVINIX.Tests.Connect.ConnectTestKit;
+using static MELVINIX.Tests.Waiting;
 
 namespace MELVINIX.Tests.Connect;
 

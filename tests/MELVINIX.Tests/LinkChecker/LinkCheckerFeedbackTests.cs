@@ -6,6 +6,7 @@ using VpnSDK.Enums;
 using VpnSDK.Interfaces;
 using Xunit;
 using static MELVINIX.Tests.LinkChecker.LinkCheckerTestKit;
+using static MELVINIX.Tests.Waiting;
 
 namespace MELVINIX.Tests.LinkChecker;
 
@@ -50,7 +51,7 @@ public class LinkCheckerFeedbackTests
 
         viewModel.SelectFeedbackTypeCommand.Execute(new object[] { LinkAnalysisFeedbackType.Negative, analysisId });
         Assert.Equal(LinkCheckerFeedbackStates.Selected, viewModel.StateMachine.Current);
-        Assert.Equal(new[] { "LinkCheckerNegativeFeedbackView" }, dialogs.Shown);
+        Assert.Equal(new[] { "LinkCheckerNegativeFeedbackView" }, dialogs.Shown.Select(shown => shown.Name));
         Assert.Equal(analysisId, viewModel.AnalysisId);
         Assert.False(viewModel.SendCommand.CanExecute(null));
 

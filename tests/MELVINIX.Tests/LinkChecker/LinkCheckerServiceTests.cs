@@ -5,6 +5,7 @@ using VpnSDK.Common.Enums;
 using VpnSDK.DTO;
 using Xunit;
 using static MELVINIX.Tests.LinkChecker.LinkCheckerTestKit;
+using static MELVINIX.Tests.Waiting;
 
 namespace MELVINIX.Tests.LinkChecker;
 

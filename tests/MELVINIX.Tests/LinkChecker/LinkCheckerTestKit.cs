@@ -33,29 +33,6 @@ internal static class LinkCheckerTestKit
         return sdk;
     }
 
-    public static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-            {
-                throw new TimeoutException("The condition was not met in time.");
-            }
-
-            await Task.Delay(20);
-        }
-    }
-
-    public sealed class RecordingDialogs : IDialogService
-    {
-        public List<string> Shown { get; } = new();
-
-        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) => Shown.Add(name);
-
-        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback) => Shown.Add(name);
-    }
-
     public sealed class RecordingRegions : IRegionManager
     {
         public List<(string Region, string View)> Requests { get; } = new();
@@ -63,18 +40,5 @@ internal static class LinkCheckerTestKit
         public IRegionCollection Regions => throw new NotSupportedException();
 
         public void RequestNavigate(string regionName, string source, NavigationParameters navigationParameters) => Requests.Add((regionName, source));
-    }
-
-    public sealed class RecordingTelemetry : ITelemetryService
-    {
-        public List<(string Name, Dictionary<string, string> Tags)> Events { get; } = new();
-
-        public void AddBreadcrumbs(string message, TelemetryLevel telemetryLevel = TelemetryLevel.Info) { }
-        public void RecordEvent(string eventName, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, TelemetryLevel telemetryLevel = TelemetryLevel.Info) =>
-            Events.Add((eventName, tagProperties?.ToDictionary(tag => tag.Key, tag => tag.Value)));
-        public void RecordException(Exception ex, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null) { }
-        public void RecordMessage(string message, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, TelemetryLevel telemetryLevel = TelemetryLevel.Info, IReadOnlyList<string> fingerprint = null) { }
-        public void RecordMeasurements(string name, double value, TelemetryMeasurementUnit measurementUnit, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, string operation = "performance") { }
-        public void RecordMultipleMeasurements(string transactionName, IDictionary<string, double> measurements, TelemetryMeasurementUnit measurementUnit, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, string operation = "performance") { }
     }
 }

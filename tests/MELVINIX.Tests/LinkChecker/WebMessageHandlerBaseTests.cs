@@ -9,6 +9,7 @@ using Prism.Events;
 using VpnSDK;
 using Xunit;
 using static MELVINIX.Tests.LinkChecker.LinkCheckerTestKit;
+using static MELVINIX.Tests.Waiting;
 
 namespace MELVINIX.Tests.LinkChecker;
 

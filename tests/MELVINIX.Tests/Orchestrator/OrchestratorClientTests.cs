@@ -240,7 +240,7 @@ public sealed class OrchestratorClientTests : IDisposable
     };
 
     private OrchestratorClient CreateClient(bool autoShutdown) =>
-        new(CreateConfiguration(autoShutdown), Logs, new NoTelemetry(), new ManagedProductRegistry(Logs));
+        new(CreateConfiguration(autoShutdown), Logs, new RecordingTelemetry(), new ManagedProductRegistry(Logs));
 
     private async Task<(OrchestratorPipeCommunicator, OrchestratorHealthMonitor, OrchestratorProcessManager, ConcurrentQueue<OrchestratorProgressContext>)>
         StartWithCommunicatorAsync()
@@ -319,15 +319,5 @@ public sealed class OrchestratorClientTests : IDisposable
         public Dictionary<string, string> GetInstallationParameters() => new();
         public string GetServiceDisplayName() => "MELVINIX Tests No Such Service";
         public string GetAppUninstallDisplayName() => "MELVINIX Web Protection";
-    }
-
-    private sealed class NoTelemetry : ITelemetryService
-    {
-        public void AddBreadcrumbs(string message, TelemetryLevel telemetryLevel = TelemetryLevel.Info) { }
-        public void RecordEvent(string eventName, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, TelemetryLevel telemetryLevel = TelemetryLevel.Info) { }
-        public void RecordException(Exception ex, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null) { }
-        public void RecordMessage(string message, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, TelemetryLevel telemetryLevel = TelemetryLevel.Info, IReadOnlyList<string> fingerprint = null) { }
-        public void RecordMeasurements(string name, double value, TelemetryMeasurementUnit measurementUnit, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, string operation = "performance") { }
-        public void RecordMultipleMeasurements(string transactionName, IDictionary<string, double> measurements, TelemetryMeasurementUnit measurementUnit, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, string operation = "performance") { }
     }
 }

@@ -66,45 +66,4 @@ internal static class ThreatProtectionUITestKit
 
         protected override object Invoke(MethodInfo targetMethod, object[] args) => null;
     }
-
-    public sealed class RecordingTelemetry : ITelemetryService
-    {
-        public List<(string Message, List<KeyValuePair<string, string>> Tags, List<KeyValuePair<string, object>> Extras)> Messages { get; } = new();
-
-        public List<(string Name, IDictionary<string, double> Measurements, List<KeyValuePair<string, string>> Tags)> Measurements { get; } = new();
-
-        public void AddBreadcrumbs(string message, TelemetryLevel telemetryLevel = TelemetryLevel.Info)
-        {
-        }
-
-        public void RecordEvent(string eventName, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, TelemetryLevel telemetryLevel = TelemetryLevel.Info)
-        {
-        }
-
-        public void RecordException(Exception ex, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null)
-        {
-        }
-
-        public void RecordMessage(string message, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, TelemetryLevel telemetryLevel = TelemetryLevel.Info, IReadOnlyList<string> fingerprint = null)
-        {
-            lock (Messages)
-            {
-                Messages.Add((message, tagProperties?.ToList() ?? new(), extraProperties?.ToList() ?? new()));
-            }
-        }
-
-        public void RecordMeasurements(string name, double value, TelemetryMeasurementUnit measurementUnit, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, string operation = "performance")
-        {
-        }
-
-        public void RecordMultipleMeasurements(string transactionName, IDictionary<string, double> measurements, TelemetryMeasurementUnit measurementUnit, IEnumerable<KeyValuePair<string, string>> tagProperties = null, IEnumerable<KeyValuePair<string, object>> extraProperties = null, string operation = "performance")
-        {
-            lock (Measurements)
-            {
-                Measurements.Add((transactionName, measurements, tagProperties?.ToList() ?? new()));
-            }
-        }
-    }
 }
-
-
