@@ -263,7 +263,7 @@ public class LicenseSyncService : IDisposable
 
                     _logger.LogDebug($"WebProtectionJwtToken length = {webProtectionJwtToken?.Length}");
 
-                    var status = await _threatProtection.SetLicenseAsync(_isActive, _currentPeriod, webProtectionJwtToken, callCts.Token);
+                    var status = await _threatProtection.SetLicenseAsync(_isActive, Validity, webProtectionJwtToken, callCts.Token);
 
                     if (status?.Data is null || !status.IsSuccess ||
                         status.Data?.TokenStatus is not ( LicenseState.Types.TokenValidationStatus.Valid or LicenseState.Types.TokenValidationStatus.Grace))

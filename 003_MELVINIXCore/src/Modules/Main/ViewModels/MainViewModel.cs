@@ -188,6 +188,10 @@ namespace CyviNor.Modules.Main.ViewModels
             {
                 IsTutorialVisible = false;
             }
+            else if (authStatus == AuthenticationStatus.Authenticated && SettingsManager.Settings.User.ShowStartupTutorial)
+            {
+                _aggregator?.GetEvent<ShowTutorialEvent>().Publish(true);
+            }
         }
 
         private void HotkeyEventHandler(KeyboardShortcutType? gesture)

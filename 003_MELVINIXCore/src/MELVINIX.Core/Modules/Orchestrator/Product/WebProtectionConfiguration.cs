@@ -164,6 +164,7 @@ namespace MELVINIX.Core.Modules.Orchestrator
             {
                 // Get update information from AppUpdateService
                 var appUpdateService = _containerProvider.Resolve<AppUpdateService>();
+                appUpdateService.SetInstalledVersion(Strings.ThreatProtectionAppName, await GetInstalledVersionAsync(cancellationToken));
                 var updateItems = await appUpdateService.GetAllUpdateItemsAsync(Strings.ApplicationName, ApplicationHelper.BuildVariant, default);
 
                 if (updateItems == null || updateItems.Length == 0)

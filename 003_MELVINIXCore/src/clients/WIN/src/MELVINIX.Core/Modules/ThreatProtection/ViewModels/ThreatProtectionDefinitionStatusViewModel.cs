@@ -45,7 +45,7 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
     private DelegateCommand _updateThreatDefinitionCommand;
     private DelegateCommand _avConflictLearnMoreCommand;
 
-    public DelegateCommand UpdateThreatDefinitionCommand => _updateThreatDefinitionCommand ??= new(async () =>
+    public DelegateCommand UpdateThreatDefinitionCommand => _updateThreatDefinitionCommand ??= new DelegateCommand(async () =>
     {
         _isManualUpdateInProgress = true;
         DefinitionStatus.Status = ThreatDefUpdateStatus.UpdateRunning;
@@ -77,7 +77,7 @@ public class ThreatProtectionDefinitionStatusViewModel : BindableProperty
             if (action.Result == ButtonResult.OK)
                 ProcessUtils.LaunchUrl(Strings.SupportCenterURL);
         });
-    }, () => DefinitionStatus.IsOutdated == true);
+    }, () => DefinitionStatus?.IsOutdated == true).ObservesProperty(() => DefinitionStatus);
 
     public ThreatProtectionDefinitionStatusViewModel(ThreatProtectionService threatProtection,
         AntiVirusConflictChecker antivirusConflictChecker, WebProtectionService webProtectionService,
