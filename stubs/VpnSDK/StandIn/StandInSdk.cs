@@ -174,6 +174,23 @@ namespace VpnSDK
             }
         }
 
+        /// <summary>
+        /// Test hook: the service ends the signed-in user's session (a revoked or lapsed token). Raises Failed, as the
+        /// service's refusal of the session does; the program then logs out (NotAuthenticated). Nothing in the program calls it.
+        /// </summary>
+        public void ExpireSession()
+        {
+            lock (_lock)
+            {
+                RequireSession();
+                _user = null;
+                _token = null;
+            }
+
+            _logger.LogInformation("The session of {Username} has ended", _username);
+            SetAuthenticationStatus(AuthenticationStatus.Failed);
+        }
+
         public SDKConfiguration GetCurrentConfiguration()
         {
             return _configuration;

@@ -83,6 +83,7 @@ public partial class ShellView : Window, IWindowSizeConstraints
         WindowHelper.AdjustSizeOnMaximizedWindowState(Application.Current.MainWindow);
 
         HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(ShowMeHook);
+        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(SystemCommandHook);
 
         if (SnapLayoutHelper.IsSupported)
         {
@@ -91,7 +92,33 @@ public partial class ShellView : Window, IWindowSizeConstraints
         }
     }
 
+    // The tray icon: a left click shows or hides the window, a right click opens the tray menu (FastConnectView).
+    private void NotificationIcon_MouseLeftClick(object sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.ToggleWindowStateCommand.Execute();
+
+    private void NotificationIcon_MouseRightClick(object sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.ShowFastConnectViewCommand.Execute();
+
     #endregion
+
+    // The title bar's close, minimise and maximise (and Alt+F4) go through the view model: closing follows the close setting.
+    private IntPtr SystemCommandHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        const int WM_SYSCOMMAND = 0x0112, SC_MINIMIZE = 0xF020, SC_MAXIMIZE = 0xF030, SC_CLOSE = 0xF060, SC_RESTORE = 0xF120;
+        if (msg == WM_SYSCOMMAND && DataContext is ShellViewModel shellViewModel)
+        {
+            var command = (wParam.ToInt32() & 0xFFF0) switch
+            {
+                SC_CLOSE => shellViewModel.CloseWindowCommand,
+                SC_MINIMIZE => shellViewModel.MinimizeWindowCommand,
+                SC_MAXIMIZE => shellViewModel.MaximizeWindowCommand,
+                SC_RESTORE when WindowState == WindowState.Maximized => shellViewModel.MaximizeWindowCommand,
+                _ => null
+            };
+            command?.Execute();
+            handled = command is not null;
+        }
+
+        return IntPtr.Zero;
+    }
 
     // A second start of the program posts WMSHOWME before it exits: show this window.
     private IntPtr ShowMeHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)

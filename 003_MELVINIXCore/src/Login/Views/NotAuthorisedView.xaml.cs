@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -12,6 +13,18 @@ namespace CyviNor.Modules.Login.Views
 		{
 			Loaded += this.OnLoaded;
 			InitializeComponent();
+			DataContextChanged += (_, e) =>
+			{
+				if (e.NewValue is LoginViewModel loginViewModel)
+					loginViewModel.PropertyChanged += LoginViewModel_PropertyChanged;
+			};
+		}
+
+		// The password box is not bound: empty it when the view model empties the password (after a login).
+		private void LoginViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+		{
+			if (e.PropertyName == nameof(LoginViewModel.Password) && string.IsNullOrEmpty(((LoginViewModel)sender).Password))
+				this.Password.Clear();
 		}
 
 
