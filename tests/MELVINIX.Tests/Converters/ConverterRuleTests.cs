@@ -85,7 +85,7 @@ public class ConverterRuleTests
     public void EnumLocalizedText_UsesTheStringNamedAfterTheValueElseTheName()
     {
         Assert.Equal("Quarantined", EnumLocalizedText.ForValue(ThreatAction.Quarantine));
-        Assert.Equal("BlockFile", EnumLocalizedText.ForValue(ThreatAction.BlockFile));
+        Assert.Equal("Stopped", EnumLocalizedText.ForValue(ScanHistoryStatus.Stopped));
         Assert.Equal("shown", EnumLocalizedText.ForValue(new KeyValuePair<string, string>("key", "shown")));
         Assert.Equal("42", EnumLocalizedText.ForValue(42));
         Assert.Null(EnumLocalizedText.ForValue(null));
