@@ -20,7 +20,11 @@ namespace WPFLocalizeExtension.Engine
         private LocalizeDictionary()
         {
             _culture = Thread.CurrentThread.CurrentUICulture;
-            MergedAvailableCultures = new ObservableCollection<CultureInfo>(FindAvailableCultures());
+            MergedAvailableCultures = new ObservableCollection<CultureInfo>();
+
+            // As the library, the cultures arrive after start, one change each, once the thread that made the dictionary
+            // (the UI thread's dispatcher) is free: whoever subscribes during start receives them.
+            (SynchronizationContext.Current ?? new SynchronizationContext()).Post(_ => FindAvailableCultures().ForEach(MergedAvailableCultures.Add), null);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

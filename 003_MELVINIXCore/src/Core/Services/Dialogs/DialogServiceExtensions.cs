@@ -8,6 +8,7 @@ using CyviNor.Services.Dialogs.Views;
 using CyviNor.Utils;
 using MELVINIX.Core.Views;
 using MELVINIX.Services.Dialogs.Dtos;
+using UILib.Utils;
 using ToolTipIcon = System.Windows.Forms.ToolTipIcon;
 
 // In Prism's namespace, as the callers expect: every file that shows these dialogs imports Prism.Services.Dialogs.
@@ -26,7 +27,7 @@ namespace Prism.Services.Dialogs
         {
             DialogParameters parameters = CreateParameters(title, message, canBeIgnored);
             parameters.Add(nameof(DialogViewModel.DialogType), DialogType.CloseOnly.ToString());
-            dialogService.ShowDialog(nameof(DialogView), parameters, callback);
+            UIHelper.RunOnDisplayThread(() => dialogService.ShowDialog(nameof(DialogView), parameters, callback));
         }
 
         /// <summary>
@@ -41,7 +42,7 @@ namespace Prism.Services.Dialogs
                 parameters.Add(nameof(DialogViewModel.ActionList), buttons.ToList());
             }
 
-            dialogService.ShowDialog(nameof(DialogView), parameters, callback);
+            UIHelper.RunOnDisplayThread(() => dialogService.ShowDialog(nameof(DialogView), parameters, callback));
         }
 
         /// <summary>

@@ -44,7 +44,6 @@ namespace CyviNor.Modules.Locations.ViewModels
 			SDK = sdk;
 			_flagsManager = flagsManager;
 
-			Destination = new DoubleHopDestination();
 			Locations = new ConcurrentSmartCollection<DoubleHopLocation>();
 
 			LocationService.Cities.CollectionChanged += OnCitiesCollectionChanged;
@@ -91,7 +90,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 				DoubleHopLocation selectedLocation = value ?? DoubleHopLocation.Unset;
 				selectedLocation.IsEntrySelected = true;
 				Set(selectedLocation);
-				Destination.EntryLocation = selectedLocation.Location;
+				Destination = DoubleHopDestination.Create(selectedLocation.Location, ExitLocation?.Location);
 				UpdateUIStates();
 			}
 		}
@@ -104,7 +103,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 				DoubleHopLocation selectedLocation = value ?? DoubleHopLocation.Unset;
 				selectedLocation.IsExitSelected = true;
 				Set(selectedLocation);
-				Destination.ExitLocation = selectedLocation.Location;
+				Destination = DoubleHopDestination.Create(EntryLocation?.Location, selectedLocation.Location);
 				UpdateUIStates();
 			}
 		}
@@ -119,7 +118,7 @@ namespace CyviNor.Modules.Locations.ViewModels
 
 		public bool IsEnabled => !SDK.IsConnecting && !SDK.IsDisconnecting && IsSupportedProtocol;
 
-		public bool CanConnect => IsEnabled && Destination.IsValid();
+		public bool CanConnect => IsEnabled && Destination?.IsValid() == true;
 
 		public bool CanSwap => IsEnabled && (EntryLocation != DoubleHopLocation.Unset || ExitLocation != DoubleHopLocation.Unset);
 
