@@ -99,6 +99,28 @@ public class AppUpdateFlowTests
         Assert.Contains("/POSITION=10,20", args);
     }
 
+    [Fact]
+    public async Task AgentInstalledVersion_ReachesTheAppsProductSuite()
+    {
+        using var feed = new FeedServer(AppVersion, supportedOs: true);
+        var urls = new UrlSettings { VpnStableFeedUrl = feed.Url, VpnBetaFeedUrl = feed.Url, VpnAlphaFeedUrl = feed.Url, VpnInternalBetaFeedUrl = feed.Url };
+        var service = new AppUpdateService(NullLoggerProvider.Instance) { UpdateChannel = UpdateChannel.Stable };
+        foreach (AppMonitorInfo app in new AppUpdateConfigurationProvider(urls, NullLoggerProvider.Instance, null, null).GetAppMonitorInfos())
+        {
+            service.Add(app);
+        }
+
+        async Task<VersionCheckStatus> AgentStatusAsync() => (await service.GetAllUpdateItemsAsync(Strings.ApplicationName, UpdateChannel.Stable))
+            .Single().ProductSuitInfo.GetProduct(Strings.ThreatProtectionAppName).Status;
+
+        // The feed's suite names the agent 2.0.0: without its installed version the agent counts as outdated
+        Assert.Equal(VersionCheckStatus.Outdated, await AgentStatusAsync());
+        service.SetInstalledVersion(Strings.ThreatProtectionAppName, new Version(2, 0, 0));
+
+        Assert.Equal(VersionCheckStatus.AlreadyUpToDate, await AgentStatusAsync());
+        Assert.Equal(new Version(2, 0, 0), service.GetMonitoredAppStatus().Single(status => status.Name == Strings.ThreatProtectionAppName).InstalledVersion);
+    }
+
     private sealed record Run(AppUpdateState End, object EndArgs, IReadOnlyCollection<AppUpdateState> States, IReadOnlyCollection<UpdateCheckOutcome> Outcomes, VpnAppUpdateHandler VpnHandler);
 
     private static async Task<Run> RunCheckAsync(FeedServer feed)
