@@ -457,7 +457,7 @@ namespace MELVINIX.ThreatProtection
             {
                 try
                 {
-                    eventCallback?.Invoke(args);
+                    _dispatcher.Invoke(() => eventCallback?.Invoke(args));
                 }
                 catch (Exception e)
                 {
@@ -477,7 +477,7 @@ namespace MELVINIX.ThreatProtection
             {
                 try
                 {
-                    eventCallback?.Invoke(arg1, arg2);
+                    _dispatcher.Invoke(() => eventCallback?.Invoke(arg1, arg2));
                 }
                 catch (Exception e)
                 {
