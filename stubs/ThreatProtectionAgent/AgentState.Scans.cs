@@ -209,10 +209,12 @@ namespace ThreatProtectionAgent
 
             try
             {
-                foreach (var file in roots.SelectMany(EnumerateFiles))
+                // The files are listed first, so that each progress event carries the share scanned (percent)
+                var files = roots.SelectMany(EnumerateFiles).ToList();
+                for (int i = 0; i < files.Count; i++)
                 {
                     token.ThrowIfCancellationRequested();
-                    ScanFile(run, file);
+                    ScanFile(run, files[i]);
 
                     if (sinceProgress.ElapsedMilliseconds >= ProgressIntervalMs)
                     {
@@ -220,7 +222,7 @@ namespace ThreatProtectionAgent
 
                         lock (_lock)
                         {
-                            PublishLocked(ScanEvent(run, EventAction.Scan, null));
+                            PublishLocked(ScanEvent(run, EventAction.Scan, (uint)(i * 100L / files.Count)));
                         }
                     }
                 }
