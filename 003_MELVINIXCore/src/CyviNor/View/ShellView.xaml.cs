@@ -82,8 +82,9 @@ public partial class ShellView : Window, IWindowSizeConstraints
     {
         WindowHelper.AdjustSizeOnMaximizedWindowState(Application.Current.MainWindow);
 
-        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(ShowMeHook);
-        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(SystemCommandHook);
+        HwndSource source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
+        source?.AddHook(ShowMeHook);
+        source?.AddHook(SystemCommandHook);
 
         if (SnapLayoutHelper.IsSupported)
         {
