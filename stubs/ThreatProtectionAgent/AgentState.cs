@@ -21,7 +21,12 @@ namespace ThreatProtectionAgent
         private readonly Dictionary<FeatureType, bool> _features = Enum.GetValues<FeatureType>().ToDictionary(f => f, _ => true);
         private readonly Dictionary<ObjectKind, List<string>> _exclusions = new Dictionary<ObjectKind, List<string>>();
         private readonly CancellationTokenSource _disposing = new CancellationTokenSource();
-        private readonly Configurations _configuration = new Configurations();
+        // The sections the program reads without a null check, with their default values; what it sets is merged in.
+        private readonly Configurations _configuration = new Configurations
+        {
+            WebConfiguration = new WebConfiguration(),
+            GeneralOptions = new GeneralOptions { HistoryConfiguration = new HistoryConfiguration() }
+        };
         private readonly DefUpdateInfo _definitions = new DefUpdateInfo
         {
             Status = ThreatDefUpdateStatus.UpdateIdle,

@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Data;
+using System.Windows.Threading;
 using Prism.Ioc;
 using Prism.Mvvm;
 
@@ -86,6 +87,9 @@ namespace Prism.Services.Dialogs
             };
 
             dialogAware.OnDialogOpened(parameters ?? new DialogParameters());
+
+            // The view's bindings attach at DataBind priority: let them carry their values before the window's first layout sizes it.
+            window.Dispatcher.Invoke(() => { }, DispatcherPriority.DataBind);
 
             if (modal)
             {
