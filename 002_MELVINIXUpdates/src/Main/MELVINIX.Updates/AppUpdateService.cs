@@ -553,7 +553,7 @@ public class AppUpdateService : StateOrchestrator, IDisposable
     private void UpdateInstalledVersion(AppMonitorInfo monitor, IUpdateInfo?[] updates)
     {
         IEnumerable<IProduct?> products = updates.Where(update => update is not null)
-                                                 .SelectMany(update => update?.ProductSuitInfo?.Products!)
+                                                 .SelectMany(update => update?.ProductSuitInfo?.Products ?? Enumerable.Empty<IProduct?>())
                                                  .Where(product => product is not null);
 
         foreach (Product product in products!)
@@ -737,6 +737,7 @@ public class AppUpdateService : StateOrchestrator, IDisposable
             _logger.LogError(ex, "Error occurred during manual trigger update check");
         }
 
+        Interlocked.CompareExchange(ref _currentCycleCheckCts, null, tokenSource);
         tokenSource.Dispose();
 
         lock (_manualTriggerLock)
