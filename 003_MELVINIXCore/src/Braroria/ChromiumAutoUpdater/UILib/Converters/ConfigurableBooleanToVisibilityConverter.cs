@@ -12,7 +12,7 @@ namespace UILib.Converters
         public Visibility WhenTrue { get; set; }
 
         [DefaultValue(Visibility.Collapsed)]
-        public Visibility WhenFalse { get; set; }
+        public Visibility WhenFalse { get; set; } = Visibility.Collapsed;
 
         public override object ProvideValue(IServiceProvider serviceProvider) {
             return this;
