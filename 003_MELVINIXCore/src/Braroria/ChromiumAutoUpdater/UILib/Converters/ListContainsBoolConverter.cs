@@ -30,7 +30,7 @@ namespace UILib.Converters
 
             var enumerable = collection.OfType<object>();
 
-            return values.All(x => (x != enumerable) && enumerable.Contains(x));
+            return values.All(x => ReferenceEquals(x, collection) || enumerable.Contains(x));
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
