@@ -62,7 +62,7 @@ namespace CyviNor.Controls
 
                 _winFormsNotifyIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(VpnSDK.Common.Helpers.PathHelper.GetApplicationFilePath());
 
-                Application.Current.Exit += (obj, args) => _winFormsNotifyIcon.Dispose();
+                Application.Current.Exit += (obj, args) => _winFormsNotifyIcon?.Dispose();
             }
 
             _winFormsNotifyIcon.Visible = true;
