@@ -88,6 +88,7 @@ namespace CyviNor.Modules.Main.ViewModels
             switch (current)
             {
                 case ConnectionStatus.Connected:
+                    ConnectionStatusImage = (ImageSource)Application.Current.FindResource("Connected");
                     LocationService.PropertyChanged += Locations_PropertyChanged;
                     break;
                 case ConnectionStatus.Disconnected:
