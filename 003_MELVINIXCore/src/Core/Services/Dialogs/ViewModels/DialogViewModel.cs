@@ -323,7 +323,7 @@ namespace CyviNor.Services.Dialogs.ViewModels
                 this.MessageTemplateWithSeconds = parameters?.GetValue<string>(nameof(this.MessageTemplateWithSeconds));
                 this.CloseAfterPeriod = parameters?.GetValue<TimeSpan>(nameof(this.CloseAfterPeriod)) ?? default;
                 this.CancellationToken = parameters?.GetValue<CancellationToken>(nameof(this.CancellationToken)) ?? default;
-                this.CancellationToken.Register(() => this.CloseDialog(string.Empty));
+                this._closeTokenRegistration = this.CancellationToken.Register(() => UILib.Utils.UIHelper.RunOnDisplayThread(() => this.CloseDialog(string.Empty)));
 
                 double backTimerSecs = this.CloseAfterPeriod.TotalSeconds;
                 this.Message = string.Format(this.MessageTemplateWithSeconds, backTimerSecs);
@@ -368,7 +368,6 @@ namespace CyviNor.Services.Dialogs.ViewModels
                             break;
                     }
 
-                    this.RaiseRequestClose(new DialogResult(result));
                     break;
                 default:
                     if (!string.IsNullOrEmpty(parameter))
