@@ -179,11 +179,20 @@ namespace CyviNor.Services.Dialogs.ViewModels
                 // Display progress/busy indicator.
                 this.IsBusy = true;
 
-                // Invoke the action, waiting for it to complete.
-                success = await parameter.Action();
-
-                // Hide progress/busy indicator.
-                this.IsBusy = false;
+                try
+                {
+                    // Invoke the action, waiting for it to complete.
+                    success = await parameter.Action();
+                }
+                catch (Exception)
+                {
+                    success = false;
+                }
+                finally
+                {
+                    // Hide progress/busy indicator.
+                    this.IsBusy = false;
+                }
 
                 if (!success)
                 {
