@@ -372,8 +372,9 @@ namespace CyviNor.Controls
             var dataToRedraw = ItemsSource?.Cast<ChartDataPoint>();
             if (dataToRedraw != null && dataToRedraw.Any() && _chartCanvas?.ActualWidth != 0 && _chartCanvas?.ActualHeight != 0)
             {
-                List<ChartDataPoint?> workingData = dataToRedraw!.ToList();
-                UpdateChartVisuals(workingData!);
+                _currentData = dataToRedraw!.ToList();
+                UpdateChartVisuals(_currentData);
+                UpdateXAxisLabels(_currentData);
             }
             else
             {
@@ -567,13 +568,13 @@ namespace CyviNor.Controls
 
             for (int i = 0; i < count; i++)
             {
-                bool shouldShow = (i % LabelInterval == 0 || i == count - 1);
+                bool shouldShow = (i % Math.Max(1, LabelInterval) == 0 || i == count - 1);
                 double sectionWidth = canvasW / count;
                 double pointX = (sectionWidth * i) + (sectionWidth / 2.0);
 
                 items.Add(new XAxisLabelItem
                 {
-                    Label = data[i].Label,
+                    Label = data[i]?.Label,
                     Visibility = shouldShow ? Visibility.Visible : Visibility.Hidden,
                     CanvasLeft = pointX,
                     ZeroLineY = zeroY,
