@@ -55,6 +55,7 @@ namespace CyviNor.ViewModels
 		private void DownloadProgressWindow_Closing(object sender, CancelEventArgs e)
 		{
 			Closing -= DownloadProgressWindow_Closing;
+			_progressCheckTimer?.Stop();
 
 			ShellViewModel.SetShellBusyState(false);
 
