@@ -511,7 +511,7 @@ namespace CyviNor.Services
 
             if (route.Spotlights != null)
             {
-                await SetSpotlightPosition();
+                ShowSpotLightPopup = false;
             }
         }
     }
