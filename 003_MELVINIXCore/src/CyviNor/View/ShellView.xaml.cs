@@ -42,7 +42,7 @@ public partial class ShellView : Window, IWindowSizeConstraints
         double top = Top;
         double left = Left;
         double bottom = Top + newSize.Height;
-        double right = Left + Width;
+        double right = Left + newSize.Width;
 
         var mat = WindowHelper.GetTransform(this);
 
