@@ -955,7 +955,7 @@ namespace CyviNor.ViewModels.Services
 
         private void SetConnectNarrationText()
         {
-            switch(CurrentNetworkDestination)
+            switch((CurrentNetworkDestination as SingleHopDestination)?.Location ?? CurrentNetworkDestination)
             {
                 case IBestAvailableLocationComponent:
                     PreConnectServerInfo = (string.Format(MELVINIX.Assets.Strings.NarratePreConnectStatus, MELVINIX.Assets.Strings.FastestAvailable));
