@@ -38,7 +38,7 @@ namespace CyviNor.Settings.Converters
             var typeArg = typeToConvert.GetGenericArguments()[0];
 
             if (typeArg == typeof(int) || typeArg == typeof(long) || typeArg == typeof(string))
-                return true;
+                return false;
 
             return typeArg.IsEnum;
         }
@@ -52,7 +52,7 @@ namespace CyviNor.Settings.Converters
                     new[] { keyType }),
                 BindingFlags.Instance | BindingFlags.Public,
                 binder: null,
-                args: new object[] { _offset },
+                args: new object[] { options },
                 culture: null);
 
             return converter;
@@ -89,7 +89,9 @@ namespace CyviNor.Settings.Converters
 
                     foreach (var item in items)
                     {
-                        list.Add((T)Convert.ChangeType(item, typeof(T), System.Globalization.CultureInfo.InvariantCulture));
+                        list.Add(item.ValueKind == JsonValueKind.String
+                            ? (T)Enum.Parse(typeof(T), item.GetString())
+                            : (T)Enum.ToObject(typeof(T), item.GetInt64()));
                     }
 
                     return list;
@@ -101,7 +103,12 @@ namespace CyviNor.Settings.Converters
                 List<T> value,
                 JsonSerializerOptions options)
             {
-                JsonSerializer.Serialize(writer, value, options);
+                writer.WriteStartArray();
+                foreach (var item in value)
+                {
+                    _valueConverter.Write(writer, item, options);
+                }
+                writer.WriteEndArray();
             }
         }
     }
