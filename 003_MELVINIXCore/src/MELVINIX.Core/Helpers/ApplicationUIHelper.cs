@@ -37,7 +37,7 @@ namespace CyviNor.Helpers
         /// </summary>
         public static bool IsApplicationMinimized()
         {
-            return Application.Current?.MainWindow.WindowState == WindowState.Minimized;
+            return Application.Current?.MainWindow?.WindowState == WindowState.Minimized;
         }
         /// <summary>
         /// Gets the name of the company.
