@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Tpservices;
 using UILib.Utils;
@@ -31,6 +32,7 @@ namespace MELVINIX.Core.Services.Telemetry
 		private string? _lastProcessedDate;
 		private bool _disposed;
 		private readonly object _lockObject = new();
+		private readonly SemaphoreSlim _sendLock = new(1, 1);
 		private readonly Dictionary<string, DailyScanStatistics> _historicalStats = [];
 
 		public ThreatProtectionDailyTelemetryService(
@@ -106,7 +108,7 @@ namespace MELVINIX.Core.Services.Telemetry
 
 					foreach (var dayReport in report.Report)
 					{
-						var date = Activity.ToLocalDateTime(dayReport.Date);
+						var date = Activity.ToLocalDateTime(dayReport.Date).ToUniversalTime();
 						var dateString = date.ToString(DateFormat);
 
 						if (!_historicalStats.TryGetValue(dateString, out var stats))
@@ -271,6 +273,7 @@ namespace MELVINIX.Core.Services.Telemetry
 
 		private async Task SendUnsentCompleteDaysAsync()
 		{
+			await _sendLock.WaitAsync().ConfigureAwait(false);
 			try
 			{
 				_logger.LogInformation("Checking for unsent complete days to send to telemetry.");
@@ -358,6 +361,10 @@ namespace MELVINIX.Core.Services.Telemetry
 			catch (Exception ex)
 			{
 				_logger.LogError(ex, "Error in SendUnsentCompleteDaysAsync.");
+			}
+			finally
+			{
+				_sendLock.Release();
 			}
 		}
 
