@@ -93,6 +93,7 @@ namespace CyviNor.Controls
             if (_addNewButton is not null)
             {
                 _addNewButton.Command = _addNewTabCommand;
+                _addNewButton.Visibility = ShowAddNewTabOption ? Visibility.Visible : Visibility.Collapsed;
             }
 
             _forwardButton = GetTemplateChild(ForwardButtonName) as ButtonBase;
