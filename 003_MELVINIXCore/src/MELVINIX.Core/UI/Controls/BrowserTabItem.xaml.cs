@@ -125,7 +125,7 @@ namespace CyviNor.Controls
         private static async void OnUserEnvironmentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var item = d as BrowserTabItem;
-            if (item is not null)
+            if (item is not null && item.UserEnvironment is not null)
             {
                 var option = item.UserEnvironment.CreateCoreWebView2ControllerOptions();
                 option.IsInPrivateModeEnabled = true;
@@ -135,7 +135,7 @@ namespace CyviNor.Controls
                 }
                 else
                 {
-                    option.ProfileName = $"Tab {item.GetIndex()}";
+                    option.ProfileName = $"Tab {Guid.NewGuid():N}";
                 }
 
                 try
@@ -295,12 +295,6 @@ namespace CyviNor.Controls
                 await _browserEventHandler?.HandleNavigationCompletedEvent(this, DataContext, args.IsSuccess);
                 CanReload = true;
             });
-        }
-
-        private int GetIndex()
-        {
-            var tabControl = UIHelper.FindVisualParent<BrowserTabControl>(this);
-            return tabControl.Items.IndexOf(DataContext);
         }
 
         private void HandleSourceChangedEvent(object? sender, CoreWebView2SourceChangedEventArgs args)
