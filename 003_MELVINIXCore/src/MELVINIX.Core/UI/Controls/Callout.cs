@@ -81,7 +81,7 @@ namespace CyviNor.Controls
 
         private CombinedGeometry GetGeometry()
         {
-            var rect = new Rect(LineStartOffset, LineStartOffset, Math.Round(ActualWidth - LineEndOffset), Math.Round(ActualHeight - LineEndOffset));
+            var rect = new Rect(LineStartOffset, LineStartOffset, Math.Max(0, Math.Round(ActualWidth - LineEndOffset)), Math.Max(0, Math.Round(ActualHeight - LineEndOffset)));
             var combined = new CombinedGeometry
             {
                 Geometry1 = new RectangleGeometry(rect) { RadiusX = CornerRadius, RadiusY = CornerRadius },
@@ -99,10 +99,10 @@ namespace CyviNor.Controls
 
             string data = Placement switch
             {
-                PlacementMode.Right => $"M {rect.Left},{rect.Top + TailOffset} L 0,{rect.Top + offset} {rect.Left},{rect.Top + endoffset}",
-                PlacementMode.Left => $"M {rect.Right},{rect.Top + TailOffset} L {ActualWidth},{rect.Top + offset} {rect.Right},{rect.Top + endoffset}",
-                PlacementMode.Bottom => $"M {rect.Left + TailOffset},{rect.Top} L {rect.Left + offset},0 {rect.Left + endoffset},{rect.Top}",
-                PlacementMode.Top => $"M {rect.Left + TailOffset},{rect.Bottom} L {rect.Left + offset},{ActualHeight} {rect.Left + endoffset},{rect.Bottom}",
+                PlacementMode.Right => FormattableString.Invariant($"M {rect.Left},{rect.Top + TailOffset} L 0,{rect.Top + offset} {rect.Left},{rect.Top + endoffset}"),
+                PlacementMode.Left => FormattableString.Invariant($"M {rect.Right},{rect.Top + TailOffset} L {ActualWidth},{rect.Top + offset} {rect.Right},{rect.Top + endoffset}"),
+                PlacementMode.Bottom => FormattableString.Invariant($"M {rect.Left + TailOffset},{rect.Top} L {rect.Left + offset},0 {rect.Left + endoffset},{rect.Top}"),
+                PlacementMode.Top => FormattableString.Invariant($"M {rect.Left + TailOffset},{rect.Bottom} L {rect.Left + offset},{ActualHeight} {rect.Left + endoffset},{rect.Bottom}"),
                 _ => "M 0,0"
             };
 
