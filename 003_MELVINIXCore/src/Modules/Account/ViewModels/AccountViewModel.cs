@@ -118,6 +118,10 @@ namespace CyviNor.Modules.Account.ViewModels
                     };
                     _telemetryService.RecordEvent("Logout", tagProperties);
                 }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Error while logging out");
+                }
                 finally
                 {
                     _loggingOut = false;
