@@ -283,7 +283,7 @@ namespace CyviNor.Modules.Main.ViewModels
                 return;
 
             var state = notificationType;
-            if (SelectedModule.Id == screenType && notificationType == NavigationItemNotificationState.ShowUntilSelected)
+            if (SelectedModule?.Id == screenType && notificationType == NavigationItemNotificationState.ShowUntilSelected)
             {
                 state = NavigationItemNotificationState.Hide;
             }
