@@ -206,6 +206,8 @@ namespace MELVINIX.Core.Modules
                     try
                     {
                         await _updateCheckSemaphore.WaitAsync(_updateCheckCancellationSource.Token);
+                        // Keep the gate open for later product access changes
+                        _updateCheckSemaphore.Release();
                         _logger.LogInformation("Update check gate opened - checking for TP ForceUpdateCheck flag");
 
                         // Resolve WebProtectionConfiguration to check for force update
@@ -245,7 +247,10 @@ namespace MELVINIX.Core.Modules
             }
             finally
             {
-                _loadSemaphore.Release();
+                if (!_disposed)
+                {
+                    _loadSemaphore.Release();
+                }
             }
         }
 
