@@ -97,6 +97,10 @@ public class ApplicationSettingsViewModel : BindableBase
         _closeStyle = SettingsManager.Settings.CloseStyle;
         SettingsManager.Settings.PropertyChanged += Settings_PropertyChanged;
         _linkCheckerService.ProgressChanged += LinkCheckerService_ProgressChanged;
+        if (LocalizeDictionary.Instance.MergedAvailableCultures.Count > 0)
+        {
+            RepopulateLanguages();
+        }
 
         LocalizeDictionary.Instance.MergedAvailableCultures.CollectionChanged +=
             (_, _) =>
