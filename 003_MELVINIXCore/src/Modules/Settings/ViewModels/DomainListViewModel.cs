@@ -63,12 +63,19 @@ internal class DomainListViewModel : BindableProperty
 
                 _dialogService.ShowDialog(MELVINIX.Assets.Strings.RemoveDomain, string.Format(MELVINIX.Assets.Strings.RemoveItemInfoMessage, domain.DisplayName), true, buttons, async result =>
                 {
-                    if (result.Result == ButtonResult.Yes)
+                    try
                     {
-                        bool isIgnored = result.Parameters.GetValue<bool>(IsIgnoredOutParameter);
-                        _settingsManager.Settings.SplitTunneling.AlwaysAskBeforeRemoveFilter = !isIgnored;
-                        _settingsManager.Save(false);
-                        await _domainCacheManager.RemoveAsync([domain]);
+                        if (result.Result == ButtonResult.Yes)
+                        {
+                            bool isIgnored = result.Parameters.GetValue<bool>(IsIgnoredOutParameter);
+                            _settingsManager.Settings.SplitTunneling.AlwaysAskBeforeRemoveFilter = !isIgnored;
+                            _settingsManager.Save(false);
+                            await _domainCacheManager.RemoveAsync([domain]);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError(ex, "Exception while removing domain from split tunneling.");
                     }
                 });
                 return;
