@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace MELVINIX.Core.Views
 {
@@ -63,6 +64,11 @@ namespace MELVINIX.Core.Views
                 {
                     if (properties.Current.Property.ReadOnly || properties.Current.Property == FrameworkElement.NameProperty)continue;
                     var sourceValue = properties.Current.Value;
+                    if (sourceValue is BindingExpressionBase bindingExpression)
+                    {
+                        BindingOperations.SetBinding(targetObj, properties.Current.Property, bindingExpression.ParentBindingBase);
+                        continue;
+                    }
                     var targetValue = targetObj.GetValue(properties.Current.Property);
                     if (sourceValue != properties.Current.Property.DefaultMetadata.DefaultValue
                         && sourceValue != targetValue)
