@@ -414,7 +414,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
                 if (_currentServiceStatus != AgentServiceStatus.Unknown &&
                     _currentServiceStatus != AgentServiceStatus.NotRunning &&
-                    _currentServiceStatus != AgentServiceStatus.NotInstalled)
+                    _currentServiceStatus != AgentServiceStatus.NotInstalled &&
+                    (_currentAgentStatus == AgentServiceStatus.Unknown ||
+                     _currentAgentStatus == AgentServiceStatus.NotRunning))
                 {
                     StartMonitorAgent();
                 }
