@@ -48,6 +48,32 @@ namespace CyviNor.Common.Utils
             Execute(() => base.RemoveItem(index));
         }
 
+        /// <summary>
+        /// Adds the item at the end, taking the count under the same lock as the insertion.
+        /// </summary>
+        public new void Add(T item)
+        {
+            Execute(() => base.InsertItem(Items.Count, item));
+        }
+
+        /// <summary>
+        /// Removes the item, finding its index under the same lock as the removal.
+        /// </summary>
+        public new bool Remove(T item)
+        {
+            var removed = false;
+            Execute(() =>
+            {
+                var index = Items.IndexOf(item);
+                if (index >= 0)
+                {
+                    base.RemoveItem(index);
+                    removed = true;
+                }
+            });
+            return removed;
+        }
+
         protected override void SetItem(int index, T item)
         {
             Execute(() => base.SetItem(index, item));
