@@ -116,15 +116,19 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels {
                 confirmationActions.Add(DialogActionHelper.CreateActionButton(buttonText: Strings.Add, value: ButtonResult.OK, style: ResourceHelper.GetStyle("BusySecondaryButton"), isDefault: true));
 
                 _dialogService.ShowExtendedDialog(title: Strings.MarkAsSafeFileDescription, message: Strings.MarkAsSafeFileNote, description: threat.Source, actions: confirmationActions, callback: async action => {
-					if (action.Result == ButtonResult.OK) {
-						var addedKind = await _webProtectionService.RestoreQuarantineFile(threat, true, true);
-						if (addedKind.HasValue) { // only log telemetry if a FileExclusion was created
-							var tagProperties = new List<KeyValuePair<string, string>>() {
-								new KeyValuePair<string, string>("module", "threat_protection"),
-								new KeyValuePair<string, string>("exclusion_source_type", addedKind.Value.ToString()),
-							};
-							_telemetryService.RecordEvent("Exclusion Added", tagProperties, null, TelemetryLevel.Info);
+					try {
+						if (action.Result == ButtonResult.OK) {
+							var addedKind = await _webProtectionService.RestoreQuarantineFile(threat, true, true);
+							if (addedKind.HasValue) { // only log telemetry if a FileExclusion was created
+								var tagProperties = new List<KeyValuePair<string, string>>() {
+									new KeyValuePair<string, string>("module", "threat_protection"),
+									new KeyValuePair<string, string>("exclusion_source_type", addedKind.Value.ToString()),
+								};
+								_telemetryService.RecordEvent("Exclusion Added", tagProperties, null, TelemetryLevel.Info);
+							}
 						}
+					} catch (Exception e) {
+						_logger.LogWarning(e, "Unable to mark quarantine file as safe.");
 					}
 				});
 			} catch (Exception e) {
