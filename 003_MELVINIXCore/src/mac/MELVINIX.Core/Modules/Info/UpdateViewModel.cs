@@ -137,7 +137,7 @@ namespace CyviNor.Modules.Info.ViewModels
             get => _onBetaOptIn;
             set
             {
-                if (AppBase.IsDebug() && value)
+                if (value)
                     AlphaOptIn = false;
                 if (_onBetaOptIn != value)
                 {
