@@ -325,6 +325,14 @@ namespace MELVINIX.ThreatProtection
         {
             UpdateScanInProgressFlag(scanActivity);
 
+            lock (_inProgressScanLock)
+            {
+                if (scanActivity?.Status == ScanStatus.InProgress &&
+                    !string.IsNullOrEmpty(scanActivity.ScanId) &&
+                    string.Equals(scanActivity.ScanId, _lastTerminatedScanId, StringComparison.OrdinalIgnoreCase))
+                    return;
+            }
+
             if (ShouldDropScanProgressTick(scanActivity))
                 return;
 
@@ -1394,7 +1402,7 @@ namespace MELVINIX.ThreatProtection
 
             });
 
-            return response;
+            return response.IsSuccess ? response.Data : response;
         }
 
         /// <summary>
