@@ -23,7 +23,7 @@ public class GrpcException : Exception
     private static string BuildMessage(RpcException ex)
     {
         var trailers = ex.Trailers?
-            .Select(entry => $"{entry.Key}={entry.Value}")
+            .Select(entry => $"{entry.Key}={(entry.IsBinary ? Convert.ToBase64String(entry.ValueBytes) : entry.Value)}")
             .ToArray();
 
         var trailersInfo = trailers is { Length: > 0 }
