@@ -24,25 +24,34 @@ public static class ServiceHelper
       throw new ArgumentException("Service name cannot be null or empty.", nameof(serviceName));
     }
 
-    using ServiceController sc = new(serviceName);
-
-    // If service is already stopped, consider it a success
-    if (sc.Status == ServiceControllerStatus.Stopped)
+    try
     {
-      return ServiceStatus.Stopped;
-    }
+      using ServiceController sc = new(serviceName);
 
-    // If service is stopping, just wait for it to complete
-    if (sc.Status == ServiceControllerStatus.StopPending)
+      // If service is already stopped, consider it a success
+      if (sc.Status == ServiceControllerStatus.Stopped)
+      {
+        return ServiceStatus.Stopped;
+      }
+
+      // If service is stopping, just wait for it to complete
+      if (sc.Status == ServiceControllerStatus.StopPending)
+      {
+        if (WaitForService(sc, ServiceControllerStatus.Stopped, timeoutSeconds))
+          return ServiceStatus.Stopped;
+        return ServiceStatus.TimeOut;
+      }
+
+      // Otherwise, attempt to stop the service
+      sc.Stop();
+      if (WaitForService(sc, ServiceControllerStatus.Stopped, timeoutSeconds))
+        return ServiceStatus.Stopped;
+      return ServiceStatus.TimeOut;
+    }
+    catch (InvalidOperationException)
     {
-      sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeoutSeconds));
-      return ServiceStatus.Stopped;
+      return ServiceStatus.NotFound;
     }
-
-    // Otherwise, attempt to stop the service
-    sc.Stop();
-    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeoutSeconds));
-    return ServiceStatus.Stopped;
   }
 
   public static async Task<bool> ServiceExistsAsync(string serviceName, CancellationToken cancellationToken = default)
