@@ -382,6 +382,8 @@ public class NamedPipeClient: IDisposable
     {
         var buffer = new byte[_bufferSize];
         var messageBuffer = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
+        var charBuffer = new char[Encoding.UTF8.GetMaxCharCount(_bufferSize)];
 
         try
         {
@@ -396,8 +398,8 @@ public class NamedPipeClient: IDisposable
                     break;
                 }
 
-                var receivedText = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                messageBuffer.Append(receivedText);
+                var charCount = decoder.GetChars(buffer, 0, bytesRead, charBuffer, 0);
+                messageBuffer.Append(charBuffer, 0, charCount);
 
                 // Process complete messages
                 var remainingData = messageBuffer.ToString();
