@@ -47,4 +47,25 @@ public class NamedPipeTests
         reply = await RoundTripAsync(client, "second");
         Assert.Equal("second", reply.CorrelationId);
     }
+
+    [Fact]
+    public async Task Server_DecodesACharacterSplitAcrossTwoReads()
+    {
+        var pipeName = "melvinix-test-" + Guid.NewGuid().ToString("N");
+        using var server = new LocalPipeServer(pipeName);
+        var received = new TaskCompletionSource<PipeMessage>();
+        server.MessageReceived += (_, message) => received.TrySetResult(message);
+        await server.StartAsync();
+
+        using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await client.ConnectAsync(5000);
+        byte[] message = System.Text.Encoding.UTF8.GetBytes("{\"CorrelationId\":\"José\"}\n");
+        int split = Array.IndexOf(message, (byte)0xC3) + 1;
+        await client.WriteAsync(message.AsMemory(0, split));
+        await client.FlushAsync();
+        await Task.Delay(300);
+        await client.WriteAsync(message.AsMemory(split));
+
+        Assert.Equal("José", (await received.Task.WaitAsync(TimeSpan.FromSeconds(5))).CorrelationId);
+    }
 }

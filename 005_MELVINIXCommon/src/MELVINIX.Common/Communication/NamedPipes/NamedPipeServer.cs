@@ -482,6 +482,7 @@ public class NamedPipeServer<T> : IDisposable where T : class
     {
         var buffer = new byte[_bufferSize];
         var messageBuffer = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
 
         try
         {
@@ -496,7 +497,8 @@ public class NamedPipeServer<T> : IDisposable where T : class
                     break; // Client disconnected
                 }
 
-                var receivedText = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                var receivedText = new char[decoder.GetCharCount(buffer, 0, bytesRead)];
+                decoder.GetChars(buffer, 0, bytesRead, receivedText, 0);
                 messageBuffer.Append(receivedText);
 
                 // Process complete messages
@@ -584,8 +586,9 @@ public class NamedPipeServer<T> : IDisposable where T : class
             if (!_messageChannel.Writer.TryWrite((message, clientId)))
             {
                 _logger.LogWarning(
-                    "Message channel is full, dropping message from client {ClientId}",
+                    "Message channel is full, waiting to queue message from client {ClientId}",
                     clientId);
+                _messageChannel.Writer.WriteAsync((message, clientId)).AsTask().GetAwaiter().GetResult();
             }
         }
         catch (Exception ex)
