@@ -87,7 +87,7 @@ public class ProcessMonitorService : IDisposable
         {
             lock (_lockObject)
             {
-                foreach (string processName in _processNames)
+                foreach (string processName in new List<string>(_processNames))
                 {
                     try
                     {
