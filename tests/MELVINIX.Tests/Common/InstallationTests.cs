@@ -27,6 +27,18 @@ public class InstallationTests
         Assert.DoesNotContain("alice", context.MsiLogContext);
     }
 
+    [Fact]
+    public void LogParser_ReadsAnMsiLogWrittenInUtf8()
+    {
+        var directory = Directory.CreateTempSubdirectory("melvinix-logs").FullName;
+        File.WriteAllLines(Path.Combine(directory, "MELVINIX_20261210_000_MainPackage_MELVINIX.log"),
+            ["Action start 10:00:00: InstallFiles.", "MSI (s) (A0:B0) Return value 3."]);
+
+        var context = new InstallerLogParser(NullLoggerProvider.Instance).ParseLogsForError(1603, "MELVINIX_", directory);
+
+        Assert.Contains("Return value 3", context?.MsiLogContext);
+    }
+
     [Theory]
     [InlineData(0, InstallerExitCode.Success, true, false, false)]
     [InlineData(-2, InstallerExitCode.OrchestratorConnectionLost, false, true, false)]

@@ -369,8 +369,13 @@ public sealed class InstallerLogParser
                 int startIndex = Math.Max(0, errorLineIndex - LinesBeforeError);
                 int endIndex = Math.Min(lines.Length - 1, errorLineIndex + LinesAfterError);
 
-                // Skip if this range overlaps with or comes before the last extracted range
+                // Start after the last extracted range; skip this range if it lies within it
                 if (startIndex <= lastEnd)
+                {
+                    startIndex = lastEnd + 1;
+                }
+
+                if (startIndex > endIndex)
                 {
                     continue;
                 }
@@ -424,6 +429,14 @@ public sealed class InstallerLogParser
                 using (var stream = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var reader = new StreamReader(stream, Encoding.Unicode, detectEncodingFromByteOrderMarks: true))
                 {
+                    var head = new byte[2];
+                    int headRead = stream.Read(head, 0, 2);
+                    stream.Position = 0;
+                    if (headRead < 2 || !((head[0] == 0xFF && head[1] == 0xFE) || (head[0] == 0xFE && head[1] == 0xFF) || head[1] == 0))
+                    {
+                        throw new InvalidDataException("MSI log does not appear to be UTF-16 encoded");
+                    }
+
                     var content = reader.ReadToEnd();
                     // Normalize line endings to handle Windows (\r\n), Unix (\n), and Mac classic (\r)
                     lines = content.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
