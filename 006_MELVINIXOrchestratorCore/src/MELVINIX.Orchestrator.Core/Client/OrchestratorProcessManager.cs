@@ -75,6 +75,11 @@ namespace MELVINIX.Orchestrator.Core.Client
                     _logger.LogInformation("No orchestrator running - starting new instance");
                     await StartNewOrchestratorAsync(cancellationToken).ConfigureAwait(false);
                     break;
+
+                default:
+                    _logger.LogWarning("Orchestrator status {Status} - attempting to start new instance", existingStatus);
+                    await StartNewOrchestratorAsync(cancellationToken).ConfigureAwait(false);
+                    break;
             }
         }
 
@@ -591,22 +596,30 @@ namespace MELVINIX.Orchestrator.Core.Client
         /// </summary>
         private void OnOrchestratorProcessExited(object? sender, EventArgs e)
         {
-            if (_orchestratorProcess != null)
+            var process = _orchestratorProcess;
+            if (process != null)
             {
-                var exitCode = InstallerExitCodes.ToExitCode(_orchestratorProcess.ExitCode);
-                var processId = _orchestratorProcess.Id;
-
-                _logger.LogInformation("Orchestrator process exited as expected (PID: {ProcessId}, Original Exit Code: {ExitCode})", processId, _orchestratorProcess.ExitCode);
-
-                if (exitCode == InstallerExitCode.Success || _isExpectedShutdown)
+                try
                 {
-                    _logger.LogInformation("Orchestrator process exited as expected (PID: {ProcessId}, Exit Code: {ExitCode})", processId, exitCode);
+                    var exitCode = InstallerExitCodes.ToExitCode(process.ExitCode);
+                    var processId = process.Id;
+
+                    _logger.LogInformation("Orchestrator process exited as expected (PID: {ProcessId}, Original Exit Code: {ExitCode})", processId, process.ExitCode);
+
+                    if (exitCode == InstallerExitCode.Success || _isExpectedShutdown)
+                    {
+                        _logger.LogInformation("Orchestrator process exited as expected (PID: {ProcessId}, Exit Code: {ExitCode})", processId, exitCode);
+                    }
+                    else
+                    {
+                        _logger.LogError("Orchestrator process exited unexpectedly (PID: {ProcessId}, Exit Code: {ExitCode})", processId, exitCode);
+
+                        OnProcessCrashed();
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    _logger.LogError("Orchestrator process exited unexpectedly (PID: {ProcessId}, Exit Code: {ExitCode})", processId, exitCode);
-
-                    OnProcessCrashed();
+                    _logger.LogWarning(ex, "Error handling orchestrator process exit");
                 }
 
                 _isExpectedShutdown = false; // Reset flag after exit
