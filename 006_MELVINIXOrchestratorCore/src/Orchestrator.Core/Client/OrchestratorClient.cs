@@ -442,11 +442,16 @@ public class OrchestratorClient : IDisposable
 
     private async Task PrepareOrchestratorAsync(CancellationToken cancellationToken)
     {
+        var wasAlreadyRunning = await _processManager.IsOrchestratorRunningAsync().ConfigureAwait(false);
+
         // Ensure orchestrator is running
         await EnsureOrchestratorRunningAsync(cancellationToken).ConfigureAwait(false);
 
         // Mark that we started the orchestrator (for cleanup purposes)
-        Interlocked.Exchange(ref _startedOrchestratorProcess, 1);
+        if (!wasAlreadyRunning)
+        {
+            Interlocked.Exchange(ref _startedOrchestratorProcess, 1);
+        }
 
         // Ensure we're connected
         if (!_communicator.IsConnected)
