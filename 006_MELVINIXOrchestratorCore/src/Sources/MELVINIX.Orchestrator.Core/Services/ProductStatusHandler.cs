@@ -99,7 +99,7 @@ public class ProductStatusHandler
                 {
                     _logger.LogInformation("Service is uninstalled and registry is installed.");
 
-                    string serviceDisplayName = _productConfigurationProvider.GetServiceDisplayName(ProductAccess.WebProtection);
+                    string serviceDisplayName = _productConfigurationProvider.GetServiceDisplayName(productAccess);
 
                     var (serviceName, isMarkedForDeletion) = TryGetServiceDeletionState(serviceDisplayName);
 
@@ -110,7 +110,7 @@ public class ProductStatusHandler
                     }
                     else
                     {
-                        var locationPath   = $"{ApplicationHelper.CompleteManagedProductsRegistryPath}\\{ProductAccess.WebProtection}";
+                        var locationPath   = $"{ApplicationHelper.CompleteManagedProductsRegistryPath}\\{productAccess}";
                         var opResult       = RegistryHelper.DeleteServiceRegistryFolder(locationPath, serviceName!);
                         _logger.LogInformation($"Delete service registy on load with result: {opResult}.");
                         installCheck.Status = InstallationStatusType.NotInstalled;
