@@ -103,7 +103,7 @@ namespace Bootstrapper.Core
                 new ExitCode { Behavior = BehaviorValues.error },
                 new ExitCode { Value = "0", Behavior = BehaviorValues.success },
                 new ExitCode { Value = "1641", Behavior = BehaviorValues.forceReboot },
-                new ExitCode { Value = "3010", Behavior = BehaviorValues.forceReboot }
+                new ExitCode { Value = "3010", Behavior = BehaviorValues.scheduleReboot }
             };
         }
     }
