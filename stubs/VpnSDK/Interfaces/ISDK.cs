@@ -91,7 +91,7 @@ namespace VpnSDK.Interfaces
 
         bool DisableDNSLeakProtection { get; set; }
 
-        bool DisableMelviNix6LeakProtection { get; set; }
+        bool DisableIPv6LeakProtection { get; set; }
 
         bool IsSplitTunnelEnabled { get; set; }
 

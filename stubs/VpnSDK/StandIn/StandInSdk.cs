@@ -41,7 +41,7 @@ namespace VpnSDK
         private bool _allowLocalAdaptersWhenConnected = true;
         private bool _allowDnsQueries;
         private bool _disableDnsLeakProtection;
-        private bool _disableMelviNix6LeakProtection;
+        private bool _disableIPv6LeakProtection;
         private bool _isSplitTunnelEnabled;
         private SplitTunnelMode _splitTunnelMode = SplitTunnelMode.Disabled;
         private List<SplitTunnelApp> _splitTunnelAllowedApps = new List<SplitTunnelApp>();
@@ -123,10 +123,10 @@ namespace VpnSDK
             set => SetSetting(ref _disableDnsLeakProtection, value, nameof(DisableDNSLeakProtection));
         }
 
-        public bool DisableMelviNix6LeakProtection
+        public bool DisableIPv6LeakProtection
         {
-            get => _disableMelviNix6LeakProtection;
-            set => SetSetting(ref _disableMelviNix6LeakProtection, value, nameof(DisableMelviNix6LeakProtection));
+            get => _disableIPv6LeakProtection;
+            set => SetSetting(ref _disableIPv6LeakProtection, value, nameof(DisableIPv6LeakProtection));
         }
 
         public bool IsSplitTunnelEnabled

@@ -22,8 +22,8 @@ namespace CyviNor.Settings
         public bool DNSLeakProtection { get => _dNSLeakProtection; set => SetProperty(ref _dNSLeakProtection, value); }
 
 
-        private bool _melviNix6LeakProtection = true;
-        public bool MelviNix6LeakProtection { get => _melviNix6LeakProtection; set => SetProperty(ref _melviNix6LeakProtection, value); }
+        private bool _ipv6LeakProtection = true;
+        public bool IPv6LeakProtection { get => _ipv6LeakProtection; set => SetProperty(ref _ipv6LeakProtection, value); }
 
 
 

@@ -199,7 +199,7 @@ namespace CyviNor.Utils
         // Extracts potential IP addresses from a string.
         private static IEnumerable<Uri> ExtractIPAddressesFromString(string text)
         {
-            var pattern = @"\b(?:\d{1,3}\.){3}\d{1,3}\b"; // Finds potential MelviNix4 addresses
+            var pattern = @"\b(?:\d{1,3}\.){3}\d{1,3}\b"; // Finds potential IPv4 addresses
             return ExtractURLsUsingRegex(text, pattern);
         }
 

@@ -7,16 +7,16 @@ namespace MELVINIX.Core.Helpers;
 public class IPAddressHelper
 {
     /// <summary>
-    /// Get version of ipaddress whether MelviNix4 or MelviNix6
+    /// Get version of ipaddress whether IPv4 or IPv6
     /// </summary>
     /// <param name="ipAddress">IPAddress object</param>
-    /// <returns>MelviNix4, MelviNix6 or Unknown</returns>
+    /// <returns>IPv4, IPv6 or Unknown</returns>
     public static string GetIPVersion(IPAddress ipAddress)
     {
         return ipAddress?.AddressFamily switch
         {
-            AddressFamily.InterNetwork => "MelviNix4",
-            AddressFamily.InterNetworkV6 => "MelviNix6",
+            AddressFamily.InterNetwork => "IPv4",
+            AddressFamily.InterNetworkV6 => "IPv6",
             _ => "Unknown"
         };
     }

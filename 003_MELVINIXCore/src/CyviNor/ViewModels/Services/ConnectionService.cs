@@ -134,7 +134,7 @@ public class ConnectionService : BindableBase
                         .ApplicationCache?.Where(app => app.IsExists).Select(app => new SplitTunnelApp(app.DisplayName, app.Path)).ToList();
                     SDK.AllowLocalAdaptersWhenConnected = _settingsManager.Settings.SplitTunneling.IsEnabled || !_settingsManager.Settings.Network.BlockNetworkInterfaces;
                     SDK.DisableDNSLeakProtection = !_settingsManager.Settings.Network.DNSLeakProtection;
-                    SDK.DisableMelviNix6LeakProtection = !_settingsManager.Settings.Network.MelviNix6LeakProtection;
+                    SDK.DisableIPv6LeakProtection = !_settingsManager.Settings.Network.IPv6LeakProtection;
                     SDK.IsThreatProtectionEnabled = _settingsManager.Settings.Network.ThreatProtection;
                 }
 
@@ -1412,8 +1412,8 @@ public class ConnectionService : BindableBase
             propertyValues.AddRange(locationFeaturesTagProperties);
         }
 
-        var currentState = _settingsManager.Settings.Vpn.ConnectionProtocol;
-        if (currentState is NetworkConnectionType.WireGuard or NetworkConnectionType.Auto)
+        var protocol = _settingsManager.Settings.Vpn.ConnectionProtocol;
+        if (protocol is NetworkConnectionType.WireGuard or NetworkConnectionType.Auto)
         {
             string? quantumStatus;
 

@@ -258,14 +258,14 @@ public class TelemetryTagProvider
                 new("is_auto_protocol_selected", isAutomaticProtocolSelected.ToString().ToLowerInvariant()),
             };
 
-            var isConnectionDetails = new List<KeyValuePair<string, string>>
+            var connectionSettingsDetails = new List<KeyValuePair<string, string>>
             {
                 new("error_context", "vpn_connection"),
                 new("routing_mode", $"{vpnSettings?.SelectedRoutingMode}"),
                 new("kill_switch", $"{networkSettings.KillSwitch}"),
                 new("block_lan_when_connected", networkSettings.BlockNetworkInterfaces ? "On" : "Off"),
                 new("dns_leak_protection", networkSettings.DNSLeakProtection ? "On" : "Off"),
-                new("melvinix6_leak_protection", networkSettings.MelviNix6LeakProtection ? "On" : "Off"),
+                new("ipv6_leak_protection", networkSettings.IPv6LeakProtection ? "On" : "Off"),
                 new("auto_reconnect", networkSettings.AutoReconnect ? "On" : "Off"),
                 new("auto_connect_on_untrusted", networkSettings.AutoConnectOnUntrusted ? "On" : "Off"),
                 new("auto_connect_on_app_launch", networkSettings.ConnectOnCyviNorStartup ? "On" : "Off"),
@@ -285,7 +285,7 @@ public class TelemetryTagProvider
                 new("notify_on_min_with_securebrowser", $"{_settingsManager.Settings.OnMinimizeWithActiveSecureBrowserNotification}"),
             };
 
-            details.AddRange(isConnectionDetails);
+            details.AddRange(connectionSettingsDetails);
 
             if (_settingsManager.Settings.Vpn.SelectedRoutingMode == VpnRoutingMode.DoubleHop)
             {

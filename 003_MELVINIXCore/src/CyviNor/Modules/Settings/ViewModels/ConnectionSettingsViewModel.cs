@@ -21,7 +21,7 @@ public class ConnectionSettingsViewModel : BindableBase
     private readonly ITelemetryService _telemetryService;
     private readonly IDialogService _dialogService;
     private readonly DomainCacheManager _domainCacheManager;
-    private bool _autoReConnect, _dnsLeakProtection, _melvinix6LeakProtection;
+    private bool _autoReConnect, _dnsLeakProtection, _ipv6LeakProtection;
 
     public ConnectionSettingsViewModel(ISDKInternal sdk,
         AppSettingsManager settingsManager,
@@ -44,7 +44,7 @@ public class ConnectionSettingsViewModel : BindableBase
 
         _autoReConnect = SettingsManager.Settings.Network.AutoReconnect;
         _dnsLeakProtection = SettingsManager.Settings.Network.DNSLeakProtection;
-        _melvinix6LeakProtection = SettingsManager.Settings.Network.MelviNix6LeakProtection;
+        _ipv6LeakProtection = SettingsManager.Settings.Network.IPv6LeakProtection;
 
         var availableProtocols = SDK.AvailableProtocols.Where(x => x.Value)
                             .Select(x => x.Key).ToList();
@@ -168,9 +168,9 @@ public class ConnectionSettingsViewModel : BindableBase
         }
     }
 
-    public bool MelviNix6LeakProtection
+    public bool IPv6LeakProtection
     {
-        get => SDK.IsElevated && _melvinix6LeakProtection;
+        get => SDK.IsElevated && _ipv6LeakProtection;
         set
         {
             if (!SDK.IsElevated)
@@ -178,13 +178,13 @@ public class ConnectionSettingsViewModel : BindableBase
                 return;
             }
 
-            _telemetryService.AddBreadcrumbs($"MELVINIX6 leak protection value set to {value}");
+            _telemetryService.AddBreadcrumbs($"IPv6 leak protection value set to {value}");
 
-            SetProperty(ref _melvinix6LeakProtection, value);
+            SetProperty(ref _ipv6LeakProtection, value);
 
-            SDK.DisableMelviNix6LeakProtection = !value;
+            SDK.DisableIPv6LeakProtection = !value;
 
-            SettingsManager.Settings.Network.MelviNix6LeakProtection = value;
+            SettingsManager.Settings.Network.IPv6LeakProtection = value;
             SettingsManager.Save(false);
         }
     }
