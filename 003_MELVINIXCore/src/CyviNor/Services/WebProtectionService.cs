@@ -1217,7 +1217,7 @@ namespace CyviNor.Services
 
             if (status.Current == AgentServiceStatus.Running || status.Current == AgentServiceStatus.NoFeaturesEnabled)
             {
-                TimeSpan timeout = TimeSpan.FromSeconds(30);
+                TimeSpan timeout = TimeSpan.FromSeconds(DataLoadTimeoutInSeconds);
                 _ = Task.Run(async () =>
                 {
                     var cts = new CancellationTokenSource();

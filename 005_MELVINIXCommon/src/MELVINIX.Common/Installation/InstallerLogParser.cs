@@ -471,11 +471,11 @@ public sealed class InstallerLogParser
             // If no specific error found, use the last lines
             if (errorLineIndex == -1)
             {
-                errorLineIndex = Math.Max(0, lines.Length - 10 - 1);
+                errorLineIndex = Math.Max(0, lines.Length - LinesAfterError - 1);
             }
 
             int startIndex = Math.Max(0, errorLineIndex - LinesBeforeError);
-            int endIndex = Math.Min(lines.Length - 1, errorLineIndex + 10);
+            int endIndex = Math.Min(lines.Length - 1, errorLineIndex + LinesAfterError);
 
             return ExtractAndSanitizeContextRange(lines, startIndex, endIndex, errorLineIndex, "MSI Log");
         }

@@ -491,14 +491,14 @@ public class OrchestratorClient : IDisposable
             operationId, result.IsSuccess, result.ResultCode, stopwatch.ElapsedMilliseconds);
 
         // Handle orchestrator connection lost - save failed status to registry
-        if (result.ResultCode == (InstallerExitCode)(-2) &&
+        if (result.ResultCode == InstallerExitCode.OrchestratorConnectionLost &&
             !string.IsNullOrWhiteSpace(command.ManagedProductsRegistryPath))
         {
             await HandleOrchestratorConnectionLostAsync(result, command, operationId).ConfigureAwait(false);
         }
 
         // Handle "product already installed" as success for UI when install command is executed
-        if (result.ResultCode == (InstallerExitCode)1638 &&
+        if (result.ResultCode == InstallerExitCode.AlreadyInstalled &&
             (command.Action == RequestAction.Install || command.Action == RequestAction.Update))
         {
             _logger.LogWarning("[{OperationId}] Product already installed (ExitCode: 0x{ExitCode:X}) - overriding IsSuccess from {OldValue} to true for UI (Action: {Action})",
@@ -515,7 +515,7 @@ public class OrchestratorClient : IDisposable
                     operationId, result.ResultCode, exitCodeInfo.GetUserMessage());
             }
 
-            if (result.ResultCode == (InstallerExitCode)0x50000001)
+            if (result.ResultCode == InstallerExitCode.BlockedByAntivirus)
             {
                 RecordDownloadBlockedByAntivirusException(result, command);
             }
@@ -546,7 +546,7 @@ public class OrchestratorClient : IDisposable
             var failedStatus = new InstallationStatus
             {
                 Status = InstallationStatusType.Failed,
-                ExitCode = (InstallerExitCode)(-2),
+                ExitCode = InstallerExitCode.OrchestratorConnectionLost,
                 ErrorDetails = result.ErrorMessage ?? "Lost connection to orchestrator process",
                 StatusTimestamp = DateTime.UtcNow
             };
@@ -579,7 +579,7 @@ public class OrchestratorClient : IDisposable
         var resultInfo = new OrchestratorResult
         {
             IsSuccess = false,
-            ResultCode = (InstallerExitCode)0x40000001,
+            ResultCode = InstallerExitCode.MutexAlreadyAcquired,
             ErrorMessage = "Another orchestrator instance is already running.",
             Details = string.Empty,
             ExecutionTime = DateTime.UtcNow - startTime

@@ -445,7 +445,7 @@ public class NamedPipeServer<T> : IDisposable where T : class
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error in server loop");
-                await Task.Delay(1000, cancellationToken); // Wait before retrying
+                await Task.Delay(TimeoutConfiguration.RetryDelayMs, cancellationToken); // Wait before retrying
             }
             finally
             {

@@ -777,7 +777,7 @@ namespace CyviNor.Modules.Browser.ViewModels
 
         private void AddToPendingQueue(string url, string urlSource)
         {
-            if (_pendingUrlRequestQueue.Count == 3)
+            if (_pendingUrlRequestQueue.Count == MaximumTabs)
             {
                 _pendingUrlRequestQueue.Dequeue(); // Remove the oldest request if the queue is full
             }
@@ -820,7 +820,7 @@ namespace CyviNor.Modules.Browser.ViewModels
 
         private void HandleAddNewUrlRequest(string url, string urlSource)
         {
-            if (Items.Count >= 3)
+            if (Items.Count >= MaximumTabs)
             {
                 _dialogService.ShowMessageBox(Strings.TooManySecureBrowserSessions, Strings.TooManySecureBrowserSessionsMsg,
                     callback: null);

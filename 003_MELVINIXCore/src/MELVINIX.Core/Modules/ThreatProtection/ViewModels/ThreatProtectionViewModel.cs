@@ -44,9 +44,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
 
         static readonly TimeSpan ServiceStoppedDelay = TimeSpan.FromSeconds(30);
 
-        private const InstallerExitCode ServiceStoppedExitCode = (InstallerExitCode)1067;
-        private const InstallerExitCode AgentNotReadyExitCode = unchecked((InstallerExitCode)0x8007045A);
-        private const InstallerExitCode ServiceMarkedForDeletionExitCode = unchecked((InstallerExitCode)0x80070430);
+        private const InstallerExitCode ServiceStoppedExitCode = InstallerExitCode.ServiceStopped;
+        private const InstallerExitCode AgentNotReadyExitCode = InstallerExitCode.InitializationError;
+        private const InstallerExitCode ServiceMarkedForDeletionExitCode = InstallerExitCode.RebootRequiredServiceMarkedForDeletion;
         private const AgentServiceErrorCodes LicenseInvalidErrorCode = AgentServiceErrorCodes.LicenseValidationFailed;
         private const AgentServiceErrorCodes ServiceNotInstalledErrorCode = AgentServiceErrorCodes.AgentServiceNotRunning;
         private const ProductAccess ServiceProductAccess = ProductAccess.WebProtection;
