@@ -731,7 +731,7 @@ namespace CyviNor.Controls
         {
             if (DataPointValueConverter != null)
             {
-                return (string)(object)DataPointValueConverter.Convert(value, typeof(string), null!, System.Globalization.CultureInfo.CurrentCulture);
+                return (string)DataPointValueConverter.Convert(value, typeof(string), null!, System.Globalization.CultureInfo.CurrentCulture);
             }
             return value.ToString();
         }

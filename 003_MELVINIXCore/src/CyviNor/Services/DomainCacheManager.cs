@@ -52,9 +52,7 @@ public class DomainCacheManager : BindableProperty
         }
 
         var faviconTask = _faviconTaskCache.GetOrAdd(domain, GetCachedOrDownloadDomainIconInternalAsync(domain, defaultImageResourceKey));
-        var result = await faviconTask;
-
-        return result;
+        return await faviconTask;
     }
 
     internal static async Task<ImageSource> GetCachedOrDownloadDomainIconInternalAsync(string domain, string defaultImageResourceKey = "UnknownDomain")

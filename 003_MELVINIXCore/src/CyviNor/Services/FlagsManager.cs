@@ -242,8 +242,7 @@ namespace CyviNor.Services
 
                 if (imageSource != null)
                 {
-                    string fileName = Path.GetFileNameWithoutExtension(cacheFilePath) ?? "";
-                    string cacheKey = fileName;
+                    string cacheKey = Path.GetFileNameWithoutExtension(cacheFilePath) ?? "";
 
                     return (cacheKey, imageSource);
                 }

@@ -164,8 +164,7 @@ public class ProductStatusHandler
             return null;
         }
 
-        var entitlement = _productConfigurationProvider.GetEntitlementName(productAccess);
-        return entitlement;
+        return _productConfigurationProvider.GetEntitlementName(productAccess);
     }
 
     private async Task<bool> HandleAlreadyInstalledProductAsync(

@@ -507,7 +507,7 @@ namespace CyviNor.Modules.Home.ViewModels
         {
             UIHelper.RunOnDisplayThread(() =>
             {
-                _map.Center = new Location((double)args.Latitude, (double)args.Longitude);
+                _map.Center = new Location(args.Latitude, args.Longitude);
             });
         }
 

@@ -230,7 +230,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.Service
                             isCancel: true),
                         DialogActionHelper.CreateButton(Strings.ContactSupport,
                             ButtonResult.OK,
-                            ResourceHelper.GetStyle("SecondaryButton") as Style,
+                            ResourceHelper.GetStyle("SecondaryButton"),
                             isDefault: true)
                     };
 

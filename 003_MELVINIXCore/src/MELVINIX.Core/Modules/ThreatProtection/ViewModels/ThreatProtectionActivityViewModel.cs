@@ -1157,7 +1157,7 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                     {
                         // Progress event - scan in progress
                         _activeScanId = scanActivity.ScanId;
-                        _activeScanStartTime ??= ((Activity)scanActivity).Timestamp;
+                        _activeScanStartTime ??= scanActivity.Timestamp;
 
                         // Snapshot the latest non-zero progress counts so a terminal event that
                         // arrives with both fields cleared can still record the scan with the
@@ -1217,10 +1217,9 @@ namespace MELVINIX.Core.Modules.ThreatProtection.ViewModels
                                   : _activeScanType;
             _mostRecentScanId = scanActivity.ScanId;
 
-            var activity = scanActivity as Activity;
             MostRecentDetectedCount = scanActivity.DetectedCount > 0 ? scanActivity.DetectedCount : _activeScanLastDetectedCount;
             MostRecentScannedCount = scanActivity.ScannedCount > 0 ? scanActivity.ScannedCount : _activeScanLastScannedCount;
-            MostRecentScanDate = activity.Timestamp;
+            MostRecentScanDate = scanActivity.Timestamp;
             _mostRecentScanStartDate = _activeScanStartTime;
             _mostRecentScanStatus = (scanActivity.Status == ScanStatus.Stopped)
                 ? ScanHistoryStatus.Failed
