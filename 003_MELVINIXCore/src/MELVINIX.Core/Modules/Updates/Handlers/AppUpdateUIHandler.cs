@@ -306,7 +306,7 @@ public class AppUpdateUIHandler : DefaultAppUpdateHandler
         if (!hasAccess)
         {
             _logger.LogError("Skipping update. User does not have enough right. {UserProducts}", _userAccountService.UserProducts);
-            // SAPPS-2111 Issue 3: Surface a friendly "up to date" message so the user
+            // Surface a friendly "up to date" message so the user
             // is not left wondering whether clicking Check for Updates did anything,
             // while still avoiding the actionable UpdaterWindow.
             await ShowVersionUptoDateMessage();
