@@ -70,7 +70,7 @@ namespace MELVINIX.ThreatProtection
         private const int DefaultWaitMs = 1000;
         private const int ServiceStartTimeoutSeconds = 15;
         private const int MaxDay = 30;
-        private const int CleanupWaitIntervalSeconds = 1000;
+        private const int CleanupWaitIntervalMs = 1000;
 
         private Channel<ActivityEvent> _activityChannel;
         private Task _serviceWatchdogTask;
@@ -596,7 +596,7 @@ namespace MELVINIX.ThreatProtection
 
                     _cancellationTokenSource?.Cancel();
                 }
-                await Task.Delay(CleanupWaitIntervalSeconds);
+                await Task.Delay(CleanupWaitIntervalMs);
                 lock (_initLock)
                 {
                     _cancellationTokenSource?.Dispose();
@@ -1937,7 +1937,7 @@ namespace MELVINIX.ThreatProtection
 
                         // Complete the notification channel for stale workload
                         _activityChannel?.Writer?.TryComplete();
-                        await Task.Delay(CleanupWaitIntervalSeconds).ConfigureAwait(false);
+                        await Task.Delay(CleanupWaitIntervalMs).ConfigureAwait(false);
 
                         // Initialize new channel for tracking activity
                         _activityChannel = Channel.CreateUnbounded<ActivityEvent>();

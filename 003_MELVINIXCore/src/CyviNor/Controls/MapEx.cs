@@ -166,13 +166,13 @@ namespace CyviNor.Controls
 
         private void RaiseZoomChangedEvent(int zoomPercentage, ZoomAction zoomAction)
         {
-            var routedeventRectangle = new MapZoomChangedEventArgs(OnZoomChangedEvent)
+            var zoomChangedEventArgs = new MapZoomChangedEventArgs(OnZoomChangedEvent)
             {
                 ZoomPercentage = zoomPercentage,
                 Action = zoomAction
             };
 
-            RaiseEvent(routedeventRectangle);
+            RaiseEvent(zoomChangedEventArgs);
         }
 
         private void OnManipulationStarted(object sender, ManipulationStartedEventArgs e)
@@ -233,7 +233,7 @@ namespace CyviNor.Controls
         private void OnMouseWheel(object sender, MouseWheelEventArgs e)
         {
             var zoomLevel = TargetZoomLevel + MouseWheelZoomDelta * Math.Sign(e.Delta);
-            zoomLevel = Math.Round((double)zoomLevel);
+            zoomLevel = Math.Round(zoomLevel);
 
             if (zoomLevel > MaxZoomLevel || zoomLevel < MinZoomLevel)
             {

@@ -28,7 +28,7 @@ namespace CyviNor.Converters
                 return false;
             }
 
-            if (values[0] is IEnumerable<string> locationName)
+            if (values[0] is IEnumerable<string> locationIds)
             {
                 if (values[1] is not ILocationComponent location)
                 {
@@ -36,14 +36,14 @@ namespace CyviNor.Converters
                 }
                 
                 // Check if the location's Id or CountryCode is in the list
-                var found = locationName.FirstOrDefault(loc =>
+                var found = locationIds.FirstOrDefault(loc =>
                     loc.Equals(location.Id, StringComparison.OrdinalIgnoreCase) ||
                     loc.Equals(location.CountryCode, StringComparison.OrdinalIgnoreCase));
 
                 // If we didn't find a match and the location is a composite, check the children.
                 if (found == null && location is ILocationComposite composite)
                 {
-                    found = composite.Children.FirstOrDefault(child => locationName.Contains(child.Id))?.Id;
+                    found = composite.Children.FirstOrDefault(child => locationIds.Contains(child.Id))?.Id;
                 }
 
                 return !string.IsNullOrEmpty(found);

@@ -50,7 +50,7 @@ namespace CyviNor.Converters
             string date = GetFriendlyTimestamp(threat.Timestamp);
             string time = threat.Timestamp.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern, CultureInfo.CurrentCulture);
 
-            var categories = threat.Threats?
+            var threatNames = threat.Threats?
                                 .Select(t => t.Name)
                                 .Where(n => !string.IsNullOrWhiteSpace(n))
                                 .Distinct().ToList() ?? new List<string>();
@@ -61,7 +61,7 @@ namespace CyviNor.Converters
                                 .Distinct().ToList() ?? new List<string>();
 
             string categoryString = FormatList(categoryNames);
-            string categoriesString = FormatList(categories);
+            string threatNamesString = FormatList(threatNames);
 
             bool hasCategory = categoryNames.Count > 0;
 
@@ -71,7 +71,7 @@ namespace CyviNor.Converters
             {
                 case ObjectKind.File:
                 case ObjectKind.FileSha256:
-                    resultText = FormatFileNarration(threat, date, time, categoryString, categoriesString, hasCategory, viewName);
+                    resultText = FormatFileNarration(threat, date, time, categoryString, threatNamesString, hasCategory, viewName);
                     break;
                 case ObjectKind.Adware:
                     resultText = string.Format(Strings.AdsTrackersNarration, DomainUtility.ExtractDomain(threat?.Source), date, time, categoryString);
@@ -82,7 +82,7 @@ namespace CyviNor.Converters
                     resultText = string.Format(Strings.WebLinkNarration, DomainUtility.ExtractDomain(threat?.Source), date, time, categoryString);
                     break;
                 case ObjectKind.Network:
-                    resultText = string.Format(Strings.NetworkAttackNarration, threat?.Source, date, time, categoryString, categoriesString);
+                    resultText = string.Format(Strings.NetworkAttackNarration, threat?.Source, date, time, categoryString, threatNamesString);
                     break;
                 default:
                     resultText = string.Format(Strings.DefaultThreatNarration, threat?.Source, date, time, categoryString);

@@ -15,12 +15,12 @@ public class ModuleRegistration : BindableBase
     NavigationItemNotificationState _showNotificationBadge = NavigationItemNotificationState.Hide;
     string _disabledToolTipKey;
 
-    ScreenType screens;
+    ScreenType _id;
     public ScreenType Id
     {
-        get => screens;
+        get => _id;
         set { 
-            SetProperty(ref screens, value);
+            SetProperty(ref _id, value);
             Name = value.ToString();
         }
     }

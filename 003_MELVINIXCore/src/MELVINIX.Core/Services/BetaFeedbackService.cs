@@ -291,7 +291,7 @@ public class BetaFeedbackService : IDisposable
         if (installCompletedOn == null || feedbackState >= FeedbackState.ReminderShown)
             return TimeSpan.MaxValue;
 
-        var stateAfterInstallCompletion = feedbackState switch
+        var nextTriggerOn = feedbackState switch
         {
             FeedbackState.None => installCompletedOn.Value.AddDays(FirstPromptDays),
 
@@ -302,17 +302,17 @@ public class BetaFeedbackService : IDisposable
             _ => throw new InvalidOperationException($"Unexpected FeedbackState: {feedbackState}")
         };
 
-        if (stateAfterInstallCompletion == null)
+        if (nextTriggerOn == null)
             return TimeSpan.MaxValue;
 
         if (feedbackState == FeedbackState.None && sessionInstallCompletedOn != null)
         {
             var minimumSessionTrigger = sessionInstallCompletedOn.Value.AddDays(FirstPromptDays);
-            if (minimumSessionTrigger > stateAfterInstallCompletion.Value)
-                stateAfterInstallCompletion = minimumSessionTrigger;
+            if (minimumSessionTrigger > nextTriggerOn.Value)
+                nextTriggerOn = minimumSessionTrigger;
         }
 
-        var remaining = stateAfterInstallCompletion.Value - DateTime.UtcNow;
+        var remaining = nextTriggerOn.Value - DateTime.UtcNow;
         return remaining < TimeSpan.Zero ? TimeSpan.Zero : remaining;
     }
 

@@ -207,7 +207,7 @@ public static class WindowsServiceHelper
 
   public static IntPtr CreateService(IntPtr scm, string serviceName, string driverPath)
   {
-    IntPtr rpcService = NativeMethods.CreateService(scm,
+    IntPtr serviceHandle = NativeMethods.CreateService(scm,
       serviceName,
       serviceName,
       NativeMethods.ServiceAccessRights.AllAccess,
@@ -221,14 +221,14 @@ public static class WindowsServiceHelper
       null!,
       null!);
 
-    if (rpcService == IntPtr.Zero)
+    if (serviceHandle == IntPtr.Zero)
     {
       int lastWin32Error = Marshal.GetLastWin32Error();
       Log.Error($"Error when trying to create service from path {driverPath}: {lastWin32Error}");
       throw new Win32Exception(lastWin32Error);
     }
 
-    if (!NativeMethods.ChangeServiceConfig(rpcService,
+    if (!NativeMethods.ChangeServiceConfig(serviceHandle,
       NativeMethods.ServiceType.NoChange,
       NativeMethods.ServiceStartType.NoChange,
       NativeMethods.ServiceError.NoChange,
@@ -245,7 +245,7 @@ public static class WindowsServiceHelper
       throw new Win32Exception(lastWin32Error);
     }
 
-    return rpcService;
+    return serviceHandle;
   }
 
   /// <summary>

@@ -271,13 +271,13 @@ public class OrchestratorHealthMonitor : IDisposable
     private void UpdateHealthStatus(bool isHealthy, bool processRunning)
     {
         bool statusChanged;
-        bool currentStatus;
+        bool previousStatus;
         DateTime checkTime;
 
         lock (_lockObject)
         {
             statusChanged = _lastHealthStatus != isHealthy;
-            currentStatus = _lastHealthStatus;
+            previousStatus = _lastHealthStatus;
             _lastHealthStatus = isHealthy;
             _lastHealthCheck = DateTime.UtcNow;
             checkTime = _lastHealthCheck;
@@ -286,7 +286,7 @@ public class OrchestratorHealthMonitor : IDisposable
         if (statusChanged)
         {
             _logger.LogInformation("Orchestrator health status changed from {Previous} to {Current}",
-                currentStatus ? "Healthy" : "Unhealthy", isHealthy ? "Healthy" : "Unhealthy");
+                previousStatus ? "Healthy" : "Unhealthy", isHealthy ? "Healthy" : "Unhealthy");
 
             var eventArgs = new OrchestratorHealthStatusEventArgs
             {
@@ -305,7 +305,7 @@ public class OrchestratorHealthMonitor : IDisposable
             }
 
             // Log critical issues
-            if (!isHealthy && currentStatus)
+            if (!isHealthy && previousStatus)
             {
                 _logger.LogError("Orchestrator became unresponsive or crashed");
             }

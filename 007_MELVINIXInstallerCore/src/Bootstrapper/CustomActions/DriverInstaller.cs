@@ -54,10 +54,10 @@ namespace Bootstrapper.CustomActions
 
             try
             {
-                bool hasOpenVPNCalloutDriverUpdate = HasDriverUpdate(session, Driver.Callout);
-                if (hasOpenVPNCalloutDriverUpdate)
+                bool hasCalloutDriverUpdate = HasDriverUpdate(session, Driver.Callout);
+                if (hasCalloutDriverUpdate)
                 {
-                    session.AddMessage($"Installing Callout driver. Parameters : HasDriverUpdates - {hasOpenVPNCalloutDriverUpdate}");
+                    session.AddMessage($"Installing Callout driver. Parameters : HasDriverUpdates - {hasCalloutDriverUpdate}");
                     new CallOutDriver(session).Install();
                 }
                 else
@@ -78,12 +78,12 @@ namespace Bootstrapper.CustomActions
         public static ActionResult UninstallDrivers(Session session)
         {
             bool hasOpenVPNDriverUpdate = HasDriverUpdate(session, Driver.OpenVPNTap);
-            bool hasOpenVPNCalloutDriverUpdate = HasDriverUpdate(session, Driver.Callout);
+            bool hasCalloutDriverUpdate = HasDriverUpdate(session, Driver.Callout);
             bool hasOpenVPNDcoDriverUpdate = HasDriverUpdate(session, Driver.OpenVPNDco);
 
             session.AddMessage($"Removing drivers. Parameters : hasOpenVPNDriverUpdate - {hasOpenVPNDriverUpdate}, " +
                 $"hasOpenVPNDcoDriverUpdate - {hasOpenVPNDcoDriverUpdate}, " +
-                $"hasCallOutDriverUpdate = {hasOpenVPNCalloutDriverUpdate}");
+                $"hasCallOutDriverUpdate = {hasCalloutDriverUpdate}");
 
             try
             {
@@ -121,7 +121,7 @@ namespace Bootstrapper.CustomActions
 
             try
             {
-                if (hasOpenVPNCalloutDriverUpdate)
+                if (hasCalloutDriverUpdate)
                 {
                     session.AddMessage("Removing Callout drivers");
                     new CallOutDriver(session).Uninstall();

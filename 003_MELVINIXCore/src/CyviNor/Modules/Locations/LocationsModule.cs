@@ -33,14 +33,14 @@ namespace CyviNor.Modules.Locations
             var view = containerProvider.Resolve<LocationsTabView>();
 
             var locationIcon = Application.Current.Resources["TabIconServer"] as Style;
-            var editModule = new ModuleRegistration
+            var locationsModule = new ModuleRegistration
             {
                 Id = CyviNor.Enums.ScreenType.Servers,
                 Name = "Locations",
                 View = view,
                 IconStyle = locationIcon
             };
-            Aggregator.GetEvent<ModuleRegistrationEvent>().Publish(editModule);
+            Aggregator.GetEvent<ModuleRegistrationEvent>().Publish(locationsModule);
             WireDedicatedIpTelemetryProvider(containerProvider);
         }
 

@@ -26,7 +26,7 @@ public class SecurityToolsModule : IModule
         var view = containerProvider.Resolve<SecurityToolsView>();
         var icon = Application.Current.Resources["TabIconLinkChecker"] as Style;
 
-        var args = new ModuleRegistration()
+        var registration = new ModuleRegistration()
         {
             Id = ScreenType.SecurityTools,
             Name = "LinkChecker",
@@ -35,7 +35,7 @@ public class SecurityToolsModule : IModule
             ModuleName = nameof(SecurityToolsModule)
         };
 
-        Aggregator.GetEvent<ModuleRegistrationEvent>().Publish(args);
+        Aggregator.GetEvent<ModuleRegistrationEvent>().Publish(registration);
     }
 
     public void RegisterTypes(IContainerRegistry containerRegistry)

@@ -56,8 +56,8 @@ namespace CyviNor.Modules.Locations.Views
                 return;
 
             var item = row.Item;
-            if (item is VpnServer successfulServer)
-                ((LocationsViewModel)DataContext)?.ConnectionService?.ServerListConnectCommand.Execute(successfulServer.Server);
+            if (item is VpnServer vpnServer)
+                ((LocationsViewModel)DataContext)?.ConnectionService?.ServerListConnectCommand.Execute(vpnServer.Server);
         }
 
         private void DataGridMouseDoubleClickHandler(object sender, MouseButtonEventArgs e)
@@ -96,7 +96,7 @@ namespace CyviNor.Modules.Locations.Views
                     ILocationComponent server = dataGridRow.Item switch
                     {
                         VpnLocation location => location.City,
-                        VpnServer successfulServer => successfulServer.Server,
+                        VpnServer vpnServer => vpnServer.Server,
                         _ => (ILocationComponent)dataGridRow.Item
                     };
                     e.Handled = true;

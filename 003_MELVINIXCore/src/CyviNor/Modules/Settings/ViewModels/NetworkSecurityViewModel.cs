@@ -42,7 +42,7 @@ namespace CyviNor.Modules.Settings.ViewModels
         private DelegateCommand _addWiFiSSIDCommand;
         private DelegateCommand<string> _removeWiFiSSIDCommand;
 
-        private ConcurrentSmartCollection<WifiInformation> _concurrentSmartCollection = new();
+        private ConcurrentSmartCollection<WifiInformation> _availableWiFis = new();
 
         public NetworkSecurityViewModel(
             ISDKInternal sdk,
@@ -105,7 +105,7 @@ namespace CyviNor.Modules.Settings.ViewModels
 
             #endregion
 
-            _concurrentSmartCollection.Repopulate(SDK.Networking.AvailableWiFis);
+            _availableWiFis.Repopulate(SDK.Networking.AvailableWiFis);
             SDK.Networking.AvailableWiFis.CollectionChanged += AvailableWiFis_CollectionChanged;
             AvailableWiFis.Filter = o => !string.IsNullOrEmpty((o as WifiInformation)?.SSID);
 
@@ -220,7 +220,7 @@ namespace CyviNor.Modules.Settings.ViewModels
 
         public bool CanRemoveSSID => !string.IsNullOrEmpty(SelectedWiFiSSID);
 
-        public ICollectionView AvailableWiFis => CollectionViewSource.GetDefaultView(_concurrentSmartCollection);
+        public ICollectionView AvailableWiFis => CollectionViewSource.GetDefaultView(_availableWiFis);
 
         public DelegateCommand RescanWiFiNetworks => _rescanWiFiNetworks ??= new DelegateCommand(() =>
         {
@@ -285,7 +285,7 @@ namespace CyviNor.Modules.Settings.ViewModels
         {
             try
             {
-                _concurrentSmartCollection.Repopulate(SDK.Networking.AvailableWiFis);
+                _availableWiFis.Repopulate(SDK.Networking.AvailableWiFis);
             }
             catch
             {

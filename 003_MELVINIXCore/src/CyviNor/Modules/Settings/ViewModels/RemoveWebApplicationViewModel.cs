@@ -63,10 +63,10 @@ internal class RemoveWebApplicationViewModel : WebApplicationViewModel
         var apps = _appCacheManager
             .GetApplications(AppType.WindowsWebApp, appToRemove).ToList();
 
-        var settingsManagerApp = _appCacheManager.GetDetails(SplitTunnelingApplication.WindowsWebAppExePath);
-        if (settingsManagerApp is not null && !_appsToRemove.Contains(settingsManagerApp))
+        var webAppHost = _appCacheManager.GetDetails(SplitTunnelingApplication.WindowsWebAppExePath);
+        if (webAppHost is not null && !_appsToRemove.Contains(webAppHost))
         {
-            apps.Add(settingsManagerApp);
+            apps.Add(webAppHost);
         }
 
         apps.Sort((app1, app2) => string.Compare(app1.DisplayText, app2.DisplayText,

@@ -161,9 +161,9 @@ public class ThreatProtectionWebMessageHandler : WebMessageHandlerBase
             try
             {
                 var url = DomainUtility.TrimProtocolFromUrl(payload.Url);
-                var userAllowListessionOnly = _webProtectionService.IsEnabled(ThreatProtectionSettingsType.IncognitoMode);
+                var allowListSessionOnly = _webProtectionService.IsEnabled(ThreatProtectionSettingsType.IncognitoMode);
                 var webSiteResult = false;
-                if (string.IsNullOrEmpty(payload.ReportId) || userAllowListessionOnly)
+                if (string.IsNullOrEmpty(payload.ReportId) || allowListSessionOnly)
                 {
                     webSiteResult = await _webProtectionService.AddToAllowList(payload.ThreatKind, url!);
                 }

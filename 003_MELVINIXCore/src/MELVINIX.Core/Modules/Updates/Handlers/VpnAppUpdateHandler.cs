@@ -298,7 +298,7 @@ namespace MELVINIX.Core.Modules.Updates.Handlers
                 foreach (var driverEnum in driversOverlay)
                 {
                     var registryVersion = _sdk.GetDriverVersion(driverEnum);
-                    if (updateInfo is not null && updateInfo.DriverInfo?.Versions?.TryGetValue(FeedDriverNames[driverEnum], out Version versionString) == true && versionString > registryVersion)
+                    if (updateInfo is not null && updateInfo.DriverInfo?.Versions?.TryGetValue(FeedDriverNames[driverEnum], out Version feedVersion) == true && feedVersion > registryVersion)
                     {
                         updatesOverlay |= driverEnum;
                     }
