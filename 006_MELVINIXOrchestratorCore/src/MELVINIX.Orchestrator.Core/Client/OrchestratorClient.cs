@@ -309,7 +309,7 @@ public class OrchestratorClient : IDisposable
         _logger.LogInformation("OrchestratorClient disposed");
     }
 
-    private async Task EnsureOrchestratorRunningAsync(CancellationToken cancellationToken = default)
+    private async Task<bool> EnsureOrchestratorRunningAsync(CancellationToken cancellationToken = default)
     {
         if (_disposed)
             throw new ObjectDisposedException(nameof(OrchestratorClient));
@@ -325,7 +325,7 @@ public class OrchestratorClient : IDisposable
             if (await _processManager.IsOrchestratorRunningAsync().ConfigureAwait(false))
             {
                 _logger.LogInformation("Orchestrator process detected via ping and SI pipe is available");
-                return;
+                return false;
             }
 
             // Start the orchestrator process
@@ -338,6 +338,8 @@ public class OrchestratorClient : IDisposable
             {
                 await Task.Delay(_configuration.StartupHealthCheckDelay, cancellationToken).ConfigureAwait(false);
             }
+
+            return true;
         }
         catch (OrchestratorCommandLineTooLongException ex)
         {
@@ -442,13 +444,8 @@ public class OrchestratorClient : IDisposable
 
     private async Task PrepareOrchestratorAsync(CancellationToken cancellationToken)
     {
-        var wasAlreadyRunning = await _processManager.IsOrchestratorRunningAsync().ConfigureAwait(false);
-
-        // Ensure orchestrator is running
-        await EnsureOrchestratorRunningAsync(cancellationToken).ConfigureAwait(false);
-
-        // Mark that we started the orchestrator (for cleanup purposes)
-        if (!wasAlreadyRunning)
+        // Ensure orchestrator is running; mark that we started it (for cleanup purposes)
+        if (await EnsureOrchestratorRunningAsync(cancellationToken).ConfigureAwait(false))
         {
             Interlocked.Exchange(ref _startedOrchestratorProcess, 1);
         }
