@@ -323,15 +323,8 @@ namespace MELVINIX.ThreatProtection
 
         void IEventNotifier.NotifyScanActivity(ScanActivity scanActivity)
         {
-            UpdateScanInProgressFlag(scanActivity);
-
-            lock (_inProgressScanLock)
-            {
-                if (scanActivity?.Status == ScanStatus.InProgress &&
-                    !string.IsNullOrEmpty(scanActivity.ScanId) &&
-                    string.Equals(scanActivity.ScanId, _lastTerminatedScanId, StringComparison.OrdinalIgnoreCase))
-                    return;
-            }
+            if (!UpdateScanInProgressFlag(scanActivity))
+                return;
 
             if (ShouldDropScanProgressTick(scanActivity))
                 return;
@@ -342,11 +335,12 @@ namespace MELVINIX.ThreatProtection
 
         // IsScanInProgress is a backend flag, deliberately decoupled from the ScanActivityReceived dispatch above —
         // the agent emits a terminal event on every scan, scheduled or not, so the flag reflects actual scan state
-        // regardless of which UI screen subscribed.
-        private void UpdateScanInProgressFlag(ScanActivity scanActivity)
+        // regardless of which UI screen subscribed. Returns false for a late in-progress tick of a scan that has
+        // already ended, which is not forwarded either.
+        private bool UpdateScanInProgressFlag(ScanActivity scanActivity)
         {
             if (scanActivity == null)
-                return;
+                return true;
 
             lock (_inProgressScanLock)
             {
@@ -360,7 +354,7 @@ namespace MELVINIX.ThreatProtection
                         if (!string.IsNullOrEmpty(scanActivity.ScanId) &&
                             string.Equals(scanActivity.ScanId, _lastTerminatedScanId,
                                 StringComparison.OrdinalIgnoreCase))
-                            return;
+                            return false;
 
                         // Parsed values are cumulative per scanId — remember the largest seen so the metrics
                         // carried by the terminal event aren't lost in the transition.
@@ -390,6 +384,8 @@ namespace MELVINIX.ThreatProtection
                         break;
                 }
             }
+
+            return true;
         }
 
         // Drops an in-progress progress tick that changes nothing the UI renders — the agent streams a fresh one per
