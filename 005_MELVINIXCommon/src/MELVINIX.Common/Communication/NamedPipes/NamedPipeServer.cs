@@ -483,6 +483,7 @@ public class NamedPipeServer<T> : IDisposable where T : class
         var buffer = new byte[_bufferSize];
         var messageBuffer = new StringBuilder();
         var decoder = Encoding.UTF8.GetDecoder();
+        var charBuffer = new char[Encoding.UTF8.GetMaxCharCount(_bufferSize)];
 
         try
         {
@@ -497,9 +498,8 @@ public class NamedPipeServer<T> : IDisposable where T : class
                     break; // Client disconnected
                 }
 
-                var receivedText = new char[decoder.GetCharCount(buffer, 0, bytesRead)];
-                decoder.GetChars(buffer, 0, bytesRead, receivedText, 0);
-                messageBuffer.Append(receivedText);
+                var charCount = decoder.GetChars(buffer, 0, bytesRead, charBuffer, 0);
+                messageBuffer.Append(charBuffer, 0, charCount);
 
                 // Process complete messages
                 ProcessCompleteMessages(messageBuffer, clientId);
