@@ -97,10 +97,7 @@ public class ApplicationSettingsViewModel : BindableBase
         _closeStyle = SettingsManager.Settings.CloseStyle;
         SettingsManager.Settings.PropertyChanged += Settings_PropertyChanged;
         _linkCheckerService.ProgressChanged += LinkCheckerService_ProgressChanged;
-        if (LocalizeDictionary.Instance.MergedAvailableCultures.Count > 0)
-        {
-            RepopulateLanguages();
-        }
+        RepopulateLanguages();
 
         LocalizeDictionary.Instance.MergedAvailableCultures.CollectionChanged +=
             (_, _) =>
@@ -534,14 +531,8 @@ public class ApplicationSettingsViewModel : BindableBase
 
     private void RepopulateLanguages()
     {
-        if (_languages == null)
-        {
-            _languages = new SortedList<string, string>();
-        }
-        else
-        {
-            _languages.Clear();
-        }
+        // A new list each time: the view's binding sees a change only when the property holds another object.
+        _languages = new SortedList<string, string>();
 
         foreach (var culture in LocalizeDictionary.Instance.MergedAvailableCultures)
         {
