@@ -331,7 +331,7 @@ public class ConnectionService : BindableBase
         if (_pqcCleanupPending)
         {
             // The SDK tore down the tunnel because the PQC handshake failed; skip the reconnect here.
-            _pqcCleanupPending = false;
+            // The flag stays set for Connect, which checks it after SDK.Connect returns; the next Connect clears it.
             return;
         }
 

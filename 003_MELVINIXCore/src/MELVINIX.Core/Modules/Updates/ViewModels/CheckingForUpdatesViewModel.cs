@@ -45,11 +45,11 @@ namespace MELVINIX.Core.Modules.Updates.ViewModels
         /// </remarks>
         public void OnDialogOpened(IDialogParameters parameters)
         {
+            ShellViewModel.SetShellBusyState(true, true);
+
             if (parameters?.TryGetValue<TaskCompletionSource<bool>>("CheckCompletionSource", out var completionSource) == true)
                 // Task will be completed/cancelled by the caller after version check completes
                 WaitAndCloseAsync(completionSource.Task);
-
-            ShellViewModel.SetShellBusyState(true, true);
         }
 
         private async Task WaitAndCloseAsync(Task<bool> task)
