@@ -90,7 +90,7 @@ namespace CyviNor.Controls
             set
             {
                 _icon = value;
-                _winFormsNotifyIcon.Icon = value;
+                _winFormsNotifyIcon?.Icon = value;
             }
         }
 
@@ -131,10 +131,10 @@ namespace CyviNor.Controls
             => Enqueue(title, message, ToolTipIcon.None, null);
 
         public static void SetIcon(System.Drawing.Icon icon)
-            => _winFormsNotifyIcon.Icon = icon;
+            => _winFormsNotifyIcon?.Icon = icon;
 
-        public static void Show() => _winFormsNotifyIcon.Visible = true;
-        public static void Hide() => _winFormsNotifyIcon.Visible = false;
+        public static void Show() => _winFormsNotifyIcon?.Visible = true;
+        public static void Hide() => _winFormsNotifyIcon?.Visible = false;
 
         public static void ShowInfo(string title, string message, Action action = null) => Enqueue(title, message, ToolTipIcon.Info, action);
 
@@ -446,7 +446,7 @@ namespace CyviNor.Controls
                 return;
             }
 
-            _winFormsNotifyIcon.Text = text.Length <= MaxNotifyIconToolTipCharactersAllowed
+            _winFormsNotifyIcon?.Text = text.Length <= MaxNotifyIconToolTipCharactersAllowed
                       ? text
                       : text.Substring(0, MaxNotifyIconToolTipCharactersAllowed - 1) + EllipsisCharacter;
         }
