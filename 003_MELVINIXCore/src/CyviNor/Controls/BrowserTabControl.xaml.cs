@@ -138,7 +138,7 @@ namespace CyviNor.Controls
 
         protected override DependencyObject GetContainerForItemOverride()
         {
-            return new BrowserTabItem(BrowserEventHandler);
+            return new BrowserTabItem(BrowserEventHandler) { Script = Script };
         }
 
         protected override AutomationPeer OnCreateAutomationPeer()
