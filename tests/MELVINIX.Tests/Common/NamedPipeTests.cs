@@ -68,4 +68,15 @@ public class NamedPipeTests
 
         Assert.Equal("José", (await received.Task.WaitAsync(TimeSpan.FromSeconds(5))).CorrelationId);
     }
+
+    [Fact]
+    public async Task Server_StartAgainAfterStop_IsRefusedAndStaysStopped()
+    {
+        using var server = new LocalPipeServer("melvinix-test-" + Guid.NewGuid().ToString("N"));
+        await server.StartAsync();
+        await server.StopAsync();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(server.StartAsync);
+        Assert.False(server.IsRunning);
+    }
 }

@@ -169,6 +169,12 @@ public class NamedPipeServer<T> : IDisposable where T : class
             throw new ObjectDisposedException(nameof(NamedPipeServer<T>));
         }
 
+        // StopAsync cancels the token and completes the message channel for good
+        if (_cancellationTokenSource.IsCancellationRequested)
+        {
+            throw new InvalidOperationException("The server cannot be started again after it was stopped");
+        }
+
         if (_isRunning)
         {
             _logger.LogInformation("Server is already running");
